@@ -1,0 +1,12 @@
+namespace UOClone.Sim;
+
+/// <summary>
+/// The standing order a follower is currently under.
+/// </summary>
+public enum FollowerOrder : byte
+{
+    Follow,
+    Stay,
+    Guard,
+    Patrol,
+}
