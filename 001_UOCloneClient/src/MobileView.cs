@@ -105,7 +105,7 @@ namespace UOClone.Client
         /// (and no one-handed one) is worn and its animation asks for it.</summary>
         private AnimFile.AnimAction WarStanceFor()
         {
-            if (_wornGraphics.ContainsKey(Layer.OneHandedWeapon) || !_wornGraphics.TryGetValue(Layer.TwoHandedWeapon, out ushort weapon))
+            if (_wornGraphics.ContainsKey(Layer.OneHanded) || !_wornGraphics.TryGetValue(Layer.TwoHanded, out ushort weapon))
                 return AnimFile.AnimAction.WarStand;
             return AnimationGroups.IsTwoHandedStance(AnimIdOf(weapon)) ? AnimFile.AnimAction.WarStandTwoHanded : AnimFile.AnimAction.WarStand;
         }
@@ -937,7 +937,7 @@ namespace UOClone.Client
             bool tacticalWar = WarModeOverride >= 0 ? WarModeOverride != 0 : _net.warMode;
             // Mounted, dead or non-human bodies never take war poses.
             bool war = human && tacticalWar && !_net.dead && !mounted;
-            bool armed = _wornGraphics.ContainsKey(Layer.TwoHandedWeapon);
+            bool armed = _wornGraphics.ContainsKey(Layer.TwoHanded);
             AnimFile.AnimAction want = _net.dead ? AnimFile.AnimAction.Stand
                 : mounted
                     ? swing ? AnimFile.AnimAction.MountedSwing

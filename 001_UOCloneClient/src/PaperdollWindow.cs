@@ -56,7 +56,7 @@ namespace UOClone.Client
             Layer.MiddleTorso, Layer.Arms, Layer.Gloves, Layer.OuterTorso, Layer.Waist,
             Layer.Neck, Layer.Hair, Layer.FacialHair, Layer.Helm, Layer.Earrings,
             Layer.Bracelet, Layer.Ring, Layer.OneHanded, Layer.TwoHanded,
-            Layer.Pack,
+            Layer.Backpack,
         };
 
         public static PaperdollWindow Instance { get; private set; }
@@ -391,7 +391,7 @@ namespace UOClone.Client
         /// not over the backpack on the doll.</summary>
         public uint BackpackDropTarget(Vector2 guiPoint)
         {
-            if (!TryGetDollItemAt(guiPoint, out var item, out var layer) || layer != Layer.Pack) return 0;
+            if (!TryGetDollItemAt(guiPoint, out var item, out var layer) || layer != Layer.Backpack) return 0;
             return item.serial;
         }
 
@@ -441,7 +441,7 @@ namespace UOClone.Client
             // Clearing the last layer afterwards makes a third quick press start a new pair.
             if (_lastClickLayer == layer && Time.unscaledTime - _lastClickTime < DoubleClickSeconds)
             {
-                if (layer == Layer.Pack)
+                if (layer == Layer.Backpack)
                     NetworkClient.Send(new OpenContainerMsg { serial = item.serial });
                 else
                     NetworkClient.Send(new UseItemMsg { serial = item.serial });
@@ -453,7 +453,7 @@ namespace UOClone.Client
                 _lastClickTime = Time.unscaledTime;
                 // The backpack is never dragged from the doll. A single press on it only arms the
                 // double click that opens it.
-                if (layer != Layer.Pack)
+                if (layer != Layer.Backpack)
                     ContainerWindows.Instance?.BeginEquippedPress(item.serial, item.graphic, layer, p, item.hue);
             }
             e.Use();
@@ -524,7 +524,7 @@ namespace UOClone.Client
                     if (e.type == EventType.MouseDown
                         && e.button == 0
                         && hover
-                        && layer != Layer.Pack)
+                        && layer != Layer.Backpack)
                     {
                         if (_lastClickLayer == layer
                             && Time.unscaledTime - _lastClickTime < DoubleClickSeconds)

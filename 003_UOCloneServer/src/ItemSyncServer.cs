@@ -621,7 +621,7 @@ namespace UOClone.Server {
                 // The backpack and bank box stay on; any other worn item comes off.
                 Layer layer = _sim.LayerOf(item);
                 // The pack and bank layers are never taken off by double-click.
-                if (layer == Layer.Pack || layer == Layer.Bank) return;
+                if (layer == Layer.Backpack || layer == Layer.Bank) return;
                 Report(conn, item.Serial, _sim.TryUnequip(mob, layer));
             }
         }
@@ -659,7 +659,7 @@ namespace UOClone.Server {
             if (!refresh) _craftSlots.Remove(conn.connectionId);
             var entries = new List<CraftEntryData>();
             string title;
-            SkillName shown = SkillName.Inscription;
+            SkillName shown = SkillName.Inscribe;
             if (tool.Graphic == 0xFBF || tool.Graphic == 0xFC0) {
                 title = "Inscription";
                 // A scribe's pen lists the scrolls that can be written from the spellbook.
@@ -669,7 +669,7 @@ namespace UOClone.Server {
                     double floorSkill = CraftTable.InscriptionMinSkill(def.Circle);
                     entries.Add(new CraftEntryData {
                         name = $"a {def.Name} scroll", minSkill = (float)floorSkill,
-                        canMake = mob.GetSkill(SkillName.Inscription) >= floorSkill
+                        canMake = mob.GetSkill(SkillName.Inscribe) >= floorSkill
                             && _sim.CountForCraft(
                                 mob, SlotsOf(conn).tool, (ushort)0xEF3) > 0
                             && _sim.HasReagents(mob, def)
@@ -679,7 +679,7 @@ namespace UOClone.Server {
                         materials = $"{(ushort)0xEF3},1",
                         held = _sim.CountForCraft(mob, SlotsOf(conn).tool, (ushort)0xEF3),
                         success = (float)_sim.CraftSuccessChance(
-                            mob, SkillName.Inscription, floorSkill),
+                            mob, SkillName.Inscribe, floorSkill),
                         exceptional = 0
                     });
                 }

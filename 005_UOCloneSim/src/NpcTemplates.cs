@@ -342,7 +342,7 @@ namespace UOClone.Sim
             mob.SetCreatureProfile(56, 46, 16, 40, SkillName.Wrestling, 45, 45, 4, 8);
             mob.SetNaturalArmor(16);
             GiveLoot(sim, mob, 15, 40,
-                (SpellTable.GraphicOf(Reagent.Nightshade), 35, 3),
+                (SpellTable.GraphicOf(Reagent.NightShade), 35, 3),
                 (SpellTable.GraphicOf(Reagent.BlackPearl), 25, 3),
                 (3617, 20, 4));
         }
@@ -551,7 +551,7 @@ namespace UOClone.Sim
             mob.BaseSoundID = 1154;
             mob.SetCreatureProfile(88, 85, 48, 53, SkillName.Wrestling, 50, 52, 7, 9);
             mob.SetNaturalArmor(28);
-            GiveLoot(sim, mob, 25, 60, (SpellTable.GraphicOf(Reagent.Nightshade), 30, 2));
+            GiveLoot(sim, mob, 25, 60, (SpellTable.GraphicOf(Reagent.NightShade), 30, 2));
         }
 
         // ------------------------------------------------------------------

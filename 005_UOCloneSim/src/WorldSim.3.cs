@@ -591,7 +591,7 @@ public sealed partial class WorldSim
             ushort meat = carve.Meal switch
             {
                 MeatKind.Fish => 0x09B9,
-                MeatKind.Poultry => 0x1609,
+                MeatKind.Bird => 0x1609,
                 _ => 0x09F1
             };
             SpawnItemInContainer(corpse, meat, (ushort)carve.Meat);

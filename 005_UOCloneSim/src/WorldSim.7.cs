@@ -190,7 +190,7 @@ public sealed partial class WorldSim
 
     private SkillUseResult DoItemId(SimMobile m, SimItem item)
     {
-        if (!TryGainSkill(m, SkillName.ItemId, 0.5))
+        if (!TryGainSkill(m, SkillName.ItemID, 0.5))
         {
             Notify(m, "You have no idea how much it might be worth.");
             return SkillUseResult.Failed;
@@ -629,7 +629,7 @@ public sealed partial class WorldSim
         // pet gets its own message.
         if (target.OwnerSerial == m.Serial) { Notify(m, "That creature already follows you."); return SkillUseResult.Failed; }
         if (target.OwnerSerial != 0) { Notify(m, "That creature already has a master."); return SkillUseResult.Failed; }
-        if (m.GetSkill(SkillName.Taming) < need) { Notify(m, "You have no chance of taming that."); return SkillUseResult.Failed; }
+        if (m.GetSkill(SkillName.AnimalTaming) < need) { Notify(m, "You have no chance of taming that."); return SkillUseResult.Failed; }
         int followers = 0;
         foreach (var other in FollowersOf(m)) followers++;
         // Summons and tamed pets share the limit of three that Summon enforces.
@@ -664,8 +664,8 @@ public sealed partial class WorldSim
             // Each skill point over the requirement adds 2%, clamped to 0.05 to 0.95. At 60 skill
             // against a requirement of 50 the chance is 0.5 + 10/50 = 0.7. A negative requirement
             // counts as 0.
-            double chance = Math.Clamp(0.5 + (mobile.GetSkill(SkillName.Taming) - Math.Max(0, need)) / 50.0, 0.05, 0.95);
-            if (TryGainSkill(mobile, SkillName.Taming, chance))
+            double chance = Math.Clamp(0.5 + (mobile.GetSkill(SkillName.AnimalTaming) - Math.Max(0, need)) / 50.0, 0.05, 0.95);
+            if (TryGainSkill(mobile, SkillName.AnimalTaming, chance))
             {
                 beast.OwnerSerial = mobile.Serial;
                 beast.CombatTarget = 0;

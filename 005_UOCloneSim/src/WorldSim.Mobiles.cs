@@ -96,7 +96,7 @@ public sealed partial class WorldSim
         SkillName.Healing => (0.6, 0.6, 0.8),
         SkillName.Magery => (0.0, 0.0, 1.5),
         SkillName.Tactics => (0.0, 0.0, 0.0),
-        SkillName.Parry => (0.75, 0.25, 0.0),
+        SkillName.Parrying => (0.75, 0.25, 0.0),
         SkillName.Archery => (0.25, 0.75, 0.0),
         SkillName.Swords => (0.75, 0.25, 0.0),
         SkillName.Macing => (0.9, 0.1, 0.0),
