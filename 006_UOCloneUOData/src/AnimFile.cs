@@ -224,15 +224,14 @@ namespace UOClone.UOData
                 read += n;
             }
 
+            // The palette takes the first 512 bytes, so a shorter buffer holds no frames.
+            if (512 + 4 > buf.Length) return Array.Empty<AnimFrame>();
+
             // The entry's own palette: 256 colours ahead of the frame table. Each pose
             // has its own size and anchor.
             var palette = new ushort[256];
             for (int i = 0; i < 256; i++)
                 palette[i] = BitConverter.ToUInt16(buf, i * 2);
-
-            // The palette takes the first 512 bytes. A buffer shorter than 512 makes the palette
-            // loop above throw before this check is reached.
-            if (512 + 4 > buf.Length) return Array.Empty<AnimFrame>();
 
             int count = BitConverter.ToInt32(buf, 512);
             // Tables with more than 256 frames, or that run past the buffer, are treated as

@@ -54,6 +54,17 @@ public class AnimFileTests
         Assert.Empty(anim.Read(500, 0, 0));   // past the index
     }
 
+    [Fact]
+    public void Read_AnEntryShorterThanItsPaletteHoldsNoFrames()
+    {
+        var idx = new byte[12];
+        BitConverter.TryWriteBytes(idx.AsSpan(4), 100);
+        using var dir = new TempDir();
+        BitConverter.TryWriteBytes(idx.AsSpan(0), 16);
+        using var anim = new AnimFile(dir.Write("anim.idx", idx), dir.Write("anim.mul", new byte[116]));
+        Assert.Empty(anim.Read(0, 0, 0));
+    }
+
     [Theory]
     [InlineData(AnimBodyType.Monster, AnimAction.RideRun, 0)]
     [InlineData(AnimBodyType.Monster, AnimAction.RideAttack, 4)]
