@@ -1,0 +1,108 @@
+// Replacement for the networking library (namespace Mirror), written for this project from its
+// callers: networked objects and their scripts. The IL weaver is not rebuilt: [Command],
+// [TargetRpc] and [Server] methods run in place, which is right in host mode, and [SyncVar]
+// changes are found by comparing the fields each frame.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace Mirror
+{
+    /// <summary>Marks an object the server spawns on its clients.</summary>
+    public sealed class NetworkIdentity : MonoBehaviour
+    {
+        /// <summary>The object's id on the server and every client; 0 until spawned.</summary>
+        public uint netId { get; internal set; }
+
+        /// <summary>True on the client whose player this is.</summary>
+        public bool isLocalPlayer { get; internal set; }
+
+        /// <summary>The client that owns the object, on the server.</summary>
+        internal NetworkConnectionToClient connectionToClient;
+
+        internal NetworkBehaviour[] NetworkBehaviours => GetComponents<NetworkBehaviour>();
+    }
+
+    /// <summary>A script on a networked object.</summary>
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        private static readonly Dictionary<Type, (FieldInfo field, MethodInfo hook)[]> SyncVarsByType = new();
+        private object[] _seen;
+
+        public uint netId => GetComponent<NetworkIdentity>().netId;
+        public bool isLocalPlayer => GetComponent<NetworkIdentity>().isLocalPlayer;
+
+        internal byte ComponentIndex => (byte)Array.IndexOf(GetComponent<NetworkIdentity>().NetworkBehaviours, this);
+
+        /// <summary>On the server, when the object is spawned.</summary>
+        public virtual void OnStartServer() { }
+
+        /// <summary>On the server, when the object is unspawned.</summary>
+        public virtual void OnStopServer() { }
+
+        /// <summary>On a client, when the object is spawned there.</summary>
+        public virtual void OnStartClient() { }
+
+        /// <summary>On a client, after OnStartClient, when the object is its player.</summary>
+        public virtual void OnStartLocalPlayer() { }
+
+        /// <summary>The [SyncVar] fields of the type and its bases, each with its hook if it names one.</summary>
+        private (FieldInfo field, MethodInfo hook)[] SyncVars()
+        {
+            Type type = GetType();
+            if (SyncVarsByType.TryGetValue(type, out var vars)) return vars;
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            var list = new List<(FieldInfo, MethodInfo)>();
+            for (Type t = type; t != typeof(NetworkBehaviour); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(all))
+                {
+                    if (f.GetCustomAttribute<SyncVarAttribute>() is not { } sv) continue;
+                    list.Add((f, sv.hook == null ? null : t.GetMethod(sv.hook, all, null, new[] { f.FieldType, f.FieldType }, null)
+                        ?? throw new MissingMethodException(t.Name, sv.hook)));
+                }
+            }
+            return SyncVarsByType[type] = list.ToArray();
+        }
+
+        internal void SnapshotSyncVars() => _seen = SyncVars().Select(v => v.field.GetValue(this)).ToArray();
+
+        /// <summary>Calls the hook, with old and new value, of each [SyncVar] changed since the
+        /// last check.</summary>
+        internal void CheckSyncVars()
+        {
+            if (_seen == null) { SnapshotSyncVars(); return; }
+            var vars = SyncVars();
+            for (int i = 0; i < vars.Length; i++)
+            {
+                object now = vars[i].field.GetValue(this);
+                if (Equals(now, _seen[i])) continue;
+                object old = _seen[i];
+                _seen[i] = now;
+                vars[i].hook?.Invoke(this, new[] { old, now });
+            }
+        }
+    }
+
+    /// <summary>A field the server changes and its clients follow; <see cref="hook"/> names a
+    /// method (old value, new value) the client calls when it changes.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SyncVarAttribute : Attribute
+    {
+        public string hook;
+    }
+
+    /// <summary>Marks a client-to-server call; it runs in place here.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class CommandAttribute : Attribute { }
+
+    /// <summary>Marks a server-to-owner call; it runs in place here.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class TargetRpcAttribute : Attribute { }
+
+    /// <summary>Marks a method meant for the server only; it runs in place here.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class ServerAttribute : Attribute { }
+}
