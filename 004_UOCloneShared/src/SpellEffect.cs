@@ -63,4 +63,5 @@ public enum SpellEffect : byte
 
     // Summoning.
     Summon,       // conjure a creature near the caster
+    Gate,         // open a gate to a standable spot
 }

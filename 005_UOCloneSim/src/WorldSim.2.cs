@@ -175,7 +175,7 @@ public sealed partial class WorldSim
             // own damage range, and the exceptional bonus is then not applied.
             if (mobile.NaturalDamageMax > 0)
                 return stats.WithDamage(mobile.NaturalDamageMin, mobile.NaturalDamageMax);
-            return held.Exceptional ? stats.Scaled(CraftTable.ExceptionalDamageScale) : stats;
+            return held.Exceptional ? stats.Scaled(CraftTable.ExceptionalScale(true)) : stats;
         }
 
         // Bare-handed uses the monster's natural attack damage; humans have none.
@@ -278,7 +278,7 @@ public sealed partial class WorldSim
 
     public bool IsStackable(SimItem item) => IsStackable(item.Graphic);
 
-    public bool IsStackable(ushort graphic) => (WorldMap.TileData.Statics[graphic].Flags & TileFlags.Generic) != 0;
+    public bool IsStackable(ushort graphic) => (WorldMap.TileData.Statics[graphic].Flags & TileFlag.Generic) != 0;
 
     public SimItem SplitStack(SimItem item, int amount)
     {

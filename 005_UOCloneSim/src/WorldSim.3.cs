@@ -747,7 +747,7 @@ public sealed partial class WorldSim
         if (TryGainSkill(m, recipe.Skill, chance))
         {
             // consume the materials first, then make the item
-            spent = recipe.Materials[0].Amount;
+            spent = recipe.Materials[0].amount;
             foreach (var (graphic, count) in recipe.Materials) ConsumeFromTree(bag, graphic, count);
 
             var output = SpawnItemInBackpack(m, recipe.Output, recipe.OutputAmount);
@@ -771,7 +771,7 @@ public sealed partial class WorldSim
         // failure burns part of each material
         double amplitude = Rng.NextDouble();
         // One random amplitude is shared by all materials so losses scale together.
-        spent = CraftTable.FailureLoss((int)recipe.Materials[0].Amount, skill, amplitude);
+        spent = CraftTable.FailureLoss((int)recipe.Materials[0].amount, skill, amplitude);
         foreach (var (graphic, count) in recipe.Materials)
             ConsumeFromTree(bag, graphic, CraftTable.FailureLoss(count, skill, amplitude));
         Notify(m, "You fail to create the item, and lose some of the materials.");
@@ -783,7 +783,7 @@ public sealed partial class WorldSim
     {
         returned = 0;
         if (m.IsDead || !CraftTable.IsRecyclable(ref recipe)) return SkillUseResult.Failed;
-        if (!NearHeatSource(m, strictForge: true)) { Notify(m, "You must be near a forge to melt that down."); return SkillUseResult.Failed; }
+        if (!NearHeatSource(m, forgeOnly: true)) { Notify(m, "You must be near a forge to melt that down."); return SkillUseResult.Failed; }
         var bag = ResourceRoot(m, resourceSerial);
         if (CountInContainer(bag, recipe.Output) < 1) { Notify(m, "You have none of those left to melt down."); return SkillUseResult.Failed; }
 

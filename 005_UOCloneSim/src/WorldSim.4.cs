@@ -95,11 +95,11 @@ public sealed partial class WorldSim
                 Notify(m, "You feel refreshed.");
                 break;
             case PotionKind.Strength:
-                AddEffect(m, SpellEffect.Strength, Now, "strength potion", str: 10, seconds: 120);
+                AddEffect(m, SpellEffect.BuffStr, Now, "strength potion", str: 10, seconds: 120);
                 Notify(m, "You feel strong as an ox.");
                 break;
             case PotionKind.Agility:
-                AddEffect(m, SpellEffect.Agility, Now, "agility potion", dex: 10, seconds: 120);
+                AddEffect(m, SpellEffect.BuffDex, Now, "agility potion", dex: 10, seconds: 120);
                 Notify(m, "You feel quick and nimble.");
                 break;
             case PotionKind.Poison:
@@ -483,8 +483,8 @@ public sealed partial class WorldSim
         mobile.Dex -= effect.Dex;
         mobile.Int -= effect.Int;
         mobile.MagicArmourBonus -= effect.Armour;
-        if (effect.Kind == SpellEffect.ReactiveArmour) mobile.ReactiveArmourShare = 0;
-        if (effect.Kind == SpellEffect.MagicReflection) mobile.MagicReflect = false;
+        if (effect.Kind == SpellEffect.ReactiveArmor) mobile.ReactiveArmourShare = 0;
+        if (effect.Kind == SpellEffect.MagicReflect) mobile.MagicReflect = false;
         ClampVitals(mobile);
         StatsChanged?.Invoke(mobile);
     }
@@ -538,10 +538,10 @@ public sealed partial class WorldSim
     /// only draws what it has received. (0, 0) means the kind places no items.</summary>
     public static (ushort NsItemId, ushort EwItemId) FieldGraphic(SpellEffect kind) => kind switch
     {
-        SpellEffect.Wall => (0x0082, 0x0082),
+        SpellEffect.WallOfStone => (0x0082, 0x0082),
         SpellEffect.FireField => (0x398C, 0x3996),
         SpellEffect.PoisonField => (0x3915, 0x3922),
-        SpellEffect.Paralyze => (0x3967, 0x3979),
+        SpellEffect.ParalyzeField => (0x3967, 0x3979),
         SpellEffect.EnergyField => (0x3946, 0x3956),
         _ => (0, 0)
     };
@@ -550,17 +550,17 @@ public sealed partial class WorldSim
     /// long, every other field five.</summary>
     public static int FieldRadius(SpellEffect kind) => kind switch
     {
-        SpellEffect.Wall => 1,
+        SpellEffect.WallOfStone => 1,
         _ => 2
     };
 
     /// <summary>How long a conjured area lasts, by kind; the harmful fields grow with Magery.</summary>
     public static double FieldLifeSeconds(SpellEffect kind, double magery) => kind switch
     {
-        SpellEffect.Wall => SkillUseSeconds,
+        SpellEffect.WallOfStone => SkillUseSeconds,
         SpellEffect.FireField => 4 + magery * 0.5,
         SpellEffect.PoisonField => 3 + magery / 2.5,
-        SpellEffect.Paralyze => 3 + magery / 3,
+        SpellEffect.ParalyzeField => 3 + magery / 3,
         SpellEffect.EnergyField => 2 + magery * 0.28,
         _ => 20
     };
@@ -648,7 +648,7 @@ public sealed partial class WorldSim
     public bool BlockedByField(Point3D tile)
     {
         foreach (SpellField field in _fields.Values)
-            if (field.Kind == SpellEffect.Wall)
+            if (field.Kind == SpellEffect.WallOfStone)
                 foreach (Point3D t in field.Tiles)
                     if (t.X == tile.X && t.Y == tile.Y) return true;
         return false;
@@ -669,7 +669,7 @@ public sealed partial class WorldSim
         foreach (SimMobile m in _mobiles.Values) _standingIn.Add(m); // a copy: damage can kill
         foreach (SpellField field in _fields.Values)
         {
-            if (field.Kind == SpellEffect.Wall) continue;
+            if (field.Kind == SpellEffect.WallOfStone) continue;
             // A caster who has left or died is null here. Damage still applies with no attacker,
             // and the paralysis length falls back to 0 Magery.
             _mobiles.TryGetValue(field.CasterSerial, out SimMobile caster);
@@ -686,7 +686,7 @@ public sealed partial class WorldSim
                         // the field keeps the poison going.
                         ApplyPoison(mob, 2, now);
                         break;
-                    case SpellEffect.Paralyze:
+                    case SpellEffect.ParalyzeField:
                         // A field only ever lengthens paralysis and never shortens a longer hold.
                         mob.ParalyzedUntil = Math.Max(mob.ParalyzedUntil,
                             now + FieldParalyzeSeconds(caster?.GetSkill(SkillName.Magery) ?? 0));

@@ -72,7 +72,7 @@ public sealed partial class WorldSim
         }
         // Vendors and owned NPCs such as pets are never guard targets. Other NPCs qualify if they
         // are berserk or fighting a person.
-        if (m.Vendor != SimVendorType.None) return false;
+        if (m.Vendor != VendorKind.None) return false;
         if (m.OwnerSerial != 0) return false;
         if (m.Berserk) return true;
         return m.CombatTarget != 0
@@ -482,7 +482,7 @@ public sealed partial class WorldSim
             if (!_items.TryGetValue(serial, out SimItem item)) continue;
             // A stack counts its full Amount, and an Amount of 0 counts as 1. The search goes at
             // most 9 levels deep. Unlike FindByGraphic, it also looks inside locked containers.
-            if (item.Graphic == graphic) total += Math.Max(1, item.Amount);
+            if (item.Graphic == graphic) total += Math.Max(1, (int)item.Amount);
             else if (item.IsContainer) CountIn(item, graphic, ref total, depth + 1);
         }
     }
@@ -637,7 +637,7 @@ public sealed partial class WorldSim
             ResolveSpell(caster, null, spell, true);
             return CastResult.NoTarget;
         }
-        if (spell.Target == SpellTarget.Location)
+        if (spell.Target == SpellTarget.Ground)
         {
             // A Gate spell cannot be aimed at a mobile. It needs a map location that CanStandAt
             // accepts.
@@ -667,7 +667,7 @@ public sealed partial class WorldSim
             InterruptCast(caster);
             return CastResult.Invalid;
         }
-        if (spell.Target != SpellTarget.Location)
+        if (spell.Target != SpellTarget.Ground)
         {
             ResolveSpell(caster, null, spell, true);
             return CastResult.NoTarget;

@@ -23,13 +23,13 @@ public sealed partial class WorldSim
         if (target is not null && target != caster && !spell.Heals && target.MagicReflect)
         {
             target.MagicReflect = false;
-            RemoveEffectsOfKind(target, SpellEffect.MagicReflection);
+            RemoveEffectsOfKind(target, SpellEffect.MagicReflect);
             victim = caster;
         }
 
         switch (spell.Effect)
         {
-            case SpellEffect.DirectDamage:
+            case SpellEffect.Damage:
                 if (victim is not null)
                 {
                     if (victim != caster && CheckResisted(caster, victim, spell))
@@ -107,31 +107,31 @@ public sealed partial class WorldSim
                 // requested.
                 return victim.PoisonLevel;
 
-            case SpellEffect.Strength:
+            case SpellEffect.BuffStr:
                 AddEffect(victim, spell.Effect, Now, spell.Name, 10, 0, 0, 0, 90.0);
                 return 10;
-            case SpellEffect.Agility:
+            case SpellEffect.BuffDex:
                 AddEffect(victim, spell.Effect, Now, spell.Name, 0, 10, 0, 0, 90.0);
                 return 10;
-            case SpellEffect.Cunning:
+            case SpellEffect.BuffInt:
                 AddEffect(victim, spell.Effect, Now, spell.Name, 0, 0, 10, 0, 90.0);
                 return 10;
-            case SpellEffect.Weaken:
+            case SpellEffect.DebuffStr:
                 if (Resisted(caster, victim, spell)) return 0;
                 AddEffect(victim, spell.Effect, Now, spell.Name, -10, 0, 0, 0, 90.0);
                 return 10;
-            case SpellEffect.Clumsy:
+            case SpellEffect.DebuffDex:
                 if (Resisted(caster, victim, spell)) return 0;
                 AddEffect(victim, spell.Effect, Now, spell.Name, 0, -10, 0, 0, 90.0);
                 return 10;
-            case SpellEffect.Feeblemind:
+            case SpellEffect.DebuffInt:
                 if (Resisted(caster, victim, spell)) return 0;
                 AddEffect(victim, spell.Effect, Now, spell.Name, 0, 0, -10, 0, 90.0);
                 return 10;
-            case SpellEffect.Bless:
+            case SpellEffect.BlessAll:
                 AddEffect(victim, spell.Effect, Now, spell.Name, 10, 10, 10, 0, 90.0);
                 return 10;
-            case SpellEffect.Curse:
+            case SpellEffect.CurseAll:
                 if (Resisted(caster, victim, spell)) return 0;
                 AddEffect(victim, spell.Effect, Now, spell.Name, -10, -10, -10, 0, 90.0);
                 return 10;
@@ -147,7 +147,7 @@ public sealed partial class WorldSim
                     if (Resisted(caster, m, spell)) continue;
                     // Applied under the plain Curse kind, so it shares removal and stacking with a
                     // single curse.
-                    AddEffect(m, SpellEffect.Curse, Now, spell.Name, -10, -10, -10, 0, 90.0);
+                    AddEffect(m, SpellEffect.CurseAll, Now, spell.Name, -10, -10, -10, 0, 90.0);
                     cursed++;
                 }
                 return cursed;
@@ -176,7 +176,7 @@ public sealed partial class WorldSim
                 caster.ReactiveArmourShare = 0.25;
                 return 25;
 
-            case SpellEffect.MagicReflection:
+            case SpellEffect.MagicReflect:
                 AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 0, 90.0);
                 caster.MagicReflect = true;
                 return 1;
@@ -240,7 +240,7 @@ public sealed partial class WorldSim
             case SpellEffect.NightSight:
                 return 0;
 
-            case SpellEffect.Resurrection:
+            case SpellEffect.Resurrect:
                 // Uses the raw target, so a reflected or absent target does nothing; dead mobiles
                 // never come from Nearby but can be passed here.
                 if (target is not null && target.IsDead)

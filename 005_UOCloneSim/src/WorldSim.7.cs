@@ -458,7 +458,7 @@ public sealed partial class WorldSim
             // The penalty is skill/5 and is applied as a negative to three values. At 60 skill,
             // each drops by 12.
             int penalty = (int)(m.GetSkill(SkillName.Discordance) / 5);
-            AddEffect(target, SpellEffect.Curse, Now, "discordance", -penalty, -penalty, -penalty, 0, 30);
+            AddEffect(target, SpellEffect.CurseAll, Now, "discordance", -penalty, -penalty, -penalty, 0, 30);
             Notify(m, $"Your jarring music saps {target.Name}.");
             return SkillUseResult.Ok;
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UOClone.Shared;
-using UOClone.Shared.Packets;
 
 namespace UOClone.Sim;
 
@@ -8,8 +7,8 @@ public sealed partial class WorldSim
 {
     /// <summary>
     /// Fills Stock with one list of goods per VendorKind, each good given as picture, name, price
-    /// and stock. The order of the blocks matters in two places. The farmer copies the
-    /// provisioner's finished list, and the smith filters the armourer's list. Both sources must be
+    /// and stock. The order of the blocks matters in two places. The innkeeper copies the
+    /// tavern keeper's finished list, and the smith filters the armourer's list. Both sources must be
     /// built before they are read.
     /// </summary>
     private static void BuildStock()
@@ -85,8 +84,8 @@ public sealed partial class WorldSim
             new(SpellTable.GraphicOf(Reagent.Garlic), "Garlic", 3, GoldPerStone),
         };
 
-        // General store: a bit of everything.
-        Stock[VendorKind.Supplies] = new List<VendorGood>
+        // Provisioner, the general store: a bit of everything.
+        Stock[VendorKind.Provisioner] = new List<VendorGood>
         {
             new(3903, "arrows", 2, 100),
             new(7163, "crossbow bolts", 5, 100),
@@ -144,7 +143,7 @@ public sealed partial class WorldSim
         };
 
         // Animal trainer: the beasts he'll train, and that's the whole job.
-        Stock[VendorKind.Trainer] = new List<VendorGood>
+        Stock[VendorKind.Stablemaster] = new List<VendorGood>
         {
             new(8400, "a rat", 107, 10, TrainsAs: "rat"),
             new(8418, "a rabbit", 106, 10, TrainsAs: "rabbit"),
@@ -200,9 +199,9 @@ public sealed partial class WorldSim
             new(4000, "a spool of thread", 18, 20),
         };
 
-        // Provisioner: bread, cheese, a meal apiece - the everyday food, and
+        // Tavern keeper: bread, cheese, a meal apiece - the everyday food, and
         // the board games to play on it.
-        Stock[VendorKind.FoodMeat] = new List<VendorGood>
+        Stock[VendorKind.Tavernkeeper] = new List<VendorGood>
         {
             new(4155, "a bread loaf", 6, 10),
             new(2430, "a wheel of cheese", 21, 10),
@@ -223,8 +222,8 @@ public sealed partial class WorldSim
             new(4007, "dice and cup", 2, 20),
         };
 
-        // The farmer: the provisioner's goods, plus fruit and a few supplies.
-        Stock[VendorKind.Farmer] = new List<VendorGood>(Stock[VendorKind.FoodMeat]!)
+        // The innkeeper: the tavern keeper's goods, plus fruit and a few supplies.
+        Stock[VendorKind.Innkeeper] = new List<VendorGood>(Stock[VendorKind.Tavernkeeper]!)
         {
             new(2514, "a peach", 3, 20),
             new(2452, "a pear", 3, 20),
@@ -238,7 +237,7 @@ public sealed partial class WorldSim
         };
 
         // Fisherman.
-        Stock[VendorKind.Fisher] = new List<VendorGood>
+        Stock[VendorKind.Fisherman] = new List<VendorGood>
         {
             new(2426, "a raw fish steak", 3, GoldPerStone),
             new(3542, "a small fish", 3, 20),
@@ -300,7 +299,7 @@ public sealed partial class WorldSim
         };
         // The local armour is kept after it is stored so the smith's block can read it. If it were
         // inlined into this assignment, the smith would have to read it back out of Stock.
-        Stock[VendorKind.ArmLeather] = armour;
+        Stock[VendorKind.Armorer] = armour;
 
         // Butcher.
         Stock[VendorKind.Butcher] = new List<VendorGood>
@@ -413,11 +412,11 @@ public sealed partial class WorldSim
             new(3713, "a shepherd's crook", 20, 20),
         });
         // This is stored only once the filtered armour and the weapons have both been added.
-        Stock[VendorKind.ArmMetal] = smith;
+        Stock[VendorKind.Blacksmith] = smith;
 
         // The cook's two bread loaves differ by graphic and price, 6 against 5. Both names are "a
         // bread loaf", so only the graphic tells them apart.
-        Stock[VendorKind.Cook] = new List<VendorGood>
+        Stock[VendorKind.Baker] = new List<VendorGood>
         {
             new(4155, "a bread loaf", 6, 20),
             new(4156, "a bread loaf", 5, 20),
@@ -438,7 +437,7 @@ public sealed partial class WorldSim
         };
 
         // Tanner.
-        Stock[VendorKind.LeatherShaper] = new List<VendorGood>
+        Stock[VendorKind.Tanner] = new List<VendorGood>
         {
             new(5063, "a leather gorget", 31, 20),
             new(7609, "a leather cap", 10, 20),
@@ -498,7 +497,7 @@ public sealed partial class WorldSim
         };
 
         // Bowyer.
-        Stock[VendorKind.Fletcher] = new List<VendorGood>
+        Stock[VendorKind.Bowyer] = new List<VendorGood>
         {
             new(4130, "fletcher's tools", 2, 20),
             new(5042, "a bow", 40, 20),
@@ -506,8 +505,8 @@ public sealed partial class WorldSim
             new(5117, "a heavy crossbow", 55, 20),
         };
 
-        // Wave: fruit and vegetables by the bowl and the bunch.
-        Stock[VendorKind.Wave] = new List<VendorGood>
+        // Farmer: fruit and vegetables by the bowl and the bunch.
+        Stock[VendorKind.Farmer] = new List<VendorGood>
         {
             new(3195, "a head of cabbage", 5, 20),
             new(3184, "a head of lettuce", 5, 20),
@@ -535,7 +534,7 @@ public sealed partial class WorldSim
 
         // Tinker: clockwork, keys, and the tools and stock of the other
         // trades.
-        Stock[VendorKind.Mechanic] = new List<VendorGood>
+        Stock[VendorKind.Tinker] = new List<VendorGood>
         {
             new(7864, "tinker's tools", 7, 20),
             new(5372, "a lockpick", 12, 20),
@@ -579,7 +578,7 @@ public sealed partial class WorldSim
 
         // The leatherworker sells footwear only, four pairs from 5 to 15 gold, each with 20 in
         // stock.
-        Stock[VendorKind.Leatherworker] = new List<VendorGood>
+        Stock[VendorKind.Cobbler] = new List<VendorGood>
         {
             new(5901, "sandals", 5, 20),
             new(5903, "shoes", 8, 20),

@@ -327,7 +327,7 @@ public sealed partial class WorldSim
         }
         WeaponStats stats = default;
         // Only graphics no vendor stocks fall back to the weapon and then the armour tables.
-        if (value == 0 && WeaponTable.TryGet(graphic, ref stats))
+        if (value == 0 && WeaponTable.TryGet(graphic, out stats))
             value = stats.MaxDamage * 2 + stats.StrengthReq;
         if (value == 0)
         {

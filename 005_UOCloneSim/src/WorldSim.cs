@@ -21,7 +21,7 @@ public sealed partial class WorldSim
     public const int GoldPerStone = 50;
     private double _nextGroundSweep;
     public const double MoveIntentLifetime = 0.35;
-    private static readonly int[] SlideOffsets;
+    private static readonly int[] SlideOffsets = { 1, -1 };
     public const ushort BankBoxGraphic = 3708;
     public const int BankerRange = 12;
     public const ushort BankCheckGraphic = 5360;
@@ -30,7 +30,7 @@ public sealed partial class WorldSim
     public const int WithdrawMax = 5000;
     public const int DoorGraphicBase = 1701;
     public const double DoorCloseSeconds = 20d;
-    private static readonly (int, int)[] DoorSwing;
+    private static readonly (int, int)[] DoorSwing = { (-1, 1), (1, 1), (-1, 0), (1, -1), (1, 1), (1, -1), (0, 0), (0, -1) };
     public const double BuffSeconds = 90d;
     public const double PoisonTickSeconds = 4d;
     public const double FieldSeconds = 20d;
@@ -46,7 +46,7 @@ public sealed partial class WorldSim
     public const ushort Campfire = 3555;
     public const double CampfireSeconds = 60d;
     public const int SpellRange = 12;
-    public static readonly string[] SummonCreatureTable;
+    public static readonly string[] SummonCreatureTable = { "wolf", "snake", "spider", "scorpion", "slime" };
     private const string ResistNotice = "You feel yourself resisting magical energy.";
     private double _nextResupplySweep;
     public const double SkillUseSeconds = 10d;
@@ -68,7 +68,7 @@ public sealed partial class WorldSim
     public const int VendorRange = 6;
     public const double VendorBuyBackRate = 0.4;
     public const double VendorRestockSeconds = 600d;
-    private static readonly Dictionary<VendorKind, List<VendorGood>> Stock;
+    private static readonly Dictionary<VendorKind, List<VendorGood>> Stock = new();
 
     public WorldMap WorldMap { get; }
     public Random Rng { get; }
