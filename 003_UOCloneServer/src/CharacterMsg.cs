@@ -53,6 +53,12 @@ namespace UOClone.Server
         public byte state; // SkillLockState
     }
 
+    /// <summary>Client to server: the player is stuck; move them to walkable ground nearby.</summary>
+    public struct StuckRequestMsg : NetworkMessage { }
+
+    /// <summary>Client to server: take the player back to the spawn point.</summary>
+    public struct WarpToSpawnMsg : NetworkMessage { }
+
     /// <summary>Client to server: lay a DEv-authored definition down somewhere.</summary>
     public struct DevCommandMsg : NetworkMessage
     {
@@ -87,4 +93,7 @@ namespace UOClone.Server
     {
         public string reason;
     }
+
+    /// <summary>Server to client: the account has no character yet; show the creation screen.</summary>
+    public struct NeedCharacterMsg : NetworkMessage { }
 }

@@ -19,6 +19,8 @@ public sealed class ChatServer : MonoBehaviour
     {
         _sim = sim;
         NetworkServer.RegisterHandler<ChatSayMsg>(OnSay);
+        // What an NPC says is heard over its head by the players around it.
+        sim.NpcSpoke += (npc, text) => Broadcast(npc, ChatChannel.Local, text, true);
     }
 
     /// <summary>Sends a line to every player within speech range of the speaker.</summary>
@@ -73,7 +75,7 @@ public sealed class ChatServer : MonoBehaviour
                     : text;
                 other.Send(new ChatLineMsg
                 {
-                    channel = (byte)ChatChannel.Regular,
+                    channel = (byte)ChatChannel.Local,
                     speaker = mobileSpeaker.Name ?? "",
                     text = line,
                     speakerNetId = speakerView.netId,
@@ -151,7 +153,7 @@ public sealed class ChatServer : MonoBehaviour
                     break;
                 }
                 break;
-            case PetCommand.Drop:
+            case PetCommand.Release:
             {
                 int n = _sim.ReleaseFollowers(speaker);
                 // The mount being ridden is never released.
@@ -254,7 +256,7 @@ public sealed class ChatServer : MonoBehaviour
                 killItems.RequestPetKillTarget(conn, follower.Serial);
                 break;
             }
-            case PetCommand.Drop:
+            case PetCommand.Release:
                 // The reply is sent only when the release succeeds.
                 if (_sim.ReleaseFollower(speaker, follower))
                     Tell(conn, $"{who} wanders off.");
@@ -274,7 +276,7 @@ public sealed class ChatServer : MonoBehaviour
         // The name must be followed by a space or end the text, so a mount named "bo" does not
         // match "bob release".
         if (lower.Length != petName.Length && lower[petName.Length] != ' ') return;
-        if (PetCommands.ParseVerb(lower.Substring(petName.Length).Trim()) == PetCommand.Drop)
+        if (PetCommands.ParseVerb(lower.Substring(petName.Length).Trim()) == PetCommand.Release)
             Tell(conn, "The animal you are riding will not be released.");
     }
 

@@ -61,9 +61,9 @@ namespace UOClone.Server
             AdminServerStart();
         }
 
-        /// <summary>Admin rights (AccessLevel.Admin) or better.</summary>
+        /// <summary>Administrator rights or better.</summary>
         static bool Allowed(NetworkConnectionToClient conn)
-            => Access.AtLeast(conn, AccessLevel.Admin);
+            => Access.AtLeast(conn, AccessLevel.Administrator);
 
         /// <summary>
         /// The order is fixed: no world, then rights, then a character. Every command acts on or
@@ -323,7 +323,7 @@ namespace UOClone.Server
                     // Tries all eight directions. Any legal step means the command does nothing,
                     // so "stuck" cannot be used as a free teleport.
                     for (int d = 0; d < 8; d++)
-                        if (_sim.WorldMap.CanStep(me.Location, (Direction)d, ref exit))
+                        if (_sim.WorldMap.CanStep(me.Location, (Direction)d, out exit))
                             return "not stuck: a legal step exists.";
                     // The current z is passed so the search stays on the caller's own floor.
                     Point3D p = _sim.WorldMap.FindWalkableNear(me.Location.X, me.Location.Y, me.Location.Z);
@@ -1095,9 +1095,8 @@ namespace UOClone.Server
         /// Returns the number of followers that came along.</summary>
         int SummonOne(SimMobile target, TileSpread spread, bool withPets, string who)
         {
-            // The player takes the next tile of the ring with preserveZ false, so z is taken from
-            // the landing tile.
-            _sim.PlaceAt(target, spread.Next(), preserveZ: false);
+            // The player takes the next tile of the ring, z included.
+            _sim.PlaceAt(target, spread.Next(), clearCombat: false);
             if (NetworkMobile.ServerViews.TryGetValue(target.Serial, out NetworkMobile view))
             {
                 view.ServerSetState(target.Location, target.Facing);
@@ -1115,7 +1114,8 @@ namespace UOClone.Server
             foreach (SimMobile f in _summonFollowers)
             {
                 // Pets keep their own z, unlike the player above.
-                _sim.PlaceAt(f, spread.Next(), preserveZ: true);
+                Point3D at = spread.Next();
+                _sim.PlaceAt(f, new Point3D(at.X, at.Y, f.Location.Z), clearCombat: false);
                 if (NetworkMobile.ServerViews.TryGetValue(f.Serial, out NetworkMobile fv))
                     fv.ServerSetState(f.Location, f.Facing);
             }

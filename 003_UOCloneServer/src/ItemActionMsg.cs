@@ -41,6 +41,9 @@ namespace UOClone.Server
         public uint serial;
     }
 
+    /// <summary>Client to server: use again the item used last.</summary>
+    public struct UseLastMsg : NetworkMessage { }
+
     /// <summary>Server to client: an item action was refused, spoken as a quiet system line.</summary>
     public struct ItemActionFailedMsg : NetworkMessage
     {

@@ -116,6 +116,7 @@ namespace UOClone.Server {
             _sim.SpellInterrupted += OnSpellInterrupted;
             _sim.BandageFinished += OnBandageFinished;
             _sim.SkillGained += OnSkillGained;
+            _sim.StatGained += OnStatGained;
             _sim.EquipmentChanged += OnSheetChanged;
             _sim.EquipmentChanged += OnWornChanged;
             _sim.StatsChanged += OnSheetChanged;
@@ -170,6 +171,7 @@ namespace UOClone.Server {
                 _sim.HealthChanged -= OnSheetChanged;
                 _sim.BandageFinished -= OnBandageFinished;
                 _sim.SkillGained -= OnSkillGained;
+                _sim.StatGained -= OnStatGained;
                 _sim.SpellResolved -= OnSpellResolved;
                 _sim.AreaSpellHit -= OnAreaSpellHit;
                 _sim.SpellStarted -= OnSpellStarted;
@@ -478,7 +480,7 @@ namespace UOClone.Server {
                 return;
             }
             SimItem pack = _sim.BackpackOf(mob);
-            SimItem next = pack != null ? _sim.FindByGraphic(pack, last.graphic) : null;
+            SimItem next = pack != null ? _sim.FindByGraphic(pack, last.graphic, 0) : null;
             if (next == null) {
                 // The "none left" text names the tile-data entry for the graphic. An empty name
                 // falls back to a generic line.
@@ -512,7 +514,7 @@ namespace UOClone.Server {
                 ItemActionResult r = _sim.UseScroll(mob, item);
                 if (r == ItemActionResult.Ok) {
                     SpellInfo def = default;
-                    SpellTable.TryGet(item.TeachesSpell, ref def);
+                    SpellTable.TryGet(item.TeachesSpell, out def);
                     conn.Send(new GameMessageMsg { text = "You inscribe " + def.Name + " into your spellbook.",
                         channel = (byte)ChatChannel.System });
                     SendSpellbook(conn, mob);
@@ -529,7 +531,7 @@ namespace UOClone.Server {
                 _skillTargetPending[conn.connectionId] = (SkillName.Alchemy, 0, tool, item.Serial);
                 conn.Send(new TargetCursorMsg {
                     active = true, spellName = HarvestTiles.ToolPrompt(tool),
-                    context = (byte)TargetContext.Tile });
+                    context = (byte)TargetContext.Location });
                 return;
             }
             switch (item.Graphic) {
@@ -592,7 +594,7 @@ namespace UOClone.Server {
                 // Shepherd's crook: the first pick is the animal to herd.
                 _skillTargetPending[conn.connectionId] = (SkillName.Herding, 0, 0, item.Serial);
                 conn.Send(new TargetCursorMsg { active = true, spellName = "Herd what?",
-                    context = (byte)TargetContext.Mobile });
+                    context = (byte)TargetContext.Support });
                 return;
             }
             if (CarveTable.IsBlade(item.Graphic)) {
@@ -613,7 +615,7 @@ namespace UOClone.Server {
                 _skillTargetPending[conn.connectionId] = (SkillName.Healing, 0, HarvestKind.None, item.Serial);
                 conn.Send(new TargetCursorMsg {
                     active = true, spellName = "Bandage whom?",
-                    context = (byte)TargetContext.Mobile
+                    context = (byte)TargetContext.Support
                 });
                 return;
             }
@@ -665,7 +667,7 @@ namespace UOClone.Server {
                 // A scribe's pen lists the scrolls that can be written from the spellbook.
                 SpellInfo def = default;
                 foreach (SpellId spell in _sim.InscribableSpells(mob)) {
-                    SpellTable.TryGet(spell, ref def);
+                    SpellTable.TryGet(spell, out def);
                     double floorSkill = CraftTable.InscriptionMinSkill(def.Circle);
                     entries.Add(new CraftEntryData {
                         name = $"a {def.Name} scroll", minSkill = (float)floorSkill,
@@ -746,7 +748,7 @@ namespace UOClone.Server {
                             minSkill = 0, canMake = held > 0 && hotFire,
                             output = er.Output,
                             materials = $"{(ushort)0x1BF2},"
-                                        + CraftTable.RecycleReturn(ref er),
+                                        + CraftTable.RecycleReturn(in er),
                             held = held, success = 1f, exceptional = 0,
                             recycle = true
                         });
@@ -812,7 +814,7 @@ namespace UOClone.Server {
         void SetCraftSlot(NetworkConnectionToClient conn, SimMobile mob, CraftSlot slot, uint serial,
             uint toolSerial) {
             var (tool, ingredients) = SlotsOf(conn);
-            if (slot == CraftSlot.Tool) tool = serial; else ingredients = serial;
+            if (slot == CraftSlot.Resource) tool = serial; else ingredients = serial;
             _craftSlots[conn.connectionId] = (tool, ingredients);
             _sim.Items.TryGetValue(serial, out SimItem source);
             conn.Send(new CraftContainerMsg {
@@ -945,7 +947,7 @@ namespace UOClone.Server {
         public void RequestPetKillTarget(NetworkConnectionToClient conn, uint follower = 0) {
             _petKillPending[conn.connectionId] = follower;
             conn.Send(new TargetCursorMsg { active = true, spellName = "Attack",
-                harmful = true, context = (byte)TargetContext.PetKill });
+                harmful = true, context = (byte)TargetContext.Combat });
         }
         public void RequestPetPatrolTarget(NetworkConnectionToClient conn, uint follower = 0) {
             _petPatrolPending[conn.connectionId] = follower;
@@ -1007,7 +1009,7 @@ namespace UOClone.Server {
             SkillUseResult r = _sim.UseSkill(mob, skill);
             // A skill that wants a target is remembered before the cursor goes out: the
             // answer carries nothing that says which skill it was for.
-            if (r == SkillUseResult.Ready || r == SkillUseResult.Pending) {
+            if (r == SkillUseResult.NeedsMobileTarget || r == SkillUseResult.NeedsItemTarget) {
                 // A skill armed here has no first pick, no harvest kind and no tool. Its answer
                 // takes the generic item-or-mobile path, or Provocation's two-step path.
                 _skillTargetPending[conn.connectionId] = (skill, 0, 0, 0);
@@ -1032,7 +1034,7 @@ namespace UOClone.Server {
             // All eight directions are tried. A single possible step means the player is not
             // stuck, and they are not moved.
             for (int d = 0; d < 8; d++)
-                if (_sim.WorldMap.CanStep(mob.Location, (Direction)d, ref next)) {
+                if (_sim.WorldMap.CanStep(mob.Location, (Direction)d, out next)) {
                     conn.Send(new GameMessageMsg {
                         text = "You are not stuck — you can walk from here.",
                         channel = (byte)ChatChannel.System });
@@ -1213,9 +1215,9 @@ namespace UOClone.Server {
                 // The output slot takes a deposit target; the material slot the picked
                 // container's root, unless that is the player's own backpack.
                 SimItem pack;
-                // The Tool slot holds the material source. A pick that resolves to the player's
+                // The Resource slot holds the material source. A pick that resolves to the player's
                 // own backpack is stored as 0, the same as no choice.
-                if ((CraftSlot)forSlot != CraftSlot.Tool)
+                if ((CraftSlot)forSlot != CraftSlot.Resource)
                     pack = _sim.DepositTarget(mob, msg.itemSerial);
                 else {
                     SimItem chosen = _sim.ResourceRoot(mob, msg.itemSerial);
@@ -1227,7 +1229,7 @@ namespace UOClone.Server {
                 // the slot silently.
                 if (msg.itemSerial != 0 && pack == null)
                     conn.Send(new GameMessageMsg {
-                        text = (CraftSlot)forSlot == CraftSlot.Tool
+                        text = (CraftSlot)forSlot == CraftSlot.Resource
                             ? "You cannot take materials from that."
                             : "That is not somewhere you can put your work.",
                         channel = (byte)ChatChannel.System });
@@ -1343,17 +1345,17 @@ namespace UOClone.Server {
         static string CastFailure(CastResult r) => r switch {
             CastResult.NoSpellbook => "You have no spellbook.",
             CastResult.NotInBook => "That spell is not in your book.",
-            CastResult.NoMana => "You lack the mana for that.",
-            CastResult.TooFaint => "That spell is beyond your skill.",
-            CastResult.BadTarget => "There is nothing there to target.",
+            CastResult.NotEnoughMana => "You lack the mana for that.",
+            CastResult.TooUnskilled => "That spell is beyond your skill.",
+            CastResult.NoTarget => "There is nothing there to target.",
             CastResult.OutOfRange => "That is too far away.",
-            CastResult.StillCasting => "You are already casting.",
-            CastResult.NoTarget => "You are not targeting anything.",
+            CastResult.AlreadyCasting => "You are already casting.",
+            CastResult.NotTargeting => "You are not targeting anything.",
             CastResult.NoReagents => "You lack the reagents for that spell.",
-            CastResult.Unimplemented => "That magic is beyond this world for now.",
-            CastResult.LineOfSight => "Target cannot be seen.",
-            CastResult.PoorLine => "That location is blocked.",
-            CastResult.Forbidden => "That spell is not permitted in town.",
+            CastResult.NotImplemented => "That magic is beyond this world for now.",
+            CastResult.CannotSee => "Target cannot be seen.",
+            CastResult.Blocked => "That location is blocked.",
+            CastResult.NotInTown => "That spell is not permitted in town.",
             _ => "You cannot cast that."
         };
         void OnSpellStarted(SimMobile caster, SpellInfo spell) {
@@ -1391,7 +1393,7 @@ namespace UOClone.Server {
         void OnSpellResolved(SimMobile caster, SimMobile target, SpellId spell,
                              int effect, bool fizzled) {
             SpellInfo info = default;
-            SpellTable.TryGet(spell, ref info);
+            SpellTable.TryGet(spell, out info);
             // A poison that lands plays its sound without a graphic.
             bool sameTile = !fizzled && info.Effect == SpellEffect.Poison;
             var from = caster.Location;
@@ -1463,6 +1465,14 @@ namespace UOClone.Server {
                 speaker = Name(mobile)
             });
         }
+        void OnStatGained(SimMobile mobile, StatKind stat, int value) {
+            // A system line naming the stat and its new value, as for a skill.
+            string name = stat switch { StatKind.Str => "strength", StatKind.Dex => "dexterity", _ => "intelligence" };
+            ConnectionOf(mobile)?.Send(new GameMessageMsg {
+                text = $"Your {name} has increased to {value}.", channel = (byte)ChatChannel.System,
+                speaker = Name(mobile)
+            });
+        }
         /// <summary>
         /// This is a linear scan of every connection, called per event. Null means the mobile has
         /// no player attached.
@@ -1495,11 +1505,11 @@ namespace UOClone.Server {
                     name = string.IsNullOrEmpty(effect.Name) ? effect.Kind.ToString() : effect.Name
                 });
             if (mob.PoisonLevel > 0)
-                buffs.Add(new BuffData { effect = (byte)MagicEffectKind.Poison,
+                buffs.Add(new BuffData { effect = (byte)SpellEffect.Poison,
                     seconds = (float)Math.Max(0, mob.PoisonEnds - _sim.Now),
                     name = "Poisoned" });
             if (mob.ParalyzedUntil > _sim.Now)
-                buffs.Add(new BuffData { effect = (byte)MagicEffectKind.Paralyze,
+                buffs.Add(new BuffData { effect = (byte)SpellEffect.Paralyze,
                     seconds = (float)(mob.ParalyzedUntil - _sim.Now),
                     name = "Paralyzed" });
             conn.Send(new BuffBarMsg { buffs = buffs.ToArray() });
@@ -1608,8 +1618,8 @@ namespace UOClone.Server {
                 string what = _sim.Items.TryGetValue(line.serial, out SimItem candidate)
                     ? WorldSim.GoodNameOf(vendor.Vendor, candidate.Graphic)
                         ?? candidate.Name ?? "goods" : "goods";
-                // Taken and gold come back through ref and are used for this line's receipt.
-                ItemActionResult r = _sim.Sell(seller, vendor, line.serial, (int)line.quantity, ref taken, ref gold);
+                // Taken and gold come back as out values and are used for this line's receipt.
+                ItemActionResult r = _sim.Sell(seller, vendor, line.serial, (int)line.quantity, out taken, out gold);
                 if (r == ItemActionResult.Ok)
                     Chat?.Broadcast(vendor, ChatChannel.System,
                         ReceiptLine("bought", what, taken, "from", seller.Name, gold), false);

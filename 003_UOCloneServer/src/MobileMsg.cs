@@ -11,6 +11,9 @@ namespace UOClone.Server
         public uint targetNetId;
     }
 
+    /// <summary>Client to server: get off the creature being ridden.</summary>
+    public struct DismountMsg : NetworkMessage { }
+
     /// <summary>Client to server: snoop into another mobile's pack.</summary>
     public struct SnoopMsg : NetworkMessage
     {

@@ -18,6 +18,8 @@ namespace UOClone.Server
 
         [SyncVar] public ushort hits, maxHits;
         [SyncVar(hook = nameof(OnDeadChangedHook))] public bool dead;
+        /// <summary>Sets <see cref="dead"/>, as the setter the IL weaver makes for a [SyncVar].</summary>
+        public bool Networkdead { get => dead; set => dead = value; }
         /// <summary>Server-side serial key of this mobile in WorldSim.Mobiles (not the Mirror netId).</summary>
         [System.NonSerialized] public uint serial;
 
@@ -143,12 +145,14 @@ namespace UOClone.Server
         // Visual state shared with observers of other players.
         [SyncVar] public byte body;
         [SyncVar] public ushort hue;
+        public ushort Networkhue { get => hue; set => hue = value; }
         [SyncVar] public byte notoriety;
         [SyncVar] public bool warMode;
         [SyncVar] public uint attackTargetNetId;
         [SyncVar] public bool inCombat;
         [SyncVar] public bool hidden;
         [SyncVar] public bool mounted;
+        public bool Networkmounted { get => mounted; set => mounted = value; }
 
         /// <summary>NPC vendor shop flag (VendorKind as a byte; 0 = not a vendor).</summary>
         [SyncVar] public byte vendor;
@@ -212,8 +216,8 @@ namespace UOClone.Server
             running = mob.Running;
             SetStepMs(mob);
             ServerSetState(mob.Location, mob.Facing);
-            // AlreadyThere counts as an ack: the client's predicted tile already matches.
-            if (result is MoveResult.Accepted or MoveResult.AlreadyThere)
+            // A turn counts as an ack as well as a step: both mean the request was accepted.
+            if (result is MoveResult.Moved or MoveResult.Turned)
                 TargetMoveAck((ushort)tag, tile, facing, (byte)result);
             else
                 ServerDenyMove(mob, (ushort)tag);

@@ -95,4 +95,7 @@ namespace UOClone.Server
         public bool harmful;
         public byte context; // CursorContext: 0 none, 1 Snoop
     }
+
+    /// <summary>Client to server: the open target cursor was dismissed without a pick.</summary>
+    public struct CancelTargetMsg : NetworkMessage { }
 }

@@ -29,6 +29,9 @@ namespace UOClone.Server
         public bool accepted;
     }
 
+    /// <summary>Client to server: close the trade window, returning every offer.</summary>
+    public struct TradeCancelMsg : NetworkMessage { }
+
     /// <summary>Server to client: the trade window's full state.</summary>
     public struct TradeStateMsg : NetworkMessage
     {

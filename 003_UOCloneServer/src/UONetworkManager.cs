@@ -320,6 +320,15 @@ namespace UOClone.Server
             EnsureFurniture(anvil.X + 1, anvil.Y, 4015);
         }
 
+        /// <summary>A new character's belongings: the crafter's pack and the test bag, in its
+        /// backpack.</summary>
+        private void GiveStartingKit(SimMobile mob, SkillPick[] picks)
+        {
+            SimItem pack = World.BackpackOf(mob);
+            GiveCraftPack(pack);
+            GiveTestBag(pack);
+        }
+
         /// <summary>A blessed crafter's pack holding one of every crafting tool.</summary>
         private void GiveCraftPack(SimItem pack)
         {

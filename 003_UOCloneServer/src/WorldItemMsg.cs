@@ -66,4 +66,7 @@ namespace UOClone.Server
         public int x;
         public int y;
     }
+
+    /// <summary>Client to server: the player's view is up; send the items around it.</summary>
+    public struct ItemsReadyMsg : NetworkMessage { }
 }
