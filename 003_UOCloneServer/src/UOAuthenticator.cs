@@ -71,7 +71,7 @@ namespace UOClone.Server
                 Access = repo.AccessLevelOf(id),
                 Character = result == LoginResult.Ok ? repo.GetCharacter(id) : null,
             };
-            conn.Send(new AuthResponseMessage { ok = true, message = result == LoginResult.NewAccountCreated ? "Account created." : "" });
+            conn.Send(new AuthResponseMessage { ok = true, message = "" });
             ServerAccept(conn);
         }
 
