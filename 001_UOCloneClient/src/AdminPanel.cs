@@ -248,7 +248,7 @@ namespace UOClone.Client
         {
             // Stats arrive only while subscribed. Opening the panel turns the feed on, and closing
             // it turns the feed off.
-            if (NetworkClient.active) Send(AdminOp.Subscribe, flag: on);
+            if (NetworkClient.active) Send(AdminOp.Panel, flag: on);
         }
 
         static void Send(AdminOp op, string text = "", bool flag = false,
@@ -271,12 +271,12 @@ namespace UOClone.Client
             // Each result goes to the status line of the window that asked for it.
             if ((AdminOp)msg.op == AdminOp.CharSave || (AdminOp)msg.op == AdminOp.TemplateSave
                 || (AdminOp)msg.op == AdminOp.TemplateDelete) SetCharStatus(msg.text, msg.ok);
-            else if ((AdminOp)msg.op == AdminOp.PlaceSave || (AdminOp)msg.op == AdminOp.PlaceDelete
-                || (AdminOp)msg.op == AdminOp.Goto || (AdminOp)msg.op == AdminOp.PlaceGoto
-                || (AdminOp)msg.op == AdminOp.GotoPlayer) SetTeleportStatus(msg.text, msg.ok);
+            else if ((AdminOp)msg.op == AdminOp.AreaSave || (AdminOp)msg.op == AdminOp.AreaDelete
+                || (AdminOp)msg.op == AdminOp.TeleportTo || (AdminOp)msg.op == AdminOp.TeleportArea
+                || (AdminOp)msg.op == AdminOp.TeleportPlayer) SetTeleportStatus(msg.text, msg.ok);
             else if ((AdminOp)msg.op == AdminOp.SummonPlayer || (AdminOp)msg.op == AdminOp.SummonAll)
                 SetSummonStatus(msg.text, msg.ok);
-            else if ((AdminOp)msg.op == AdminOp.Spawn) SetItemStatus(msg.text, msg.ok);
+            else if ((AdminOp)msg.op == AdminOp.ItemSpawn) SetItemStatus(msg.text, msg.ok);
             else if ((AdminOp)msg.op == AdminOp.Resupply) SetResupplyStatus(msg.text, msg.ok);
             else { _status = msg.text; _statusOk = msg.ok; }
         }
@@ -370,7 +370,7 @@ namespace UOClone.Client
             {
                 // Arming one confirmation clears the other, so a second click always confirms the
                 // same button the first one armed.
-                if (_confirmSave) { Send(AdminOp.Save); _confirmSave = false; _status = "Saving…"; _statusOk = true; }
+                if (_confirmSave) { Send(AdminOp.SaveWorld); _confirmSave = false; _status = "Saving…"; _statusOk = true; }
                 else { _confirmSave = true; _confirmShutdown = false; }
             }
             var prev = GUI.backgroundColor;
@@ -1281,7 +1281,7 @@ namespace UOClone.Client
             { SetItemStatus("Amount must be a whole number of at least 1.", false); return; }
             qty = Mathf.Clamp(qty, 1, 60000);
             string who = _itemPlayer.Text.Trim();
-            Send(AdminOp.Spawn, who, false, _itemChosen, qty, 0);
+            Send(AdminOp.ItemSpawn, who, false, _itemChosen, qty, 0);
         }
 
         void DrawItemsLayer()
@@ -1968,7 +1968,7 @@ namespace UOClone.Client
 
             // Enter in the name takes the list's line -- the character editor's convention.
             if (_telePlayer.HandleKeys(e, out var typedName) && typedName != null)
-                Send(AdminOp.GotoPlayer, typedName);
+                Send(AdminOp.TeleportPlayer, typedName);
 
             if (AdminUI.TitleBarWithClose(_teleRect, "Teleport", _title, _button))
             {
@@ -2005,7 +2005,7 @@ namespace UOClone.Client
             {
                 // Z is optional and falls back to 0. X and Y must both parse, or nothing is sent.
                 if (int.TryParse(_teleX, out var cx) && int.TryParse(_teleY, out var cy))
-                    Send(AdminOp.Goto, x: cx, y: cy,
+                    Send(AdminOp.TeleportTo, x: cx, y: cy,
                         z: int.TryParse(_teleZ, out var cz) ? cz : 0);
                 else SetTeleportStatus("X and Y have to be numbers.", false);
             }
@@ -2025,7 +2025,7 @@ namespace UOClone.Client
             if (GuiWindows.Button(new Rect(x + w - 92, y, 92, 18), "Save here", _button))
             {
                 if (_areaName.Trim().Length == 0) SetTeleportStatus("Name the place first.", false);
-                else Send(AdminOp.PlaceSave, _areaName.Trim());
+                else Send(AdminOp.AreaSave, _areaName.Trim());
             }
             y += 22;
 
@@ -2043,7 +2043,7 @@ namespace UOClone.Client
                 // character editor -- just sends what was typed.
                 string name = _telePlayer.Text.Trim();
                 if (name.Length == 0) SetTeleportStatus("Type a player's name first.", false);
-                else Send(AdminOp.GotoPlayer, name);
+                else Send(AdminOp.TeleportPlayer, name);
             }
             y += 24;
 
@@ -2051,7 +2051,7 @@ namespace UOClone.Client
 
             if (gate) e.type = type;
             string suggested = _telePlayer.DrawSuggestions(e, _row);
-            if (suggested != null) Send(AdminOp.GotoPlayer, suggested);
+            if (suggested != null) Send(AdminOp.TeleportPlayer, suggested);
 
             // Picking a place fills the boxes with it and goes there.
             if (_areaDrop.Open)
@@ -2069,7 +2069,7 @@ namespace UOClone.Client
                     _teleY = area.y.ToString(CultureInfo.InvariantCulture);
                     _teleZ = area.z.ToString(CultureInfo.InvariantCulture);
                     _areaName = area.name;
-                    Send(AdminOp.PlaceGoto, area.name);
+                    Send(AdminOp.TeleportArea, area.name);
                 }
             }
 

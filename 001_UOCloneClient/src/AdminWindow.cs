@@ -134,9 +134,9 @@ namespace UOClone.Client
         void EnsureHandlers()
         {
             if (!NetworkClient.active || _handlersBound) return;
-            // allowReplace lets a new instance or a reconnect rebind without error. _handlersBound
+            // ReplaceHandler lets a new instance or a reconnect rebind without error. _handlersBound
             // keeps this to once per connection.
-            NetworkClient.ReplaceHandler<AdminSpawnerListMsg>(OnList, allowReplace: true);
+            NetworkClient.ReplaceHandler<AdminSpawnerListMsg>(OnList, true);
             _handlersBound = true;
         }
 

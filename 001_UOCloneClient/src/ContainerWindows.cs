@@ -562,7 +562,7 @@ public sealed class ContainerWindows : MonoBehaviour
 
     static bool IsStackableGraphic(ushort graphic) =>
         MapRenderer.Instance != null
-        && (MapRenderer.Instance.StaticData(graphic).Flags & TileFlag.Generic) != 0;
+        && (MapRenderer.Instance.StaticData(graphic).Flags & UOClone.UOData.TileFlag.Generic) != 0;
 
     /// <summary>
     /// A stackable item adds two rows (Autostack and Pool all). Trade and equip add one row each.
@@ -741,9 +741,9 @@ public sealed class ContainerWindows : MonoBehaviour
         _tooltip = ItemLabel(hit);
     }
 
-    static Texture2D GumpFor(Window w, out UOGumps.ContainerArt info)
+    static Texture2D GumpFor(Window w, out ContainerLayout info)
     {
-        info = UOGumps.ForContainer(w.Graphic);
+        info = ContainerLayouts.For(w.Graphic);
         return MapRenderer.Instance != null ? MapRenderer.Instance.GetGump(info.Gump) : null;
     }
 

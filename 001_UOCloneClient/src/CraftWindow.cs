@@ -117,7 +117,7 @@ namespace UOClone.Client
                 NetworkClient.ReplaceHandler<CraftContainerMsg>(msg =>
                 {
                     // Any slot byte other than Source is taken as Deposit.
-                    Slot slot = msg.slot == (byte)CraftSlot.Source ? _resource : _deposit;
+                    Slot slot = msg.slot == (byte)CraftSlot.Resource ? _resource : _deposit;
                     slot.Serial = msg.serial;
                     slot.Graphic = msg.graphic;
 
@@ -1534,7 +1534,7 @@ namespace UOClone.Client
                 {
                     // Only a clear request is sent; the local slot stays set until the server
                     // answers with a CraftContainerMsg.
-                    SendSlotClear(CraftSlot.Source);
+                    SendSlotClear(CraftSlot.Resource);
                 }
 
                 if (_deposit.Set)
@@ -1545,7 +1545,7 @@ namespace UOClone.Client
 
             y += TitleHeight;
 
-            DrawSlotButton(new Rect(area.x, y, area.width, 17f), _resource, CraftSlot.Source, "Source", "Where materials come from. By default your backpack AND every bag inside it, so ingots spread across a dozen bags all count. Pick a container - a bag in your pack, or a chest within two tiles - to draw from that one alone.");
+            DrawSlotButton(new Rect(area.x, y, area.width, 17f), _resource, CraftSlot.Resource, "Source", "Where materials come from. By default your backpack AND every bag inside it, so ingots spread across a dozen bags all count. Pick a container - a bag in your pack, or a chest within two tiles - to draw from that one alone.");
 
             y += TitleHeight;
 

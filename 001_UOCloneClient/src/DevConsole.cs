@@ -244,7 +244,7 @@ namespace UOClone.Client
             if (GuiWindows.SkipRepeatedDrag(ref _guiDragFrame))
                 return;
             UISettings.BeginScaledGui();
-            GuiWindows.LayerGate("console", Event.current, dragStartClaimsDominance: false);
+            GuiWindows.LayerGate("console", Event.current, false);
             if (!Visible)
                 return;
             if (_line == null)

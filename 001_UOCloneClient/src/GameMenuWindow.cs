@@ -53,6 +53,10 @@ namespace UOClone.Client
             GuiWindows.RegisterLayer("menu", PointerOverWindow, DrawLayer, false, false);
         }
 
+        /// <summary>The menu panel, or the options panel while it is open.</summary>
+        public bool PointerOverWindow(Vector2 guiPoint)
+            => (Visible && _rect.Contains(guiPoint)) || (_optionsOpen && _optionsRect.Contains(guiPoint));
+
         private void OnDestroy()
         {
             GuiWindows.UnregisterLayer("menu");

@@ -130,6 +130,12 @@ namespace UOClone.Client
             GameMenuWindow.ResetAllWindowPositions();
         }
 
+        /// A press or release over the Reset UI or UI positions button, which the screen drawn
+        /// under them must not take as well.
+        public static bool WantsUiResetClick(Event e)
+            => (e.type == EventType.MouseDown || e.type == EventType.MouseUp)
+               && (UiResetRect.Contains(e.mousePosition) || UiPositionsRectInGame.Contains(e.mousePosition));
+
         /// Frame in which a window last consumed a right click.
         public static int RightClickConsumedFrame { get; private set; } = -1;
         /// Starts far enough back that EscapeConsumedRecently reads false before any window

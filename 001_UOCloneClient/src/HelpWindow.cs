@@ -403,8 +403,8 @@ namespace UOClone.Client
             // Any target kind other than Person or Place is shown as "self".
             foreach (SpellInfo s in SpellTable.All)
             {
-                string target = s.Target == SpellTarget.Person ? "person"
-                    : s.Target == SpellTarget.Place ? "place" : "self";
+                string target = s.Target == SpellTarget.Mobile ? "person"
+                    : s.Target == SpellTarget.Ground ? "place" : "self";
                 sb.AppendLine($"    {s.Name,-13} circle {s.Circle}  {s.Mana,2} mana  "
                     + $"{target,-6}  {(s.Heals ? "heals" : "damage")} "
                     + $"{s.MinEffect}-{s.MaxEffect}");

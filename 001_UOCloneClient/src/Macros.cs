@@ -44,7 +44,7 @@ namespace UOClone.Client
 
         /// <summary>All macros that have an active chord — the set the
         /// pressed-detector polls each frame.</summary>
-        public static List<(int Id, SpellChord Chord)> AllBound()
+        public static List<(int MacroId, SpellChord Chord)> AllBound()
         {
             EnsureLoaded();
             var list = new List<(int, SpellChord)>();

@@ -58,7 +58,7 @@ public static class ModalLayer
 			_registered = true;
 			// The guard makes repeated calls register the layer only once. Because the layer
 			// swallows input, clicks over a covered area do not reach layers beneath it.
-			GuiWindows.RegisterLayer("modal", Covers, Draw, sorted: false, swallows: true);
+			GuiWindows.RegisterLayer("modal", Covers, Draw, false, true);
 		}
 	}
 

@@ -196,9 +196,9 @@ namespace UOClone.Client
                     AnimFile.AnimAction act = want switch
                     {
                         AnimFile.AnimAction.Walk or AnimFile.AnimAction.WarWalk
-                            or AnimFile.AnimAction.WalkArmed or AnimFile.AnimAction.MountedWalk => AnimFile.AnimAction.Walk,
-                        AnimFile.AnimAction.Run or AnimFile.AnimAction.RunArmed
-                            or AnimFile.AnimAction.MountedRun => AnimFile.AnimAction.Run,
+                            or AnimFile.AnimAction.ArmedWalk or AnimFile.AnimAction.RideWalk => AnimFile.AnimAction.Walk,
+                        AnimFile.AnimAction.Run or AnimFile.AnimAction.ArmedRun
+                            or AnimFile.AnimAction.RideRun => AnimFile.AnimAction.Run,
                         _ => AnimFile.AnimAction.Stand,
                     };
                     // The mount sits just behind the rider's body.
@@ -940,32 +940,32 @@ namespace UOClone.Client
             bool armed = _wornGraphics.ContainsKey(Layer.TwoHanded);
             AnimFile.AnimAction want = _net.dead ? AnimFile.AnimAction.Stand
                 : mounted
-                    ? swing ? AnimFile.AnimAction.MountedSwing
-                    : moving ? (runLoco ? AnimFile.AnimAction.MountedRun : AnimFile.AnimAction.MountedWalk)
-                    : AnimFile.AnimAction.MountedStand
+                    ? swing ? AnimFile.AnimAction.RideAttack
+                    : moving ? (runLoco ? AnimFile.AnimAction.RideRun : AnimFile.AnimAction.RideWalk)
+                    : AnimFile.AnimAction.RideStand
                 : swing
-                    ? AnimFile.AnimAction.Swing
+                    ? AnimFile.AnimAction.Attack
                 : war && moving && !runLoco
                     ? AnimFile.AnimAction.WarWalk
                 : war && !moving
                     ? WarStanceFor()
                 : moving
-                    ? (runLoco ? (armed ? AnimFile.AnimAction.RunArmed : AnimFile.AnimAction.Run)
-                                : armed ? AnimFile.AnimAction.WalkArmed : AnimFile.AnimAction.Walk)
+                    ? (runLoco ? (armed ? AnimFile.AnimAction.ArmedRun : AnimFile.AnimAction.Run)
+                                : armed ? AnimFile.AnimAction.ArmedWalk : AnimFile.AnimAction.Walk)
                     : AnimFile.AnimAction.Stand;
             // War and armed poses fall back to the plain walk, run or stand when the body
             // has no clip for them.
             int group = AnimFile.GroupFor(body, want);
             if (want is AnimFile.AnimAction.WarStand or AnimFile.AnimAction.WarStandTwoHanded or AnimFile.AnimAction.WarWalk
-                or AnimFile.AnimAction.WalkArmed or AnimFile.AnimAction.RunArmed)
+                or AnimFile.AnimAction.ArmedWalk or AnimFile.AnimAction.ArmedRun)
             {
                 // Only these optional poses fall back. The walk and stand fallbacks are never
                 // checked again.
                 if (!MapRenderer.Instance.HasAnimation(body, group))
                 {
-                    want = want is AnimFile.AnimAction.WarWalk or AnimFile.AnimAction.WalkArmed
+                    want = want is AnimFile.AnimAction.WarWalk or AnimFile.AnimAction.ArmedWalk
                         ? AnimFile.AnimAction.Walk
-                        : want is AnimFile.AnimAction.RunArmed ? AnimFile.AnimAction.Run
+                        : want is AnimFile.AnimAction.ArmedRun ? AnimFile.AnimAction.Run
                         : AnimFile.AnimAction.Stand;
                     group = AnimFile.GroupFor(body, want);
                 }
@@ -973,9 +973,9 @@ namespace UOClone.Client
             // The weapon's own swing animation replaces the generic swing group.
             if (human && _net.swingAnim != 0)
             {
-                if (want == AnimFile.AnimAction.Swing)
+                if (want == AnimFile.AnimAction.Attack)
                     group = _net.swingAnim;
-                else if (want == AnimFile.AnimAction.MountedSwing)
+                else if (want == AnimFile.AnimAction.RideAttack)
                     group = AnimFile.MountedSwing(_net.swingAnim);
             }
             // The facing is masked to 0..7, so running and other high bits are ignored.

@@ -47,7 +47,7 @@ public sealed class NameLabels : MonoBehaviour
 	private void Awake()
 	{
 		base.useGUILayout = false;
-		GuiWindows.RegisterLayer("plates", (Vector2 _) => false, DrawLayer, sorted: true, swallows: false);
+		GuiWindows.RegisterLayer("plates", (Vector2 _) => false, DrawLayer, true, false);
 	}
 
 	private void OnDestroy()

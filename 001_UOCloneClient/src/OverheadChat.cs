@@ -56,7 +56,7 @@ private GUIStyle _style;
             // An always-false hit test and non-blocking flags let clicks pass through the speech
             // to the world and the windows.
             GuiWindows.RegisterLayer("overhead", _ => false, DrawLayer,
-                inactive: true, blocks: false);
+                true, false);
         }
 
         private void OnDestroy() => GuiWindows.UnregisterLayer("overhead");

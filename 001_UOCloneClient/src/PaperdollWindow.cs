@@ -384,6 +384,12 @@ namespace UOClone.Client
             GUI.color = prevCol;
         }
 
+        /// <summary>The doll's part of the window in GUI space: from the doll origin to the
+        /// button column.</summary>
+        private Rect DollArea()
+            => new Rect(_rect.x + UOGumps.DollOrigin.x, _rect.y + UOGumps.DollOrigin.y,
+                UOGumps.DollSize.x, UOGumps.DollSize.y);
+
         /// <summary>Whether the point lies in the doll area while the paperdoll is shown.</summary>
         public bool OverDollArea(Vector2 guiPoint) => Visible && DollArea().Contains(guiPoint);
 
@@ -460,7 +466,7 @@ namespace UOClone.Client
         }
 
         /// <summary>Draws one doll layer at the doll origin, at the given scale.</summary>
-        internal static void DrawLayer(Texture2D tex, Vector2 origin, float scale)
+        internal static void DrawLayer(Texture2D tex, Vector2 origin, float scale = 1f)
             => GUI.DrawTexture(
                 new Rect(origin.x, origin.y, tex.width * scale, tex.height * scale),
                 tex, ScaleMode.StretchToFill, alphaBlend: true);

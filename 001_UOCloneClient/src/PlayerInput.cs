@@ -210,7 +210,7 @@ namespace UOClone.Client
                         // Each notch moves the range by exactly one, whatever the scroll delta is,
                         // because only the sign is used.
                         UISettings.HostileScanRange.Value += Mathf.Sign(wheel);
-                        StatusWindows.Instance.OpenHostileBars(refreshExisting: true);
+                        StatusWindows.Instance.OpenHostileBars(true);
                     }
                 }
                 if (KeyBindings.WasPressedThisFrame(GameAction.ToggleSpellbook))

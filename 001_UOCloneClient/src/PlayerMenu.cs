@@ -36,7 +36,7 @@ namespace UOClone.Client
                 _registered = true;
                 // The layer is registered once, on the first Open, and later opens only retarget
                 // the same layer.
-                GuiWindows.RegisterLayer("playermenu", Covers, Draw, modal: false);
+                GuiWindows.RegisterLayer("playermenu", Covers, Draw, false);
                 GuiWindows.SetEscCloser("playermenu", () =>
                 {
                     // Returning false while no menu is open lets Escape fall through to other
@@ -69,7 +69,7 @@ namespace UOClone.Client
         static void Draw()
         {
             UISettings.BeginScaledGui();
-            GuiWindows.LayerGate("playermenu", Event.current, modalInput: false);
+            GuiWindows.LayerGate("playermenu", Event.current, false);
             if (_netId == 0) return;
             var subject = Subject();
             // The menu closes itself when the subject despawns or the client disconnects.

@@ -131,7 +131,7 @@ namespace UOClone.Client
                          || focused.StartsWith("buyQty", System.StringComparison.Ordinal);
 
             // Header drag (the buttons sit below it) and the tooltip band.
-            GuiTooltip.Draw(_tooltip, e.mousePosition, forceBelow: false);
+            GuiTooltip.Draw(_tooltip, e.mousePosition, false);
             if (e.type == EventType.MouseDown && e.button == 0 &&
                 new Rect(_rect.x, _rect.y, _rect.width, TitleHeight).Contains(e.mousePosition))
             {

@@ -31,14 +31,14 @@ namespace UOClone.Client
         private void Update()
         {
             // Handlers are bound again after every reconnect. _bound is cleared whenever the
-            // client goes inactive, and replaceExisting stops duplicate handlers from stacking.
+            // client goes inactive, and ReplaceHandler stops duplicate handlers from stacking.
             if (!_bound && NetworkClient.active)
             {
-                NetworkClient.ReplaceHandler<SpellEffectMsg>(OnEffect, replaceExisting: true);
+                NetworkClient.ReplaceHandler<SpellEffectMsg>(OnEffect, true);
                 NetworkClient.ReplaceHandler<UOClone.Server.WorldSoundMsg>(
                     msg => SoundPlayer.Instance.PlayAt(
                         msg.sound, msg.x, msg.y, UISettings.CreatureVolume.Value),
-                    replaceExisting: true);
+                    true);
                 _bound = true;
             }
             if (!NetworkClient.active) _bound = false;

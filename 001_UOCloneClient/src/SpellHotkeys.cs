@@ -32,7 +32,7 @@ namespace UOClone.Client
         }
 
         // Every bound entry, for listing.
-        public static List<(SpellId spell, SpellChord chord)> AllBound()
+        public static List<(SpellId Spell, SpellChord Chord)> AllBound()
         {
             EnsureLoaded();
             var list = new List<(SpellId, SpellChord)>();

@@ -75,7 +75,7 @@ namespace UOClone.Client
             tile = default;
             switch (slot)
             {
-                case TargetContext.Friendly:
+                case TargetContext.Support:
                     netId = _lastFriendly;
                     return netId != 0;
                 case TargetContext.Combat:
@@ -84,7 +84,7 @@ namespace UOClone.Client
                 case TargetContext.Item:
                     itemSerial = _lastItem;
                     return itemSerial != 0;
-                case TargetContext.Ground:
+                case TargetContext.Location:
                     tile = _lastGround;
                     return _hasGround;
                 default:
@@ -112,7 +112,7 @@ namespace UOClone.Client
                     if (!NetworkClient.spawned.ContainsKey(_lastCombat)) { NetHotkeys.Flash("Your last combat target is gone."); break; }
                     Answer(new SpellTargetMsg { targetNetId = _lastCombat }, _lastCombat);
                     return;
-                case TargetContext.Friendly:
+                case TargetContext.Support:
                 {
                     // Falls back to the local player when the slot is empty or gone, so this fails
                     // only with no local player.
@@ -122,7 +122,7 @@ namespace UOClone.Client
                     Answer(new SpellTargetMsg { targetNetId = netId }, netId);
                     return;
                 }
-                case TargetContext.Ground:
+                case TargetContext.Location:
                     if (!_hasGround) { NetHotkeys.Flash("No previous ground target."); break; }
                     // Tile answers pass netId 0, which skips the criminal check in Answer.
                     Answer(new SpellTargetMsg { hasTile = true, tileX = _lastGround.x,
@@ -319,7 +319,7 @@ namespace UOClone.Client
                 return;
             }
             // Helping an outlaw with a friendly spell is a crime too.
-            if (confirm && CurrentContext == TargetContext.Friendly && IsOutlaw(targetNetId, out who))
+            if (confirm && CurrentContext == TargetContext.Support && IsOutlaw(targetNetId, out who))
             {
                 CriminalConfirm.Ask("Helping " + who + " is a criminal act. Proceed?", () =>
                 {
@@ -343,11 +343,11 @@ namespace UOClone.Client
                     // Item or tile picks carry netId 0 and leave the combat foe in place.
                     if (targetNetId != 0) _lastCombat = targetNetId;
                     break;
-                case TargetContext.Friendly:
+                case TargetContext.Support:
                     // Mobiles failing IsFriendlyMemory are answered but not remembered.
                     if (targetNetId != 0 && IsFriendlyMemory(targetNetId)) _lastFriendly = targetNetId;
                     break;
-                case TargetContext.Ground:
+                case TargetContext.Location:
                     if (msg.hasTile) { _lastGround = new Vector2Int(msg.tileX, msg.tileY); _hasGround = true; }
                     break;
                 case TargetContext.Item:

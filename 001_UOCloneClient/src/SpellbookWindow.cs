@@ -192,7 +192,7 @@ namespace UOClone.Client
             var visible = new System.Collections.Generic.List<SpellId>();
             var info = default(SpellInfo);
             foreach (var id in _spells)
-                if (SpellTable.TryGet(id, ref info) && info.Circle == _page) visible.Add(id);
+                if (SpellTable.TryGet(id, out info) && info.Circle == _page) visible.Add(id);
 
             // Height follows the row count: 22 title + 22 pager + 26 footer, plus 32 per row, so
             // three spells give 166.
@@ -214,7 +214,7 @@ namespace UOClone.Client
             var spell = default(SpellInfo);
             foreach (var id in visible)
             {
-                if (!SpellTable.TryGet(id, ref spell)) continue;
+                if (!SpellTable.TryGet(id, out spell)) continue;
                 // The card leaves room on the right for the key box and clear button: 340 - 16 -
                 // 46 - 4 - 22 - 4 = 248 wide.
                 var row = new Rect(_rect.x + 8f, rowY, Width - 16f - KeyBoxWidth - 4f - ClearWidth - 4f, RowHeight - 4f);
@@ -288,7 +288,7 @@ namespace UOClone.Client
                        : "No direct effect";
             var where = spell.Target switch
             {
-                SpellTarget.Self => "Target: yourself",
+                SpellTarget.None => "Target: yourself",
                 SpellTarget.Mobile => "Target: a creature (cursor appears once the words finish)",
                 _ => spell.Effect == SpellEffect.Teleport
                     ? "Target: a piece of open ground (cursor appears once the words finish)"
@@ -314,7 +314,7 @@ namespace UOClone.Client
                 var active = circle == _page;
                 var hasAny = false;
                 foreach (var id in _spells)
-                    if (SpellTable.TryGet(id, ref spell) && spell.Circle == circle) { hasAny = true; break; }
+                    if (SpellTable.TryGet(id, out spell) && spell.Circle == circle) { hasAny = true; break; }
                 GuiWindows.Panel(rect, active ? new Color(0.32f, 0.27f, 0.18f) : new Color(0.18f, 0.16f, 0.13f),
                     active ? new Color(0.85f, 0.68f, 0.25f) : new Color(0.48f, 0.42f, 0.28f), 1f);
                 // The shared key style is tinted per tab and restored afterwards, so the cast-key

@@ -1190,9 +1190,9 @@ namespace UOClone.Client
         // Column 1 - the command words, in caps, one per remembered target slot.
         private static readonly (TargetContext ctx, string cmd)[] LtSlots =
         {
-            (TargetContext.Friendly, "FRIENDLY"),
+            (TargetContext.Support, "FRIENDLY"),
             (TargetContext.Combat, "COMBAT"),
-            (TargetContext.Ground, "GROUND"),
+            (TargetContext.Location, "GROUND"),
             (TargetContext.Item, "ITEM"),
         };
 
@@ -1222,7 +1222,7 @@ namespace UOClone.Client
                 {
                     dim = false;
                     return ItemLabels.Compose(d.name, d.graphic, d.amount, d.exceptional, d.crafter,
-                        showAmount: false, showSkillPrefix: false);
+                        false, false);
                 }
                 return "an item";
             }
@@ -1257,7 +1257,7 @@ namespace UOClone.Client
             int row = HoveredSlotRow(guiPoint);
             if (row < 0) return false;
             var ctx = LtSlots[row].ctx;
-            if (ctx == TargetContext.Ground) return false;
+            if (ctx == TargetContext.Location) return false;
             if (!SpellTargetCursor.TryPeekSlot(ctx, out var net, out var item, out _)) return false;
             netId = net;
             // The item serial is reported only when no mobile is set, so callers never see both.
@@ -1283,8 +1283,8 @@ namespace UOClone.Client
                 // Same layer precedence as the tooltip and the glow - an upper window's hover
                 // over the band marks nothing.
                 want = row >= 0 &&
-                    LtSlots[row].ctx == TargetContext.Ground && GuiWindows.TopLayerAt(gp) == "bars" &&
-                    SpellTargetCursor.TryPeekSlot(TargetContext.Ground, out _, out uint _, out groundAt);
+                    LtSlots[row].ctx == TargetContext.Location && GuiWindows.TopLayerAt(gp) == "bars" &&
+                    SpellTargetCursor.TryPeekSlot(TargetContext.Location, out _, out uint _, out groundAt);
             }
             if (want)
             {

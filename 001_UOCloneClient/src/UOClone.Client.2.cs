@@ -59,7 +59,7 @@ namespace UOClone.Client
             if (_registered)
                 return;
             _registered = true;
-            GuiWindows.RegisterLayer("macrobuilder", Covers, Draw, escapeConsumer: false);
+            GuiWindows.RegisterLayer("macrobuilder", Covers, Draw, false);
             // Returns true only when it actually closed the window, so Esc passes on to other
             // windows while this one is shut.
             GuiWindows.SetEscCloser("macrobuilder", () =>

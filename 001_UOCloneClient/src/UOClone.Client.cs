@@ -80,23 +80,20 @@ namespace UOClone.Client
         {
             switch (e)
             {
-                case SpellEffect.Agility: return 30012 + 43;
-                case SpellEffect.Cunning: return 30012 + 0;
+                case SpellEffect.BuffDex: return 30012 + 43;
+                case SpellEffect.BuffInt: return 30012 + 0;
                 case SpellEffect.NightSight: return 30012 + 11;
-                case SpellEffect.ArchProtect: return 30012 + 6;
-                case SpellEffect.Explosion: return 30012 + 45;
+                case SpellEffect.ArchProtection: return 30012 + 6;
                 case SpellEffect.Protection: return 30012 + 9;
-                case SpellEffect.Curse: return 30012 + 22;
-                case SpellEffect.Bless: return 30012 + 12;
-                case SpellEffect.Incognito: return 30012 + 30;
-                case SpellEffect.Weaken: return 30012 + 38;
-                case SpellEffect.Feeblemind: return 30012 + 3;
-                case SpellEffect.Reactive: return 30012 + 39;
-                case SpellEffect.Disguise: return 30012 + 29;
-                case SpellEffect.Clumsy: return 30012 + 36;
+                case SpellEffect.CurseAll: return 30012 + 22;
+                case SpellEffect.BlessAll: return 30012 + 12;
+                case SpellEffect.DebuffStr: return 30012 + 38;
+                case SpellEffect.DebuffInt: return 30012 + 3;
+                case SpellEffect.ReactiveArmor: return 30012 + 39;
+                case SpellEffect.DebuffDex: return 30012 + 36;
                 case SpellEffect.Paralyze: return 30012 + 31;
                 case SpellEffect.Poison: return 30012 + 34;
-                case SpellEffect.Strength: return 30012 + 28;
+                case SpellEffect.BuffStr: return 30012 + 28;
                 default: return 0;   // no icon — labelled fallback below
             }
         }

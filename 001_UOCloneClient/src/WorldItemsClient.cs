@@ -281,7 +281,7 @@ namespace UOClone.Client
             _highlightGo.transform.SetParent(go.transform, false);
             var sr = _highlightGo.AddComponent<SpriteRenderer>();
             int px = Mathf.Max(1, Mathf.RoundToInt(UISettings.OutlineThickness.Value));
-            sr.sprite = MobileView.OutlineSprite(art.sprite, px, partial: false);
+            sr.sprite = MobileView.OutlineSprite(art.sprite, px, false);
             _highlightBuiltFrom = art.sprite;
             sr.color = new Color(1f, 0.84f, 0.25f);
             // The deposit outline sits one sorting order below and slightly behind this one, so a
@@ -308,7 +308,7 @@ namespace UOClone.Client
             _depositGo.transform.SetParent(go.transform, false);
             var sr = _depositGo.AddComponent<SpriteRenderer>();
             int px = Mathf.Max(1, Mathf.RoundToInt(UISettings.OutlineThickness.Value));
-            sr.sprite = MobileView.OutlineSprite(art.sprite, px, partial: false);
+            sr.sprite = MobileView.OutlineSprite(art.sprite, px, false);
             sr.color = new Color(0.36f, 0.84f, 0.55f);
             sr.sortingOrder = 29998;
             MapRenderer.MakeOverlay(sr);
@@ -331,7 +331,7 @@ namespace UOClone.Client
             if (src.sprite != _highlightBuiltFrom)
             {
                 int px = Mathf.Max(1, Mathf.RoundToInt(UISettings.OutlineThickness.Value));
-                ov.sprite = MobileView.OutlineSprite(src.sprite, px, partial: false);
+                ov.sprite = MobileView.OutlineSprite(src.sprite, px, false);
                 _highlightBuiltFrom = src.sprite;
             }
         }

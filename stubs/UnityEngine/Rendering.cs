@@ -76,7 +76,11 @@ namespace UnityEngine
             new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
     }
 
-    public class Shader : Object { }
+    public class Shader : Object
+    {
+        /// <summary>A shader by name; there are no shader programs here, only the name.</summary>
+        public static Shader Find(string name) => new() { name = name };
+    }
 
     public class Material : Object
     {
