@@ -35,6 +35,7 @@ namespace UOClone.Client
         static readonly Entry[] Entries =
         {
             new Entry("login", () => LoginUI.Capturing, blocksMovement: true),                  // text field
+            new Entry("create", () => CharacterCreationUI.Capturing, blocksMovement: true),     // character name field
             new Entry("keybinds", () => KeyBindingsWindow.Capturing, blocksMovement: true),      // rebinding a key
             new Entry("macrobuilder", () => MacroBuilderWindow.Capturing, blocksMovement: true), // capturing a key for a macro step
             new Entry("playermenu", () => PlayerMenu.Capturing, blocksMovement: true),           // money / digit prompt
