@@ -191,7 +191,7 @@ namespace UOClone.Client
             // ChatWindow may not exist (e.g. before login); the flash message still shows either
             // way.
             if (ChatWindow.Instance != null)
-                ChatWindow.Instance.Write(Shared.ChatChannel.System, offended);
+                ChatWindow.Instance.Write(Server.ChatChannel.System, offended);
             NetHotkeys.Flash(offended);
         }
 
@@ -237,7 +237,7 @@ namespace UOClone.Client
             var msg = $"Reset for \"{KeyBindings.LabelOf(action)}\" failed: "
                       + $"{offender} holds its default key {KeyBindings.KeyName(KeyBindings.DefaultOf(action))}.";
             if (ChatWindow.Instance != null)
-                ChatWindow.Instance.Write(Shared.ChatChannel.System, msg);
+                ChatWindow.Instance.Write(Server.ChatChannel.System, msg);
             NetHotkeys.Flash(msg);
         }
 
