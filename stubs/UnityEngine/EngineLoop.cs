@@ -237,6 +237,15 @@ namespace UnityEngine
             if (b.live) { b.live = false; Call(b, "OnDisable"); }
         }
 
+        static void End(MonoBehaviour b)
+        {
+            if (b.ended) return;
+            b.ended = true;
+            Deactivate(b);
+            if (b.awoken) Call(b, "OnDestroy");
+            invokes.RemoveAll(i => i.Owner == b);
+        }
+
         internal static void AddInvoke(MonoBehaviour owner, string method, float time, float rate) =>
             invokes.Add(new Invocation { Owner = owner, Method = method, At = Time.now + time, Rate = rate });
 
@@ -272,6 +281,8 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (var child in go.transform.children) DestroyNow(child.gameObject, false);
+                // Every behaviour ends (OnDisable, OnDestroy) while its siblings still stand.
+                foreach (var c in go.components.ToArray()) if (c is MonoBehaviour b) End(b);
                 foreach (var c in go.components.ToArray()) DestroyNow(c, true);
                 go.transform.SetParent(null, false);
                 objects.Remove(go);
@@ -279,12 +290,7 @@ namespace UnityEngine
             else if (o is Component c)
             {
                 if (c is Transform && !withObject) return;
-                if (c is MonoBehaviour b)
-                {
-                    Deactivate(b);
-                    if (b.awoken) Call(b, "OnDestroy");
-                    invokes.RemoveAll(i => i.Owner == b);
-                }
+                if (c is MonoBehaviour b) End(b);
                 c.gameObject.components.Remove(c);
             }
             o.destroyed = true;

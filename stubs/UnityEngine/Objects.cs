@@ -202,7 +202,7 @@ namespace UnityEngine
     /// OnDisable, OnDestroy, OnApplicationQuit) are found by name and called by EngineLoop.</summary>
     public class MonoBehaviour : Behaviour
     {
-        internal bool awoken, live, started;
+        internal bool awoken, live, started, ended;
         public bool useGUILayout { get; set; } = true;
 
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
