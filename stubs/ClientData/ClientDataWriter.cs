@@ -1,6 +1,9 @@
 // Stand-in: the game's client data files (its art and maps) can't be had, so this writes a blank
 // placeholder set in their formats for the files the code opens: flat walkable land at height 0
-// (land tile 0 everywhere), no statics, blank tile data.
+// (land tile 0 everywhere), no statics, blank tile data but for the starting kit's containers,
+// no art, gumps, animations, hues or sounds. `dotnet run --project stubs/ClientData -- DIR`
+// writes the set into DIR.
+using System;
 using System.IO;
 using UOClone.UOData;
 
@@ -15,6 +18,13 @@ public static class ClientDataWriter
 {
     public const int BlocksWidth = 896, BlocksHeight = 512;
 
+    /// <summary>The bags the server's starting kit puts things in (a backpack, a bag, a pouch):
+    /// the game's tile data flags them as containers.</summary>
+    public static readonly int[] Containers = { 3701, 3702, 3705 };
+
+    /// <summary>Writes the set into the folder named by the first argument.</summary>
+    public static void Main(string[] args) => WriteAll(args[0]);
+
     /// <summary>Writes every file into <paramref name="dir"/>, creating it if needed.</summary>
     public static void WriteAll(string dir)
     {
@@ -23,6 +33,20 @@ public static class ClientDataWriter
         WriteStaticIndex(Path.Combine(dir, "staidx0.mul"));
         WriteStatics(Path.Combine(dir, "statics0.mul"));
         WriteTileData(Path.Combine(dir, "tiledata.mul"));
+        // The minimap's palette, 32768 colours of 2 bytes, all black.
+        using (var f = File.Create(Path.Combine(dir, "radarcol.mul"))) f.SetLength(32768 * 2);
+        foreach (string name in new[] { "artLegacyMUL.uop", "gumpartLegacyMUL.uop", "soundLegacyMUL.uop" })
+            WriteEmptyArchive(Path.Combine(dir, name));
+        // Hues, animations and body tables with no entries.
+        foreach (string name in new[] { "hues.mul", "anim.idx", "anim.mul", "animdata.mul", "body.def", "mobtypes.txt" })
+            File.Create(Path.Combine(dir, name)).Dispose();
+    }
+
+    /// <summary>A MYP archive with no entries: the header alone, with no file table.</summary>
+    public static void WriteEmptyArchive(string path)
+    {
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write(0x50594D); w.Write(5); w.Write(unchecked((int)0xFD23EC43)); w.Write(0L); w.Write(1); w.Write(0);
     }
 
     /// <summary>
@@ -55,11 +79,17 @@ public static class ClientDataWriter
     /// <summary>
     /// tiledata.mul: land records (8 flags, 2 texture, 20 name) and static records (8 flags,
     /// weight, quality, 4, anim 2, 2, 2, height, 20 name), 32 to a group behind a 4-byte header;
-    /// every flag, weight, height and name blank.
+    /// every flag, weight, height and name blank but the <see cref="Containers"/>' container flag.
     /// </summary>
     public static void WriteTileData(string path)
     {
         using var f = File.Create(path);
-        f.SetLength(TileData.LandCount / 32 * (4 + 32 * 30) + TileData.StaticCount / 32 * (4 + 32 * 41));
+        long statics = TileData.LandCount / 32 * (4 + 32 * 30);
+        f.SetLength(statics + TileData.StaticCount / 32 * (4 + 32 * 41));
+        foreach (int g in Containers)
+        {
+            f.Position = statics + (g / 32 + 1) * 4 + g * 41L;
+            f.Write(BitConverter.GetBytes((ulong)TileFlag.Container));
+        }
     }
 }

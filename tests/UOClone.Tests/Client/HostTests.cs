@@ -21,10 +21,7 @@ public class HostTests
     /// player prefab, the map and the given client components; then a new account logs in.</summary>
     static void Host(params Type[] client)
     {
-        // A new character's starting bags are containers by their tile data, which the blank
-        // placeholder does not say.
-        ClientFiles.Write(Path.GetFullPath("data"), (3701, TileFlag.Container, 0, ""), (3702, TileFlag.Container, 0, ""),
-            (3705, TileFlag.Container, 0, ""));
+        ClientFiles.Write(Path.GetFullPath("data"));
         Environment.SetEnvironmentVariable("UO_SAVE_PATH", Path.GetFullPath("save.db"));
         var code = new[] { typeof(LoginUI).Assembly, typeof(UONetworkManager).Assembly };
         EngineLoop.RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad, code);

@@ -27,14 +27,6 @@ sealed class Host : IDisposable
     {
         string dir = Path.Combine(Path.GetTempPath(), "uoclone-server-clientdata-" + Environment.ProcessId);
         ClientDataWriter.WriteAll(dir);
-        // The blank tile data flags nothing; the starting kit's bags need the container flag the
-        // game's data gives them.
-        using (FileStream f = File.OpenWrite(Path.Combine(dir, "tiledata.mul")))
-            foreach (int g in new[] { 3701, 3702, 3705 })
-            {
-                f.Position = TileData.LandCount / 32 * (4 + 32 * 30) + g / 32 * (4 + 32 * 41) + 4 + g % 32 * 41;
-                f.Write(BitConverter.GetBytes((ulong)TileFlag.Container));
-            }
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dir, true);
         return dir;
     });
