@@ -1,7 +1,8 @@
 // Stand-in for the game engine (not the engine): the immediate-mode GUI, written from the
 // game's calls. Nothing is drawn; controls follow the IMGUI rules plainly: each OnGUI pass has
 // one Event.current, buttons and toggles answer a press and release inside their rect, text
-// fields take KeyDown characters while they hold the keyboard focus.
+// fields take KeyDown characters while they hold the keyboard focus, which a left press on no
+// text field ends.
 using System;
 using System.Collections.Generic;
 
@@ -165,6 +166,7 @@ namespace UnityEngine
         static readonly Stack<Vector2> Groups = new();
         static string _nextName, _focusName;
         static readonly Dictionary<string, int> Named = new();
+        internal static bool fieldClicked;
 
         public static GUISkin skin { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -276,7 +278,7 @@ namespace UnityEngine
             int id = IdOf(position);
             var e = Event.current;
             text ??= "";
-            if (e.type == EventType.MouseDown && MouseIn(position, e)) { FocusById(id); e.Use(); }
+            if (e.type == EventType.MouseDown && MouseIn(position, e)) { FocusById(id); fieldClicked = true; e.Use(); }
             else if (e.type == EventType.KeyDown && GUIUtility.keyboardControl == id && enabled)
             {
                 var editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
@@ -338,6 +340,8 @@ namespace UnityEngine
             Vector2 mouse = InputSystem.Mouse.current.position.ReadValue();
             events.Add(new Event { type = EventType.Repaint });
             foreach (var input in events)
+            {
+                GUI.fieldClicked = false;
                 foreach (var e in new[] { new Event { type = EventType.Layout }, input })
                 {
                     e.rawType = e.type;
@@ -350,6 +354,9 @@ namespace UnityEngine
                         EngineLoop.Call(b, "OnGUI");
                     }
                 }
+                // A left press that lands on no text field takes the keyboard focus away.
+                if (input.rawType == EventType.MouseDown && input.button == 0 && !GUI.fieldClicked) GUI.FocusById(0);
+            }
             Event.current = null;
         }
     }

@@ -73,6 +73,7 @@ public class HostTests
         Frames(10);
         Assert.True(CharacterCreationUI.Capturing && NetworkClient.localPlayer == null);
 
+        ClickPanel(200f, 58f);            // back into the name field, which the click left
         EngineLoop.TypeText("ice");
         ClickPanel(150f, 115f);           // the Mage profession
         ClickPanel(230f, 85f);            // female
