@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Mirror;
+using UnityEngine;
+using UOClone.Client;
+using UOClone.ClientData;
+using UOClone.Server;
+using UOClone.Tests.Client;
+using UOClone.Tests.UOData;
+using UOClone.UnityPlayer;
+using Xunit;
+
+namespace UOClone.Tests.Start;
+
+/// <summary>The game as the player starts it (stubs/UnityPlayer's scene) with -uohost, on the
+/// placeholder client data; each start a fresh process.</summary>
+public class StartTests
+{
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) EngineLoop.Frame(0.05f);
+    }
+
+    [Fact]
+    public void HHostsTheCharacterIsMadeWalksChatsAndIsRestoredWhereItStood()
+    {
+        if (FreshStart.Phase == null)
+        {
+            using var dir = new TempDir();
+            ClientDataWriter.WriteAll(dir.File("data"));
+            FreshStart.Run(this, nameof(HHostsTheCharacterIsMadeWalksChatsAndIsRestoredWhereItStood), "first", dir.Path, "-uohost");
+            FreshStart.Run(this, nameof(HHostsTheCharacterIsMadeWalksChatsAndIsRestoredWhereItStood), "again", dir.Path, "-uohost");
+            return;
+        }
+        Environment.SetEnvironmentVariable("UO_CLIENT_PATH", Path.GetFullPath("data"));
+        Environment.SetEnvironmentVariable("UO_SAVE_PATH", Path.GetFullPath("save.db"));
+        Scene.Load();
+        Frames(2);
+        EngineLoop.Click(new Vector2(640f, 660f));   // the backdrop: the account field lets the keys go
+        EngineLoop.TypeText("h");
+        Frames(10);
+        if (FreshStart.Phase == "again")
+        {
+            Assert.False(CharacterCreationUI.Capturing);
+            Assert.Equal(File.ReadAllText("stood"), NetworkClient.localPlayer.GetComponent<NetworkMobile>().tile.ToString());
+            return;
+        }
+        Assert.True(CharacterCreationUI.Capturing);
+        EngineLoop.TypeText("Alice");
+        EngineLoop.Click(new Vector2(640f, Screen.height - 603f));   // CREATE
+        Frames(20);
+        var net = NetworkClient.localPlayer.GetComponent<NetworkMobile>();
+        var start = net.tile;
+
+        EngineLoop.TypeText("\nhello\n");
+        Frames(20);
+        Assert.Contains("Alice: hello", ChatWindow.Instance.DebugLast(ChatChannel.Local));
+
+        EngineLoop.TypeText("d");   // turns north-east, then steps
+        Frames(10);
+        EngineLoop.TypeText("d");
+        Frames(20);
+        Assert.Equal(new Vector3Int(start.x + 1, start.y - 1, start.z), net.tile);
+        Assert.Equal(net.Location, UONetworkManager.World.Mobiles[net.serial].Location);
+        File.WriteAllText("stood", net.tile.ToString());
+        EngineLoop.Shutdown();
+    }
+
+    [Fact]
+    public void UoshotWritesTheFrameAndQuits()
+    {
+        using var dir = new TempDir();
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            WorkingDirectory = dir.Path, RedirectStandardInput = true,   // kept open: the input never ends
+        };
+        foreach (string a in new[] { "exec", typeof(Scene).Assembly.Location, "-uoshot", "shot.png", "0.2" }) start.ArgumentList.Add(a);
+        start.Environment["UO_PERSISTENT_DATA_PATH"] = dir.Path;
+        start.Environment["UO_CLIENT_PATH"] = dir.File("data");
+        ClientDataWriter.WriteAll(dir.File("data"));
+        using var p = Process.Start(start);
+        Assert.True(p.WaitForExit(60000) && p.ExitCode == 0);
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(dir.File("shot.png"))[..4]);
+    }
+}
