@@ -1,6 +1,6 @@
 // Stand-in for the game engine's player (not the engine): it loads the scene (Scene.Load) and
-// runs frames at Application.targetFrameRate until the game calls Application.Quit, the input
-// ends or Ctrl+C is pressed, then quits (OnApplicationQuit, then every object is destroyed).
+// runs frames at Application.targetFrameRate until the game calls Application.Quit or Ctrl+C is
+// pressed, then quits (OnApplicationQuit, then every object is destroyed).
 // The game reads its own arguments (-uohost, -uoconnect, -shard host:port, -uoshot file.png
 // [seconds]) from the command line. The console is the keyboard: each key typed (or character
 // piped in) presses its key for one frame, and reaches OnGUI as a KeyDown event. A line that
@@ -17,7 +17,7 @@ namespace UOClone.UnityPlayer;
 
 static class Program
 {
-    /// <summary>What the console has given, one input a frame; null when the input has ended.</summary>
+    /// <summary>What the console has given, one input a frame.</summary>
     static readonly ConcurrentQueue<Action> Input = new();
 
     public static void Main()
@@ -31,9 +31,7 @@ static class Program
         {
             int rate = Application.targetFrameRate;
             while (rate > 0 && clock.Elapsed.TotalSeconds < last + 1.0 / rate) Thread.Sleep(1);
-            if (Input.TryDequeue(out var input))
-                if (input == null) break;
-                else input();
+            if (Input.TryDequeue(out var input)) input();
             double now = clock.Elapsed.TotalSeconds;
             // As in the engine, a long frame counts as a third of a second at most.
             EngineLoop.Frame((float)Math.Min(now - last, 1 / 3.0));
@@ -42,7 +40,8 @@ static class Program
         EngineLoop.Shutdown();
     }
 
-    /// <summary>Keys from the terminal, or characters from piped input, until the input ends.</summary>
+    /// <summary>Keys from the terminal, or characters from piped input, until the input ends; the
+    /// game runs on after that.</summary>
     static void ReadConsole()
     {
         string line = null;
@@ -73,7 +72,6 @@ static class Program
             else if (key != Key.None) Input.Enqueue(() => EngineLoop.PressKey(key));
             lineStart = c == '\n';
         }
-        Input.Enqueue(null);
     }
 
     /// <summary>A console line after ':': "click X Y".</summary>
