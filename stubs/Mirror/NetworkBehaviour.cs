@@ -1,7 +1,8 @@
 // Replacement for the networking library (namespace Mirror), written for this project from its
 // callers: networked objects and their scripts. The IL weaver is not rebuilt: [Command],
 // [TargetRpc] and [Server] methods run in place, which is right in host mode, and [SyncVar]
-// changes are found by comparing the fields each frame.
+// changes are found by comparing the fields each frame; a client in another process gets them
+// as bytes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,13 +23,31 @@ namespace Mirror
         /// <summary>The client that owns the object, on the server.</summary>
         internal NetworkConnectionToClient connectionToClient;
 
+        /// <summary>The [SyncVar] state last sent to clients in other processes, on the server.</summary>
+        internal byte[] sentState;
+
         internal NetworkBehaviour[] NetworkBehaviours => GetComponents<NetworkBehaviour>();
+
+        /// <summary>The [SyncVar] fields of each behaviour in turn, through the value codecs.</summary>
+        internal byte[] SyncVarState()
+        {
+            var w = new NetworkWriter();
+            foreach (NetworkBehaviour b in NetworkBehaviours) b.WriteSyncVars(w);
+            return w.ToArray();
+        }
+
+        /// <summary>Sets the [SyncVar] fields from <see cref="SyncVarState"/>'s bytes.</summary>
+        internal void SetSyncVars(ArraySegment<byte> state)
+        {
+            var r = new NetworkReader(state);
+            foreach (NetworkBehaviour b in NetworkBehaviours) b.ReadSyncVars(r);
+        }
     }
 
     /// <summary>A script on a networked object.</summary>
     public class NetworkBehaviour : MonoBehaviour
     {
-        private static readonly Dictionary<Type, (FieldInfo field, MethodInfo hook)[]> SyncVarsByType = new();
+        private static readonly Dictionary<Type, SyncedField[]> SyncVarsByType = new();
         private object[] _seen;
 
         public uint netId => GetComponent<NetworkIdentity>().netId;
@@ -48,23 +67,41 @@ namespace Mirror
         /// <summary>On a client, after OnStartClient, when the object is its player.</summary>
         public virtual void OnStartLocalPlayer() { }
 
-        /// <summary>The [SyncVar] fields of the type and its bases, each with its hook if it names one.</summary>
-        private (FieldInfo field, MethodInfo hook)[] SyncVars()
+        /// <summary>A [SyncVar] field, its hook if it names one, and its value's codecs.</summary>
+        private sealed record SyncedField(FieldInfo field, MethodInfo hook, Action<NetworkWriter, object> write, Func<NetworkReader, object> read);
+
+        /// <summary>The [SyncVar] fields of the type and its bases.</summary>
+        private SyncedField[] SyncVars()
         {
             Type type = GetType();
             if (SyncVarsByType.TryGetValue(type, out var vars)) return vars;
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            var list = new List<(FieldInfo, MethodInfo)>();
+            var list = new List<SyncedField>();
             for (Type t = type; t != typeof(NetworkBehaviour); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(all))
                 {
                     if (f.GetCustomAttribute<SyncVarAttribute>() is not { } sv) continue;
-                    list.Add((f, sv.hook == null ? null : t.GetMethod(sv.hook, all, null, new[] { f.FieldType, f.FieldType }, null)
-                        ?? throw new MissingMethodException(t.Name, sv.hook)));
+                    MethodInfo Codec(string name) => typeof(NetworkBehaviour).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f.FieldType);
+                    list.Add(new SyncedField(f, sv.hook == null ? null : t.GetMethod(sv.hook, all, null, new[] { f.FieldType, f.FieldType }, null)
+                        ?? throw new MissingMethodException(t.Name, sv.hook),
+                        Codec(nameof(WriteValue)).CreateDelegate<Action<NetworkWriter, object>>(), Codec(nameof(ReadValue)).CreateDelegate<Func<NetworkReader, object>>()));
                 }
             }
             return SyncVarsByType[type] = list.ToArray();
+        }
+
+        private static void WriteValue<T>(NetworkWriter w, object value) => w.Write((T)value);
+        private static object ReadValue<T>(NetworkReader r) => r.Read<T>();
+
+        internal void WriteSyncVars(NetworkWriter w)
+        {
+            foreach (SyncedField v in SyncVars()) v.write(w, v.field.GetValue(this));
+        }
+
+        internal void ReadSyncVars(NetworkReader r)
+        {
+            foreach (SyncedField v in SyncVars()) v.field.SetValue(this, v.read(r));
         }
 
         internal void SnapshotSyncVars() => _seen = SyncVars().Select(v => v.field.GetValue(this)).ToArray();

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Mirror
 {
@@ -42,7 +43,13 @@ namespace Mirror
             RegisterHandler<SpawnMessage>(OnSpawn);
             RegisterHandler<ObjectDestroyMessage>(msg =>
             {
-                if (spawned.Remove(msg.netId, out NetworkIdentity identity) && identity == localPlayer) localPlayer = null;
+                if (!spawned.Remove(msg.netId, out NetworkIdentity identity)) return;
+                if (identity == localPlayer) localPlayer = null;
+                if (!NetworkServer.active) Object.Destroy(identity.gameObject);
+            });
+            RegisterHandler<EntityStateMessage>(msg =>
+            {
+                if (spawned.TryGetValue(msg.netId, out NetworkIdentity identity)) identity.SetSyncVars(msg.payload);
             });
         }
 
@@ -57,10 +64,19 @@ namespace Mirror
             Send(new AddPlayerMessage());
         }
 
-        /// <summary>In host mode the object is the server's own; it starts on the client side here.</summary>
+        /// <summary>In host mode the object is the server's own; in another process, a copy of
+        /// the player prefab (the server spawns no other) with the server's [SyncVar] values. It
+        /// starts on the client side here.</summary>
         private static void OnSpawn(SpawnMessage msg)
         {
-            if (!NetworkServer.spawned.TryGetValue(msg.netId, out NetworkIdentity identity))
+            NetworkIdentity identity;
+            if (!NetworkServer.active)
+            {
+                identity = Object.Instantiate(NetworkManager.singleton.playerPrefab, msg.position, msg.rotation).GetComponent<NetworkIdentity>();
+                identity.netId = msg.netId;
+                identity.SetSyncVars(msg.payload);
+            }
+            else if (!NetworkServer.spawned.TryGetValue(msg.netId, out identity))
             {
                 Debug.LogWarning($"Mirror: no object for spawned netId {msg.netId} in this process.");
                 return;
@@ -103,6 +119,7 @@ namespace Mirror
             Disconnected();
             if (localPlayer != null) localPlayer.isLocalPlayer = false;
             localPlayer = null;
+            if (!NetworkServer.active) foreach (NetworkIdentity identity in spawned.Values) Object.Destroy(identity.gameObject);
             spawned.Clear();
             handlers.Clear();
         }

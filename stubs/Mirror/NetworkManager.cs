@@ -1,8 +1,11 @@
 // Replacement for the networking library (namespace Mirror), written for this project from its
-// callers: the manager that starts and stops the server and the client and pumps their
-// messages each frame, the authenticator it runs on each connection, and the clock.
+// callers: the manager that starts and stops the server and the client, connects them across
+// processes by TCP and pumps their messages each frame, the authenticator it runs on each
+// connection, and the clock.
 using System;
 using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using UnityEngine;
 
@@ -10,11 +13,13 @@ namespace Mirror
 {
     /// <summary>
     /// Host mode: <see cref="StartHost"/> starts the server (OnStartServer), then the client
-    /// (OnStartClient), and joins them by a pair of connections in this process. The
-    /// authenticator runs on both ends; once the client is accepted it asks for its world and its
-    /// player, and the server answers with OnServerAddPlayer. Each Update hands every connection
-    /// the packets that had arrived when it began; LateUpdate calls the hooks of changed
-    /// [SyncVar] fields.
+    /// (OnStartClient), and joins them by a pair of connections in this process; the server also
+    /// listens on <see cref="port"/>, where clients in other processes connect by TCP
+    /// (<see cref="StartClient()"/>). The authenticator runs on both ends of each connection;
+    /// once a client is accepted it asks for its world and its player, and the server answers
+    /// with OnServerAddPlayer. Each Update takes new connections and hands every connection the
+    /// packets that had arrived when it began; LateUpdate sends changed [SyncVar] fields to the
+    /// other processes and calls the hooks of changed [SyncVar] fields.
     /// </summary>
     public class NetworkManager : MonoBehaviour
     {
@@ -24,6 +29,10 @@ namespace Mirror
         /// <summary>The server a client connects to.</summary>
         public string networkAddress = "localhost";
 
+        /// <summary>The port the server listens on (0: a free one, set here once listening) and
+        /// <see cref="StartClient()"/> connects to.</summary>
+        public int port = 7777;
+
         /// <summary>What <see cref="OnServerAddPlayer"/> makes each player from.</summary>
         public GameObject playerPrefab;
 
@@ -32,13 +41,16 @@ namespace Mirror
 
         private readonly Stopwatch _frame = new();
 
+        /// <summary>The socket of a client connecting to another process, and its connect.</summary>
+        private (TcpClient socket, Task task, string address) _joining;
+
         private void Awake() => singleton = this;
 
         public void StartHost()
         {
             if (NetworkServer.active || NetworkClient.active) return;
             if (authenticator == null) authenticator = GetComponent<NetworkAuthenticator>();
-            NetworkServer.Listen();
+            port = NetworkServer.Listen(port);
             NetworkServer.RegisterHandler<AddPlayerMessage>((conn, _) => OnServerAddPlayer(conn));
             if (authenticator != null) authenticator.OnStartServer();
             OnStartServer();
@@ -46,29 +58,23 @@ namespace Mirror
             var toClient = new NetworkConnectionToClient(0);
             var toServer = new NetworkConnectionToServer { peer = toClient };
             toClient.peer = toServer;
-            NetworkServer.connections[toClient.connectionId] = NetworkServer.localConnection = toClient;
-            NetworkClient.Connected(toServer);
-            if (authenticator == null)
-            {
-                toClient.isAuthenticated = true;
-                NetworkClient.Authenticated();
-                return;
-            }
-            authenticator.OnServerAuthenticate(toClient);
-            authenticator.OnClientAuthenticate();
+            ServerConnected(NetworkServer.localConnection = toClient);
+            ClientConnected(toServer);
         }
 
-        /// <summary>Connects to <see cref="networkAddress"/> on the default port.</summary>
-        public void StartClient() => StartClient(networkAddress, 7777);
+        /// <summary>Connects to <see cref="networkAddress"/> on <see cref="port"/>.</summary>
+        public void StartClient() => StartClient(networkAddress, port);
 
         public void StartClient(Uri uri) => StartClient(uri.Host, uri.Port);
 
+        /// <summary>Starts the client and connects in the background; Update joins it once
+        /// connected, or stops it.</summary>
         private void StartClient(string host, int port)
         {
             if (NetworkClient.active) return;
             StartClientSide();
-            Debug.LogWarning($"Mirror: cannot reach {host}:{port}: this replacement joins a client to a server in its own process only.");
-            StopClient();
+            var socket = new TcpClient();
+            _joining = (socket, socket.ConnectAsync(host, port), $"{host}:{port}");
         }
 
         private void StartClientSide()
@@ -77,6 +83,22 @@ namespace Mirror
             NetworkClient.Start();
             if (authenticator != null) authenticator.OnStartClient();
             OnStartClient();
+        }
+
+        /// <summary>The server's end of a new connection: it waits for the authenticator.</summary>
+        private void ServerConnected(NetworkConnectionToClient conn)
+        {
+            NetworkServer.connections[conn.connectionId] = conn;
+            if (authenticator == null) conn.isAuthenticated = true;
+            else authenticator.OnServerAuthenticate(conn);
+        }
+
+        /// <summary>The client's end of its new connection: it logs in.</summary>
+        private void ClientConnected(NetworkConnectionToServer conn)
+        {
+            NetworkClient.Connected(conn);
+            if (authenticator == null) NetworkClient.Authenticated();
+            else authenticator.OnClientAuthenticate();
         }
 
         public void StopHost()
@@ -122,6 +144,24 @@ namespace Mirror
         private void Update()
         {
             if (NetworkServer.active) _frame.Restart();
+            while (NetworkServer.Accept() is { } client) ServerConnected(client);
+            if (_joining.task?.IsCompleted == true)
+            {
+                var (socket, task, address) = _joining;
+                _joining = default;
+                if (task.IsCompletedSuccessfully && NetworkClient.active)
+                {
+                    var conn = new NetworkConnectionToServer();
+                    conn.Attach(socket);
+                    ClientConnected(conn);
+                }
+                else
+                {
+                    socket.Dispose();
+                    if (task.Exception != null) Debug.LogWarning($"Mirror: cannot reach {address}: {task.Exception.InnerException.Message}");
+                    if (NetworkClient.active) OnClientDisconnect();
+                }
+            }
             var batch = new List<(NetworkConnection conn, int count)>();
             foreach (NetworkConnection conn in NetworkServer.connections.Values) batch.Add((conn, conn.inbox.Count));
             if (NetworkClient.connection is { } server) batch.Add((server, server.inbox.Count));
@@ -130,6 +170,7 @@ namespace Mirror
 
         private void LateUpdate()
         {
+            NetworkServer.SendChanges();
             NetworkClient.CheckSyncVars();
             if (NetworkServer.active && _frame.IsRunning) NetworkServer.fullUpdateDuration.Add(_frame.Elapsed.TotalSeconds);
         }

@@ -1,8 +1,11 @@
 // Replacement for the networking library (namespace Mirror), written for this project from its
-// callers: the server side. NetworkManager starts and stops it and pumps its connections.
+// callers: the server side. NetworkManager starts and stops it and pumps its connections; it
+// listens on a TCP port for clients in other processes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -12,6 +15,8 @@ namespace Mirror
     {
         internal static readonly MessageHandlers handlers = new();
         private static uint _lastNetId;
+        private static int _lastConnectionId;
+        private static TcpListener _listener;
 
         public static bool active { get; private set; }
 
@@ -92,11 +97,40 @@ namespace Mirror
                 position = identity.transform.position,
                 rotation = identity.transform.rotation,
                 scale = identity.transform.localScale,
+                payload = identity.SyncVarState(),
             });
         }
 
-        internal static void Listen()
+        /// <summary>Sends every ready client in another process the [SyncVar] state of each
+        /// object whose state changed since it was last sent.</summary>
+        internal static void SendChanges()
         {
+            var remote = connections.Values.Where(c => c.isReady && c != localConnection).ToArray();
+            if (remote.Length == 0) return;
+            foreach (NetworkIdentity identity in spawned.Values)
+            {
+                byte[] state = identity.SyncVarState();
+                if (state.AsSpan().SequenceEqual(identity.sentState)) continue;
+                identity.sentState = state;
+                foreach (NetworkConnectionToClient conn in remote) conn.Send(new EntityStateMessage { netId = identity.netId, payload = state });
+            }
+        }
+
+        /// <summary>Starts the server, listening on the port (0: a free one); returns the port
+        /// listened on. A port in use leaves only this process's client to join.</summary>
+        internal static int Listen(int port)
+        {
+            try
+            {
+                _listener = TcpListener.Create(port);
+                _listener.Start();
+                port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            }
+            catch (SocketException e)
+            {
+                _listener = null;
+                Debug.LogWarning($"Mirror: cannot listen on port {port} ({e.Message}); no other process can join.");
+            }
             active = true;
             RegisterHandler<ReadyMessage>((conn, _) =>
             {
@@ -104,6 +138,16 @@ namespace Mirror
                 conn.isReady = true;
                 foreach (NetworkIdentity identity in spawned.Values.ToArray()) SendSpawn(identity, conn);
             });
+            return port;
+        }
+
+        /// <summary>A client that connected from another process since the last call, or null.</summary>
+        internal static NetworkConnectionToClient Accept()
+        {
+            if (_listener?.Pending() != true) return null;
+            var conn = new NetworkConnectionToClient(++_lastConnectionId);
+            conn.Attach(_listener.AcceptTcpClient());
+            return conn;
         }
 
         /// <summary>Drops the connection: the manager's OnServerDisconnect runs once for it.</summary>
@@ -121,6 +165,8 @@ namespace Mirror
             foreach (NetworkConnectionToClient conn in connections.Values.ToArray()) Disconnected(conn);
             foreach (NetworkIdentity identity in spawned.Values.ToArray()) Destroy(identity.gameObject);
             handlers.Clear();
+            _listener?.Stop();
+            _listener = null;
             active = false;
         }
     }
