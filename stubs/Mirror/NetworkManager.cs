@@ -68,7 +68,7 @@ namespace Mirror
         public void StartClient(Uri uri) => StartClient(uri.Host, uri.Port);
 
         /// <summary>Starts the client and connects in the background; Update joins it once
-        /// connected, or stops it.</summary>
+        /// connected, or stops it (OnClientDisconnect) when the connect fails.</summary>
         private void StartClient(string host, int port)
         {
             if (NetworkClient.active) return;
@@ -119,6 +119,8 @@ namespace Mirror
         public void StopClient()
         {
             if (!NetworkClient.active) return;
+            _joining.socket?.Dispose();
+            _joining = default;
             OnStopClient();
             NetworkClient.Shutdown();
         }
@@ -149,7 +151,7 @@ namespace Mirror
             {
                 var (socket, task, address) = _joining;
                 _joining = default;
-                if (task.IsCompletedSuccessfully && NetworkClient.active)
+                if (task.IsCompletedSuccessfully)
                 {
                     var conn = new NetworkConnectionToServer();
                     conn.Attach(socket);
@@ -157,9 +159,9 @@ namespace Mirror
                 }
                 else
                 {
+                    Debug.LogWarning($"Mirror: cannot reach {address}: {task.Exception.InnerException.Message}");
                     socket.Dispose();
-                    if (task.Exception != null) Debug.LogWarning($"Mirror: cannot reach {address}: {task.Exception.InnerException.Message}");
-                    if (NetworkClient.active) OnClientDisconnect();
+                    OnClientDisconnect();
                 }
             }
             var batch = new List<(NetworkConnection conn, int count)>();
