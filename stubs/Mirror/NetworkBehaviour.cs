@@ -68,7 +68,8 @@ namespace Mirror
         public virtual void OnStartLocalPlayer() { }
 
         /// <summary>A [SyncVar] field, its hook if it names one, and its value's codecs.</summary>
-        private sealed record SyncedField(FieldInfo field, MethodInfo hook, Action<NetworkWriter, object> write, Func<NetworkReader, object> read);
+        private sealed record SyncedField(FieldInfo field, MethodInfo hook,
+            Action<NetworkWriter, object> write, Func<NetworkReader, object> read);
 
         /// <summary>The [SyncVar] fields of the type and its bases.</summary>
         private SyncedField[] SyncVars()
@@ -82,10 +83,12 @@ namespace Mirror
                 foreach (FieldInfo f in t.GetFields(all))
                 {
                     if (f.GetCustomAttribute<SyncVarAttribute>() is not { } sv) continue;
-                    MethodInfo Codec(string name) => typeof(NetworkBehaviour).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f.FieldType);
+                    MethodInfo Codec(string name) =>
+                        typeof(NetworkBehaviour).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f.FieldType);
                     list.Add(new SyncedField(f, sv.hook == null ? null : t.GetMethod(sv.hook, all, null, new[] { f.FieldType, f.FieldType }, null)
                         ?? throw new MissingMethodException(t.Name, sv.hook),
-                        Codec(nameof(WriteValue)).CreateDelegate<Action<NetworkWriter, object>>(), Codec(nameof(ReadValue)).CreateDelegate<Func<NetworkReader, object>>()));
+                        Codec(nameof(WriteValue)).CreateDelegate<Action<NetworkWriter, object>>(),
+                        Codec(nameof(ReadValue)).CreateDelegate<Func<NetworkReader, object>>()));
                 }
             }
             return SyncVarsByType[type] = list.ToArray();

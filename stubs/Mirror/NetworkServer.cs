@@ -112,7 +112,8 @@ namespace Mirror
                 byte[] state = identity.SyncVarState();
                 if (state.AsSpan().SequenceEqual(identity.sentState)) continue;
                 identity.sentState = state;
-                foreach (NetworkConnectionToClient conn in remote) conn.Send(new EntityStateMessage { netId = identity.netId, payload = state });
+                var message = new EntityStateMessage { netId = identity.netId, payload = state };
+                foreach (NetworkConnectionToClient conn in remote) conn.Send(message);
             }
         }
 
