@@ -782,7 +782,7 @@ public sealed partial class WorldSim
     public SkillUseResult TryRecycle(SimMobile m, Recipe recipe, uint resourceSerial, uint depositSerial, out int returned)
     {
         returned = 0;
-        if (m.IsDead || !CraftTable.IsRecyclable(ref recipe)) return SkillUseResult.Failed;
+        if (m.IsDead || !CraftTable.IsRecyclable(in recipe)) return SkillUseResult.Failed;
         if (!NearHeatSource(m, forgeOnly: true)) { Notify(m, "You must be near a forge to melt that down."); return SkillUseResult.Failed; }
         var bag = ResourceRoot(m, resourceSerial);
         if (CountInContainer(bag, recipe.Output) < 1) { Notify(m, "You have none of those left to melt down."); return SkillUseResult.Failed; }
@@ -791,7 +791,7 @@ public sealed partial class WorldSim
         CreatureSound?.Invoke(m, 0x02B);
         // Exactly one crafted item is melted per call.
         ConsumeFromTree(bag, recipe.Output, 1);
-        returned = CraftTable.RecycleReturn(ref recipe);
+        returned = CraftTable.RecycleReturn(in recipe);
         var ingot = SpawnItemInBackpack(m, 0x1BF2, (ushort)returned);
         var target = DepositTarget(m, depositSerial) ?? BackpackOf(m)!;
         TryDropInto(m, ingot.Serial, target.Serial);
