@@ -20,8 +20,8 @@ public sealed class Sqlite : IDisposable
     {
         // Debian's runtime package ships only the versioned name, libsqlite3.so.0.
         NativeLibrary.SetDllImportResolver(typeof(Sqlite).Assembly, (name, asm, path) =>
-            name == Lib && !NativeLibrary.TryLoad(name, asm, path, out _)
-                && NativeLibrary.TryLoad("libsqlite3.so.0", asm, path, out IntPtr h) ? h : IntPtr.Zero);
+            name == Lib && (NativeLibrary.TryLoad(name, asm, path, out IntPtr h)
+                || NativeLibrary.TryLoad("libsqlite3.so.0", asm, path, out h)) ? h : IntPtr.Zero);
     }
 
     public Sqlite(string path)
