@@ -300,10 +300,10 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) => Groups.Push(offset + position.position);
         public static void EndGroup() => Groups.Pop();
 
-        /// <summary>Controls inside place themselves from the view's corner, moved by the scroll.</summary>
+        /// <summary>The view rect's corner shows at the position's corner, moved by the scroll.</summary>
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            Groups.Push(offset + position.position - scrollPosition);
+            Groups.Push(offset + position.position - viewRect.position - scrollPosition);
             return scrollPosition;
         }
 

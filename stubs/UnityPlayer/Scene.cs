@@ -32,7 +32,7 @@ public static class Scene
         manager.playerPrefab = prefab;
         Add(net, typeof(UOAuthenticator), typeof(ServerCombatTicker), typeof(ItemSyncServer), typeof(DevConsoleServer), typeof(ChatServer));
         new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<CameraFollow>();
-        new GameObject("Map").AddComponent<MapRenderer>();
+        Add(new GameObject("Map"), typeof(MapRenderer), typeof(MapViewer));
         Add(new GameObject("UI"), typeof(LoginUI), typeof(CharacterCreationUI), typeof(NetHotkeys), typeof(NameLabels),
             typeof(OverheadChat), typeof(ChatWindow), typeof(ContainerWindows), typeof(CraftWindow), typeof(DevConsole),
             typeof(GameMenuWindow), typeof(HelpWindow), typeof(HoverHighlight), typeof(ItemInteraction),

@@ -138,4 +138,25 @@ public class HostTests
         Frames(10);
         Assert.True(net.tile.x > held.x);
     }
+
+    [Fact]
+    public void TheOptionsScaleSliderSetsTheInterfaceScale()
+    {
+        if (FreshStart.Phase == null)
+        {
+            using var dir = new TempDir();
+            FreshStart.Run(this, nameof(TheOptionsScaleSliderSetsTheInterfaceScale), "host", dir.Path);
+            return;
+        }
+        Host(typeof(GameMenuWindow), typeof(GuiLayers));
+        GameMenuWindow.Instance.OpenOptions();
+        Frames(1);
+        // The Game tab's slider, in the middle: the panel sits at the left edge, centred in height,
+        // and its scroll view shows the panel's own coordinates 2 units in.
+        float s = UISettings.Scale;
+        Vector2 slider = new Vector2(8f + 2f + 14f + (384f - 90f) / 2f, (UISettings.ScaledScreen.y - 386f) / 2f + 24f + 8f + 32f + 20f + 9f);
+        EngineLoop.Click(new Vector2(slider.x * s, Screen.height - slider.y * s));
+        Frames(3);
+        Assert.Equal(1.6f, UISettings.Scale, 0.01f);
+    }
 }

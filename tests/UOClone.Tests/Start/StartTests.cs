@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using UOClone.Client;
@@ -52,6 +53,11 @@ public class StartTests
         Frames(20);
         var net = NetworkClient.localPlayer.GetComponent<NetworkMobile>();
         var start = net.tile;
+        Assert.Equal(-400f, Camera.main.transform.position.z);   // the map viewer placed it
+        var plates = NameLabels.PlacedPlates.Select(r => NameLabels.PlateAt(Camera.main.ScreenToWorldPoint(
+            new Vector3(r.center.x * UISettings.Scale, Screen.height - r.center.y * UISettings.Scale, 0f)))?.GetComponent<NetworkMobile>().mobileName);
+        Assert.Contains("Alice", plates);
+        Assert.Contains("a banker", plates);
 
         EngineLoop.TypeText("\nhello\n");
         Frames(20);
