@@ -154,8 +154,9 @@ namespace UOClone.Client
                 else _drag.Apply(0, ref _rect, UISettings.ToGui(mouse.position.ReadValue()));
             }
             // Releasing the mouse anywhere drops the held button, so a release outside the button
-            // doesn't leave it pressed.
-            if (mouse != null && !mouse.leftButton.isPressed) _heldButton = -1;
+            // doesn't leave it pressed; it is kept on the frame of the release, whose MouseUp
+            // fires the click.
+            if (mouse != null && !mouse.leftButton.isPressed && !mouse.leftButton.wasReleasedThisFrame) _heldButton = -1;
         }
 
         private void OnSheet(CharacterSheetMsg msg)

@@ -19,6 +19,7 @@ namespace UOClone.Client
         /// </summary>
         static Rect _rect = new Rect(0f, 0f, RowW, 4f);
         static uint _netId;
+        static int _openedFrame;
         static GUIStyle _row, _label;
         // Banker stage: the verb awaiting an amount ("check" or "withdraw"), typed
         // into a plain text field.
@@ -53,6 +54,7 @@ namespace UOClone.Client
             // The menu is placed just right of and above the click point, then pulled back on
             // screen.
             _rect.position = guiPoint + new Vector2(4f, -6f);
+            _openedFrame = Time.frameCount;
             GuiWindows.ClampToScreen(ref _rect);
             GuiWindows.BringToFront("playermenu");
         }
@@ -118,9 +120,9 @@ namespace UOClone.Client
                 }
             }
 
-            // A click outside the menu closes it. This runs after the rows, so a click on a row is
-            // handled first.
-            if (e.type == EventType.MouseDown && !_rect.Contains(e.mousePosition))
+            // A click outside the menu closes it, except on the frame it opened in. This runs after
+            // the rows, so a click on a row is handled first.
+            if (e.type == EventType.MouseDown && !_rect.Contains(e.mousePosition) && Time.frameCount != _openedFrame)
             { _netId = 0; Capturing = false; }
         }
 

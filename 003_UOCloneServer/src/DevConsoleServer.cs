@@ -61,9 +61,9 @@ namespace UOClone.Server
             AdminServerStart();
         }
 
-        /// <summary>Administrator rights or better.</summary>
+        /// <summary>Game-master rights or better.</summary>
         static bool Allowed(NetworkConnectionToClient conn)
-            => Access.AtLeast(conn, AccessLevel.Administrator);
+            => Access.AtLeast(conn, AccessLevel.GameMaster);
 
         /// <summary>
         /// The order is fixed: no world, then rights, then a character. Every command acts on or

@@ -155,6 +155,23 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
+    public void AGameMastersConsoleCommandIsAnsweredButShutdownTakesAnAdministrator()
+    {
+        _host.Enter("frank", "Frank");
+        var replies = new List<string>();
+        NetworkClient.RegisterHandler<DevReplyMsg>(m => replies.Add(m.text));
+        var gm = new SecondClient(new UOAuthenticator.AuthData { AccountName = "gina", Access = AccessLevel.GameMaster });
+        gm.Send(Host.Warrior("Gina"));
+        _host.Run(0.5f);
+        gm.Send(new DevCommandMsg { text = "where" });
+        gm.Send(new DevCommandMsg { text = "shutdown" });
+        _host.Run(0.3f);
+        gm.Receive();
+        Assert.Equal(new[] { "1496,1629,0 hits 75/75 god=False", "shutting the shard down takes administrator rights." }, replies);
+        Assert.True(NetworkServer.active);
+    }
+
+    [Fact]
     public void SpawnersRaiseTheirCreatureWhichFightsAndComesBackAfterDying()
     {
         NetworkMobile me = _host.Enter("hank", "Hank");

@@ -73,6 +73,62 @@ public class StartTests
         EngineLoop.Shutdown();
     }
 
+    /// <summary>Runs the body as a fresh start, in a folder with the placeholder data.</summary>
+    void Fresh(string test)
+    {
+        using var dir = new TempDir();
+        ClientDataWriter.WriteAll(dir.File("data"));
+        FreshStart.Run(this, test, "host", dir.Path, "-uohost");
+    }
+
+    /// <summary>Loads the scene, hosts with H and creates Alice on the create panel.</summary>
+    static void Enter()
+    {
+        Environment.SetEnvironmentVariable("UO_CLIENT_PATH", Path.GetFullPath("data"));
+        Environment.SetEnvironmentVariable("UO_SAVE_PATH", Path.GetFullPath("save.db"));
+        Scene.Load();
+        Frames(2);
+        EngineLoop.Click(new Vector2(640f, 660f));
+        EngineLoop.TypeText("h");
+        Frames(10);
+        EngineLoop.TypeText("Alice");
+        EngineLoop.Click(new Vector2(640f, Screen.height - 603f));
+        Frames(20);
+    }
+
+    /// <summary>Clicks a GUI point (scaled units from the top-left).</summary>
+    static void ClickGui(Vector2 gui)
+    {
+        EngineLoop.Click(new Vector2(gui.x * UISettings.Scale, Screen.height - gui.y * UISettings.Scale));
+        Frames(4);
+    }
+
+    [Fact]
+    public void ThePaperdollsSkillsButtonOpensTheSkillsWindow()
+    {
+        if (FreshStart.Phase == null) { Fresh(nameof(ThePaperdollsSkillsButtonOpensTheSkillsWindow)); return; }
+        Enter();
+        // The paperdoll opens with the first sheet in the bottom-right corner; its buttons stand
+        // in a column, Skills the fifth.
+        Vector2 doll = UISettings.ScaledScreen - new Vector2(262f + 12f, 324f + 12f);
+        ClickGui(doll + new Vector2(185f + 12f, 44f + 4 * 27f + 12f));
+        Assert.True(SkillsWindow.Instance.Visible);
+    }
+
+    [Fact]
+    public void AClickOnABankerShowsHisMenuAndItsBalanceRowIsAnswered()
+    {
+        if (FreshStart.Phase == null) { Fresh(nameof(AClickOnABankerShowsHisMenuAndItsBalanceRowIsAnswered)); return; }
+        Enter();
+        Rect plate = NameLabels.PlacedPlates.First(r => NameLabels.PlateAt(Camera.main.ScreenToWorldPoint(
+            new Vector3(r.center.x * UISettings.Scale, Screen.height - r.center.y * UISettings.Scale, 0f)))?.GetComponent<NetworkMobile>().mobileName == "a banker");
+        ClickGui(plate.center);
+        // The menu opens right of and above the click; Balance is its second row.
+        ClickGui(plate.center + new Vector2(4f + 64f, -6f + 2f + 20f + 10f));
+        Frames(10);
+        Assert.Contains("Thy current bank balance is 0 gold.", ChatWindow.Instance.DebugLast(ChatChannel.System));
+    }
+
     [Fact]
     public void UoshotWritesTheFrameAndQuits()
     {
