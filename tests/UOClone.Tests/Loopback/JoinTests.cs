@@ -64,7 +64,7 @@ public class JoinTests
     }
 
     /// <summary>Makes the character on the create panel, once asked.</summary>
-    static void Create(string name)
+    internal static void Create(string name)
     {
         Until(() => CharacterCreationUI.Capturing, "the create panel");
         EngineLoop.TypeText(name);
@@ -75,7 +75,7 @@ public class JoinTests
     static bool Heard(string line) => ChatWindow.Instance.DebugLast(ChatChannel.Local).Contains(line);
 
     /// <summary>Runs frames, in step with the clock, until <paramref name="done"/> holds.</summary>
-    static void Until(Func<bool> done, string what)
+    internal static void Until(Func<bool> done, string what)
     {
         for (var clock = Stopwatch.StartNew(); !done();)
         {

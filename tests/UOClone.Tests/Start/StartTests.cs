@@ -54,10 +54,7 @@ public class StartTests
         var net = NetworkClient.localPlayer.GetComponent<NetworkMobile>();
         var start = net.tile;
         Assert.Equal(-400f, Camera.main.transform.position.z);   // the map viewer placed it
-        var plates = NameLabels.PlacedPlates.Select(r => NameLabels.PlateAt(Camera.main.ScreenToWorldPoint(
-            new Vector3(r.center.x * UISettings.Scale, Screen.height - r.center.y * UISettings.Scale, 0f)))?.GetComponent<NetworkMobile>().mobileName);
-        Assert.Contains("Alice", plates);
-        Assert.Contains("a banker", plates);
+        Assert.True(PlateOf("Alice").width > 0 && PlateOf("a banker").width > 0);
 
         EngineLoop.TypeText("\nhello\n");
         Frames(20);
@@ -97,11 +94,15 @@ public class StartTests
     }
 
     /// <summary>Clicks a GUI point (scaled units from the top-left).</summary>
-    static void ClickGui(Vector2 gui)
+    internal static void ClickGui(Vector2 gui)
     {
         EngineLoop.Click(new Vector2(gui.x * UISettings.Scale, Screen.height - gui.y * UISettings.Scale));
         Frames(4);
     }
+
+    /// <summary>The GUI rect of the name plate that picks the mobile of that name; empty if none.</summary>
+    internal static Rect PlateOf(string name) => NameLabels.PlacedPlates.FirstOrDefault(r => NameLabels.PlateAt(Camera.main.ScreenToWorldPoint(
+        new Vector3(r.center.x * UISettings.Scale, Screen.height - r.center.y * UISettings.Scale, 0f)))?.GetComponent<NetworkMobile>().mobileName == name);
 
     [Fact]
     public void ThePaperdollsSkillsButtonOpensTheSkillsWindow()
@@ -120,8 +121,7 @@ public class StartTests
     {
         if (FreshStart.Phase == null) { Fresh(nameof(AClickOnABankerShowsHisMenuAndItsBalanceRowIsAnswered)); return; }
         Enter();
-        Rect plate = NameLabels.PlacedPlates.First(r => NameLabels.PlateAt(Camera.main.ScreenToWorldPoint(
-            new Vector3(r.center.x * UISettings.Scale, Screen.height - r.center.y * UISettings.Scale, 0f)))?.GetComponent<NetworkMobile>().mobileName == "a banker");
+        Rect plate = PlateOf("a banker");
         ClickGui(plate.center);
         // The menu opens right of and above the click; Balance is its second row.
         ClickGui(plate.center + new Vector2(4f + 64f, -6f + 2f + 20f + 10f));
