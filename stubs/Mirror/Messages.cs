@@ -95,9 +95,13 @@ namespace Mirror
     /// <summary>A message type's id on the wire: a hash of its full name, the same in every process.</summary>
     internal static class MessageId<T>
     {
-        public static readonly int Id = Hash(typeof(T).FullName);
+        public static readonly int Id = MessageId.Hash(typeof(T).FullName);
+    }
 
-        private static int Hash(string name)
+    internal static class MessageId
+    {
+        /// <summary>A name's hash (FNV-1a), the same in every process.</summary>
+        public static int Hash(string name)
         {
             uint h = 2166136261;
             foreach (char c in name) h = (h ^ c) * 16777619;

@@ -1,8 +1,8 @@
 // Replacement for the networking library (namespace Mirror), written for this project from its
-// callers: networked objects and their scripts. The IL weaver is not rebuilt: [Command],
-// [TargetRpc] and [Server] methods run in place, which is right in host mode, and [SyncVar]
-// changes are found by comparing the fields each frame; a client in another process gets them
-// as bytes.
+// callers: networked objects and their scripts. [Command] and [TargetRpc] methods cross
+// processes through the build-time weaver (stubs/Weaver) and RemoteCalls, and run in place in
+// host mode; [Server] methods run in place. [SyncVar] changes are found by comparing the fields
+// each frame; a client in another process gets them as bytes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,15 +83,22 @@ namespace Mirror
                 foreach (FieldInfo f in t.GetFields(all))
                 {
                     if (f.GetCustomAttribute<SyncVarAttribute>() is not { } sv) continue;
-                    MethodInfo Codec(string name) =>
-                        typeof(NetworkBehaviour).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f.FieldType);
+                    var (write, read) = Codecs(f.FieldType);
                     list.Add(new SyncedField(f, sv.hook == null ? null : t.GetMethod(sv.hook, all, null, new[] { f.FieldType, f.FieldType }, null)
-                        ?? throw new MissingMethodException(t.Name, sv.hook),
-                        Codec(nameof(WriteValue)).CreateDelegate<Action<NetworkWriter, object>>(),
-                        Codec(nameof(ReadValue)).CreateDelegate<Func<NetworkReader, object>>()));
+                        ?? throw new MissingMethodException(t.Name, sv.hook), write, read));
                 }
             }
             return SyncVarsByType[type] = list.ToArray();
+        }
+
+        /// <summary>Writes and reads a value of the type through its <see cref="Writer{T}"/> and
+        /// <see cref="Reader{T}"/> slots.</summary>
+        internal static (Action<NetworkWriter, object> write, Func<NetworkReader, object> read) Codecs(Type type)
+        {
+            MethodInfo Codec(string name) =>
+                typeof(NetworkBehaviour).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(type);
+            return (Codec(nameof(WriteValue)).CreateDelegate<Action<NetworkWriter, object>>(),
+                Codec(nameof(ReadValue)).CreateDelegate<Func<NetworkReader, object>>());
         }
 
         private static void WriteValue<T>(NetworkWriter w, object value) => w.Write((T)value);
@@ -134,11 +141,13 @@ namespace Mirror
         public string hook;
     }
 
-    /// <summary>Marks a client-to-server call; it runs in place here.</summary>
+    /// <summary>Marks a client-to-server call: from a client in another process it runs on the
+    /// server (see <see cref="RemoteCalls"/>).</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandAttribute : Attribute { }
 
-    /// <summary>Marks a server-to-owner call; it runs in place here.</summary>
+    /// <summary>Marks a server-to-owner call: for an owner in another process it runs on that
+    /// client (see <see cref="RemoteCalls"/>).</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class TargetRpcAttribute : Attribute { }
 

@@ -51,6 +51,7 @@ namespace Mirror
             {
                 if (spawned.TryGetValue(msg.netId, out NetworkIdentity identity)) identity.SetSyncVars(msg.payload);
             });
+            RegisterHandler<RpcMessage>(RemoteCalls.OnRpc);
         }
 
         internal static void Connected(NetworkConnectionToServer conn) => connection = conn;

@@ -139,6 +139,7 @@ namespace Mirror
                 conn.isReady = true;
                 foreach (NetworkIdentity identity in spawned.Values.ToArray()) SendSpawn(identity, conn);
             });
+            RegisterHandler<CommandMessage>(RemoteCalls.OnCommand);
             return port;
         }
 
