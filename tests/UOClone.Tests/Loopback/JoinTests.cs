@@ -22,9 +22,9 @@ namespace UOClone.Tests.Loopback;
 public class JoinTests
 {
     [Fact]
-    public void ASecondProcessJoinsTheHostSeesItsPlayerTurnAndTheyChat()
+    public void ASecondProcessJoinsWalksGoesToWarSeesTheHostsPlayerTurnAndTheyChat()
     {
-        const string test = nameof(ASecondProcessJoinsTheHostSeesItsPlayerTurnAndTheyChat);
+        const string test = nameof(ASecondProcessJoinsWalksGoesToWarSeesTheHostsPlayerTurnAndTheyChat);
         if (FreshStart.Phase == null)
         {
             using var dir = new TempDir();
@@ -41,7 +41,8 @@ public class JoinTests
         UONetworkManager manager = Scene.Load();
         if (FreshStart.Phase == "host")
         {
-            // Alice hosts on a free port; when Bob hails her she turns and answers, then waits for him to leave.
+            // Alice hosts on a free port; when Bob hails her, she sees him at war, turns and
+            // answers, then waits for him to leave.
             manager.port = 0;
             EngineLoop.Click(new Vector2(640f, 660f));   // the backdrop: the account field lets the keys go
             EngineLoop.TypeText("h");
@@ -49,16 +50,24 @@ public class JoinTests
             File.WriteAllText("port.new", manager.port.ToString());
             File.Move("port.new", "port");
             Until(() => Heard("Bob: hail"), "Bob's hail");
+            Assert.True(NetworkServer.spawned.Values.Select(i => i.GetComponent<NetworkMobile>()).Single(m => m.mobileName == "Bob").warMode);
             EngineLoop.TypeText("d\nwell met\n");   // turns north-east, then says it
             Until(() => NetworkServer.connections.Count == 1, "Bob to leave");
             return;
         }
         // Bob joins with -uoconnect on the host's port, with an account and a character of his
-        // own, sees Alice, hails her, sees her turn and hears her answer.
+        // own, sees Alice, walks (the server moves him and acknowledges the step), goes to war
+        // (Tab), hails her, sees her turn and hears her answer.
         manager.port = int.Parse(Environment.GetCommandLineArgs()[^1]);
         Create("Bob");
-        NetworkMobile alice = null;
+        NetworkMobile alice = null, bob = NetworkClient.localPlayer.GetComponent<NetworkMobile>();
         Until(() => (alice = NetworkClient.spawned.Values.Select(i => i.GetComponent<NetworkMobile>()).FirstOrDefault(m => m.mobileName == "Alice")) != null, "Alice");
+        bool acked = false;
+        bob.MoveAcked += (_, _, _, _) => acked = true;
+        Vector3Int start = bob.tile;
+        Until(() => { EngineLoop.TypeText("d"); return acked && bob.tile != start; }, "Bob's step");
+        EngineLoop.TypeText("\t");
+        Until(() => bob.warMode, "Bob's war mode");
         EngineLoop.TypeText("\nhail\n");
         Until(() => Heard("Alice: well met") && alice.facing == (byte)Direction.NorthEast, "Alice's turn and answer");
     }
