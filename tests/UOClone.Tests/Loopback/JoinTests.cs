@@ -96,7 +96,7 @@ public class JoinTests
         Until(() => NetworkClient.localPlayer != null, name);
     }
 
-    static bool Heard(string line) => ChatWindow.Instance.DebugLast(ChatChannel.Local).Contains(line);
+    internal static bool Heard(string line) => ChatWindow.Instance.DebugLast(ChatChannel.Local).Contains(line);
 
     /// <summary>Runs frames, in step with the clock, until <paramref name="done"/> holds.</summary>
     internal static void Until(Func<bool> done, string what)

@@ -23,13 +23,14 @@ public class TradeTests
         Enter();
         if (FreshStart.Phase == "join")
         {
-            // Bob waits for the trade Alice offers.
+            // Bob hails Alice once in the world, then waits for the trade she offers.
+            EngineLoop.TypeText("\nhail\n");
             Until(() => TradeWindow.Active, "the trade window");
             return;
         }
-        // Alice clicks Bob's name plate, then the menu's Trade row.
-        Rect plate = default;
-        Until(() => (plate = PlateOf("Bob")).width > 0, "Bob's plate");
+        // Hailed, Alice clicks Bob's name plate, then the menu's Trade row.
+        Until(() => Heard("Bob: hail"), "Bob's hail");
+        Rect plate = PlateOf("Bob");
         ClickGui(plate.center);
         // The menu opens right of and above the click; Trade is its second row.
         ClickGui(plate.center + new Vector2(4f + 64f, -6f + 2f + 20f + 10f));
