@@ -6,6 +6,7 @@ using UnityEngine.InputSystem;
 using UOClone.Client;
 using UOClone.Server;
 using UOClone.Shared;
+using UOClone.Tests.Start;
 using UOClone.Tests.UOData;
 using UOClone.UOData;
 using UOClone.UOData.Unity;
@@ -153,10 +154,7 @@ public class HostTests
         Frames(1);
         // The Game tab's slider, in the middle: the panel sits at the left edge, centred in height,
         // and its scroll view shows the panel's own coordinates 2 units in.
-        float s = UISettings.Scale;
-        Vector2 slider = new Vector2(8f + 2f + 14f + (384f - 90f) / 2f, (UISettings.ScaledScreen.y - 386f) / 2f + 24f + 8f + 32f + 20f + 9f);
-        EngineLoop.Click(new Vector2(slider.x * s, Screen.height - slider.y * s));
-        Frames(3);
+        StartTests.ClickGui(new Vector2(8f + 2f + 14f + (384f - 90f) / 2f, (UISettings.ScaledScreen.y - 386f) / 2f + 24f + 8f + 32f + 20f + 9f));
         Assert.Equal(1.6f, UISettings.Scale, 0.01f);
     }
 }

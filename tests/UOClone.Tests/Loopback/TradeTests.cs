@@ -32,8 +32,7 @@ public class TradeTests
         Until(() => Heard("Bob: hail"), "Bob's hail");
         Rect plate = PlateOf("Bob");
         ClickGui(plate.center);
-        // The menu opens right of and above the click; Trade is its second row.
-        ClickGui(plate.center + new Vector2(4f + 64f, -6f + 2f + 20f + 10f));
+        ClickGui(MenuRow(plate.center, 1));   // Trade
         Until(() => TradeWindow.Active, "the trade window");
         Until(() => NetworkServer.connections.Count == 1, "Bob to leave");
     }

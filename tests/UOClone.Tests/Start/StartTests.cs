@@ -34,13 +34,7 @@ public class StartTests
             FreshStart.Run(this, nameof(HHostsTheCharacterIsMadeWalksChatsAndIsRestoredWhereItStood), "again", dir.Path, "-uohost");
             return;
         }
-        Environment.SetEnvironmentVariable("UO_CLIENT_PATH", Path.GetFullPath("data"));
-        Environment.SetEnvironmentVariable("UO_SAVE_PATH", Path.GetFullPath("save.db"));
-        Scene.Load();
-        Frames(2);
-        EngineLoop.Click(new Vector2(640f, 660f));   // the backdrop: the account field lets the keys go
-        EngineLoop.TypeText("h");
-        Frames(10);
+        Host();
         if (FreshStart.Phase == "again")
         {
             Assert.False(CharacterCreationUI.Capturing);
@@ -78,16 +72,22 @@ public class StartTests
         FreshStart.Run(this, test, "host", dir.Path, "-uohost");
     }
 
-    /// <summary>Loads the scene, hosts with H and creates Alice on the create panel.</summary>
-    static void Enter()
+    /// <summary>Loads the scene and hosts with H.</summary>
+    static void Host()
     {
         Environment.SetEnvironmentVariable("UO_CLIENT_PATH", Path.GetFullPath("data"));
         Environment.SetEnvironmentVariable("UO_SAVE_PATH", Path.GetFullPath("save.db"));
         Scene.Load();
         Frames(2);
-        EngineLoop.Click(new Vector2(640f, 660f));
+        EngineLoop.Click(new Vector2(640f, 660f));   // the backdrop: the account field lets the keys go
         EngineLoop.TypeText("h");
         Frames(10);
+    }
+
+    /// <summary>Hosts, then creates Alice on the create panel.</summary>
+    static void Enter()
+    {
+        Host();
         EngineLoop.TypeText("Alice");
         EngineLoop.Click(new Vector2(640f, Screen.height - 603f));
         Frames(20);
@@ -99,6 +99,10 @@ public class StartTests
         EngineLoop.Click(new Vector2(gui.x * UISettings.Scale, Screen.height - gui.y * UISettings.Scale));
         Frames(4);
     }
+
+    /// <summary>A row of the click menu opened at <paramref name="click"/>: the menu opens right of
+    /// and above the click, its rows 20 units apart.</summary>
+    internal static Vector2 MenuRow(Vector2 click, int row) => click + new Vector2(4f + 64f, -6f + 2f + row * 20f + 10f);
 
     /// <summary>The GUI rect of the name plate that picks the mobile of that name; empty if none.</summary>
     internal static Rect PlateOf(string name) => NameLabels.PlacedPlates.FirstOrDefault(r => NameLabels.PlateAt(Camera.main.ScreenToWorldPoint(
@@ -123,8 +127,7 @@ public class StartTests
         Enter();
         Rect plate = PlateOf("a banker");
         ClickGui(plate.center);
-        // The menu opens right of and above the click; Balance is its second row.
-        ClickGui(plate.center + new Vector2(4f + 64f, -6f + 2f + 20f + 10f));
+        ClickGui(MenuRow(plate.center, 1));   // Balance
         Frames(10);
         Assert.Contains("Thy current bank balance is 0 gold.", ChatWindow.Instance.DebugLast(ChatChannel.System));
     }
