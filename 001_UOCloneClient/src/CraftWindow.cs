@@ -1193,10 +1193,10 @@ namespace UOClone.Client
                 if (qi >= 0)
                 {
                     _queue.RemoveAt(qi);
-                    // the head row must stay inside the queue
-                    if (_at >= _queue.Count)
+                    // the head keeps pointing at the same row; the count itself is the end of a pass
+                    if (qi < _at)
                     {
-                        _at = 0;
+                        _at--;
                     }
                 }
                 else
@@ -1697,11 +1697,11 @@ namespace UOClone.Client
             }
 
             _queue.RemoveAt(i);
-            // Same rule as removing from the recipe list: the head row only resets when it falls
-            // off the end.
-            if (_at >= _queue.Count)
+            // Same rule as removing from the recipe list: the head keeps pointing at the same row,
+            // and the count itself is the end of a pass.
+            if (i < _at)
             {
-                _at = 0;
+                _at--;
             }
 
             ev.Use();
