@@ -116,6 +116,16 @@ namespace UOClone.Client
             }
         }
 
+        void PushInputToEditor()
+        {
+            var editor = GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl) as TextEditor;
+            if (editor != null)
+            {
+                editor.text = _input;
+                editor.MoveTextEnd();
+            }
+        }
+
         public bool Visible { get; private set; }
 
         public static bool Capturing => Instance != null && Instance.Visible;
@@ -315,6 +325,7 @@ namespace UOClone.Client
                 {
                     _historyIndex = Mathf.Max(0, _historyIndex - 1);
                     _input = _history[_historyIndex];
+                    PushInputToEditor();
                     e.Use();
                 }
                 else if (e.keyCode == KeyCode.DownArrow)
@@ -322,6 +333,7 @@ namespace UOClone.Client
                     // Can reach Count, which stands for a fresh empty line past the newest entry.
                     _historyIndex = Mathf.Min(_history.Count, _historyIndex + 1);
                     _input = _historyIndex >= _history.Count ? "" : _history[_historyIndex];
+                    PushInputToEditor();
                     e.Use();
                 }
             }
