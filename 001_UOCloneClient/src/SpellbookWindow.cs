@@ -88,7 +88,8 @@ namespace UOClone.Client
                 _binding = SpellId.None;
             }
 
-            // Assigning a cast key, one capture at a time
+            // Assigning a cast key, one capture at a time; a hidden window captures nothing
+            if (!Visible) _binding = SpellId.None;
             if (_binding != SpellId.None)
             {
                 // While capturing, Escape only cancels the capture; marking it consumed keeps the
