@@ -494,7 +494,7 @@ namespace UOClone.Client
                       !(net.GetComponent<NetworkMobile>() is { } m && m.dead)))
                 {
                     // Dead or vanished hostiles lose their bar outright, not only their list slot.
-                    if (bar != null) _bars.Remove(bar);
+                    if (bar != null) { Detach(bar); _bars.Remove(bar); }
                     keep = false;
                 }
                 if (!keep) order.RemoveAt(i);
@@ -792,10 +792,20 @@ namespace UOClone.Client
             DrawListChrome(e);
             // Bars draw in list order, so the last one sits on top; Raise moves a bar to the end,
             // and TryGetMobileAt scans backward to hit the top one first.
+            // The overflow strips sit on top of the rows, so they see a press before the bars do.
+            bool press = e.type == EventType.MouseDown;
+            if (press)
+            {
+                DrawListOverflow(e, BarList.Followers, _followerOrder, ref _followerScroll, FollowerHeight);
+                DrawListOverflow(e, BarList.Hostiles, _hostileOrder, ref _hostileScroll, Height);
+            }
             for (int i = 0; i < _bars.Count; i++)
                 DrawBar(_bars[i], e, local);
-            DrawListOverflow(e, BarList.Followers, _followerOrder, ref _followerScroll, FollowerHeight);
-            DrawListOverflow(e, BarList.Hostiles, _hostileOrder, ref _hostileScroll, Height);
+            if (!press)
+            {
+                DrawListOverflow(e, BarList.Followers, _followerOrder, ref _followerScroll, FollowerHeight);
+                DrawListOverflow(e, BarList.Hostiles, _hostileOrder, ref _hostileScroll, Height);
+            }
             BuffBar.Draw(e);
         }
 
@@ -1041,7 +1051,8 @@ namespace UOClone.Client
             // A grab cursor just landed on this mobile - do not also drag its window.
             if (SpellTargetCursor.TargetClickFrame == Time.frameCount) return;
 
-            if (e.type == EventType.MouseDown && bar.Rect.Contains(e.mousePosition))
+            if (e.type == EventType.MouseDown && bar.Rect.Contains(e.mousePosition) &&
+                TryGetMobileAt(e.mousePosition, out var topId) && topId == bar.NetId)
             {
                 if (e.button == 1) // dismiss, like closing a world gump. Followers keep theirs.
                 {
