@@ -93,7 +93,7 @@ namespace UOClone.Client
             {
                 if (_sprite != null) return _sprite.transform.position.z;
                 // Returns 0 when the mesh root is gone, since there is no depth left to report.
-                return _mesh.Root == null ? 0f : _mesh.Root.transform.position.z + _standIn.z;
+                return _mesh == null || _mesh.Root == null ? 0f : _mesh.Root.transform.position.z + _standIn.z;
             }
         }
 
