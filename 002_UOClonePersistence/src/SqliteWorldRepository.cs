@@ -319,7 +319,7 @@ public sealed class SqliteWorldRepository : IDisposable
         if (_db.QueryLong("SELECT COUNT(*) FROM world_meta WHERE key = 'skills_schema'") == 0)
         {
             _db.Exec("""
-                UPDATE character_skills SET skill = CASE skill
+                UPDATE character_skills SET skill = -1 - CASE skill
                     WHEN 4 THEN 31
                     WHEN 12 THEN 42
                     WHEN 25 THEN 41
@@ -327,8 +327,11 @@ public sealed class SqliteWorldRepository : IDisposable
                     WHEN 26 THEN 5
                     WHEN 41 THEN 27
                     WHEN 47 THEN 43
-                    ELSE skill END
+                    END
+                WHERE skill IN (4, 12, 25, 24, 26, 41, 47)
                 """);
+            // Moved rows are parked at negative numbers first, so no row meets another mid-update.
+            _db.Exec("UPDATE character_skills SET skill = -1 - skill WHERE skill < 0");
             _db.Exec("INSERT INTO world_meta (key, value) VALUES ('skills_schema', '2')");
         }
 

@@ -82,6 +82,22 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public void AnOlderSavesSkillsMoveToTheirNewNumbers()
+    {
+        string file = _dir.File("save/uoclone.db");
+        using (var db = new Sqlite(file))
+        {
+            db.Exec("DELETE FROM world_meta WHERE key = 'skills_schema'");
+            db.Exec("INSERT INTO character_skills (serial, skill, value) VALUES (?, ?, ?), (?, ?, ?)", 7, 24, 24.5, 7, 25, 25.5);
+        }
+        using (new SqliteWorldRepository(file)) { }
+        var skills = new Dictionary<long, double>();
+        using (var db = new Sqlite(file))
+            db.Query("SELECT skill, value FROM character_skills WHERE serial = ?", row => skills[row.Long(0)] = row.Double(1), 7);
+        Assert.Equal(new Dictionary<long, double> { [25] = 24.5, [41] = 25.5 }, skills);
+    }
+
+    [Fact]
     public void TheLogoutSaveDropsWhatTheCharacterNoLongerHas()
     {
         WorldSim sim = SimWorld.New();
