@@ -433,9 +433,9 @@ public sealed partial class WorldSim
         if (depth > 8 || amount <= 0) return;
         _goldBuffer.Clear();
         // Contents are copied because removing a pile edits the list being walked; the buffer is
-        // shared, so a nested call refills it.
+        // shared, so a nested call refills it and the loop walks its own snapshot.
         _goldBuffer.AddRange(container.Contents);
-        foreach (uint serial in _goldBuffer)
+        foreach (uint serial in _goldBuffer.ToArray())
         {
             if (amount <= 0) return;
             if (!_items.TryGetValue(serial, out var held)) continue;

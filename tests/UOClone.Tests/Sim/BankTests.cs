@@ -29,6 +29,13 @@ public class BankTests
         sim.TryCashCheck(p, check);
         Assert.Equal(8000, sim.BankGoldOf(p));
         Assert.False(sim.Items.ContainsKey(check.Serial));
+
+        // once the loose gold runs out, a check is paid from the gold in a bag in the box
+        var bag = sim.SpawnItemInContainer(box, 3702, 1);
+        bag.MakeContainer();
+        sim.SpawnItemInContainer(bag, WorldSim.GoldGraphic, 2000);
+        Assert.True(sim.TryWriteCheck(p, 9000));
+        Assert.Equal(1000, sim.BankGoldOf(p));
     }
 
     [Fact]
