@@ -19,8 +19,8 @@ public sealed partial class WorldSim
         // through 10.
         int amount = spell.MaxEffect > 0 ? Rng.Next(spell.MinEffect, spell.MaxEffect + 1) : 0;
         // Reflection is used up before the switch runs, so every case below sees the caster as
-        // victim; heals and self-targeted spells never consume it.
-        if (target is not null && target != caster && !spell.Heals && target.MagicReflect)
+        // victim; beneficial and self-targeted spells never consume it.
+        if (target is not null && target != caster && IsHarmfulEffect(spell.Effect) && target.MagicReflect)
         {
             target.MagicReflect = false;
             RemoveEffectsOfKind(target, SpellEffect.MagicReflect);

@@ -11,7 +11,7 @@ public class MagicAndSkillTests
     {
         var p = sim.Player(100, 100);
         p.SetSkill(SkillName.Magery, 100);
-        sim.CreateSpellbook(sim.BackpackOf(p), new[] { SpellId.Heal });
+        sim.CreateSpellbook(sim.BackpackOf(p), new[] { SpellId.Heal, SpellId.Strength });
         if (reagents)
             foreach (Reagent r in SpellTable.AllReagents) sim.SpawnItemInBackpack(p, SpellTable.GraphicOf(r), 2);
         return p;
@@ -34,6 +34,22 @@ public class MagicAndSkillTests
         Assert.Equal(p.ManaMax - heal.Mana, p.Mana);
         foreach (Reagent r in heal.Reagents) Assert.Equal(1, sim.CountInBackpack(p, SpellTable.GraphicOf(r)));
         Assert.False(p.IsCasting || p.AwaitingTarget);
+    }
+
+    [Fact]
+    public void AnAllysReflectionLetsABlessingThrough()
+    {
+        var sim = SimWorld.New();
+        var p = Mage(sim, true);
+        var ally = sim.Player(101, 100);
+        ally.MagicReflect = true;
+        int str = ally.Str;
+        SpellTable.TryGet(SpellId.Strength, out SpellInfo strength);
+        Assert.Equal(CastResult.Ok, sim.TryCast(p, SpellId.Strength));
+        sim.MagicTick(strength.CastSeconds);
+        Assert.Equal(CastResult.Ok, sim.TryTargetSpell(p, ally.Serial));
+        Assert.True(ally.Str > str);
+        Assert.True(ally.MagicReflect);
     }
 
     [Fact]
