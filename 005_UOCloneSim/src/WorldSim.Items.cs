@@ -145,15 +145,18 @@ public sealed partial class WorldSim
         if (amount <= 0) return;
         SimItem pack = BackpackOf(mobile);
         SimItem? pile = FindByGraphic(pack, 0xEED, 0);
-        // Amounts that would overflow the pile start a new one, cut to 65535; any gold above that
-        // is not given.
+        // Amounts that would overflow the pile start new piles of at most 65535 each.
         if (pile != null && pile.Amount + amount <= ushort.MaxValue)
         {
             pile.Amount = (ushort)(pile.Amount + amount);
             ContainerChanged?.Invoke(_items.TryGetValue(pile.ParentSerial, out SimItem? holder) ? holder : pack);
             return;
         }
-        SpawnItemInContainer(pack, 0xEED, (ushort)Math.Min(amount, ushort.MaxValue));
+        while (amount > 0)
+        {
+            SpawnItemInContainer(pack, 0xEED, (ushort)Math.Min(amount, ushort.MaxValue));
+            amount -= ushort.MaxValue;
+        }
     }
 
     public ItemActionResult Buy(SimMobile buyer, SimMobile vendor, int index, int quantity = 1) =>

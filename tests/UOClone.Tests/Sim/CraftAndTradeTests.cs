@@ -52,6 +52,14 @@ public class CraftAndTradeTests
         Assert.Equal(ItemActionResult.NoInterest, sim.Sell(p, vendor, sim.SpawnItemInBackpack(p, 0x0F4D, 1).Serial));
         p.Location = new Point3D(120, 100, 0);
         Assert.Equal(ItemActionResult.OutOfRange, sim.Buy(p, vendor, index));
+
+        // a sale worth more than one pile of gold holds is paid in full
+        p.Location = vendor.Location;
+        int before = sim.GoldCarried(p);
+        var picks = sim.SpawnItemInBackpack(p, Lockpick, 60000);
+        Assert.Equal(ItemActionResult.Ok, sim.Sell(p, vendor, picks.Serial, 0, out _, out gold));
+        Assert.True(gold > ushort.MaxValue);
+        Assert.Equal(before + gold, sim.GoldCarried(p));
     }
 
     [Fact]
