@@ -598,7 +598,11 @@ public sealed partial class WorldSim
         if (owner == null) return ItemActionResult.Ok;   // world piles, other people's stashes: no owner to carry for
         // The whole moving item is counted, including the contents of a container, even when only
         // part of a stack will move after a split.
-        if (CarriedWeight(owner) + WeightOf(item) > owner.MaxWeight) return ItemActionResult.NotEnoughWeight;
+        // Anything already worn or packed by the owner is in CarriedWeight already and adds nothing;
+        // the bank box is not worn, so what comes out of it still counts.
+        var itemRoot = RootContainer(item);
+        bool alreadyCarried = owner.Equipment.ContainsValue(itemRoot.Serial);
+        if (CarriedWeight(owner) + (alreadyCarried ? 0 : WeightOf(item)) > owner.MaxWeight) return ItemActionResult.NotEnoughWeight;
         return ItemActionResult.Ok;
     }
 

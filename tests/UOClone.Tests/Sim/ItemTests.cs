@@ -63,5 +63,13 @@ public class ItemTests
         // gold weighs a stone per 50 coins: 60000 is past what Str 50 carries
         var pile = sim.SpawnWorldItem(WorldSim.GoldGraphic, 60000, p.Location);
         Assert.Equal(ItemActionResult.TooHeavyToCarry, sim.TryPickUp(p, pile.Serial));
+
+        // at full weight, what is in the pack still moves into a bag there, but the bank's gold does not come out
+        var carried = sim.Gold(p, (p.MaxWeight - sim.CarriedWeight(p)) * WorldSim.GoldPerStone);
+        Assert.Equal(p.MaxWeight, sim.CarriedWeight(p));
+        Assert.Equal(ItemActionResult.Ok, sim.TryDropInto(p, carried.Serial, bag.Serial));
+        sim.Npc("banker", 102, 100);
+        var banked = sim.SpawnItemInContainer(sim.BankBoxOf(p), WorldSim.GoldGraphic, 100);
+        Assert.Equal(ItemActionResult.NotEnoughWeight, sim.TryDropInto(p, banked.Serial, bag.Serial));
     }
 }
