@@ -34,7 +34,7 @@ namespace UOClone.Server
         /// </summary>
         public float playerSkill;
         public bool refresh; // the gump is already open: refresh it instead of layering another
-        public uint toolSerial; // the SmithHammer in use; the gump's container slots key off it
+        public uint toolSerial; // the worked tool in use; the gump's container slots key off it
         public string title;
         public CraftEntryData[] entries;
     }
