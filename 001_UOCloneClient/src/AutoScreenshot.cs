@@ -4,11 +4,11 @@ using UnityEngine;
 namespace UOClone.Client
 {
     /// <summary>
-    /// M0/M1 verification aid: when the player is launched with `-uoshot file.png`, capture
+    /// Verification aid: when the player is launched with `-uoshot file.png`, capture
     /// the framebuffer a few seconds in and quit so a build host can collect the frame.
     /// No effect on normal launches.
     /// </summary>
-    public sealed class M0AutoScreenshot : MonoBehaviour
+    public sealed class AutoScreenshot : MonoBehaviour
     {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void PlayerHook()
@@ -16,7 +16,7 @@ namespace UOClone.Client
             string[] args = System.Environment.GetCommandLineArgs();
             if (System.Array.IndexOf(args, "-uoshot") < 0)
                 return;
-            new GameObject("uoshot").AddComponent<M0AutoScreenshot>();
+            new GameObject("uoshot").AddComponent<AutoScreenshot>();
         }
 
         private IEnumerator Start()
@@ -30,7 +30,7 @@ namespace UOClone.Client
             float wait = at + 2 < args.Length && float.TryParse(args[at + 2], out float seconds) ? seconds : 5f;
             yield return new WaitForSeconds(wait);
             ScreenCapture.CaptureScreenshot(args[at + 1]);
-            Debug.Log($"M0AutoScreenshot: captured to {args[at + 1]}");
+            Debug.Log($"AutoScreenshot: captured to {args[at + 1]}");
             // The capture is written asynchronously, so the extra wait lets the file land before
             // quitting.
             yield return new WaitForSeconds(1.5f);
