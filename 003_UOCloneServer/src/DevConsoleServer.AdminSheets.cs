@@ -9,7 +9,7 @@ using UOClone.Sim;
 namespace UOClone.Server
 {
     /// <summary>
-    /// The admin control panel's PERSISTENT half (phase 36): character
+    /// The admin control panel's PERSISTENT half: character
     /// sheets, saved stat/skill templates and named map areas. They are
     /// database rows rather than code so an admin can change them without
     /// rebuilding and restarting the shard.

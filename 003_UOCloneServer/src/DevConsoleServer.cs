@@ -11,13 +11,13 @@ using UOClone.Shared;
 namespace UOClone.Server
 {
     /// <summary>
-    /// In-world commands (phase 13), typed in the HUD prompt. Server-side and
+    /// In-world commands, typed in the HUD prompt. Server-side and
     /// authoritative — the client only sends the line.
     ///
         ///   heal [player]        full hits / stamina / mana
         ///   kill [radius]        destroy every live NPC near you (default 12)
         ///   summon Name [n]      spawn an NPC at your feet (brigand, orc, revenant…)
-        ///   spawn Name [n]       same, tagged as a respawner (phase 14)
+        ///   spawn Name [n]       same, tagged as a respawner
     ///   give 0xGGGG [amount] [player]   create an item in a pack
     ///   tele X Y             move to a walkable tile near X,Y (stairs aware)
     ///   where                your tile, elevation and health
@@ -25,7 +25,7 @@ namespace UOClone.Server
     ///   save                 write the world now
     ///   shutdown             save and stop the server
     /// </summary>
-    /// <summary>The admin control panel's server half (phase 36): this menu
+    /// <summary>The admin control panel's server half: this menu
     /// driving it — summon, templates, town markers, item tools. It lives on
     /// the same NetworkServer as the dev console, so every handler checks
     /// Allowed() before it does anything.</summary>
@@ -586,7 +586,7 @@ namespace UOClone.Server
             PushSpawnerList(conn, result);
         }
 
-        // ---- the menu, phase 36 --------------------------------------------------
+        // ---- the menu -------------------------------------------------------------
 
         readonly HashSet<int> _panelWatchers = new HashSet<int>();
         /// <summary>
@@ -995,7 +995,7 @@ namespace UOClone.Server
             return _itemsServer;
         }
 
-        /// <summary>Phase 48: the resupply editor's save. Authority and
+        /// <summary>The resupply editor's save. Authority and
         /// validation here: the rules hang off a validated container that is
         /// still locked down (an item that moved would mean someone else's
         /// stock), each row needs a real graphic, and the live shop and the
