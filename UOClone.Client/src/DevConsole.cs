@@ -108,12 +108,7 @@ namespace UOClone.Client
             // _input alone leaves the field displaying (and committing) its own
             // stale internal copy on the next frame — so push the new text
             // through the editor directly too, caret to end.
-            var editor = GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl) as TextEditor;
-            if (editor != null)
-            {
-                editor.text = _input;
-                editor.MoveTextEnd();
-            }
+            PushInputToEditor();
         }
 
         void PushInputToEditor()
