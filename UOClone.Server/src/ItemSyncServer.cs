@@ -47,7 +47,7 @@ namespace UOClone.Server {
         readonly Dictionary<int, uint> _smeltPending = new Dictionary<int, uint>();
         readonly Dictionary<int, byte> _adminTargetPending = new Dictionary<int, byte>();
         readonly Dictionary<int, byte> _containerPending = new Dictionary<int, byte>();
-        readonly Dictionary<int, (uint tool, uint ingredients)> _craftSlots
+        readonly Dictionary<int, (uint resource, uint deposit)> _craftSlots
             = new Dictionary<int, (uint, uint)>();
         // One-shot target cursors: each table records what the connection's next target answer
         // is meant for.
@@ -312,7 +312,7 @@ namespace UOClone.Server {
                 if (_craftOpen.ContainsKey(online.Key.connectionId)) {
                     SimMobile crafter = MobileOf(online.Key);
                     if (crafter != null && InsideOrIs(
-                        container, _sim.ResourceRoot(crafter, SlotsOf(online.Key).tool)))
+                        container, _sim.ResourceRoot(crafter, SlotsOf(online.Key).resource)))
                         _craftSourceDirty.Add(online.Key.connectionId);
                 }
             // Every viewer with this container open gets its new contents. A carrier also gets the
@@ -673,13 +673,13 @@ namespace UOClone.Server {
                         name = $"a {def.Name} scroll", minSkill = (float)floorSkill,
                         canMake = mob.GetSkill(SkillName.Inscribe) >= floorSkill
                             && _sim.CountForCraft(
-                                mob, SlotsOf(conn).tool, (ushort)0xEF3) > 0
+                                mob, SlotsOf(conn).resource, (ushort)0xEF3) > 0
                             && _sim.HasReagents(mob, def)
                             && !(mob.Mana < def.Mana),
                         category = $"Circle {def.Circle}",
                         output = 0x1F4E,
                         materials = $"{(ushort)0xEF3},1",
-                        held = _sim.CountForCraft(mob, SlotsOf(conn).tool, (ushort)0xEF3),
+                        held = _sim.CountForCraft(mob, SlotsOf(conn).resource, (ushort)0xEF3),
                         success = (float)_sim.CraftSuccessChance(
                             mob, SkillName.Inscribe, floorSkill),
                         exceptional = 0
@@ -700,7 +700,7 @@ namespace UOClone.Server {
                     var materials = new System.Text.StringBuilder();
                     int held = 0;
                     foreach (var (graphic, amount) in r.Materials) {
-                        int have = _sim.CountForCraft(mob, SlotsOf(conn).tool, graphic);
+                        int have = _sim.CountForCraft(mob, SlotsOf(conn).resource, graphic);
                         ok &= have >= amount;
                         // Held shows the count of the first material only. Later materials go into
                         // the text list and only affect canMake.
@@ -742,7 +742,7 @@ namespace UOClone.Server {
                         Recipe er = endItem;
                         // A recycling row's held count is how many of the finished item the
                         // material source holds.
-                        int held = _sim.CountForCraft(mob, SlotsOf(conn).tool, er.Output);
+                        int held = _sim.CountForCraft(mob, SlotsOf(conn).resource, er.Output);
                         entries.Add(new CraftEntryData {
                             name = er.Name, category = "Recycle",
                             minSkill = 0, canMake = held > 0 && hotFire,
@@ -813,17 +813,17 @@ namespace UOClone.Server {
 
         void SetCraftSlot(NetworkConnectionToClient conn, SimMobile mob, CraftSlot slot, uint serial,
             uint toolSerial) {
-            var (tool, ingredients) = SlotsOf(conn);
-            if (slot == CraftSlot.Resource) tool = serial; else ingredients = serial;
-            _craftSlots[conn.connectionId] = (tool, ingredients);
+            var (resource, deposit) = SlotsOf(conn);
+            if (slot == CraftSlot.Resource) resource = serial; else deposit = serial;
+            _craftSlots[conn.connectionId] = (resource, deposit);
             _sim.Items.TryGetValue(serial, out SimItem source);
             conn.Send(new CraftContainerMsg {
                 toolSerial = toolSerial, slot = (byte)slot, serial = serial,
                 graphic = source?.Graphic ?? 0, name = source?.Name ?? ""
             });
             // The menu's counts depend on the chosen containers, so it is rebuilt.
-            if (toolSerial != 0 && _sim.Items.TryGetValue(toolSerial, out SimItem tool1))
-                SendCraftMenu(conn, mob, tool1, refresh: true);
+            if (toolSerial != 0 && _sim.Items.TryGetValue(toolSerial, out SimItem tool))
+                SendCraftMenu(conn, mob, tool, refresh: true);
         }
 
         /// The client's pick from the crafting list, by row: recipes first, then the
@@ -847,7 +847,7 @@ namespace UOClone.Server {
                 if (recipes != null && msg.index < recipes.Length) {
                     Recipe chosen = recipes[msg.index];
                     var slots = SlotsOf(conn);
-                    var result = _sim.TryCraft(mob, chosen, slots.ingredients, slots.tool,
+                    var result = _sim.TryCraft(mob, chosen, slots.deposit, slots.resource,
                         out bool exceptional, out int spent);
                     conn.Send(new CraftResultMsg {
                         ok = result == SkillUseResult.Ok,
@@ -863,7 +863,7 @@ namespace UOClone.Server {
                     if (ri < recyclable.Count) {
                         var slots = SlotsOf(conn);
                         var r = _sim.TryRecycle(mob, recyclable[ri],
-                            slots.tool, slots.ingredients, out int spent);
+                            slots.resource, slots.deposit, out int spent);
                         conn.Send(new CraftResultMsg {
                             ok = r == SkillUseResult.Ok, returned = spent
                         });
@@ -940,7 +940,7 @@ namespace UOClone.Server {
             }
         }
 
-        (uint tool, uint ingredients) SlotsOf(NetworkConnectionToClient conn) {
+        (uint resource, uint deposit) SlotsOf(NetworkConnectionToClient conn) {
             return _craftSlots.TryGetValue(conn.connectionId, out var slots)
                 ? slots : (0u, 0u);
         }
