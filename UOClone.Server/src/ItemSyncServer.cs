@@ -40,7 +40,7 @@ namespace UOClone.Server {
         // another item of the same kind.
         readonly Dictionary<int, (uint serial, ushort graphic)> _lastUsed = new();
         // The open craft menu per connection: the tool and the forge/heat state it was built with.
-        readonly Dictionary<int, (uint serial, bool forge, bool heat, bool open)> _craftOpen = new();
+        readonly Dictionary<int, (uint serial, bool smithyComplete, bool nearForge, bool nearHeat)> _craftOpen = new();
         // Connections whose material source changed since their craft menu was last built.
         readonly HashSet<int> _craftSourceDirty = new();
         readonly Dictionary<int, uint> _carvePending = new Dictionary<int, uint>();
@@ -782,14 +782,13 @@ namespace UOClone.Server {
                 _craftSourceDirty.Remove(conn.connectionId);
                 return;
             }
-            // This is true when nothing is missing from the smithy, matching the forge flag stored
-            // at build time. The name reads the other way round.
-            bool missing = _sim.SmithyMissing(mob) == null;
-            bool hot = _sim.NearHeatSource(mob, true);
-            bool cold = _sim.NearHeatSource(mob, false);
+            // The same three flags as stored at build time.
+            bool smithyComplete = _sim.SmithyMissing(mob) == null;
+            bool nearForge = _sim.NearHeatSource(mob, true);
+            bool nearHeat = _sim.NearHeatSource(mob, false);
             // The menu is rebuilt only when one of the three flags flips or the material source
             // was marked dirty. Standing still near a forge does not resend it every frame.
-            if (missing != open.forge || hot != open.heat || cold != open.open
+            if (smithyComplete != open.smithyComplete || nearForge != open.nearForge || nearHeat != open.nearHeat
                 || _craftSourceDirty.Contains(conn.connectionId))
                 SendCraftMenu(conn, mob, tool, refresh: true);
         }
