@@ -54,7 +54,7 @@ namespace UOClone.Server {
         readonly Dictionary<int, uint> _petKillPending = new Dictionary<int, uint>();
         // Skill targeting: the skill that armed the cursor, a first pick for two-step skills,
         // the harvest kind and the tool or item involved.
-        readonly Dictionary<int, (SkillName skill, uint herding, HarvestKind using_, uint tool)>
+        readonly Dictionary<int, (SkillName skill, uint firstPick, HarvestKind harvest, uint tool)>
             _skillTargetPending = new Dictionary<int, (SkillName, uint, HarvestKind, uint)>();
         readonly Dictionary<int, uint> _petPatrolPending = new Dictionary<int, uint>();
         /// <summary>
@@ -1095,17 +1095,17 @@ namespace UOClone.Server {
             // therefore still leaves the skill disarmed, except where a second cursor is armed on
             // purpose.
             _skillTargetPending.Remove(conn.connectionId);
-            // Provocation and Herding take two picks: the first one is remembered as `herding`
+            // Provocation and Herding take two picks: the first one is remembered as `firstPick`
             // and a second cursor goes out.
             if ((pending.skill == SkillName.Provocation || pending.skill == SkillName.Herding)
-                && pending.herding == 0 && pending.using_ == HarvestKind.None) {
+                && pending.firstPick == 0 && pending.harvest == HarvestKind.None) {
                 // An empty first answer ends the two-step skill without arming the second cursor.
                 if (targetSerial == 0) {
                     conn.Send(new TargetCursorMsg { active = false });
                     return true;
                 }
-                // The first pick is stored in the herding field. The next answer then takes the
-                // branches below, because herding is no longer 0.
+                // The first pick is stored in the firstPick field. The next answer then takes the
+                // branches below, because firstPick is no longer 0.
                 _skillTargetPending[conn.connectionId] =
                     (pending.skill, targetSerial, HarvestKind.None, pending.tool);
                 conn.Send(new TargetCursorMsg { active = true,
@@ -1116,15 +1116,15 @@ namespace UOClone.Server {
             conn.Send(new TargetCursorMsg { active = false });
             // In Herding's second pick, a tile wins over a mobile. A mobile answer drives the herd
             // toward where that mobile stands.
-            if (pending.skill == SkillName.Herding && pending.herding != 0) {
-                _sim.Mobiles.TryGetValue(pending.herding, out SimMobile herd);
+            if (pending.skill == SkillName.Herding && pending.firstPick != 0) {
+                _sim.Mobiles.TryGetValue(pending.firstPick, out SimMobile herd);
                 if (msg.hasTile) _sim.Herd(mob, herd, msg.tileX, msg.tileY);
                 else if (targetSerial != 0 && _sim.Mobiles.TryGetValue(targetSerial, out var victim))
                     _sim.Herd(mob, herd, victim.Location.X, victim.Location.Y);
                 return true;
             }
             // Bandaging: the answer is the patient.
-            if (pending.skill == SkillName.Healing && pending.using_ == HarvestKind.None) {
+            if (pending.skill == SkillName.Healing && pending.harvest == HarvestKind.None) {
                 if (targetSerial == 0) return true;
                 ItemActionResult res = _sim.TryBandage(mob, targetSerial, pending.tool);
                 conn.Send(new GameMessageMsg {
@@ -1140,7 +1140,7 @@ namespace UOClone.Server {
             }
             // A harvest kind set on the pending entry routes the answer here whatever skill it was
             // armed with.
-            if (pending.using_ != HarvestKind.None) {
+            if (pending.harvest != HarvestKind.None) {
                 // The tool is checked again at answer time, because it may have been dropped or
                 // traded while the cursor was open.
                 if (!_sim.Items.TryGetValue(pending.tool, out var held)
@@ -1158,16 +1158,16 @@ namespace UOClone.Server {
                 }
                 // Harvest is aimed at a tile first, then the location of a clicked mobile, then
                 // the location of a clicked item. An answer with none of these does nothing.
-                if (msg.hasTile) _sim.TryHarvest(mob, pending.using_, msg.tileX, msg.tileY, held);
+                if (msg.hasTile) _sim.TryHarvest(mob, pending.harvest, msg.tileX, msg.tileY, held);
                 else if (targetSerial != 0 && _sim.Mobiles.TryGetValue(targetSerial, out SimMobile who))
-                    _sim.TryHarvest(mob, pending.using_, who.Location.X, who.Location.Y, held);
+                    _sim.TryHarvest(mob, pending.harvest, who.Location.X, who.Location.Y, held);
                 else if (itemSerial != 0 && _sim.Items.TryGetValue(itemSerial, out SimItem where))
-                    _sim.TryHarvest(mob, pending.using_, where.Location.X, where.Location.Y, held);
+                    _sim.TryHarvest(mob, pending.harvest, where.Location.X, where.Location.Y, held);
                 return true;
             }
             // Provocation's second pick: the first creature is turned onto this one.
             if (pending.skill == SkillName.Provocation) {
-                _sim.Mobiles.TryGetValue(pending.herding, out SimMobile provoker);
+                _sim.Mobiles.TryGetValue(pending.firstPick, out SimMobile provoker);
                 _sim.Mobiles.TryGetValue(targetSerial, out SimMobile provoked);
                 _sim.Provoke(mob, provoker, provoked);
                 return true;
