@@ -196,7 +196,7 @@ namespace UOClone.Server {
         double _nextBuffPush;
         void Update() {
             if (_sim == null || !NetworkServer.active) return;
-            long _p = ServerProfiler.Begin();
+            long profileStart = ServerProfiler.Begin();
             // The buff bar is pushed at most once every 2 seconds of simulation time for everyone.
             // The next push time is set from Now, not from the previous deadline, so a slow frame
             // does not trigger a burst of catch-up pushes.
@@ -223,7 +223,7 @@ namespace UOClone.Server {
                 _lastSector[conn] = sector;
                 Resubscribe(conn, pair.Value, sector);
             }
-            ServerProfiler.End("ItemSync.Update", _p);
+            ServerProfiler.End("ItemSync.Update", profileStart);
         }
         void OnItemsReady(NetworkConnectionToClient conn, ItemsReadyMsg _) {
             if (!_subscribed.ContainsKey(conn))
@@ -231,16 +231,16 @@ namespace UOClone.Server {
             // Readiness always starts from an empty open set, so a repeated ItemsReady forgets
             // earlier views while the sector subscription carries on.
             _openContainers[conn] = new HashSet<uint>();
-            var _mob = MobileOf(conn);
-            if (_mob == null) return;
-            _lastSector[conn] = (_mob.Location.X >> 3,
-                                 _mob.Location.Y >> 3);
+            var mob = MobileOf(conn);
+            if (mob == null) return;
+            _lastSector[conn] = (mob.Location.X >> 3,
+                                 mob.Location.Y >> 3);
             // The first Resubscribe sends the full ring, because the set is empty or was already
             // filled for this sector.
             Resubscribe(conn, _subscribed[conn], _lastSector[conn]);
-            OpenFor(conn, _mob, _mob.BackpackSerial);
-            SendSheet(conn, _mob);
-            SendSpellbook(conn, _mob);
+            OpenFor(conn, mob, mob.BackpackSerial);
+            SendSheet(conn, mob);
+            SendSpellbook(conn, mob);
         }
         /// Tracks one connection's view: newly entered sectors are sent in full, and sectors
         /// that have left the retain ring are forgotten and named in a single removal message.
@@ -523,14 +523,14 @@ namespace UOClone.Server {
                 return;
             }
             // A harvest tool arms a target cursor for whatever it harvests.
-            HarvestKind tool = HarvestTiles.ToolKind(item.Graphic);
-            if (tool != HarvestKind.None) {
+            HarvestKind harvest = HarvestTiles.ToolKind(item.Graphic);
+            if (harvest != HarvestKind.None) {
                 // The harvest kind and the tool serial, not the skill, decide how
                 // ResolveSkillTarget handles the answer. It goes to the harvest branch because the
                 // kind is not None.
-                _skillTargetPending[conn.connectionId] = (SkillName.Alchemy, 0, tool, item.Serial);
+                _skillTargetPending[conn.connectionId] = (SkillName.Alchemy, 0, harvest, item.Serial);
                 conn.Send(new TargetCursorMsg {
-                    active = true, spellName = HarvestTiles.ToolPrompt(tool),
+                    active = true, spellName = HarvestTiles.ToolPrompt(harvest),
                     context = (byte)TargetContext.Location });
                 return;
             }
@@ -738,17 +738,16 @@ namespace UOClone.Server {
                 List<Recipe> recyclable = CraftTable.Recyclable(recipes);
                 if (recyclable.Count > 0) {
                     bool hotFire = _sim.NearHeatSource(mob, true);
-                    foreach (Recipe endItem in recyclable) {
-                        Recipe er = endItem;
+                    foreach (Recipe recipe in recyclable) {
                         // A recycling row's held count is how many of the finished item the
                         // material source holds.
-                        int held = _sim.CountForCraft(mob, SlotsOf(conn).resource, er.Output);
+                        int held = _sim.CountForCraft(mob, SlotsOf(conn).resource, recipe.Output);
                         entries.Add(new CraftEntryData {
-                            name = er.Name, category = "Recycle",
+                            name = recipe.Name, category = "Recycle",
                             minSkill = 0, canMake = held > 0 && hotFire,
-                            output = er.Output,
+                            output = recipe.Output,
                             materials = $"{(ushort)0x1BF2},"
-                                        + CraftTable.RecycleReturn(in er),
+                                        + CraftTable.RecycleReturn(in recipe),
                             held = held, success = 1f, exceptional = 0,
                             recycle = true
                         });
@@ -902,12 +901,12 @@ namespace UOClone.Server {
             conn.Send(new TargetCursorMsg { active = false });   // the answer has been read — stop the cursor
             // Access is checked again on the answer, not only when the cursor was armed.
             if (!Access.AtLeast(conn, AccessLevel.GameMaster)) { Refuse("You do not have permission to use that."); return; }
-            var _item = _sim.Items.TryGetValue(msg.itemSerial, out var found) ? found : null;
-            if (_item == null) { Refuse("That is not an item."); return; }
-            string label = !string.IsNullOrEmpty(_item.Name) ? _item.Name : _sim.WorldMap.TileData.Statics[_item.Graphic].Name;
+            var item = _sim.Items.TryGetValue(msg.itemSerial, out var found) ? found : null;
+            if (item == null) { Refuse("That is not an item."); return; }
+            string label = !string.IsNullOrEmpty(item.Name) ? item.Name : _sim.WorldMap.TileData.Statics[item.Graphic].Name;
             switch ((AdminOp)op) {
                 case AdminOp.Dupe:
-                    SimItem copy = _sim.DuplicateItem(mob, _item);
+                    SimItem copy = _sim.DuplicateItem(mob, item);
                     conn.Send(new AdminResultMsg { op = op, ok = copy != null,
                         text = copy == null ? "That cannot be duplicated."
                             : (copy.Amount > 1 ? $"{copy.Amount} x {label} in your pack."
@@ -916,21 +915,21 @@ namespace UOClone.Server {
                 case AdminOp.Lockdown:
                     // Lockdown only applies to ground items. Toggling returns the new state, true
                     // meaning locked.
-                    if (!_item.OnGround) { Refuse("Only an item on the ground can be locked down."); break; }
-                    bool locked = _sim.ToggleLockdown(_item);
+                    if (!item.OnGround) { Refuse("Only an item on the ground can be locked down."); break; }
+                    bool locked = _sim.ToggleLockdown(item);
                     conn.Send(new AdminResultMsg { op = op, ok = true,
                         text = locked ? label + ": locked down." : label + ": released." });
                     break;
                 case AdminOp.Resupply:
-                    if (!(_item.IsContainer && !_item.IsCorpse)) { Refuse("That is not a container."); break; }
+                    if (!(item.IsContainer && !item.IsCorpse)) { Refuse("That is not a container."); break; }
                     // Resupply rules need a container that is not movable, which is what a
                     // lockdown leaves.
-                    if (_item.Movable) { Refuse("Lock the container down first."); break; }
-                    var rules = _sim.ResupplyRulesFor(_item.Serial);
+                    if (item.Movable) { Refuse("Lock the container down first."); break; }
+                    var rules = _sim.ResupplyRulesFor(item.Serial);
                     var rows = new AdminResupplyRow[rules.Count];
                     for (int i = 0; i < rules.Count; i++)
                         rows[i] = new AdminResupplyRow { graphic = rules[i].Item1, amount = rules[i].Item2 };
-                    conn.Send(new AdminResupplyMsg { containerSerial = _item.Serial,
+                    conn.Send(new AdminResupplyMsg { containerSerial = item.Serial,
                         containerName = label, rows = rows });
                     break;
                 default:
@@ -1200,9 +1199,9 @@ namespace UOClone.Server {
                 return;
             }
             // Smelting: the answer is where the ore is smelted.
-            if (_smeltPending.Remove(conn.connectionId, out uint burning)) {
+            if (_smeltPending.Remove(conn.connectionId, out uint oreSerial)) {
                 conn.Send(new TargetCursorMsg { active = false });
-                if (_sim.Items.TryGetValue(burning, out SimItem ore))
+                if (_sim.Items.TryGetValue(oreSerial, out SimItem ore))
                     _sim.TrySmeltOn(mob, ore, msg.itemSerial, msg.hasTile, msg.tileX, msg.tileY);
                 return;
             }
@@ -1277,17 +1276,17 @@ namespace UOClone.Server {
                     channel = (byte)ChatChannel.System });
                 return;
             }
-            if (_petKillPending.Remove(conn.connectionId, out uint doomed)) {
+            if (_petKillPending.Remove(conn.connectionId, out uint killFollower)) {
                 _sim.Mobiles.TryGetValue(targetSerial, out SimMobile prey);
-                SimMobile killer = NamedFollower(mob, doomed);
+                SimMobile killer = NamedFollower(mob, killFollower);
                 // A clicked thing that is not a mobile counts as no prey, and nothing is ordered.
                 int n = prey == null ? 0
-                    : doomed == 0 ? _sim.CommandFollowersKill(mob, prey)
+                    : killFollower == 0 ? _sim.CommandFollowersKill(mob, prey)
                     : _sim.CommandFollowerKill(killer, prey) ? 1 : 0;
                 conn.Send(new TargetCursorMsg { active = false });
                 conn.Send(new GameMessageMsg {
                     text = n == 0 ? "They ignore the command."
-                        : doomed == 0 ? "Your followers move to attack."
+                        : killFollower == 0 ? "Your followers move to attack."
                         : $"{killer.Name} moves to attack.",
                     channel = (byte)ChatChannel.System });
                 return;
@@ -1403,12 +1402,12 @@ namespace UOClone.Server {
             // to are then the same point.
             ushort graphic = fizzled ? (ushort)0x3735 : visual.Graphic;
             byte kind = fizzled ? (byte)EffectKind.LocationToLocation : (byte)visual.Kind;
-            ushort hiss = fizzled ? (ushort)0x5C : SpellTable.SoundOf(spell);
+            ushort sound = fizzled ? (ushort)0x5C : SpellTable.SoundOf(spell);
             if (sameTile) graphic = 0;
             // An effect with neither a graphic nor a sound is not broadcast.
-            if (graphic != 0 || hiss != 0)
+            if (graphic != 0 || sound != 0)
                 NetworkServer.SendToReady(new SpellEffectMsg {
-                    graphic = graphic, kind = kind, sound = hiss,
+                    graphic = graphic, kind = kind, sound = sound,
                     fromX = from.X, fromY = from.Y, fromZ = from.Z,
                     toX = to.X, toY = to.Y, toZ = to.Z
                 });
@@ -1611,7 +1610,7 @@ namespace UOClone.Server {
             SimMobile seller = MobileOf(conn);
             SimMobile vendor = VendorOf(msg.vendorNetId);
             if (seller == null || vendor == null || msg.lines == null) return;
-            bool serverNamed = false;
+            bool failureReported = false;
             int taken = 0, gold = 0;
             foreach (SellLineData line in msg.lines) {
                 string what = _sim.Items.TryGetValue(line.serial, out SimItem candidate)
@@ -1622,10 +1621,10 @@ namespace UOClone.Server {
                 if (r == ItemActionResult.Ok)
                     Chat?.Broadcast(vendor, ChatChannel.System,
                         ReceiptLine("bought", what, taken, "from", seller.Name, gold), false);
-                else if (!serverNamed) {
+                else if (!failureReported) {
                     // Only the first failing line is reported.
                     conn.Send(new ItemActionFailedMsg { serial = line.serial, reason = (byte)r });
-                    serverNamed = true;
+                    failureReported = true;
                 }
             }
             SendShop(conn, seller, vendor, msg.vendorNetId);
