@@ -311,13 +311,13 @@ namespace UOClone.Server
             return spot;
         }
 
-        /// <summary>A smithy: an anvil, with a forge beside it.</summary>
+        /// <summary>A smithy: a forge, with an anvil beside it.</summary>
         private void EnsureSmithy(int x, int y)
         {
-            Point3D anvil = EnsureFurniture(x, y, 4017);
-            // The forge is placed beside the anvil's actual location, which can differ from the
+            Point3D forge = EnsureFurniture(x, y, 4017);
+            // The anvil is placed beside the forge's actual location, which can differ from the
             // requested spot, so the pair stays adjacent.
-            EnsureFurniture(anvil.X + 1, anvil.Y, 4015);
+            EnsureFurniture(forge.X + 1, forge.Y, 4015);
         }
 
         /// <summary>A new character's belongings: the crafter's pack and the test bag, in its
