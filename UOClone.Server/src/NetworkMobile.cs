@@ -175,7 +175,7 @@ namespace UOClone.Server
         /// Mirror calls these when the values change; they are passed on as events for view code.
         /// </summary>
         private void OnTileChangedHook(Vector3Int oldTile, Vector3Int newTile) => TileChanged?.Invoke(oldTile, newTile);
-        private void OnDeadChangedHook(bool a, bool nowDead) => DeadChanged?.Invoke(nowDead);
+        private void OnDeadChangedHook(bool wasDead, bool nowDead) => DeadChanged?.Invoke(nowDead);
 
         [Server]
         private void SetStepMs(SimMobile mob)
