@@ -103,12 +103,12 @@ namespace UOClone.Server
                 Stat(AdminStatField.Stam, sheet.Stam), Stat(AdminStatField.Mana, sheet.Mana)
             };
             var skills = new List<AdminSkillEdit>();
-            foreach (SkillName name2 in SkillNames.All)
+            foreach (SkillName skill in SkillNames.All)
             {
                 skills.Add(new AdminSkillEdit
                 {
-                    skill = (byte)name2,
-                    value = sheet.Skills.TryGetValue(name2, out var vl) ? (float)vl.Item1 : 0f
+                    skill = (byte)skill,
+                    value = sheet.Skills.TryGetValue(skill, out var saved) ? (float)saved.Value : 0f
                 });
             }
             conn.Send(new AdminCharDataMsg
@@ -244,11 +244,11 @@ namespace UOClone.Server
 
             // If the character is online, the live mobile gets the edit; otherwise the stored row
             // does.
-            SimMobile md = OnlineByName(name);
+            SimMobile onlineMobile = OnlineByName(name);
             try
             {
-                string outcome = md != null
-                    ? SaveToLiveCharacter(md, stats, skills)
+                string outcome = onlineMobile != null
+                    ? SaveToLiveCharacter(onlineMobile, stats, skills)
                     : SaveToOfflineCharacter(name, stats, skills);
                 // A null result means there is no such character, not a failure. Exceptions mean
                 // failure.

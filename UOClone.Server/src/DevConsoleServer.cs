@@ -189,14 +189,14 @@ namespace UOClone.Server
                     foreach (SimMobile v in victims)
                     {
                         // A deliberate command bypasses invulnerability.
-                        bool was = v.Invulnerable;
+                        bool wasInvulnerable = v.Invulnerable;
                         // The flag is restored after the hit, so an invulnerable NPC that somehow
                         // survives keeps its protection.
                         v.Invulnerable = false;
                         // Damage equal to current hits, dealt by the caller, so ordinary death and
                         // credit handling runs instead of a direct removal.
                         _sim.ApplyDamage(v, v.Hits, me);
-                        v.Invulnerable = was;
+                        v.Invulnerable = wasInvulnerable;
                         n++;
                     }
                     return $"killed {n} within {radius} tiles.";
@@ -895,11 +895,11 @@ namespace UOClone.Server
                     // A shared ring of tiles around the caller, with radius 3 for a single summon.
                     var spread = _sim.SpreadAround(me.Location, 3);
                     // The announced name is the character's, never the account.
-                    int fol = SummonOne(target, spread, msg.flag, WhoPublic(conn));
+                    int followers = SummonOne(target, spread, msg.flag, WhoPublic(conn));
                     Debug.Log($"admin: {Who(conn)} summoned {target.Name} " +
                         $"to {me.Location.X},{me.Location.Y},{me.Location.Z}" +
-                        (msg.flag ? $" with {fol} follower(s)" : ""));
-                    Reply(conn, op, true, Summoned(target, fol, msg.flag));
+                        (msg.flag ? $" with {followers} follower(s)" : ""));
+                    Reply(conn, op, true, Summoned(target, followers, msg.flag));
                     break;
                 }
 
