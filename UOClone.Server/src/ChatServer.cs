@@ -84,14 +84,14 @@ public sealed class ChatServer : MonoBehaviour
         }
         // Commands are handled after the speech is relayed, so a spoken order is still heard by
         // nearby players.
-        HandlePetCommand(conn, mobileSpeaker, text);
+        HandleSpokenCommand(conn, mobileSpeaker, text);
     }
 
     /// <summary>
     /// Spoken commands: banker speech, "guards", and orders to all followers; anything else
     /// is tried as an order to a named follower. Input is matched case-insensitively.
     /// </summary>
-    private void HandlePetCommand(NetworkConnectionToClient conn, SimMobile speaker, string text)
+    private void HandleSpokenCommand(NetworkConnectionToClient conn, SimMobile speaker, string text)
     {
         // Trailing periods and exclamation marks are stripped so "Guards!" matches "guards".
         string lower = text.ToLowerInvariant().TrimEnd('.', '!');
