@@ -41,7 +41,7 @@ namespace UOClone.Server
         public byte skill;
         public float value;
         /// <summary>
-        /// This is a SkillLockState value, as in SetSkillLockMsg.state.
+        /// This is a SkillLock value, as in SetSkillLockMsg.state.
         /// </summary>
         public byte skillLock;
     }
@@ -50,7 +50,7 @@ namespace UOClone.Server
     public struct SetSkillLockMsg : NetworkMessage
     {
         public byte skill;
-        public byte state; // SkillLockState
+        public byte state; // SkillLock
     }
 
     /// <summary>Client to server: the player is stuck; move them to walkable ground nearby.</summary>

@@ -48,6 +48,6 @@ namespace UOClone.Server
     public struct ItemActionFailedMsg : NetworkMessage
     {
         public uint serial; // 0 when the action targeted a position rather than one item
-        public byte reason; // ItemActionReason
+        public byte reason; // ItemActionResult
     }
 }

@@ -93,7 +93,7 @@ namespace UOClone.Server
         public bool active;
         public string spellName; // cancel tooltip when active
         public bool harmful;
-        public byte context; // CursorContext: 0 none, 1 Snoop
+        public byte context; // TargetContext: 0 None, 1 Combat, 2 Support, 3 Location, 4 Item
     }
 
     /// <summary>Client to server: the open target cursor was dismissed without a pick.</summary>
