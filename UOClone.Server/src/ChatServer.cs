@@ -29,7 +29,7 @@ public sealed class ChatServer : MonoBehaviour
         if (_sim == null || speaker == null || string.IsNullOrEmpty(text)) return;
         // Zero means the line is not tied to a mobile view, which happens when overhead is false
         // or the speaker has no server view.
-        uint netId = (uint)(overhead && NetworkMobile.ServerViews.TryGetValue(speaker.Serial, out var nm) ? nm.netId : 0);
+        uint netId = overhead && NetworkMobile.ServerViews.TryGetValue(speaker.Serial, out var nm) ? nm.netId : 0;
         var msg = new ChatLineMsg
         {
             channel = (byte)channel,

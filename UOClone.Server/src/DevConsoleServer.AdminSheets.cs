@@ -319,8 +319,7 @@ namespace UOClone.Server
             // One row, this character: the ticker would stamp every mobile.
             UONetworkManager.Repository?.SaveCharacterStats(mob);
 
-            string what = Describe(n, k) + " on " + mob.Name + " (online).";
-            return what;
+            return Describe(n, k) + " on " + mob.Name + " (online).";
         }
 
         string SaveToOfflineCharacter(string name, AdminStatEdit[] stats, AdminSkillEdit[] skills)

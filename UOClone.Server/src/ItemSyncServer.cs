@@ -1687,7 +1687,7 @@ namespace UOClone.Server {
             if (mob == null || !_sim.Items.TryGetValue(msg.serial, out SimItem item)) return;
             // Counselor or higher sets the hold flag on the offer, and the simulation decides what
             // the flag does.
-            bool gmHold = (int)Access.Of(conn) >= (int)AccessLevel.Counselor;
+            bool gmHold = Access.Of(conn) >= AccessLevel.Counselor;
             _sim.TradeOffer(mob, item, gmHold);
         }
         void OnTradeRetract(NetworkConnectionToClient conn, TradeRetractMsg msg) {
