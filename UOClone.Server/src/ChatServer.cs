@@ -104,7 +104,7 @@ public sealed class ChatServer : MonoBehaviour
             // The caller is told only when no guard answers; a successful call sends no message
             // here.
             if (called == 0)
-                conn.Send(new GameMessageMsg { text = "No guards heed the call.", channel = 5 });
+                conn.Send(new GameMessageMsg { text = "No guards heed the call.", channel = (byte)ChatChannel.System });
             return;
         }
         switch (PetCommands.Parse(lower))
@@ -113,21 +113,21 @@ public sealed class ChatServer : MonoBehaviour
             {
                 int n = _sim.OrderFollowers(speaker, FollowerOrder.Follow);
                 if (n > 0)
-                    conn.Send(new GameMessageMsg { text = "Your followers fall in behind you.", channel = 5 });
+                    conn.Send(new GameMessageMsg { text = "Your followers fall in behind you.", channel = (byte)ChatChannel.System });
                 break;
             }
             case PetCommand.Stay:
             {
                 int n = _sim.OrderFollowers(speaker, FollowerOrder.Stay);
                 if (n > 0)
-                    conn.Send(new GameMessageMsg { text = "Your followers hold their ground.", channel = 5 });
+                    conn.Send(new GameMessageMsg { text = "Your followers hold their ground.", channel = (byte)ChatChannel.System });
                 break;
             }
             case PetCommand.Guard:
             {
                 int n = _sim.OrderFollowers(speaker, FollowerOrder.Guard);
                 if (n > 0)
-                    conn.Send(new GameMessageMsg { text = "Your followers move to guard you.", channel = 5 });
+                    conn.Send(new GameMessageMsg { text = "Your followers move to guard you.", channel = (byte)ChatChannel.System });
                 break;
             }
             case PetCommand.Patrol:
@@ -166,7 +166,7 @@ public sealed class ChatServer : MonoBehaviour
                             ? (n > 0 ? "You release your followers. The animal you are riding stays with you."
                                      : "The animal you are riding will not be released.")
                             : "You release your followers.",
-                        channel = 5,
+                        channel = (byte)ChatChannel.System,
                     });
                 break;
             }
@@ -281,6 +281,6 @@ public sealed class ChatServer : MonoBehaviour
     }
 
     private void Tell(NetworkConnectionToClient conn, string text) =>
-        conn.Send(new GameMessageMsg { text = text, channel = 5 });
+        conn.Send(new GameMessageMsg { text = text, channel = (byte)ChatChannel.System });
 }
 }

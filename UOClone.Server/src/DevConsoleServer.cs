@@ -606,12 +606,12 @@ namespace UOClone.Server
         double _peakResetAt;
 
         /// <summary>Reply code for the resupply editor's save.</summary>
-        const AdminOp ResupplySavedOp = (AdminOp)21;
+        const AdminOp ResupplySavedOp = AdminOp.Resupply;
 
         /// <summary>
         /// The GameMessageMsg channel that summon notices are shown on.
         /// </summary>
-        const byte SummonNoticeChannel = 5;
+        const byte SummonNoticeChannel = (byte)ChatChannel.System;
 
         void AdminServerStart()
         {
