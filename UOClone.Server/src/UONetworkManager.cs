@@ -361,7 +361,7 @@ namespace UOClone.Server
                 World.SpawnItemInContainer(pouch, SpellTable.GraphicOf(reagent), 500).Blessed = true;
             }
             World.SpawnItemInContainer(bag, 3617, 100).Blessed = true;
-            World.SpawnItemInContainer(bag, 3821, 500).Blessed = true;
+            World.SpawnItemInContainer(bag, WorldSim.GoldGraphic, 500).Blessed = true;
         }
 
         /// <summary>A few ground items near spawn, placed only while the save holds no
@@ -380,10 +380,10 @@ namespace UOClone.Server
                     new Point3D(x, y, (sbyte)World.WorldMap.LandAverageZ(x, y)));
             }
 
-            Seed(3821, 25, +1, +1);
+            Seed(WorldSim.GoldGraphic, 25, +1, +1);
             Seed(3922, 1, -1, +2);
             Seed(2512, 1, +2, -1);
-            Seed(3701, 1, -2, -1);
+            Seed(WorldSim.BackpackGraphic, 1, -2, -1);
         }
 
         public override void OnStopServer()
@@ -623,7 +623,7 @@ namespace UOClone.Server
                 // A character saved without a hue gets one derived from its serial.
                 mob.Hue = (int)(auth.Character.Hue != 0
                     ? (uint)auth.Character.Hue
-                    : 1002u + auth.Character.Serial % 57u);
+                    : (uint)CharacterCreation.SkinHueFirst + auth.Character.Serial % (uint)CharacterCreation.SkinHueCount);
                 // Stats load before the facing is set, and the facing from the character record
                 // wins over any facing the stats restore.
                 Repository.LoadCharacterStats(mob, World);
