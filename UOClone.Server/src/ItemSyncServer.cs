@@ -535,7 +535,7 @@ namespace UOClone.Server {
                 return;
             }
             switch (item.Graphic) {
-            case 6585:   // ore → pick the forge to smelt it on
+            case WorldSim.IronOre:   // ore → pick the forge to smelt it on
                 if (!_sim.CanReach(mob, item)) {
                     conn.Send(new GameMessageMsg { text = "You cannot reach the ore.",
                         channel = (byte)ChatChannel.System });
@@ -545,10 +545,10 @@ namespace UOClone.Server {
                 conn.Send(new TargetCursorMsg { active = true,
                     spellName = "Select the forge to smelt your ore." });
                 return;
-            case 3553:   // kindling → a campfire here
+            case CraftTable.Kindling:   // kindling → a campfire here
                 _sim.TryCamp(mob, item);
                 return;
-            case 5360:    // bank check: cashed at once inside the bank box, confirmed first elsewhere
+            case WorldSim.BankCheckGraphic:    // bank check: cashed at once inside the bank box, confirmed first elsewhere
                 // A check with no worth is not cashed, and falls through to the later use rules.
                 if (item.CheckWorth > 0) {
                     // Inside the bank box the check is cashed at once. Anywhere else the client is
@@ -562,7 +562,7 @@ namespace UOClone.Server {
                     return;
                 }
                 break;
-            case 5372:   // lockpicks → pick the lock to work on
+            case CraftTable.Lockpick:   // lockpicks → pick the lock to work on
                 // Lockpicks carry their serial as the tool, and the answer goes to the generic
                 // item path for Lockpicking.
                 _skillTargetPending[conn.connectionId] = (SkillName.Lockpicking, 0, HarvestKind.None, item.Serial);
@@ -592,7 +592,7 @@ namespace UOClone.Server {
             switch (item.Graphic) {
             case 0xE81 or 0xE82:
                 // Shepherd's crook: the first pick is the animal to herd.
-                _skillTargetPending[conn.connectionId] = (SkillName.Herding, 0, 0, item.Serial);
+                _skillTargetPending[conn.connectionId] = (SkillName.Herding, 0, HarvestKind.None, item.Serial);
                 conn.Send(new TargetCursorMsg { active = true, spellName = "Herd what?",
                     context = (byte)TargetContext.Support });
                 return;
@@ -662,7 +662,7 @@ namespace UOClone.Server {
             var entries = new List<CraftEntryData>();
             string title;
             SkillName shown = SkillName.Inscribe;
-            if (tool.Graphic == 0xFBF || tool.Graphic == 0xFC0) {
+            if (tool.Graphic == CraftTable.ScribePen || tool.Graphic == 0xFC0) {
                 title = "Inscription";
                 // A scribe's pen lists the scrolls that can be written from the spellbook.
                 SpellInfo def = default;
@@ -673,13 +673,13 @@ namespace UOClone.Server {
                         name = $"a {def.Name} scroll", minSkill = (float)floorSkill,
                         canMake = mob.GetSkill(SkillName.Inscribe) >= floorSkill
                             && _sim.CountForCraft(
-                                mob, SlotsOf(conn).resource, (ushort)0xEF3) > 0
+                                mob, SlotsOf(conn).resource, CraftTable.BlankScroll) > 0
                             && _sim.HasReagents(mob, def)
                             && !(mob.Mana < def.Mana),
                         category = $"Circle {def.Circle}",
-                        output = 0x1F4E,
-                        materials = $"{(ushort)0xEF3},1",
-                        held = _sim.CountForCraft(mob, SlotsOf(conn).resource, (ushort)0xEF3),
+                        output = WorldSim.ScrollGraphic,
+                        materials = $"{CraftTable.BlankScroll},1",
+                        held = _sim.CountForCraft(mob, SlotsOf(conn).resource, CraftTable.BlankScroll),
                         success = (float)_sim.CraftSuccessChance(
                             mob, SkillName.Inscribe, floorSkill),
                         exceptional = 0
@@ -743,10 +743,10 @@ namespace UOClone.Server {
                         // material source holds.
                         int held = _sim.CountForCraft(mob, SlotsOf(conn).resource, recipe.Output);
                         entries.Add(new CraftEntryData {
-                            name = recipe.Name, category = "Recycle",
+                            name = recipe.Name, category = CraftTable.RecycleCategory,
                             minSkill = 0, canMake = held > 0 && hotFire,
                             output = recipe.Output,
-                            materials = $"{(ushort)0x1BF2},"
+                            materials = $"{CraftTable.Ingot},"
                                         + CraftTable.RecycleReturn(in recipe),
                             held = held, success = 1f, exceptional = 0,
                             recycle = true
@@ -835,7 +835,7 @@ namespace UOClone.Server {
                     channel = (byte)ChatChannel.System });
                 return;
             }
-            if (tool.Graphic == 0xFBF || tool.Graphic == 0xFC0) {
+            if (tool.Graphic == CraftTable.ScribePen || tool.Graphic == 0xFC0) {
                 var writable = _sim.InscribableSpells(mob);
                 // For the pen, the index selects from the same inscribable list the menu was built
                 // from. If that list changed in between, the row may name a different spell.
@@ -1010,7 +1010,7 @@ namespace UOClone.Server {
             if (r == SkillUseResult.NeedsMobileTarget || r == SkillUseResult.NeedsItemTarget) {
                 // A skill armed here has no first pick, no harvest kind and no tool. Its answer
                 // takes the generic item-or-mobile path, or Provocation's two-step path.
-                _skillTargetPending[conn.connectionId] = (skill, 0, 0, 0);
+                _skillTargetPending[conn.connectionId] = (skill, 0, HarvestKind.None, 0);
                 conn.Send(new TargetCursorMsg { active = true, spellName = SkillNames.Display(skill),
                     context = (byte)TargetContexts.OfSkill(skill) });
             }
@@ -1553,7 +1553,7 @@ namespace UOClone.Server {
             SimMobile vendor = VendorOf(msg.vendorNetId);
             if (buyer == null || vendor == null) return;
             // A shop only opens within 6 tiles of the vendor.
-            if (WorldSim.Distance(buyer.Location, vendor.Location) > 6) {
+            if (WorldSim.Distance(buyer.Location, vendor.Location) > WorldSim.VendorRange) {
                 conn.Send(new ItemActionFailedMsg {
                     reason = (byte)ItemActionResult.TooFar });
                 return;
