@@ -40,21 +40,21 @@ namespace UOClone.Server {
         // another item of the same kind.
         readonly Dictionary<int, (uint serial, ushort graphic)> _lastUsed = new();
         // The open craft menu per connection: the tool and the forge/heat state it was built with.
-        readonly Dictionary<int, (uint serial, bool forge, bool heat, bool open)> _craftOpen = new();
+        readonly Dictionary<int, (uint serial, bool smithyComplete, bool nearForge, bool nearHeat)> _craftOpen = new();
         // Connections whose material source changed since their craft menu was last built.
         readonly HashSet<int> _craftSourceDirty = new();
         readonly Dictionary<int, uint> _carvePending = new Dictionary<int, uint>();
         readonly Dictionary<int, uint> _smeltPending = new Dictionary<int, uint>();
         readonly Dictionary<int, byte> _adminTargetPending = new Dictionary<int, byte>();
         readonly Dictionary<int, byte> _containerPending = new Dictionary<int, byte>();
-        readonly Dictionary<int, (uint tool, uint ingredients)> _craftSlots
+        readonly Dictionary<int, (uint resource, uint deposit)> _craftSlots
             = new Dictionary<int, (uint, uint)>();
         // One-shot target cursors: each table records what the connection's next target answer
         // is meant for.
         readonly Dictionary<int, uint> _petKillPending = new Dictionary<int, uint>();
         // Skill targeting: the skill that armed the cursor, a first pick for two-step skills,
         // the harvest kind and the tool or item involved.
-        readonly Dictionary<int, (SkillName skill, uint herding, HarvestKind using_, uint tool)>
+        readonly Dictionary<int, (SkillName skill, uint firstPick, HarvestKind harvest, uint tool)>
             _skillTargetPending = new Dictionary<int, (SkillName, uint, HarvestKind, uint)>();
         readonly Dictionary<int, uint> _petPatrolPending = new Dictionary<int, uint>();
         /// <summary>
@@ -196,7 +196,7 @@ namespace UOClone.Server {
         double _nextBuffPush;
         void Update() {
             if (_sim == null || !NetworkServer.active) return;
-            long _p = ServerProfiler.Begin();
+            long profileStart = ServerProfiler.Begin();
             // The buff bar is pushed at most once every 2 seconds of simulation time for everyone.
             // The next push time is set from Now, not from the previous deadline, so a slow frame
             // does not trigger a burst of catch-up pushes.
@@ -223,7 +223,7 @@ namespace UOClone.Server {
                 _lastSector[conn] = sector;
                 Resubscribe(conn, pair.Value, sector);
             }
-            ServerProfiler.End("ItemSync.Update", _p);
+            ServerProfiler.End("ItemSync.Update", profileStart);
         }
         void OnItemsReady(NetworkConnectionToClient conn, ItemsReadyMsg _) {
             if (!_subscribed.ContainsKey(conn))
@@ -231,16 +231,16 @@ namespace UOClone.Server {
             // Readiness always starts from an empty open set, so a repeated ItemsReady forgets
             // earlier views while the sector subscription carries on.
             _openContainers[conn] = new HashSet<uint>();
-            var _mob = MobileOf(conn);
-            if (_mob == null) return;
-            _lastSector[conn] = (_mob.Location.X >> 3,
-                                 _mob.Location.Y >> 3);
+            var mob = MobileOf(conn);
+            if (mob == null) return;
+            _lastSector[conn] = (mob.Location.X >> 3,
+                                 mob.Location.Y >> 3);
             // The first Resubscribe sends the full ring, because the set is empty or was already
             // filled for this sector.
             Resubscribe(conn, _subscribed[conn], _lastSector[conn]);
-            OpenFor(conn, _mob, _mob.BackpackSerial);
-            SendSheet(conn, _mob);
-            SendSpellbook(conn, _mob);
+            OpenFor(conn, mob, mob.BackpackSerial);
+            SendSheet(conn, mob);
+            SendSpellbook(conn, mob);
         }
         /// Tracks one connection's view: newly entered sectors are sent in full, and sectors
         /// that have left the retain ring are forgotten and named in a single removal message.
@@ -312,7 +312,7 @@ namespace UOClone.Server {
                 if (_craftOpen.ContainsKey(online.Key.connectionId)) {
                     SimMobile crafter = MobileOf(online.Key);
                     if (crafter != null && InsideOrIs(
-                        container, _sim.ResourceRoot(crafter, SlotsOf(online.Key).tool)))
+                        container, _sim.ResourceRoot(crafter, SlotsOf(online.Key).resource)))
                         _craftSourceDirty.Add(online.Key.connectionId);
                 }
             // Every viewer with this container open gets its new contents. A carrier also gets the
@@ -523,19 +523,19 @@ namespace UOClone.Server {
                 return;
             }
             // A harvest tool arms a target cursor for whatever it harvests.
-            HarvestKind tool = HarvestTiles.ToolKind(item.Graphic);
-            if (tool != HarvestKind.None) {
+            HarvestKind harvest = HarvestTiles.ToolKind(item.Graphic);
+            if (harvest != HarvestKind.None) {
                 // The harvest kind and the tool serial, not the skill, decide how
                 // ResolveSkillTarget handles the answer. It goes to the harvest branch because the
                 // kind is not None.
-                _skillTargetPending[conn.connectionId] = (SkillName.Alchemy, 0, tool, item.Serial);
+                _skillTargetPending[conn.connectionId] = (SkillName.Alchemy, 0, harvest, item.Serial);
                 conn.Send(new TargetCursorMsg {
-                    active = true, spellName = HarvestTiles.ToolPrompt(tool),
+                    active = true, spellName = HarvestTiles.ToolPrompt(harvest),
                     context = (byte)TargetContext.Location });
                 return;
             }
             switch (item.Graphic) {
-            case 6585:   // ore → pick the forge to smelt it on
+            case WorldSim.IronOre:   // ore → pick the forge to smelt it on
                 if (!_sim.CanReach(mob, item)) {
                     conn.Send(new GameMessageMsg { text = "You cannot reach the ore.",
                         channel = (byte)ChatChannel.System });
@@ -545,10 +545,10 @@ namespace UOClone.Server {
                 conn.Send(new TargetCursorMsg { active = true,
                     spellName = "Select the forge to smelt your ore." });
                 return;
-            case 3553:   // kindling → a campfire here
+            case CraftTable.Kindling:   // kindling → a campfire here
                 _sim.TryCamp(mob, item);
                 return;
-            case 5360:    // bank check: cashed at once inside the bank box, confirmed first elsewhere
+            case WorldSim.BankCheckGraphic:    // bank check: cashed at once inside the bank box, confirmed first elsewhere
                 // A check with no worth is not cashed, and falls through to the later use rules.
                 if (item.CheckWorth > 0) {
                     // Inside the bank box the check is cashed at once. Anywhere else the client is
@@ -562,7 +562,7 @@ namespace UOClone.Server {
                     return;
                 }
                 break;
-            case 5372:   // lockpicks → pick the lock to work on
+            case CraftTable.Lockpick:   // lockpicks → pick the lock to work on
                 // Lockpicks carry their serial as the tool, and the answer goes to the generic
                 // item path for Lockpicking.
                 _skillTargetPending[conn.connectionId] = (SkillName.Lockpicking, 0, HarvestKind.None, item.Serial);
@@ -592,7 +592,7 @@ namespace UOClone.Server {
             switch (item.Graphic) {
             case 0xE81 or 0xE82:
                 // Shepherd's crook: the first pick is the animal to herd.
-                _skillTargetPending[conn.connectionId] = (SkillName.Herding, 0, 0, item.Serial);
+                _skillTargetPending[conn.connectionId] = (SkillName.Herding, 0, HarvestKind.None, item.Serial);
                 conn.Send(new TargetCursorMsg { active = true, spellName = "Herd what?",
                     context = (byte)TargetContext.Support });
                 return;
@@ -662,7 +662,7 @@ namespace UOClone.Server {
             var entries = new List<CraftEntryData>();
             string title;
             SkillName shown = SkillName.Inscribe;
-            if (tool.Graphic == 0xFBF || tool.Graphic == 0xFC0) {
+            if (tool.Graphic == CraftTable.ScribePen || tool.Graphic == 0xFC0) {
                 title = "Inscription";
                 // A scribe's pen lists the scrolls that can be written from the spellbook.
                 SpellInfo def = default;
@@ -673,13 +673,13 @@ namespace UOClone.Server {
                         name = $"a {def.Name} scroll", minSkill = (float)floorSkill,
                         canMake = mob.GetSkill(SkillName.Inscribe) >= floorSkill
                             && _sim.CountForCraft(
-                                mob, SlotsOf(conn).tool, (ushort)0xEF3) > 0
+                                mob, SlotsOf(conn).resource, CraftTable.BlankScroll) > 0
                             && _sim.HasReagents(mob, def)
                             && !(mob.Mana < def.Mana),
                         category = $"Circle {def.Circle}",
-                        output = 0x1F4E,
-                        materials = $"{(ushort)0xEF3},1",
-                        held = _sim.CountForCraft(mob, SlotsOf(conn).tool, (ushort)0xEF3),
+                        output = WorldSim.ScrollGraphic,
+                        materials = $"{CraftTable.BlankScroll},1",
+                        held = _sim.CountForCraft(mob, SlotsOf(conn).resource, CraftTable.BlankScroll),
                         success = (float)_sim.CraftSuccessChance(
                             mob, SkillName.Inscribe, floorSkill),
                         exceptional = 0
@@ -700,7 +700,7 @@ namespace UOClone.Server {
                     var materials = new System.Text.StringBuilder();
                     int held = 0;
                     foreach (var (graphic, amount) in r.Materials) {
-                        int have = _sim.CountForCraft(mob, SlotsOf(conn).tool, graphic);
+                        int have = _sim.CountForCraft(mob, SlotsOf(conn).resource, graphic);
                         ok &= have >= amount;
                         // Held shows the count of the first material only. Later materials go into
                         // the text list and only affect canMake.
@@ -738,17 +738,16 @@ namespace UOClone.Server {
                 List<Recipe> recyclable = CraftTable.Recyclable(recipes);
                 if (recyclable.Count > 0) {
                     bool hotFire = _sim.NearHeatSource(mob, true);
-                    foreach (Recipe endItem in recyclable) {
-                        Recipe er = endItem;
+                    foreach (Recipe recipe in recyclable) {
                         // A recycling row's held count is how many of the finished item the
                         // material source holds.
-                        int held = _sim.CountForCraft(mob, SlotsOf(conn).tool, er.Output);
+                        int held = _sim.CountForCraft(mob, SlotsOf(conn).resource, recipe.Output);
                         entries.Add(new CraftEntryData {
-                            name = er.Name, category = "Recycle",
+                            name = recipe.Name, category = CraftTable.RecycleCategory,
                             minSkill = 0, canMake = held > 0 && hotFire,
-                            output = er.Output,
-                            materials = $"{(ushort)0x1BF2},"
-                                        + CraftTable.RecycleReturn(in er),
+                            output = recipe.Output,
+                            materials = $"{CraftTable.Ingot},"
+                                        + CraftTable.RecycleReturn(in recipe),
                             held = held, success = 1f, exceptional = 0,
                             recycle = true
                         });
@@ -782,14 +781,13 @@ namespace UOClone.Server {
                 _craftSourceDirty.Remove(conn.connectionId);
                 return;
             }
-            // This is true when nothing is missing from the smithy, matching the forge flag stored
-            // at build time. The name reads the other way round.
-            bool missing = _sim.SmithyMissing(mob) == null;
-            bool hot = _sim.NearHeatSource(mob, true);
-            bool cold = _sim.NearHeatSource(mob, false);
+            // The same three flags as stored at build time.
+            bool smithyComplete = _sim.SmithyMissing(mob) == null;
+            bool nearForge = _sim.NearHeatSource(mob, true);
+            bool nearHeat = _sim.NearHeatSource(mob, false);
             // The menu is rebuilt only when one of the three flags flips or the material source
             // was marked dirty. Standing still near a forge does not resend it every frame.
-            if (missing != open.forge || hot != open.heat || cold != open.open
+            if (smithyComplete != open.smithyComplete || nearForge != open.nearForge || nearHeat != open.nearHeat
                 || _craftSourceDirty.Contains(conn.connectionId))
                 SendCraftMenu(conn, mob, tool, refresh: true);
         }
@@ -813,17 +811,17 @@ namespace UOClone.Server {
 
         void SetCraftSlot(NetworkConnectionToClient conn, SimMobile mob, CraftSlot slot, uint serial,
             uint toolSerial) {
-            var (tool, ingredients) = SlotsOf(conn);
-            if (slot == CraftSlot.Resource) tool = serial; else ingredients = serial;
-            _craftSlots[conn.connectionId] = (tool, ingredients);
+            var (resource, deposit) = SlotsOf(conn);
+            if (slot == CraftSlot.Resource) resource = serial; else deposit = serial;
+            _craftSlots[conn.connectionId] = (resource, deposit);
             _sim.Items.TryGetValue(serial, out SimItem source);
             conn.Send(new CraftContainerMsg {
                 toolSerial = toolSerial, slot = (byte)slot, serial = serial,
                 graphic = source?.Graphic ?? 0, name = source?.Name ?? ""
             });
             // The menu's counts depend on the chosen containers, so it is rebuilt.
-            if (toolSerial != 0 && _sim.Items.TryGetValue(toolSerial, out SimItem tool1))
-                SendCraftMenu(conn, mob, tool1, refresh: true);
+            if (toolSerial != 0 && _sim.Items.TryGetValue(toolSerial, out SimItem tool))
+                SendCraftMenu(conn, mob, tool, refresh: true);
         }
 
         /// The client's pick from the crafting list, by row: recipes first, then the
@@ -837,7 +835,7 @@ namespace UOClone.Server {
                     channel = (byte)ChatChannel.System });
                 return;
             }
-            if (tool.Graphic == 0xFBF || tool.Graphic == 0xFC0) {
+            if (tool.Graphic == CraftTable.ScribePen || tool.Graphic == 0xFC0) {
                 var writable = _sim.InscribableSpells(mob);
                 // For the pen, the index selects from the same inscribable list the menu was built
                 // from. If that list changed in between, the row may name a different spell.
@@ -847,7 +845,7 @@ namespace UOClone.Server {
                 if (recipes != null && msg.index < recipes.Length) {
                     Recipe chosen = recipes[msg.index];
                     var slots = SlotsOf(conn);
-                    var result = _sim.TryCraft(mob, chosen, slots.ingredients, slots.tool,
+                    var result = _sim.TryCraft(mob, chosen, slots.deposit, slots.resource,
                         out bool exceptional, out int spent);
                     conn.Send(new CraftResultMsg {
                         ok = result == SkillUseResult.Ok,
@@ -863,7 +861,7 @@ namespace UOClone.Server {
                     if (ri < recyclable.Count) {
                         var slots = SlotsOf(conn);
                         var r = _sim.TryRecycle(mob, recyclable[ri],
-                            slots.tool, slots.ingredients, out int spent);
+                            slots.resource, slots.deposit, out int spent);
                         conn.Send(new CraftResultMsg {
                             ok = r == SkillUseResult.Ok, returned = spent
                         });
@@ -903,12 +901,12 @@ namespace UOClone.Server {
             conn.Send(new TargetCursorMsg { active = false });   // the answer has been read — stop the cursor
             // Access is checked again on the answer, not only when the cursor was armed.
             if (!Access.AtLeast(conn, AccessLevel.GameMaster)) { Refuse("You do not have permission to use that."); return; }
-            var _item = _sim.Items.TryGetValue(msg.itemSerial, out var found) ? found : null;
-            if (_item == null) { Refuse("That is not an item."); return; }
-            string label = !string.IsNullOrEmpty(_item.Name) ? _item.Name : _sim.WorldMap.TileData.Statics[_item.Graphic].Name;
+            var item = _sim.Items.TryGetValue(msg.itemSerial, out var found) ? found : null;
+            if (item == null) { Refuse("That is not an item."); return; }
+            string label = !string.IsNullOrEmpty(item.Name) ? item.Name : _sim.WorldMap.TileData.Statics[item.Graphic].Name;
             switch ((AdminOp)op) {
                 case AdminOp.Dupe:
-                    SimItem copy = _sim.DuplicateItem(mob, _item);
+                    SimItem copy = _sim.DuplicateItem(mob, item);
                     conn.Send(new AdminResultMsg { op = op, ok = copy != null,
                         text = copy == null ? "That cannot be duplicated."
                             : (copy.Amount > 1 ? $"{copy.Amount} x {label} in your pack."
@@ -917,21 +915,21 @@ namespace UOClone.Server {
                 case AdminOp.Lockdown:
                     // Lockdown only applies to ground items. Toggling returns the new state, true
                     // meaning locked.
-                    if (!_item.OnGround) { Refuse("Only an item on the ground can be locked down."); break; }
-                    bool locked = _sim.ToggleLockdown(_item);
+                    if (!item.OnGround) { Refuse("Only an item on the ground can be locked down."); break; }
+                    bool locked = _sim.ToggleLockdown(item);
                     conn.Send(new AdminResultMsg { op = op, ok = true,
                         text = locked ? label + ": locked down." : label + ": released." });
                     break;
                 case AdminOp.Resupply:
-                    if (!(_item.IsContainer && !_item.IsCorpse)) { Refuse("That is not a container."); break; }
+                    if (!(item.IsContainer && !item.IsCorpse)) { Refuse("That is not a container."); break; }
                     // Resupply rules need a container that is not movable, which is what a
                     // lockdown leaves.
-                    if (_item.Movable) { Refuse("Lock the container down first."); break; }
-                    var rules = _sim.ResupplyRulesFor(_item.Serial);
+                    if (item.Movable) { Refuse("Lock the container down first."); break; }
+                    var rules = _sim.ResupplyRulesFor(item.Serial);
                     var rows = new AdminResupplyRow[rules.Count];
                     for (int i = 0; i < rules.Count; i++)
                         rows[i] = new AdminResupplyRow { graphic = rules[i].Item1, amount = rules[i].Item2 };
-                    conn.Send(new AdminResupplyMsg { containerSerial = _item.Serial,
+                    conn.Send(new AdminResupplyMsg { containerSerial = item.Serial,
                         containerName = label, rows = rows });
                     break;
                 default:
@@ -940,7 +938,7 @@ namespace UOClone.Server {
             }
         }
 
-        (uint tool, uint ingredients) SlotsOf(NetworkConnectionToClient conn) {
+        (uint resource, uint deposit) SlotsOf(NetworkConnectionToClient conn) {
             return _craftSlots.TryGetValue(conn.connectionId, out var slots)
                 ? slots : (0u, 0u);
         }
@@ -1012,7 +1010,7 @@ namespace UOClone.Server {
             if (r == SkillUseResult.NeedsMobileTarget || r == SkillUseResult.NeedsItemTarget) {
                 // A skill armed here has no first pick, no harvest kind and no tool. Its answer
                 // takes the generic item-or-mobile path, or Provocation's two-step path.
-                _skillTargetPending[conn.connectionId] = (skill, 0, 0, 0);
+                _skillTargetPending[conn.connectionId] = (skill, 0, HarvestKind.None, 0);
                 conn.Send(new TargetCursorMsg { active = true, spellName = SkillNames.Display(skill),
                     context = (byte)TargetContexts.OfSkill(skill) });
             }
@@ -1096,17 +1094,17 @@ namespace UOClone.Server {
             // therefore still leaves the skill disarmed, except where a second cursor is armed on
             // purpose.
             _skillTargetPending.Remove(conn.connectionId);
-            // Provocation and Herding take two picks: the first one is remembered as `herding`
+            // Provocation and Herding take two picks: the first one is remembered as `firstPick`
             // and a second cursor goes out.
             if ((pending.skill == SkillName.Provocation || pending.skill == SkillName.Herding)
-                && pending.herding == 0 && pending.using_ == HarvestKind.None) {
+                && pending.firstPick == 0 && pending.harvest == HarvestKind.None) {
                 // An empty first answer ends the two-step skill without arming the second cursor.
                 if (targetSerial == 0) {
                     conn.Send(new TargetCursorMsg { active = false });
                     return true;
                 }
-                // The first pick is stored in the herding field. The next answer then takes the
-                // branches below, because herding is no longer 0.
+                // The first pick is stored in the firstPick field. The next answer then takes the
+                // branches below, because firstPick is no longer 0.
                 _skillTargetPending[conn.connectionId] =
                     (pending.skill, targetSerial, HarvestKind.None, pending.tool);
                 conn.Send(new TargetCursorMsg { active = true,
@@ -1117,15 +1115,15 @@ namespace UOClone.Server {
             conn.Send(new TargetCursorMsg { active = false });
             // In Herding's second pick, a tile wins over a mobile. A mobile answer drives the herd
             // toward where that mobile stands.
-            if (pending.skill == SkillName.Herding && pending.herding != 0) {
-                _sim.Mobiles.TryGetValue(pending.herding, out SimMobile herd);
+            if (pending.skill == SkillName.Herding && pending.firstPick != 0) {
+                _sim.Mobiles.TryGetValue(pending.firstPick, out SimMobile herd);
                 if (msg.hasTile) _sim.Herd(mob, herd, msg.tileX, msg.tileY);
                 else if (targetSerial != 0 && _sim.Mobiles.TryGetValue(targetSerial, out var victim))
                     _sim.Herd(mob, herd, victim.Location.X, victim.Location.Y);
                 return true;
             }
             // Bandaging: the answer is the patient.
-            if (pending.skill == SkillName.Healing && pending.using_ == HarvestKind.None) {
+            if (pending.skill == SkillName.Healing && pending.harvest == HarvestKind.None) {
                 if (targetSerial == 0) return true;
                 ItemActionResult res = _sim.TryBandage(mob, targetSerial, pending.tool);
                 conn.Send(new GameMessageMsg {
@@ -1141,7 +1139,7 @@ namespace UOClone.Server {
             }
             // A harvest kind set on the pending entry routes the answer here whatever skill it was
             // armed with.
-            if (pending.using_ != HarvestKind.None) {
+            if (pending.harvest != HarvestKind.None) {
                 // The tool is checked again at answer time, because it may have been dropped or
                 // traded while the cursor was open.
                 if (!_sim.Items.TryGetValue(pending.tool, out var held)
@@ -1159,16 +1157,16 @@ namespace UOClone.Server {
                 }
                 // Harvest is aimed at a tile first, then the location of a clicked mobile, then
                 // the location of a clicked item. An answer with none of these does nothing.
-                if (msg.hasTile) _sim.TryHarvest(mob, pending.using_, msg.tileX, msg.tileY, held);
+                if (msg.hasTile) _sim.TryHarvest(mob, pending.harvest, msg.tileX, msg.tileY, held);
                 else if (targetSerial != 0 && _sim.Mobiles.TryGetValue(targetSerial, out SimMobile who))
-                    _sim.TryHarvest(mob, pending.using_, who.Location.X, who.Location.Y, held);
+                    _sim.TryHarvest(mob, pending.harvest, who.Location.X, who.Location.Y, held);
                 else if (itemSerial != 0 && _sim.Items.TryGetValue(itemSerial, out SimItem where))
-                    _sim.TryHarvest(mob, pending.using_, where.Location.X, where.Location.Y, held);
+                    _sim.TryHarvest(mob, pending.harvest, where.Location.X, where.Location.Y, held);
                 return true;
             }
             // Provocation's second pick: the first creature is turned onto this one.
             if (pending.skill == SkillName.Provocation) {
-                _sim.Mobiles.TryGetValue(pending.herding, out SimMobile provoker);
+                _sim.Mobiles.TryGetValue(pending.firstPick, out SimMobile provoker);
                 _sim.Mobiles.TryGetValue(targetSerial, out SimMobile provoked);
                 _sim.Provoke(mob, provoker, provoked);
                 return true;
@@ -1201,9 +1199,9 @@ namespace UOClone.Server {
                 return;
             }
             // Smelting: the answer is where the ore is smelted.
-            if (_smeltPending.Remove(conn.connectionId, out uint burning)) {
+            if (_smeltPending.Remove(conn.connectionId, out uint oreSerial)) {
                 conn.Send(new TargetCursorMsg { active = false });
-                if (_sim.Items.TryGetValue(burning, out SimItem ore))
+                if (_sim.Items.TryGetValue(oreSerial, out SimItem ore))
                     _sim.TrySmeltOn(mob, ore, msg.itemSerial, msg.hasTile, msg.tileX, msg.tileY);
                 return;
             }
@@ -1278,17 +1276,17 @@ namespace UOClone.Server {
                     channel = (byte)ChatChannel.System });
                 return;
             }
-            if (_petKillPending.Remove(conn.connectionId, out uint doomed)) {
+            if (_petKillPending.Remove(conn.connectionId, out uint killFollower)) {
                 _sim.Mobiles.TryGetValue(targetSerial, out SimMobile prey);
-                SimMobile killer = NamedFollower(mob, doomed);
+                SimMobile killer = NamedFollower(mob, killFollower);
                 // A clicked thing that is not a mobile counts as no prey, and nothing is ordered.
                 int n = prey == null ? 0
-                    : doomed == 0 ? _sim.CommandFollowersKill(mob, prey)
+                    : killFollower == 0 ? _sim.CommandFollowersKill(mob, prey)
                     : _sim.CommandFollowerKill(killer, prey) ? 1 : 0;
                 conn.Send(new TargetCursorMsg { active = false });
                 conn.Send(new GameMessageMsg {
                     text = n == 0 ? "They ignore the command."
-                        : doomed == 0 ? "Your followers move to attack."
+                        : killFollower == 0 ? "Your followers move to attack."
                         : $"{killer.Name} moves to attack.",
                     channel = (byte)ChatChannel.System });
                 return;
@@ -1404,12 +1402,12 @@ namespace UOClone.Server {
             // to are then the same point.
             ushort graphic = fizzled ? (ushort)0x3735 : visual.Graphic;
             byte kind = fizzled ? (byte)EffectKind.LocationToLocation : (byte)visual.Kind;
-            ushort hiss = fizzled ? (ushort)0x5C : SpellTable.SoundOf(spell);
+            ushort sound = fizzled ? (ushort)0x5C : SpellTable.SoundOf(spell);
             if (sameTile) graphic = 0;
             // An effect with neither a graphic nor a sound is not broadcast.
-            if (graphic != 0 || hiss != 0)
+            if (graphic != 0 || sound != 0)
                 NetworkServer.SendToReady(new SpellEffectMsg {
-                    graphic = graphic, kind = kind, sound = hiss,
+                    graphic = graphic, kind = kind, sound = sound,
                     fromX = from.X, fromY = from.Y, fromZ = from.Z,
                     toX = to.X, toY = to.Y, toZ = to.Z
                 });
@@ -1555,7 +1553,7 @@ namespace UOClone.Server {
             SimMobile vendor = VendorOf(msg.vendorNetId);
             if (buyer == null || vendor == null) return;
             // A shop only opens within 6 tiles of the vendor.
-            if (WorldSim.Distance(buyer.Location, vendor.Location) > 6) {
+            if (WorldSim.Distance(buyer.Location, vendor.Location) > WorldSim.VendorRange) {
                 conn.Send(new ItemActionFailedMsg {
                     reason = (byte)ItemActionResult.TooFar });
                 return;
@@ -1612,7 +1610,7 @@ namespace UOClone.Server {
             SimMobile seller = MobileOf(conn);
             SimMobile vendor = VendorOf(msg.vendorNetId);
             if (seller == null || vendor == null || msg.lines == null) return;
-            bool serverNamed = false;
+            bool failureReported = false;
             int taken = 0, gold = 0;
             foreach (SellLineData line in msg.lines) {
                 string what = _sim.Items.TryGetValue(line.serial, out SimItem candidate)
@@ -1623,10 +1621,10 @@ namespace UOClone.Server {
                 if (r == ItemActionResult.Ok)
                     Chat?.Broadcast(vendor, ChatChannel.System,
                         ReceiptLine("bought", what, taken, "from", seller.Name, gold), false);
-                else if (!serverNamed) {
+                else if (!failureReported) {
                     // Only the first failing line is reported.
                     conn.Send(new ItemActionFailedMsg { serial = line.serial, reason = (byte)r });
-                    serverNamed = true;
+                    failureReported = true;
                 }
             }
             SendShop(conn, seller, vendor, msg.vendorNetId);
@@ -1689,7 +1687,7 @@ namespace UOClone.Server {
             if (mob == null || !_sim.Items.TryGetValue(msg.serial, out SimItem item)) return;
             // Counselor or higher sets the hold flag on the offer, and the simulation decides what
             // the flag does.
-            bool gmHold = (int)Access.Of(conn) >= (int)AccessLevel.Counselor;
+            bool gmHold = Access.Of(conn) >= AccessLevel.Counselor;
             _sim.TradeOffer(mob, item, gmHold);
         }
         void OnTradeRetract(NetworkConnectionToClient conn, TradeRetractMsg msg) {
