@@ -695,7 +695,7 @@ namespace UOClone.Sim
         {
             // Hand-written names and the shop table are tried first. A bestiary entry with the
             // same key is never reached.
-            if (HandWritten(name) is { } fixedRow) return fixedRow;
+            if (HandWritten(name) is { } handWritten) return handWritten;
             if (!Bestiary.TryGet(name, out CreatureRow row)) return null;
             return (sim, m) => BuildFromRow(sim, m, row);
         }

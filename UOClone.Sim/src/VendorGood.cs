@@ -7,7 +7,7 @@ namespace UOClone.Sim;
 /// rack, and optionally the spell it teaches.
 /// </summary>
 public readonly struct VendorGood(
-    ushort graphic, string name, int price, ushort stock = 20, SpellId teaches = 0, string? TrainsAs = null)
+    ushort graphic, string name, int price, ushort stock = 20, SpellId teaches = 0, string? creature = null)
 {
     public readonly ushort Graphic = graphic;
     public readonly string Name = name;
@@ -22,5 +22,5 @@ public readonly struct VendorGood(
     public readonly SpellId Teaches = teaches;
 
     /// <summary>The creature this good stands for, if any; null for an ordinary item.</summary>
-    public readonly string? Creature = TrainsAs;
+    public readonly string? Creature = creature;
 }

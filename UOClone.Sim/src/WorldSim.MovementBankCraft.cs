@@ -706,11 +706,11 @@ public sealed partial class WorldSim
     // skill for action-driven tables (cooking) with no graphic recipe
     public double CraftSuccessChance(SimMobile m, SkillName skill, double minSkill)
     {
-        var at100 = UOClone.Shared.CraftTable.ChanceAtMin(skill);
+        var chanceAtMin = CraftTable.ChanceAtMin(skill);
         // Chance rises linearly from ChanceAtMin at the minimum skill over the skill span and is
         // clamped to 0..1. Example: ChanceAtMin 0.5, span 50, skill 10 above minimum gives 0.5 +
         // 0.2 × 0.5 = 0.6.
-        return Math.Clamp(at100 + (m.GetSkill(skill) - minSkill) / UOClone.Shared.CraftTable.SkillSpanOf(skill) * (1 - at100), 0, 1);
+        return Math.Clamp(chanceAtMin + (m.GetSkill(skill) - minSkill) / UOClone.Shared.CraftTable.SkillSpanOf(skill) * (1 - chanceAtMin), 0, 1);
     }
 
     public SkillUseResult TryCraft(SimMobile m, Recipe recipe) => TryCraft(m, recipe, 0, 0, out _, out _);

@@ -403,16 +403,16 @@ public sealed partial class WorldSim
             Notify(m, "You attempt to calm everyone, but fail.");
             return SkillUseResult.Failed;
         }
-        int played = 0;
+        int calmed = 0;
         foreach (var other in _mobiles.Values)
         {
             // every combatant in range, players included
             if (other.CombatTarget == 0 || Distance(m.Location, other.Location) > 8) continue;
             // Clearing the combat target calms players as well as creatures.
             other.CombatTarget = 0;
-            played++;
+            calmed++;
         }
-        Notify(m, played > 0 ? "Your music calms the battle." : "There is no fighting here to calm.");
+        Notify(m, calmed > 0 ? "Your music calms the battle." : "There is no fighting here to calm.");
         return SkillUseResult.Ok;
     }
 

@@ -50,7 +50,7 @@ public sealed partial class WorldSim
                 int hits = 0;
                 // The area is snapshotted into a list first, so damage that kills or removes a
                 // mobile cannot disturb the enumeration of the mobile dictionary.
-                foreach (var m in _castBuffer2(caster))
+                foreach (var m in AreaTargets(caster))
                 {
                     // Each mobile in range is flagged before the resist roll, so a resisted target
                     // still counts as attacked.
@@ -139,7 +139,7 @@ public sealed partial class WorldSim
             case SpellEffect.MassCurse:
             {
                 int cursed = 0;
-                foreach (var m in _castBuffer2(caster))
+                foreach (var m in AreaTargets(caster))
                 {
                     FlagSpellAggression(caster, m);
                     // Mass curse flags aggression even when the target resists, as area damage
@@ -317,7 +317,7 @@ public sealed partial class WorldSim
         foreach (var m in Nearby(centre, range, includeSelf)) list.Add(m);
         return list;
     }
-    private List<SimMobile> _castBuffer2(SimMobile caster)
+    private List<SimMobile> AreaTargets(SimMobile caster)
     {
         var list = new List<SimMobile>();
         foreach (var m in Nearby(caster, 5, false)) list.Add(m);
@@ -342,12 +342,12 @@ public sealed partial class WorldSim
     private bool CheckResisted(SimMobile caster, SimMobile target, SpellInfo spell)
     {
         double resist = target.GetSkill(SkillName.MagicResist);
-        double div = resist / 5.0;
+        double resistFifth = resist / 5.0;
         // Each circle costs the target 5 points and every 5 points of caster Magery above 20 one
         // more, e.g. Resist 80 against Magery 70 and circle 4 gives 80 - 10 - 20 = 50.
-        double dif = resist - (caster.GetSkill(SkillName.Magery) - 20.0) / 5.0 - spell.Circle * 5.0;
+        double adjustedResist = resist - (caster.GetSkill(SkillName.Magery) - 20.0) / 5.0 - spell.Circle * 5.0;
         // Following that example, Resist/5 is 16, so the chance is 50 / 2 = 25 percent.
-        double chance = Math.Max(div, dif) / 2.0;
+        double chance = Math.Max(resistFifth, adjustedResist) / 2.0;
         // The threshold adds 25 for each started block of six circles, e.g. circle 4 gives 40 + 25
         // = 65 and circle 7 gives 70 + 50 = 120.
         int threshold = spell.Circle * 10 + (1 + (spell.Circle - 1) / 6) * 25;
@@ -362,10 +362,10 @@ public sealed partial class WorldSim
     private double SpellDamageScalar(SimMobile caster, SimMobile target)
     {
         double eval = caster.GetSkill(SkillName.EvalInt);
-        double attack = target.GetSkill(SkillName.MagicResist);
+        double resist = target.GetSkill(SkillName.MagicResist);
         // Above the target's resist EvalInt adds 1 percent per 5 points; below it removes 1
         // percent per 2 points, e.g. EvalInt 50 against Resist 90 gives 0.8.
-        double scalar = eval > attack ? 1.0 + (eval - attack) / 500.0 : 1.0 + (eval - attack) / 200.0;
+        double scalar = eval > resist ? 1.0 + (eval - resist) / 500.0 : 1.0 + (eval - resist) / 200.0;
         // Magery adds or removes a quarter percent per point from 100, e.g. Magery 60 takes off
         // 0.1.
         scalar += (caster.GetSkill(SkillName.Magery) - 100.0) / 400.0;

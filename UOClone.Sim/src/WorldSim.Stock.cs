@@ -145,16 +145,16 @@ public sealed partial class WorldSim
         // Animal trainer: the beasts he'll train, and that's the whole job.
         Stock[VendorKind.Stablemaster] = new List<VendorGood>
         {
-            new(8400, "a rat", 107, 10, TrainsAs: "rat"),
-            new(8418, "a rabbit", 106, 10, TrainsAs: "rabbit"),
-            new(8439, "a cat", 132, 10, TrainsAs: "cat"),
-            new(8405, "a dog", 170, 10, TrainsAs: "dog"),
-            new(8434, "an eagle", 402, 10, TrainsAs: "eagle"),
-            new(8413, "a horse", 550, 10, TrainsAs: "horse"),
-            new(8426, "a timber wolf", 768, 10, TrainsAs: "timber wolf"),
-            new(8399, "a brown bear", 855, 10, TrainsAs: "brown bear"),
-            new(8450, "a panther", 1271, 10, TrainsAs: "panther"),
-            new(8411, "a grizzly bear", 1767, 10, TrainsAs: "grizzly bear"),
+            new(8400, "a rat", 107, 10, creature: "rat"),
+            new(8418, "a rabbit", 106, 10, creature: "rabbit"),
+            new(8439, "a cat", 132, 10, creature: "cat"),
+            new(8405, "a dog", 170, 10, creature: "dog"),
+            new(8434, "an eagle", 402, 10, creature: "eagle"),
+            new(8413, "a horse", 550, 10, creature: "horse"),
+            new(8426, "a timber wolf", 768, 10, creature: "timber wolf"),
+            new(8399, "a brown bear", 855, 10, creature: "brown bear"),
+            new(8450, "a panther", 1271, 10, creature: "panther"),
+            new(8411, "a grizzly bear", 1767, 10, creature: "grizzly bear"),
         };
 
         // Tailor: needles, dyes, the fancy clothes, and the basics to cut

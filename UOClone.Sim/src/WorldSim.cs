@@ -347,28 +347,28 @@ public sealed partial class WorldSim
         // The item must come off the body before any split or detach. Otherwise the equipment map
         // would keep pointing at a serial that has moved.
         UnequipForMove(item);
-        var item_moving = item;
+        var moving = item;
         // A partial amount splits off a new stack and moves that, leaving the rest where it was.
         // An amount of zero or more than the stack moves the whole item.
         if (amount > 0 && amount < item.Amount)
         {
-            item_moving = SplitStack(item, amount);
-            if (item_moving == null) return ItemActionResult.CantWearThat;
+            moving = SplitStack(item, amount);
+            if (moving == null) return ItemActionResult.CantWearThat;
         }
-        var oldParent = Detach(item_moving);
+        var oldParent = Detach(moving);
         var layout = ContainerLayouts.For(container.Graphic);
         int x = cx, y = cy;
         // The clamp can produce a negative coordinate for small layouts, and casting a negative to
         // ushort would wrap it around. The Math.Max below keeps it at zero.
         ContainerLayouts.Clamp(layout, ref x, ref y);
-        item_moving.ContainerX = (ushort)Math.Max(0, x);
-        item_moving.ContainerY = (ushort)Math.Max(0, y);
+        moving.ContainerX = (ushort)Math.Max(0, x);
+        moving.ContainerY = (ushort)Math.Max(0, y);
 
         // drop-onto-a-pile: a matching stack at the drop point absorbs the moved one
-        var poolWith = StackToMergeWith(container, item_moving, cx, cy);
+        var poolWith = StackToMergeWith(container, moving, cx, cy);
         // Position is set before the merge is tried so that, if the merge fails, the item is
         // inserted at the clamped spot.
-        if (poolWith != null && TryMergeInto(poolWith, item_moving))
+        if (poolWith != null && TryMergeInto(poolWith, moving))
         {
             // The source container is refreshed only when it differs from the target; a move
             // within one container raises a single event.
@@ -377,7 +377,7 @@ public sealed partial class WorldSim
             return ItemActionResult.Ok;
         }
 
-        Insert(container, item_moving);
+        Insert(container, moving);
         if (oldParent != null && oldParent.Serial != container.Serial) { UpdateCorpseDecay(oldParent); ContainerChanged?.Invoke(oldParent); }
         UpdateCorpseDecay(container); ContainerChanged?.Invoke(container);
         return ItemActionResult.Ok;
