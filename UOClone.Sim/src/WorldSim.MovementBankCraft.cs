@@ -233,13 +233,13 @@ public sealed partial class WorldSim
         if (result == MoveResult.Moved || result == MoveResult.Turned)
         {
             // keep the scheduled cadence: the step's duration counts from the
-            // later of the queued origin and now − VendorBuyBackRate
-            double step2 = m.NextMoveTime - now;
+            // later of the queued origin and now − StepCatchUpSeconds
+            double stepSeconds = m.NextMoveTime - now;
             // The step's duration is re-anchored to the later of the queued origin and now minus
-            // VendorBuyBackRate, so a late tick does not push the cadence back by the full
-            // lateness. Example: origin 10.0, now 10.3, rate 0.2, step2 0.4 gives NextMoveTime
-            // 10.1 + 0.4 = 10.5 rather than 10.7.
-            m.NextMoveTime = Math.Max(origin, now - VendorBuyBackRate) + step2;
+            // StepCatchUpSeconds, so a late tick does not push the cadence back by the full
+            // lateness. Example: origin 10.0, now 10.5, slack 0.4, stepSeconds 0.4 gives NextMoveTime
+            // 10.1 + 0.4 = 10.5 rather than 10.9.
+            m.NextMoveTime = Math.Max(origin, now - StepCatchUpSeconds) + stepSeconds;
             if (result == MoveResult.Moved) _movedBuffer.Add(m);
         }
         else

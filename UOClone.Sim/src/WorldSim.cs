@@ -21,6 +21,7 @@ public sealed partial class WorldSim
     public const int GoldPerStone = 50;
     private double _nextGroundSweep;
     public const double MoveIntentLifetime = 0.35;
+    private const double StepCatchUpSeconds = 0.4;
     private static readonly int[] SlideOffsets = { 1, -1 };
     public const ushort BankBoxGraphic = 3708;
     public const int BankerRange = 12;
