@@ -129,7 +129,7 @@ public static class CraftTable
 
     /// <summary>A forged, single-output item made from ingots alone.</summary>
     public static bool IsRecyclable(in Recipe r) => r.NeedsForge && r.OutputAmount == 1
-        && r.Materials.Length == 1 && r.Materials[0].Item1 == Ingot;
+        && r.Materials.Length == 1 && r.Materials[0].id == Ingot;
 
     /// <summary>The recyclable entries of a recipe list.</summary>
     public static List<Recipe> Recyclable(Recipe[] recipes)
@@ -144,7 +144,7 @@ public static class CraftTable
     }
 
     /// <summary>Never less than one unit.</summary>
-    public static int RecycleReturn(in Recipe r) => System.Math.Max(1, (int)(r.Materials[0].Item2 * RecycleReturnFraction));
+    public static int RecycleReturn(in Recipe r) => System.Math.Max(1, (int)(r.Materials[0].amount * RecycleReturnFraction));
 
     /// <summary>The skill window of a craft.</summary>
     public static double SkillSpanOf(SkillName skill) => skill switch
@@ -439,7 +439,7 @@ public static class CraftTable
     public static bool IsToolFor(ushort graphic, SkillName skill) => For(graphic) is { Length: > 0 } r && r[0].Skill == skill;
 
     /// <summary>True when the graphic is the raw ingredient of a cooking recipe.</summary>
-    public static bool IsCookable(ushort graphic) => Array.Exists(ByTool[Skillet], r => r.Materials[0].Item1 == graphic);
+    public static bool IsCookable(ushort graphic) => Array.Exists(ByTool[Skillet], r => r.Materials[0].id == graphic);
     /// <summary>
     /// Includes the scribe pen graphics, which have no recipe list in For.
     /// </summary>

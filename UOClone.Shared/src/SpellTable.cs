@@ -338,9 +338,9 @@ namespace UOClone.Shared
         /// </summary>
         public static string ResultSentence(SpellInfo info, string target, bool self, int effect)
         {
-            string Resists(string spell, string e)
+            string Resists(string spell, string who)
             {
-                return "casts " + spell + " at " + e + ", who resists it.";
+                return "casts " + spell + " at " + who + ", who resists it.";
             }
 
             // This adds a plain "s" for anything but exactly 1: Count(1, "foe") is "1 foe",
@@ -352,18 +352,18 @@ namespace UOClone.Shared
 
             string name = info.Name;
             // When self is true the target is ignored. A null target reads as "nothing" here but
-            // as "nobody" in them.
-            string him = self ? "themselves" : (target ?? "nothing");
+            // as "nobody" in resisterName.
+            string targetName = self ? "themselves" : (target ?? "nothing");
             // This is only used in the "resists" lines, where the target is a person rather than
             // an object.
-            string them = self ? "themselves" : (target ?? "nobody");
+            string resisterName = self ? "themselves" : (target ?? "nobody");
 
             switch (info.Effect)
             {
                 case SpellEffect.Damage:
                     // The raw number goes into the text with no zero branch and no plural
                     // handling, so a zero reads "for 0 damage".
-                    return string.Format("strikes {0} with {1} for {2} damage.", him, name, effect);
+                    return string.Format("strikes {0} with {1} for {2} damage.", targetName, name, effect);
 
                 case SpellEffect.AreaDamage:
                     // For area spells, effect is a count of foes hit, not an amount of damage.
@@ -374,13 +374,13 @@ namespace UOClone.Shared
                 case SpellEffect.Heal:
                     // Zero is taken to mean the target had no missing hit points.
                     return effect == 0
-                        ? "casts " + name + " on " + him + ", already whole."
-                        : "heals " + him + " for " + Count(effect, "hit point") + ".";
+                        ? "casts " + name + " on " + targetName + ", already whole."
+                        : "heals " + targetName + " for " + Count(effect, "hit point") + ".";
 
                 case SpellEffect.Cure:
                     return effect == 0
-                        ? "casts " + name + " on " + him + ", who was not poisoned."
-                        : "cures " + him + " of poison.";
+                        ? "casts " + name + " on " + targetName + ", who was not poisoned."
+                        : "cures " + targetName + " of poison.";
 
                 case SpellEffect.ArchCure:
                     return effect == 0
@@ -389,26 +389,26 @@ namespace UOClone.Shared
 
                 case SpellEffect.Resurrect:
                     return effect == 0
-                        ? "casts " + name + " on " + him + ", who is not dead."
-                        : "brings " + him + " back from death.";
+                        ? "casts " + name + " on " + targetName + ", who is not dead."
+                        : "brings " + targetName + " back from death.";
 
                 case SpellEffect.Poison:
                     // For all the hostile single-target effects below, zero means the target
                     // resisted.
-                    return effect == 0 ? Resists(name, them) : "poisons " + him + ".";
+                    return effect == 0 ? Resists(name, resisterName) : "poisons " + targetName + ".";
 
                 case SpellEffect.Paralyze:
-                    return effect == 0 ? Resists(name, them) : "holds " + him + " fast.";
+                    return effect == 0 ? Resists(name, resisterName) : "holds " + targetName + " fast.";
 
                 case SpellEffect.ManaDrain:
                     return effect == 0
-                        ? Resists(name, them)
-                        : string.Format("drains {0} mana from {1}.", effect, him);
+                        ? Resists(name, resisterName)
+                        : string.Format("drains {0} mana from {1}.", effect, targetName);
 
                 case SpellEffect.ManaVampire:
                     return effect == 0
-                        ? Resists(name, them)
-                        : string.Format("drains {0} mana from {1} into themselves.", effect, him);
+                        ? Resists(name, resisterName)
+                        : string.Format("drains {0} mana from {1} into themselves.", effect, targetName);
 
                 case SpellEffect.DebuffStr:
                 case SpellEffect.DebuffDex:
@@ -416,7 +416,7 @@ namespace UOClone.Shared
                 case SpellEffect.CurseAll:
                     // Stat debuffs and Curse share one sentence, so the effect value is only
                     // checked for zero.
-                    return effect == 0 ? Resists(name, them) : "casts " + name + " on " + him + ".";
+                    return effect == 0 ? Resists(name, resisterName) : "casts " + name + " on " + targetName + ".";
 
                 case SpellEffect.MassCurse:
                     return effect == 0
@@ -431,7 +431,7 @@ namespace UOClone.Shared
                 case SpellEffect.Invisibility:
                     // This branch looks only at self, not at effect, so a zero value still reads
                     // as success.
-                    return self ? "fades from sight." : "hides " + him + " from sight.";
+                    return self ? "fades from sight." : "hides " + targetName + " from sight.";
 
                 case SpellEffect.Reveal:
                     return effect == 0
@@ -466,7 +466,7 @@ namespace UOClone.Shared
                 default:
                     // This covers NotImplemented, Protection, NightSight, ReactiveArmor and
                     // MagicReflect. A null target is worded as a self-cast.
-                    return (target != null && !self) ? "casts " + name + " on " + him + "." : "casts " + name + " on themselves.";
+                    return (target != null && !self) ? "casts " + name + " on " + targetName + "." : "casts " + name + " on themselves.";
             }
         }
 

@@ -113,7 +113,7 @@ public sealed partial class WorldSim
         double roll = Rng.NextDouble();
         // Falls back to the last location's share if the roll lands beyond the summed shares, e.g.
         // when the shares add up to slightly under 1.
-        double coverage = ArmorTable.HitLocations[ArmorTable.HitLocations.Length - 1].Item2;
+        double coverage = ArmorTable.HitLocations[ArmorTable.HitLocations.Length - 1].chance;
         double cumulative = 0.0;
         foreach ((Layer _, double share) in ArmorTable.HitLocations)
         {

@@ -417,7 +417,7 @@ public sealed partial class WorldSim
         // A food item is matched to the first recipe in the 2431 table whose first material has
         // the same graphic. The food must be carried by the cook.
         foreach (Recipe r in CraftTable.For(2431))
-            if (r.Materials[0].Item1 == food.Graphic) return TryCraft(m, r);
+            if (r.Materials[0].id == food.Graphic) return TryCraft(m, r);
         return SkillUseResult.Failed;
     }
 

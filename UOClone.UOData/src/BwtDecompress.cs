@@ -16,24 +16,24 @@ namespace UOClone.UOData
             if (buffer == null || buffer.Length < 5) return Array.Empty<byte>();
 
             // Move-to-front table.
-            var skip = new byte[256];
-            for (int i = 0; i < 256; i++) skip[i] = (byte)i;
+            var mtfTable = new byte[256];
+            for (int i = 0; i < 256; i++) mtfTable[i] = (byte)i;
 
             int    offset   = 4;
-            byte   number   = buffer[offset++];
+            byte   code     = buffer[offset++];
             // Every code byte after the first 4 gives one output byte.
             var    result   = new byte[buffer.Length - 4];
             int    resultN  = 0;
 
             while (offset < buffer.Length)
             {
-                byte key = skip[number];
-                // The chosen byte moves to the front: with number 2, [a,b,c] becomes [c,a,b].
-                for (int j = number; j > 0; j--) skip[j] = skip[j - 1];
-                skip[0] = key;
+                byte key = mtfTable[code];
+                // The chosen byte moves to the front: with code 2, [a,b,c] becomes [c,a,b].
+                for (int j = code; j > 0; j--) mtfTable[j] = mtfTable[j - 1];
+                mtfTable[0] = key;
 
                 result[resultN++] = key;
-                number = buffer[offset++];
+                code = buffer[offset++];
             }
 
             return InverseBwt(result);
