@@ -557,7 +557,7 @@ public sealed partial class WorldSim
     /// <summary>How long a conjured area lasts, by kind; the harmful fields grow with Magery.</summary>
     public static double FieldLifeSeconds(SpellEffect kind, double magery) => kind switch
     {
-        SpellEffect.WallOfStone => SkillUseSeconds,
+        SpellEffect.WallOfStone => 10.0,
         SpellEffect.FireField => 4 + magery * 0.5,
         SpellEffect.PoisonField => 3 + magery / 2.5,
         SpellEffect.ParalyzeField => 3 + magery / 3,

@@ -35,8 +35,8 @@ public sealed partial class WorldSim
     private SkillUseResult DoDetectHidden(SimMobile m)
     {
         double detect = m.GetSkill(SkillName.DetectHidden);
-        // The range grows with skill divided by SkillUseSeconds but is never below 2 tiles.
-        int range = Math.Max(2, (int)(detect / SkillUseSeconds));
+        // The range grows with skill divided by 10 but is never below 2 tiles.
+        int range = Math.Max(2, (int)(detect / 10.0));
         TryGainSkill(m, SkillName.DetectHidden, 0.5);
         int found = 0;
         foreach (var other in _mobiles.Values)
@@ -329,10 +329,10 @@ public sealed partial class WorldSim
             Notify(m, "There is nothing there to steal.");
             return SkillUseResult.Failed;
         }
-        // This works out to 0.5 + (skill - weight * SkillUseSeconds) / 100, clamped to 0.05 to
-        // 0.95. At 50 skill, an item whose weight times SkillUseSeconds is 20 gives 0.8. Heavier
+        // This works out to 0.5 + (skill - weight * 10) / 100, clamped to 0.05 to
+        // 0.95. At 50 skill, an item whose weight times 10 is 20 gives 0.8. Heavier
         // items are harder to take.
-        double chance = Math.Clamp((WeightOf(mark) * SkillUseSeconds - m.GetSkill(SkillName.Stealing)) / -100.0 + 0.5, 0.05, 0.95);
+        double chance = Math.Clamp((WeightOf(mark) * 10.0 - m.GetSkill(SkillName.Stealing)) / -100.0 + 0.5, 0.05, 0.95);
         if (TryGainSkill(m, SkillName.Stealing, chance))
         {
             // The item is detached from the victim's pack before it is inserted into the thief's
@@ -510,9 +510,9 @@ public sealed partial class WorldSim
     }
 
     /// <summary>
-    /// The delay runs from 30 seconds up to 30 + CampfireSeconds.
+    /// The delay runs from IdleSoundMinSeconds up to IdleSoundMaxSeconds.
     /// </summary>
-    private double NextIdleDelay() => 30.0 + Rng.NextDouble() * CampfireSeconds;
+    private double NextIdleDelay() => IdleSoundMinSeconds + Rng.NextDouble() * (IdleSoundMaxSeconds - IdleSoundMinSeconds);
 
     private bool AnyPlayerWithin(Point3D at, int range)
     {
