@@ -53,7 +53,7 @@ public sealed partial class WorldSim
         }
         // The blank scroll, pen and ink, and spellbook sit between the scrolls and the reagents.
         // Reordering these lines changes where they appear in the mage's list.
-        mage.Add(new VendorGood(3827, "a blank scroll", 5, GoldPerStone));
+        mage.Add(new VendorGood(3827, "a blank scroll", 5, 50));
         mage.Add(new VendorGood(4031, "a pen and ink", 8, 5));
         mage.Add(new VendorGood(3834, "a spellbook", 18, 10));
         // This repeats the alchemist's reagent loop with the same price and stock. The two are
@@ -76,12 +76,12 @@ public sealed partial class WorldSim
         Stock[VendorKind.Healer] = new List<VendorGood>
         {
             new(3617, "a bandage", 5, 100),
-            new(5990, "folded cloth", 2, GoldPerStone),
+            new(5990, "folded cloth", 2, 50),
             new(3997, "a sewing kit", 6, 5),
             new(3852, "a heal potion", 15, 20),
             new(3851, "a refresh potion", 15, 20),
-            new(SpellTable.GraphicOf(Reagent.Ginseng), "Ginseng", 3, GoldPerStone),
-            new(SpellTable.GraphicOf(Reagent.Garlic), "Garlic", 3, GoldPerStone),
+            new(SpellTable.GraphicOf(Reagent.Ginseng), "Ginseng", 3, 50),
+            new(SpellTable.GraphicOf(Reagent.Garlic), "Garlic", 3, 50),
         };
 
         // Provisioner, the general store: a bit of everything.
@@ -114,9 +114,9 @@ public sealed partial class WorldSim
             new(2487, "a cooked bird", 17, 20),
             new(2452, "a pear", 3, 20),
             new(2512, "an apple", 3, 20),
-            new(5154, "beeswax", 1, GoldPerStone),
-            new(SpellTable.GraphicOf(Reagent.Garlic), "Garlic", 3, GoldPerStone),
-            new(SpellTable.GraphicOf(Reagent.Ginseng), "Ginseng", 3, GoldPerStone),
+            new(5154, "beeswax", 1, 50),
+            new(SpellTable.GraphicOf(Reagent.Garlic), "Garlic", 3, 50),
+            new(SpellTable.GraphicOf(Reagent.Ginseng), "Ginseng", 3, 50),
             new(3854, "an empty bottle", 5, 25),
             new(4081, "a red book", 15, 10),
             new(4082, "a blue book", 15, 10),
@@ -124,7 +124,7 @@ public sealed partial class WorldSim
             new(3709, "a wooden box", 14, 20),
             new(4110, "a copper key", 2, 20),
             new(2649, "a bedroll", 5, 20),
-            new(3553, "kindling", 2, GoldPerStone),
+            new(3553, "kindling", 2, 50),
             new(4006, "a game board", 2, 20),
             new(3612, "a backgammon board", 2, 20),
             new(4007, "dice and cup", 2, 20),
@@ -191,8 +191,8 @@ public sealed partial class WorldSim
             new(5440, "a bandana", 6, 20),
             new(5444, "a skullcap", 7, 20),
             new(3989, "a bolt of cloth", 100, 10),
-            new(5990, "folded cloth", 2, GoldPerStone),
-            new(5991, "uncut cloth", 2, GoldPerStone),
+            new(5990, "folded cloth", 2, 50),
+            new(5991, "uncut cloth", 2, 50),
             new(3577, "a bale of cotton", 102, 10),
             new(3576, "a pile of wool", 62, 10),
             new(6812, "a bundle of flax", 102, 10),
@@ -232,14 +232,14 @@ public sealed partial class WorldSim
             new(5919, "a banana", 2, 20),
             new(3947, "a torch", 7, 20),
             new(2600, "a candle", 6, 20),
-            new(5154, "beeswax", 1, GoldPerStone),
+            new(5154, "beeswax", 1, 50),
             new(2482, "a backpack", 15, 20),
         };
 
         // Fisherman.
         Stock[VendorKind.Fisherman] = new List<VendorGood>
         {
-            new(2426, "a raw fish steak", 3, GoldPerStone),
+            new(2426, "a raw fish steak", 3, 50),
             new(3542, "a small fish", 3, 20),
             new(3543, "a small fish", 3, 20),
             new(2508, "a fish", 6, 80),
@@ -272,7 +272,7 @@ public sealed partial class WorldSim
             new(7170, "studded armor", 142, 20),
             new(7180, "a studded bustier", 120, 20),
             new(7026, "a bronze shield", 66, 20),
-            new(7027, "a buckler", GoldPerStone, 20),
+            new(7027, "a buckler", 50, 20),
             new(7028, "a kite shield", 123, 20),
             new(7030, "a heater shield", 231, 20),
             new(7032, "a wooden kite shield", 70, 20),
@@ -325,7 +325,7 @@ public sealed partial class WorldSim
             new(3713, "a shepherd's crook", 20, 20),
             new(4142, "nails", 3, 20),
             new(4187, "an axle", 2, 20),
-            new(7127, "boards", 3, GoldPerStone),
+            new(7127, "boards", 3, 50),
             new(4324, "a draw knife", 10, 20),
             new(4325, "a froe", 10, 20),
             new(4327, "a scorp", 10, 20),
@@ -348,7 +348,7 @@ public sealed partial class WorldSim
         // turn out.
         var smith = new List<VendorGood>
         {
-            new(7154, "iron ingots", 5, GoldPerStone),
+            new(7154, "iron ingots", 5, 50),
             new(4027, "tongs", 13, 20),
             new(5091, "a smith's hammer", 21, 20),
             new(7034, "a wooden shield", 30, 20),
@@ -445,7 +445,7 @@ public sealed partial class WorldSim
             new(5068, "a leather tunic", 47, 20),
             new(5067, "leather leggings", 36, 20),
             new(5062, "leather gloves", 31, 20),
-            new(5078, "a studded gorget", GoldPerStone, 20),
+            new(5078, "a studded gorget", 50, 20),
             new(5084, "studded sleeves", 57, 20),
             new(5083, "a studded tunic", 75, 20),
             new(5082, "studded leggings", 67, 20),
@@ -455,11 +455,11 @@ public sealed partial class WorldSim
             new(7168, "leather shorts", 28, 20),
             new(7176, "a leather skirt", 25, 20),
             new(7178, "a leather bustier", 25, 20),
-            new(7180, "a studded bustier", GoldPerStone, 20),
+            new(7180, "a studded bustier", 50, 20),
             new(3702, "a bag", 6, 20),
             new(3705, "a pouch", 6, 20),
             new(2482, "a backpack", 15, 20),
-            new(4225, "cut up leather", 6, GoldPerStone),
+            new(4225, "cut up leather", 6, 50),
             new(3780, "a skinning knife", 15, 20),
             new(4217, "a pile of hides", 3, 40),
         };
@@ -468,7 +468,7 @@ public sealed partial class WorldSim
         Stock[VendorKind.Scribe] = new List<VendorGood>
         {
             new(4031, "a pen and ink", 8, 20),
-            new(3827, "a blank scroll", 5, GoldPerStone),
+            new(3827, "a blank scroll", 5, 50),
             new(4079, "a brown book", 15, 10),
             new(4080, "a tan book", 15, 10),
             new(4082, "a blue book", 15, 10),
@@ -492,8 +492,8 @@ public sealed partial class WorldSim
             new(3862, "an amethyst", 100, 20),
             new(3859, "a ruby", 75, 20),
             new(3864, "a tourmaline", 75, 20),
-            new(3861, "a citrine", GoldPerStone, 20),
-            new(3877, "a piece of amber", GoldPerStone, 20),
+            new(3861, "a citrine", 50, 20),
+            new(3877, "a piece of amber", 50, 20),
         };
 
         // Bowyer.
@@ -529,7 +529,7 @@ public sealed partial class WorldSim
             new(3894, "a sheaf of hay", 2, 20),
             new(3897, "a shovel", 5, 20),
             new(2540, "a jar of honey", 3, 20),
-            new(5154, "beeswax", 2, GoldPerStone),
+            new(5154, "beeswax", 2, 50),
         };
 
         // Tinker: clockwork, keys, and the tools and stock of the other
@@ -551,8 +551,8 @@ public sealed partial class WorldSim
             new(4111, "a gold key", 8, 20),
             new(4112, "an iron key", 8, 20),
             new(4115, "a rusty iron key", 8, 20),
-            new(7127, "boards", 3, GoldPerStone),
-            new(7154, "iron ingots", 5, GoldPerStone),
+            new(7127, "boards", 3, 50),
+            new(7154, "iron ingots", 5, 50),
             new(3997, "a sewing kit", 3, 20),
             new(3999, "scissors", 11, 20),
             new(4027, "tongs", 13, 20),
