@@ -34,12 +34,12 @@ namespace UOClone.Shared
 
         public static readonly CharacterTemplate[] Templates =
         {
-            new CharacterTemplate { Name = "Warrior", Blurb = "Steel and stamina. Hits hard, bandages the rest.", Str = SkillMax, Dex = 20, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Swords, 50), new SkillPick(SkillName.Tactics, 30), new SkillPick(SkillName.Healing, 20) } },
-            new CharacterTemplate { Name = "Mage", Blurb = "Reagents and reach. Frail up close — keep your distance.", Str = 20, Dex = StatMin, Int = SkillMax, Skills = new[] { new SkillPick(SkillName.Magery, 50), new SkillPick(SkillName.EvalInt, 30), new SkillPick(SkillName.Wrestling, 20) } },
-            new CharacterTemplate { Name = "Blacksmith", Blurb = "Digs the ore, works the forge, sells the plate.", Str = SkillMax, Dex = 20, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Blacksmith, 50), new SkillPick(SkillName.Mining, 30), new SkillPick(SkillName.Tinkering, 20) } },
+            new CharacterTemplate { Name = "Warrior", Blurb = "Steel and stamina. Hits hard, bandages the rest.", Str = 50, Dex = 20, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Swords, 50), new SkillPick(SkillName.Tactics, 30), new SkillPick(SkillName.Healing, 20) } },
+            new CharacterTemplate { Name = "Mage", Blurb = "Reagents and reach. Frail up close — keep your distance.", Str = 20, Dex = StatMin, Int = 50, Skills = new[] { new SkillPick(SkillName.Magery, 50), new SkillPick(SkillName.EvalInt, 30), new SkillPick(SkillName.Wrestling, 20) } },
+            new CharacterTemplate { Name = "Blacksmith", Blurb = "Digs the ore, works the forge, sells the plate.", Str = 50, Dex = 20, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Blacksmith, 50), new SkillPick(SkillName.Mining, 30), new SkillPick(SkillName.Tinkering, 20) } },
             new CharacterTemplate { Name = "Ranger", Blurb = "Bow at range, and reads a trail nobody else can see.", Str = 30, Dex = 40, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Archery, 50), new SkillPick(SkillName.Tactics, 30), new SkillPick(SkillName.Tracking, 20) } },
             new CharacterTemplate { Name = "Tamer", Blurb = "Fights with borrowed teeth. Keeps them fed and healed.", Str = 20, Dex = 20, Int = 40, Skills = new[] { new SkillPick(SkillName.AnimalTaming, 50), new SkillPick(SkillName.AnimalLore, 30), new SkillPick(SkillName.Veterinary, 20) } },
-            new CharacterTemplate { Name = "Thief", Blurb = "Takes what is not nailed down, from pockets you never felt.", Str = 20, Dex = SkillMax, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Stealing, 50), new SkillPick(SkillName.Hiding, 30), new SkillPick(SkillName.Snooping, 20) } },
+            new CharacterTemplate { Name = "Thief", Blurb = "Takes what is not nailed down, from pockets you never felt.", Str = 20, Dex = 50, Int = StatMin, Skills = new[] { new SkillPick(SkillName.Stealing, 50), new SkillPick(SkillName.Hiding, 30), new SkillPick(SkillName.Snooping, 20) } },
             new CharacterTemplate { Name = "Bard", Blurb = "Sets monsters on each other and walks away whistling.", Str = 20, Dex = 30, Int = 30, Skills = new[] { new SkillPick(SkillName.Musicianship, 50), new SkillPick(SkillName.Provocation, 30), new SkillPick(SkillName.Peacemaking, 20) } },
         };
 
