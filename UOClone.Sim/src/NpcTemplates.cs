@@ -719,7 +719,7 @@ namespace UOClone.Sim
             {
                 // Gender must be set before dressing, because the choice of bottoms reads Female.
                 m.Female = sim.Rng.Next(2) == 0;
-                m.Hue = (ushort)RandomSkinHue(sim);
+                m.Hue = RandomSkinHue(sim);
                 DressAsHumanoid(sim, m, row.Key);
             }
             // Gold from the row's range.

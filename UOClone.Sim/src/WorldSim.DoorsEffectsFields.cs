@@ -16,10 +16,9 @@ public sealed partial class WorldSim
             if (book.Spells == null) continue;
             foreach (SpellId id in book.Spells)
             {
-                SpellInfo info;
                 // Ids missing from the spell table are skipped. Contains keeps the list free of
                 // duplicates across several books.
-                if (SpellTable.TryGet(id, out info) && !known.Contains(id)) known.Add(id);
+                if (SpellTable.TryGet(id, out _) && !known.Contains(id)) known.Add(id);
             }
         }
         return known;

@@ -388,7 +388,7 @@ public sealed partial class WorldSim
 
     private SkillUseResult DoPlayMusic(SimMobile m, bool forItself)
     {
-        if (!PlayMusic(m, out var had)) return SkillUseResult.Failed;
+        if (!PlayMusic(m, out _)) return SkillUseResult.Failed;
         return SkillUseResult.Ok;
     }
 
@@ -429,7 +429,7 @@ public sealed partial class WorldSim
         }
         // The cooldown is set before playing, so a failed attempt still uses it up.
         m.NextSkillUse = Now + SkillUseSeconds;
-        if (!PlayMusic(m, out var had)) return SkillUseResult.Failed;
+        if (!PlayMusic(m, out _)) return SkillUseResult.Failed;
         if (TryGainSkill(m, SkillName.Provocation,
             Math.Clamp(m.GetSkill(SkillName.Provocation) / 100.0, 0.15, 0.9)))
         {
@@ -451,7 +451,7 @@ public sealed partial class WorldSim
             Notify(m, "You cannot disrupt that with song.");
             return SkillUseResult.Failed;
         }
-        if (!PlayMusic(m, out var had)) return SkillUseResult.Failed;
+        if (!PlayMusic(m, out _)) return SkillUseResult.Failed;
         if (TryGainSkill(m, SkillName.Discordance,
             Math.Clamp(m.GetSkill(SkillName.Discordance) / 100.0, 0.15, 0.9)))
         {
