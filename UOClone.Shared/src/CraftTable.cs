@@ -144,7 +144,7 @@ public static class CraftTable
     }
 
     /// <summary>Never less than one unit.</summary>
-    public static int RecycleReturn(in Recipe r) => System.Math.Max(1, (int)(r.Materials[0].amount * RecycleReturnFraction));
+    public static int RecycleReturn(in Recipe r) => Math.Max(1, (int)(r.Materials[0].amount * RecycleReturnFraction));
 
     /// <summary>The skill window of a craft.</summary>
     public static double SkillSpanOf(SkillName skill) => skill switch
@@ -174,20 +174,20 @@ public static class CraftTable
     {
         // The threshold drops 0.03 per skill point above 95, clamped to [0.45, 0.6]. At skill 98
         // it is 0.51, so a 0.9 success chance gives 0.39.
-        double f = System.Math.Clamp(0.6 - (skill - 95d) * 0.03, 0.45, 0.6);
+        double f = Math.Clamp(0.6 - (skill - 95d) * 0.03, 0.45, 0.6);
         // Any success chance at or below the threshold gives no exceptional chance, never a
         // negative one.
-        return System.Math.Max(0d, successChance - f);
+        return Math.Max(0d, successChance - f);
     }
 
     /// <summary>Skill 0 → 1.0, GM → 0.75.</summary>
-    public static double FailureWasteCap(double skill) => 1d - (1d - FailureWasteAtGM) * System.Math.Clamp(skill, 0d, 100d) / 100d;
+    public static double FailureWasteCap(double skill) => 1d - (1d - FailureWasteAtGM) * Math.Clamp(skill, 0d, 100d) / 100d;
 
     /// <summary>The batch is randomised in [cap/2, cap] per attempt, not constant.</summary>
-    public static double FailureWaste(double skill, double roll) => FailureWasteCap(skill) * (0.5 + 0.5 * System.Math.Clamp(roll, 0d, 1d));
+    public static double FailureWaste(double skill, double roll) => FailureWasteCap(skill) * (0.5 + 0.5 * Math.Clamp(roll, 0d, 1d));
 
     /// <summary>Math.Ceiling, not .Floor: a fractional amount rounds UP. Never less than one unit.</summary>
-    public static int FailureLoss(int need, double skill, double roll) => System.Math.Max(1, (int)System.Math.Ceiling(need * FailureWaste(skill, roll)));
+    public static int FailureLoss(int need, double skill, double roll) => Math.Max(1, (int)Math.Ceiling(need * FailureWaste(skill, roll)));
 
     /// <summary>Every tool that opens a craft.</summary>
     public static readonly ushort[] AllTools =

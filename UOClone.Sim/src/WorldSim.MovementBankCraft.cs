@@ -299,7 +299,7 @@ public sealed partial class WorldSim
         double riderScale = isPet ? 1 : mobile.SpeedScale;
         bool mounted = IsMounted(mobile) ||
             (isPet && _mobiles.TryGetValue(mobile.OwnerSerial, out var owner) && IsMounted(owner));
-        return UOClone.Shared.MoveConstants.StepSecondsFor(mobile.Running, mounted) * riderScale;
+        return MoveConstants.StepSecondsFor(mobile.Running, mounted) * riderScale;
     }
 
     public bool CanPathStep(Point3D from, Direction d, out Point3D dest)
@@ -710,7 +710,7 @@ public sealed partial class WorldSim
         // Chance rises linearly from ChanceAtMin at the minimum skill over the skill span and is
         // clamped to 0..1. Example: ChanceAtMin 0.5, span 50, skill 10 above minimum gives 0.5 +
         // 0.2 × 0.5 = 0.6.
-        return Math.Clamp(chanceAtMin + (m.GetSkill(skill) - minSkill) / UOClone.Shared.CraftTable.SkillSpanOf(skill) * (1 - chanceAtMin), 0, 1);
+        return Math.Clamp(chanceAtMin + (m.GetSkill(skill) - minSkill) / CraftTable.SkillSpanOf(skill) * (1 - chanceAtMin), 0, 1);
     }
 
     public SkillUseResult TryCraft(SimMobile m, Recipe recipe) => TryCraft(m, recipe, 0, 0, out _, out _);
@@ -741,7 +741,7 @@ public sealed partial class WorldSim
         { Notify(m, "You also need " + SkillNames.Display(recipe.SecondSkill) + $" of {recipe.SecondSkillMin:0.#} to make that."); return SkillUseResult.Failed; }
 
         BreakMeditation(m);
-        if (UOClone.Shared.CraftTable.CraftSound(recipe.Skill) is ushort sound and not 0)
+        if (CraftTable.CraftSound(recipe.Skill) is ushort sound and not 0)
             CreatureSound?.Invoke(m, sound);
         var chance = CraftSuccessChance(m, recipe);
         if (TryGainSkill(m, recipe.Skill, chance))
