@@ -324,7 +324,7 @@ namespace UOClone.Sim
             int gold = minGold + sim.Rng.Next(Math.Max(1, maxGold - minGold + 1));
             // A zero roll spawns no coin item at all. The 0..6 rat range gives this a 1-in-7
             // chance.
-            if (gold > 0) sim.SpawnItemInBackpack(m, 3821, (ushort)gold);   // gold coins
+            if (gold > 0) sim.SpawnItemInBackpack(m, WorldSim.GoldGraphic, (ushort)gold);   // gold coins
             // Each extra is rolled on its own against 0..99, so a chance of 35 passes 35% of the
             // time, 0 never passes and 100 or more always passes. Several extras can drop together
             // or none can.

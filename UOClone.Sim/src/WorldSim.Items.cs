@@ -83,7 +83,7 @@ public sealed partial class WorldSim
     {
         int total = 0;
         if (mobile.BackpackSerial != 0 && _items.TryGetValue(mobile.BackpackSerial, out SimItem? pack))
-            CountIn(pack, 0xEED, ref total, 0);
+            CountIn(pack, GoldGraphic, ref total, 0);
         return total;
     }
 
@@ -96,7 +96,7 @@ public sealed partial class WorldSim
         while (owed > 0)
         {
             // Found again each pass because the previous pile may have been removed.
-            SimItem? pile = FindByGraphic(_items[mobile.BackpackSerial], 0xEED, 0);
+            SimItem? pile = FindByGraphic(_items[mobile.BackpackSerial], GoldGraphic, 0);
             if (pile == null) return false;
             // The holder is looked up before the pile is removed, since Detach drops the link.
             SimItem? holder = _items.TryGetValue(pile.ParentSerial, out SimItem? parent) ? parent : null;
@@ -144,7 +144,7 @@ public sealed partial class WorldSim
     {
         if (amount <= 0) return;
         SimItem pack = BackpackOf(mobile);
-        SimItem? pile = FindByGraphic(pack, 0xEED, 0);
+        SimItem? pile = FindByGraphic(pack, GoldGraphic, 0);
         // Amounts that would overflow the pile start new piles of at most 65535 each.
         if (pile != null && pile.Amount + amount <= ushort.MaxValue)
         {
@@ -154,7 +154,7 @@ public sealed partial class WorldSim
         }
         while (amount > 0)
         {
-            SpawnItemInContainer(pack, 0xEED, (ushort)Math.Min(amount, ushort.MaxValue));
+            SpawnItemInContainer(pack, GoldGraphic, (ushort)Math.Min(amount, ushort.MaxValue));
             amount -= ushort.MaxValue;
         }
     }

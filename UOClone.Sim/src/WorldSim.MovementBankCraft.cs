@@ -413,7 +413,7 @@ public sealed partial class WorldSim
         foreach (uint serial in container.Contents)
         {
             if (!_items.TryGetValue(serial, out var held)) continue;
-            if (held.Graphic == 0x0EED) total += held.Amount;
+            if (held.Graphic == GoldGraphic) total += held.Amount;
             else if (held.IsContainer) total += CountGoldIn(held, depth + 1);
         }
         return total;
@@ -439,7 +439,7 @@ public sealed partial class WorldSim
         {
             if (amount <= 0) return;
             if (!_items.TryGetValue(serial, out var held)) continue;
-            if (held.Graphic == 0x0EED)
+            if (held.Graphic == GoldGraphic)
             {
                 int take = Math.Min(amount, held.Amount);
                 amount -= take;
@@ -503,7 +503,7 @@ public sealed partial class WorldSim
             Notify(m, "Ah, art thou trying to fool me? Thou hast not so much gold!");
             return true;
         }
-        GiveStacked(m, 0x0EED, (ushort)amount);
+        GiveStacked(m, GoldGraphic, (ushort)amount);
         Notify(m, $"Thou hast withdrawn {amount:N0} gold from thy account.");
         return true;
     }
@@ -553,7 +553,7 @@ public sealed partial class WorldSim
         while (worth > 0)
         {
             var stack = (ushort)Math.Min(MaxPileAmount, worth);
-            GiveStacked(container, 0x0EED, stack);
+            GiveStacked(container, GoldGraphic, stack);
             worth -= stack;
         }
         ContainerChanged?.Invoke(container);

@@ -268,7 +268,7 @@ public sealed partial class WorldSim
         {
             // The payout is 1 plus a random 0 to skill/10, so 50 skill gives 1 to 6 gold.
             ushort gold = (ushort)(1 + Rng.Next(1 + (int)(m.GetSkill(SkillName.Begging) / 10)));
-            GiveStacked(m, 0x0EED, gold);
+            GiveStacked(m, GoldGraphic, gold);
             Notify(m, $"{target.Name} gives you {gold} gold in pity.");
             return SkillUseResult.Ok;
         }
