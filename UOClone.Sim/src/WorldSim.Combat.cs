@@ -693,7 +693,7 @@ public sealed partial class WorldSim
 
     private SimItem CreateCorpse(SimMobile victim, SimMobile killer)
     {
-        SimItem corpse = new SimItem(_nextSerial++, 0x2006, 1)
+        SimItem corpse = new SimItem(_nextSerial++, CorpseGraphic, 1)
         {
             Location = victim.Location,
             Name = string.IsNullOrEmpty(victim.Name) ? "a corpse" : "a corpse of " + victim.Name
@@ -821,7 +821,7 @@ public sealed partial class WorldSim
 
     private void CreateBackpackFor(SimMobile mobile)
     {
-        SimItem backpack = new SimItem(_nextSerial++, 0xE75, 1) { Name = "a backpack", EquippedOn = mobile.Serial, Layer = Layer.Backpack };
+        SimItem backpack = new SimItem(_nextSerial++, BackpackGraphic, 1) { Name = "a backpack", EquippedOn = mobile.Serial, Layer = Layer.Backpack };
         backpack.MakeContainer();
         _items[backpack.Serial] = backpack;
         mobile.BackpackSerial = backpack.Serial;

@@ -540,7 +540,7 @@ public sealed partial class WorldSim
         foreach (uint serial in container.Contents)
         {
             if (!_items.TryGetValue(serial, out SimItem item)) continue;
-            if (item.Graphic == 3834) return item;
+            if (item.Graphic == SpellTable.SpellbookGraphic) return item;
             if (item.IsContainer)
             {
                 SimItem nested = FindSpellbookIn(item, depth + 1);
@@ -565,14 +565,14 @@ public sealed partial class WorldSim
         {
             if (!_items.TryGetValue(serial, out SimItem item)) continue;
             // A spellbook that is also a container is both collected and searched inside.
-            if (item.Graphic == 3834) books.Add(item);
+            if (item.Graphic == SpellTable.SpellbookGraphic) books.Add(item);
             if (item.IsContainer) CollectSpellbooks(item, depth + 1, books);
         }
     }
 
     public SimItem CreateSpellbook(SimItem container, IEnumerable<SpellId> spells)
     {
-        SimItem book = SpawnItemInContainer(container, 3834, 1);
+        SimItem book = SpawnItemInContainer(container, SpellTable.SpellbookGraphic, 1);
         book.Name = "a spellbook";
         book.Spells = new List<SpellId>(spells);
         ContainerChanged?.Invoke(container);

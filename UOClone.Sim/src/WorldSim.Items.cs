@@ -226,7 +226,7 @@ public sealed partial class WorldSim
                 scroll.TeachesSpell = good.Teaches;
             }
         }
-        else if (good.Graphic == 0xEFA)
+        else if (good.Graphic == SpellTable.SpellbookGraphic)
         {
             for (int i = 0; i < quantity; i++)
             {

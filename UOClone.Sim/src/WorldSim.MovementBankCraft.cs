@@ -17,8 +17,8 @@ public sealed partial class WorldSim
             Spells = spells,
         };
         // A corpse is always a container; the explicit container flag is ignored for graphic
-        // 0x0EFA, which then falls back to tiledata like any plain item.
-        if (corpse != null || (isContainer && graphic != 0x0EFA)) it.MakeContainer();
+        // SpellbookGraphic, which then falls back to tiledata like any plain item.
+        if (corpse != null || (isContainer && graphic != SpellTable.SpellbookGraphic)) it.MakeContainer();
         else MakeContainerIfTiledataSaysSo(it);
         _items[serial] = it;
         if (it.OnGround) SectorList(loc).Add(serial);

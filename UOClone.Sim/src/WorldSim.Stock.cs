@@ -55,7 +55,7 @@ public sealed partial class WorldSim
         // Reordering these lines changes where they appear in the mage's list.
         mage.Add(new VendorGood(3827, "a blank scroll", 5, 50));
         mage.Add(new VendorGood(4031, "a pen and ink", 8, 5));
-        mage.Add(new VendorGood(3834, "a spellbook", 18, 10));
+        mage.Add(new VendorGood(SpellTable.SpellbookGraphic, "a spellbook", 18, 10));
         // This repeats the alchemist's reagent loop with the same price and stock. The two are
         // separate lists, so a price change made in one loop must be made in the other to keep the
         // shops matching.

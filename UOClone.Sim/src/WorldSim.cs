@@ -196,11 +196,11 @@ public sealed partial class WorldSim
         return item;
     }
 
-    /// <summary>Tiledata's container flag decides whether a new item holds contents; graphic 3834 never does.</summary>
+    /// <summary>Tiledata's container flag decides whether a new item holds contents; SpellbookGraphic never does.</summary>
     private void MakeContainerIfTiledataSaysSo(SimItem item)
     {
-        // Graphic 3834 never becomes a container, whatever its tiledata flag says.
-        if (item.Graphic == 3834) return;
+        // SpellbookGraphic never becomes a container, whatever its tiledata flag says.
+        if (item.Graphic == SpellTable.SpellbookGraphic) return;
         if ((WorldMap.TileData.Statics[item.Graphic].Flags & TileFlag.Container) != 0) item.MakeContainer();
     }
     public SimItem SpawnItemInBackpack(SimMobile mobile, ushort graphic, ushort amount) =>
