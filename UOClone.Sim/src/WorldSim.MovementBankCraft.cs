@@ -372,7 +372,6 @@ public sealed partial class WorldSim
         // serial.
         if (mobile.IsNpc) return null;
         if (mobile.BankSerial != 0 && _items.TryGetValue(mobile.BankSerial, out var found)) return found;
-        const ushort BankBoxGraphic = 0x0E7C;
         var box = new SimItem(_nextSerial++, BankBoxGraphic, 1)
         {
             Name = "a bank box", EquippedOn = mobile.Serial, Layer = Layer.Bank, Movable = false
@@ -463,11 +462,10 @@ public sealed partial class WorldSim
     {
         if (!BankerNearby(m)) return false;
         if (BankerRefusesCriminal(m)) return true;
-        const int MinimumCheck = 5000;
-        // Accepted range is 5,000 to CheckMax gold inclusive.
-        if (amount < MinimumCheck || amount > CheckMax)
+        // Accepted range is CheckMin to CheckMax gold inclusive.
+        if (amount < CheckMin || amount > CheckMax)
         {
-            Notify(m, $"A check must be written for {MinimumCheck:N0} to {CheckMax:N0} gold.");
+            Notify(m, $"A check must be written for {CheckMin:N0} to {CheckMax:N0} gold.");
             return true;
         }
         var box = BankBoxOf(m);
@@ -476,7 +474,6 @@ public sealed partial class WorldSim
             Notify(m, "Ah, art thou trying to fool me? Thou hast not so much gold!");
             return true;
         }
-        const ushort BankCheckGraphic = 0x14F0;
         var check = SpawnItemInContainer(box, BankCheckGraphic, 1);
         check.CheckWorth = amount;
         check.Name = $"a bank check for {amount:N0} gold";
@@ -491,10 +488,9 @@ public sealed partial class WorldSim
         if (BankerRefusesCriminal(m)) return true;
         // A zero or negative amount is silently accepted with no effect.
         if (amount <= 0) return true;
-        const int WithdrawLimit = 5000;
-        if (amount > WithdrawLimit)
+        if (amount > WithdrawMax)
         {
-            Notify(m, $"Thou canst not withdraw more than {WithdrawLimit:N0} gold at a time.");
+            Notify(m, $"Thou canst not withdraw more than {WithdrawMax:N0} gold at a time.");
             return true;
         }
         var box = BankBoxOf(m);
