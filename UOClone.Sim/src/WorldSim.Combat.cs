@@ -301,7 +301,7 @@ public sealed partial class WorldSim
         if (target == null || target.Serial == source.Serial || target.Graphic != source.Graphic || !IsStackable(source)) return false;
         // Amounts are 16-bit, so a merge whose total would pass 65535 is refused rather than
         // wrapped.
-        if (target.Amount + source.Amount > 65535) return false;
+        if (target.Amount + source.Amount > ushort.MaxValue) return false;
         target.Amount = (ushort)(target.Amount + source.Amount);
         // The source is dropped from the item table only; removing it from its container or sector
         // is left to the caller.

@@ -418,7 +418,7 @@ public sealed partial class WorldSim
             if (standing >= 3) return ItemActionResult.TooManyItems;
             // The stacked Z is capped at 127 because it is stored as an sbyte, and anything higher
             // would wrap negative.
-            floor = new Point3D(x, y, (sbyte)Math.Min(127, surfaceZ));   // the new one sits on top of the pile
+            floor = new Point3D(x, y, (sbyte)Math.Min(sbyte.MaxValue, surfaceZ));   // the new one sits on top of the pile
         }
 
         UnequipForMove(item);
