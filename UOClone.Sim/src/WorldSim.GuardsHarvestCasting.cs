@@ -52,7 +52,7 @@ public sealed partial class WorldSim
         // mobiles to _mobiles and that would break this enumeration.
         _guardBuffer.Clear();
         foreach (SimMobile m in _mobiles.Values)
-            if (Distance(caller.Location, m.Location) <= 12 && IsGuardCandidate(caller, m)
+            if (Distance(caller.Location, m.Location) <= GuardCallRange && IsGuardCandidate(caller, m)
                 && GuardZones.IsGuardedAt(m.Location.X, m.Location.Y))
                 _guardBuffer.Add(m.Serial);
         int called = 0;
@@ -644,7 +644,7 @@ public sealed partial class WorldSim
             if (spell.Effect == SpellEffect.Gate) { ResolveSpell(caster, null, spell, true); return CastResult.Blocked; }
             return TryTargetSpellAt(caster, target.Location.X, target.Location.Y);
         }
-        if (Distance(caster.Location, target.Location) > 12)
+        if (Distance(caster.Location, target.Location) > SpellRange)
         {
             ResolveSpell(caster, null, spell, true);
             return CastResult.OutOfRange;
@@ -679,7 +679,7 @@ public sealed partial class WorldSim
             ResolveSpell(caster, null, spell, true);
             return CastResult.Blocked;
         }
-        if (Distance(caster.Location, spot) > 12)
+        if (Distance(caster.Location, spot) > SpellRange)
         {
             ResolveSpell(caster, null, spell, true);
             return CastResult.OutOfRange;

@@ -169,7 +169,7 @@ public sealed partial class WorldSim
         // Quantity is held to 1..100 and then to what the shelf has left.
         quantity = Math.Clamp(quantity, 1, 100);
         if (buyer.IsDead || vendor == null || vendor.Vendor == VendorKind.None) return ItemActionResult.Invalid;
-        if (Distance(buyer.Location, vendor.Location) > 6) return ItemActionResult.OutOfRange;
+        if (Distance(buyer.Location, vendor.Location) > VendorRange) return ItemActionResult.OutOfRange;
 
         IReadOnlyList<VendorGood> goods = StockFor(vendor.Vendor);
         if (index < 0 || index >= goods.Count) return ItemActionResult.NotFound;
@@ -256,7 +256,7 @@ public sealed partial class WorldSim
         sold = 0;
         paid = 0;
         if (seller.IsDead || vendor == null || vendor.Vendor == VendorKind.None) return ItemActionResult.Invalid;
-        if (Distance(seller.Location, vendor.Location) > 6) return ItemActionResult.OutOfRange;
+        if (Distance(seller.Location, vendor.Location) > VendorRange) return ItemActionResult.OutOfRange;
         if (!_items.TryGetValue(itemSerial, out SimItem? item)) return ItemActionResult.NotFound;
         if (!IsCarriedBy(seller, item)) return ItemActionResult.OutOfRange;
         if (item.Blessed) return ItemActionResult.ItemBlessed;

@@ -385,7 +385,7 @@ public sealed partial class WorldSim
     public bool BankerNearby(SimMobile mobile)
     {
         foreach (var mob in _mobiles.Values)
-            if (mob.IsBanker && !mob.IsDead && Distance(mob.Location, mobile.Location) <= 12) return true;
+            if (mob.IsBanker && !mob.IsDead && Distance(mob.Location, mobile.Location) <= BankerRange) return true;
         return false;
     }
 

@@ -545,7 +545,7 @@ public sealed partial class WorldSim
             foreach (var m in FollowersOf(owner)) _summonBuffer.Add(m);
             // Existing followers, tamed pets included, are dismissed from the front of the list
             // until two remain, so the new summon makes three.
-            while (_summonBuffer.Count >= 3) { Dismiss(_summonBuffer[0]); _summonBuffer.RemoveAt(0); }
+            while (_summonBuffer.Count >= MaxFollowers) { Dismiss(_summonBuffer[0]); _summonBuffer.RemoveAt(0); }
         }
         var at = FreeTileNear(owner.Location);
         var mobile = AddMobile(at);
@@ -633,7 +633,7 @@ public sealed partial class WorldSim
         int followers = 0;
         foreach (var other in FollowersOf(m)) followers++;
         // Summons and tamed pets share the limit of three that Summon enforces.
-        if (followers >= 3) { Notify(m, "You have too many followers already."); return SkillUseResult.Failed; }
+        if (followers >= MaxFollowers) { Notify(m, "You have too many followers already."); return SkillUseResult.Failed; }
         if (Distance(m.Location, target.Location) > 5) { Notify(m, "You are too far away to approach it."); return SkillUseResult.Failed; }
         m.TamingTarget = target.Serial;
         // The attempt is only settled by TamingTick after 8 seconds.
@@ -722,7 +722,7 @@ public sealed partial class WorldSim
         if (a.IsDead || b.IsDead) return false;
         if (_trades.ContainsKey(a.Serial)) { Notify(a, "You are already trading."); return false; }
         if (_trades.ContainsKey(b.Serial)) { Notify(a, $"{b.Name} is already busy trading."); return false; }
-        if (Distance(a.Location, b.Location) > 3) { Notify(a, "You are too far away to trade."); return false; }
+        if (Distance(a.Location, b.Location) > TradeRange) { Notify(a, "You are too far away to trade."); return false; }
         var session = new TradeSession { A = a.Serial, B = b.Serial };
         // The same session is stored under both serials, so either party finds it.
         _trades[a.Serial] = session;
@@ -744,7 +744,7 @@ public sealed partial class WorldSim
         // Offering the same item twice does nothing and does not reset the accepts.
         if (offers.Contains(item.Serial)) return;
         // Each side can offer at most eight items.
-        if (offers.Count >= 8) { Notify(m, "The trade table is full."); return; }
+        if (offers.Count >= TradeOfferCap) { Notify(m, "The trade table is full."); return; }
         offers.Add(item.Serial);
         // Any change to the offers clears both accepts, so neither party accepts terms they have
         // not seen.
