@@ -714,7 +714,7 @@ public sealed partial class WorldSim
             OwnerWasPlayer = !victim.IsNpc,
             OwnerTemplate = victim.IsNpc ? victim.Template ?? "" : "",
             ClaimSerial = killer == null ? 0 : !killer.IsNpc ? killer.Serial : killer.OwnerSerial != 0 ? killer.OwnerSerial : victim.Serial,
-            ClaimExpires = Now + 120.0,
+            ClaimExpires = Now + LootClaimSeconds,
             DecayAt = Now + CorpseDecaySeconds
         };
         _items[corpse.Serial] = corpse;

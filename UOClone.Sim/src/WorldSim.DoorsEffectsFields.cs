@@ -382,7 +382,7 @@ public sealed partial class WorldSim
         {
             d.Open = true;
             // An open door schedules its own closing 20 seconds later. DoorTick does the closing.
-            d.CloseAt = Now + 20;
+            d.CloseAt = Now + DoorCloseSeconds;
             door.Graphic = (ushort)(d.ClosedGraphic + 1);
             var (sx, sy) = DoorSwing[d.Facing];
             door.Location = new Point3D(d.ClosedLocation.X + sx, d.ClosedLocation.Y + sy, d.ClosedLocation.Z);
@@ -435,7 +435,7 @@ public sealed partial class WorldSim
                 if (now >= mob.PoisonEnds || mob.IsDead) CurePoison(mob);
                 else if (now >= mob.PoisonNextTick)
                 {
-                    mob.PoisonNextTick = now + 4;
+                    mob.PoisonNextTick = now + PoisonTickSeconds;
                     // Level 1 deals 2 every four seconds, and level 2 deals 4.
                     int dmg = Math.Max(1, mob.PoisonLevel * 2);
                     Poisoned?.Invoke(mob, dmg);
@@ -517,7 +517,7 @@ public sealed partial class WorldSim
         // A weaker dose never lowers an existing poison level. It does reset the timers, so repeat
         // exposure extends the poison.
         mobile.PoisonLevel = Math.Max(mobile.PoisonLevel, level);
-        mobile.PoisonNextTick = now + 4;
+        mobile.PoisonNextTick = now + PoisonTickSeconds;
         mobile.PoisonEnds = now + seconds;
     }
 
@@ -561,7 +561,7 @@ public sealed partial class WorldSim
         SpellEffect.PoisonField => 3 + magery / 2.5,
         SpellEffect.ParalyzeField => 3 + magery / 3,
         SpellEffect.EnergyField => 2 + magery * 0.28,
-        _ => 20
+        _ => FieldSeconds
     };
 
     /// <summary>How long a paralysing field holds whoever stands in it, growing with Magery.</summary>
@@ -662,7 +662,7 @@ public sealed partial class WorldSim
             if (now >= field.Expires) _fieldBuffer.Add(field);
         foreach (SpellField field in _fieldBuffer) RemoveField(field);
         if (now < _nextFieldTick) return;
-        _nextFieldTick = now + 2; // fields strike every two seconds, not every tick
+        _nextFieldTick = now + FieldTickSeconds; // fields strike every two seconds, not every tick
         _standingIn.Clear();
         // Damage can kill and change the mobile collection, so iteration runs over this copy.
         foreach (SimMobile m in _mobiles.Values) _standingIn.Add(m); // a copy: damage can kill

@@ -94,7 +94,7 @@ public sealed partial class WorldSim
         {
             Victim = criminal.Serial,
             StrikeAt = Now + GuardStrikeSeconds,
-            DespawnAt = Now + GuardStrikeSeconds + 8.0,
+            DespawnAt = Now + GuardStrikeSeconds + GuardLingerSeconds,
         };
         MobileSummoned?.Invoke(guard);
         NpcSpoke?.Invoke(guard, "Thou wilt regret thine actions, swine!");

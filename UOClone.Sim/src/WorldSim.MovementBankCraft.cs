@@ -84,7 +84,7 @@ public sealed partial class WorldSim
         // an empty restored corpse must not linger: cap its decay time
         foreach (var it in _items.Values)
             if (it.Corpse != null && it.Contents.Count == 0)
-                it.Corpse.DecayAt = Math.Min(it.Corpse.DecayAt, 30.0);
+                it.Corpse.DecayAt = Math.Min(it.Corpse.DecayAt, EmptyCorpseDecaySeconds);
     }
 
     public bool OccupiedByOther(SimMobile mover, Point3D tile)

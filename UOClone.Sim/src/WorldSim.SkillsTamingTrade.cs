@@ -119,7 +119,7 @@ public sealed partial class WorldSim
         {
             // The connection lasts 120 seconds, and UnderstandsTheDead compares the clock against
             // it.
-            m.SpiritSpeakUntil = Now + 120;
+            m.SpiritSpeakUntil = Now + SpiritSpeakSeconds;
             Notify(m, "You establish a connection to the netherworld.");
             return SkillUseResult.Ok;
         }
@@ -535,7 +535,7 @@ public sealed partial class WorldSim
     /// <summary>Spawn a summoned creature near its caster; controlled ones follow the caster and
     /// count against a limit of three.</summary>
     public SimMobile? Summon(SimMobile owner, Action<WorldSim, SimMobile>? template, string? name,
-        double seconds = 120.0, bool controlled = true)
+        double seconds = SummonSeconds, bool controlled = true)
     {
         if (owner == null || owner.IsDead) return null;
         if (controlled)
@@ -637,7 +637,7 @@ public sealed partial class WorldSim
         if (Distance(m.Location, target.Location) > 5) { Notify(m, "You are too far away to approach it."); return SkillUseResult.Failed; }
         m.TamingTarget = target.Serial;
         // The attempt is only settled by TamingTick after 8 seconds.
-        m.TamingFinishAt = Now + 8;
+        m.TamingFinishAt = Now + TamingSeconds;
         Notify(m, $"You start to tame {target.Name}, speaking softly to it.");
         NpcSpoke?.Invoke(m, "*speaks soothingly*");
         return SkillUseResult.Ok;
@@ -698,7 +698,7 @@ public sealed partial class WorldSim
             target.HerdX = tx;
             target.HerdY = ty;
             // The creature is driven toward the point for 20 seconds.
-            target.HerdUntil = Now + 20;
+            target.HerdUntil = Now + HerdSeconds;
             Notify(m, $"You drive {target.Name} onward.");
             return SkillUseResult.Ok;
         }

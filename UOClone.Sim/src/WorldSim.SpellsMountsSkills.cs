@@ -108,13 +108,13 @@ public sealed partial class WorldSim
                 return victim.PoisonLevel;
 
             case SpellEffect.BuffStr:
-                AddEffect(victim, spell.Effect, Now, spell.Name, 10, 0, 0, 0, 90.0);
+                AddEffect(victim, spell.Effect, Now, spell.Name, 10, 0, 0, 0, BuffSeconds);
                 return 10;
             case SpellEffect.BuffDex:
-                AddEffect(victim, spell.Effect, Now, spell.Name, 0, 10, 0, 0, 90.0);
+                AddEffect(victim, spell.Effect, Now, spell.Name, 0, 10, 0, 0, BuffSeconds);
                 return 10;
             case SpellEffect.BuffInt:
-                AddEffect(victim, spell.Effect, Now, spell.Name, 0, 0, 10, 0, 90.0);
+                AddEffect(victim, spell.Effect, Now, spell.Name, 0, 0, 10, 0, BuffSeconds);
                 return 10;
             case SpellEffect.DebuffStr:
                 if (Resisted(caster, victim, spell)) return 0;
@@ -129,7 +129,7 @@ public sealed partial class WorldSim
                 AddEffect(victim, spell.Effect, Now, spell.Name, 0, 0, -10, 0, 90.0);
                 return 10;
             case SpellEffect.BlessAll:
-                AddEffect(victim, spell.Effect, Now, spell.Name, 10, 10, 10, 0, 90.0);
+                AddEffect(victim, spell.Effect, Now, spell.Name, 10, 10, 10, 0, BuffSeconds);
                 return 10;
             case SpellEffect.CurseAll:
                 if (Resisted(caster, victim, spell)) return 0;
@@ -155,14 +155,14 @@ public sealed partial class WorldSim
 
             case SpellEffect.Protection:
                 // Protection always lands on the caster, whatever the target.
-                AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 8, 90.0);
+                AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 8, BuffSeconds);
                 return 8;
 
             case SpellEffect.ArchProtection:
             {
                 var around = NearbyList(caster, 4, true);
                 foreach (var m in around)
-                    AddEffect(m, SpellEffect.Protection, Now, spell.Name, 0, 0, 0, 8, 90.0);
+                    AddEffect(m, SpellEffect.Protection, Now, spell.Name, 0, 0, 0, 8, BuffSeconds);
                 foreach (var m in around)
                     FlagBeneficialAct(caster, m);
                 // Counts every mobile in range including the caster, not only those newly
@@ -171,13 +171,13 @@ public sealed partial class WorldSim
             }
 
             case SpellEffect.ReactiveArmor:
-                AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 4, 90.0);
+                AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 4, BuffSeconds);
                 // The share is set directly on the mobile and is not part of the added effect.
                 caster.ReactiveArmourShare = 0.25;
                 return 25;
 
             case SpellEffect.MagicReflect:
-                AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 0, 90.0);
+                AddEffect(caster, spell.Effect, Now, spell.Name, 0, 0, 0, 0, BuffSeconds);
                 caster.MagicReflect = true;
                 return 1;
 
@@ -274,7 +274,7 @@ public sealed partial class WorldSim
                 }
                 // Controlled summons last 120 seconds; others last 80 to 120, since Next(41)
                 // yields 0 through 40.
-                double lifetime = controlled ? 120.0 : 80 + Rng.Next(41);
+                double lifetime = controlled ? SummonSeconds : 80 + Rng.Next(41);
                 return Summon(caster, spawn, name, lifetime, controlled) is null ? 0 : 1;
             }
 
