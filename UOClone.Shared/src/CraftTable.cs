@@ -220,7 +220,7 @@ public static class CraftTable
         new(SkillName.Tailoring, name, minSkill, output, 1, [(Cloth, cloth)], false, category);
 
     private static Recipe Sew(string category, string name, double minSkill, ushort output, ushort leather) =>
-        new(SkillName.Tailoring, name, minSkill, output, 1, [(0x1081, leather)], false, category);
+        new(SkillName.Tailoring, name, minSkill, output, 1, [(CarveTable.CutLeather, leather)], false, category);
 
     private static Recipe Carp(string category, string name, double minSkill, ushort output, ushort boards) =>
         new(SkillName.Carpentry, name, minSkill, output, 1, [(Boards, boards)], false, category);
@@ -279,7 +279,7 @@ public static class CraftTable
     /// </summary>
     private static readonly Dictionary<ushort, Recipe[]> ByTool = new()
     {
-        [0x13E3] =
+        [SmithHammer] =
         [
             Smith("Blades", "a dagger", -.4, 0x0F52, 3), Smith("Blades", "a cutlass", 24.3, 0x1441, 8),
             Smith("Blades", "a viking sword", 24.3, 0x13B9, 14), Smith("Blades", "a longsword", 28, 0x0F61, 12),
@@ -310,11 +310,11 @@ public static class CraftTable
             Smith("Helmets", "a helmet", 37.9, 0x140A, 15), Smith("Helmets", "a norse helm", 37.9, 0x140E, 15),
             Smith("Helmets", "a plate helm", 62.6, 0x1412, 15),
         ],
-        [0x0F9D] =
+        [SewingKit] =
         [
             new(SkillName.Tailoring, "bandages (3)", 0, 0x0E21, 3, [(Cloth, 1)], false, "Materials"),
-            new(SkillName.Tailoring, "cut leather", 0, 0x1081, 1,
-                [(0x1079, 1)], false, "Materials"),
+            new(SkillName.Tailoring, "cut leather", 0, CarveTable.CutLeather, 1,
+                [(CarveTable.Hides, 1)], false, "Materials"),
             Cut("Hats", "a skullcap", 0, 0x1544, 2), Cut("Hats", "a bandana", 0, 0x1540, 2),
             Cut("Hats", "a straw hat", 6.2, 0x1717, 10), Cut("Hats", "a floppy hat", 6.2, 0x1713, 11),
             Cut("Hats", "a cap", 6.2, 0x1715, 11), Cut("Hats", "a bonnet", 6.2, 0x1719, 11),
@@ -342,9 +342,9 @@ public static class CraftTable
             Sew("Female Armor", "leather shorts", 62.2, 0x1C00, 8), Sew("Female Armor", "a female leather armor", 62.2, 0x1C06, 8),
             Sew("Female Armor", "a studded bustier", 82.9, 0x1C0C, 8), Sew("Female Armor", "a female studded armor", 87.1, 0x1C02, 10),
         ],
-        [0x1034] =
+        [Saw] =
         [
-            new(SkillName.Carpentry, "boards", -25, 0x1BD7, 1, [(Log, 1)], false, "Other"),
+            new(SkillName.Carpentry, "boards", -25, Boards, 1, [(Log, 1)], false, "Other"),
             Carp("Other", "barrel staves", 0, 0x1EB1, 5), Carp("Other", "a barrel lid", 11, 0x1DB8, 4),
             Carp("Other", "a short music stand", 78.9, 0x0EB6, 15), Carp("Other", "a tall music stand", 81.5, 0x0EBB, 20),
             Carp("Other", "an easel", 86.8, 0x0F65, 20),
@@ -366,9 +366,9 @@ public static class CraftTable
             Strum("a tasselled tambourine", 57.8, 0x0E9E, 15, 15), Strum("a lap harp", 63.1, 0x0EB2, 20, 10),
             Strum("a lute", 68.4, 0x0EB3, 25, 10), Strum("a standing harp", 78.9, 0x0EB1, 35, 15),
         ],
-        [0x1022] =
+        [FletcherTools] =
         [
-            new(SkillName.Fletching, "kindling", -40, 0x0DE1, 1, [(Log, 1)], false, "Materials"),
+            new(SkillName.Fletching, "kindling", -40, Kindling, 1, [(Log, 1)], false, "Materials"),
             new(SkillName.Fletching, "shafts (5)", 0, Shafts, 5, [(Log, 1)], false, "Materials"),
             new(SkillName.Fletching, "arrows (5)", 0, 0x0F3F, 5, [(Shafts, 5), (Feathers, 5)], false, "Ammunition"),
             new(SkillName.Fletching, "bolts (5)", 0, 0x1BFB, 5, [(Shafts, 5), (Feathers, 5)], false, "Ammunition"),
@@ -376,22 +376,22 @@ public static class CraftTable
             new(SkillName.Fletching, "a crossbow", 60, 0x0F50, 1, [(Boards, 7)], false, "Weapons"),
             new(SkillName.Fletching, "a heavy crossbow", 80, 0x13FD, 1, [(Boards, 10)], false, "Weapons"),
         ],
-        [0x1EB8] =
+        [TinkerTools] =
         [
             Whittle("an axle", -25, 0x105B, 2), Whittle("a jointing plane", 0, 0x1030, 4),
             Whittle("moulding planes", 0, 0x102C, 4), Whittle("a smoothing plane", 0, 0x1032, 4),
             Whittle("a rolling pin", 0, 0x1043, 5), Whittle("a clock frame", 0, 0x104D, 6),
-            Tink("Tools", "scissors", 5, 0x0F9F, 2), Tink("Tools", "a sewing kit", 10, 0x0F9D, 2),
-            Tink("Tools", "tinker's tools", 10, 0x1EB8, 2), Tink("Tools", "a mortar and pestle", 20, 0x0E9B, 3),
-            Tink("Tools", "a practice lockbox", 20, 0x0E80, 4), Tink("Tools", "a scribe's pen", 25, 0x0FBF, 1),
+            Tink("Tools", "scissors", 5, 0x0F9F, 2), Tink("Tools", "a sewing kit", 10, SewingKit, 2),
+            Tink("Tools", "tinker's tools", 10, TinkerTools, 2), Tink("Tools", "a mortar and pestle", 20, MortarPestle, 3),
+            Tink("Tools", "a practice lockbox", 20, PracticeLockbox, 4), Tink("Tools", "a scribe's pen", 25, ScribePen, 1),
             Tink("Tools", "a scorp", 30, 0x10E7, 2), Tink("Tools", "a hatchet", 30, 0x0F43, 4),
-            Tink("Tools", "a draw knife", 30, 0x10E4, 2), Tink("Tools", "a saw", 30, 0x1034, 4),
+            Tink("Tools", "a draw knife", 30, 0x10E4, 2), Tink("Tools", "a saw", 30, Saw, 4),
             Tink("Tools", "a dovetail saw", 30, 0x1028, 4), Tink("Tools", "a froe", 30, 0x10E5, 2),
             Tink("Tools", "a hammer", 30, 0x102A, 1), Tink("Tools", "an inshave", 30, 0x10E6, 2),
-            Tink("Tools", "a skillet", 30, 0x097F, 4), Tink("Tools", "tongs", 35, 0x0FBB, 1),
-            Tink("Tools", "fletcher's tools", 35, 0x1022, 3), Tink("Tools", "a shovel", 40, 0x0F39, 4),
-            Tink("Tools", "a smith's hammer", 40, 0x13E3, 4), Tink("Tools", "a sledge hammer", 40, 0x0FB5, 4),
-            Tink("Tools", "a pickaxe", 40, 0x0E86, 4), Tink("Tools", "a lockpick", 45, 0x14FC, 1),
+            Tink("Tools", "a skillet", 30, Skillet, 4), Tink("Tools", "tongs", 35, Tongs, 1),
+            Tink("Tools", "fletcher's tools", 35, FletcherTools, 3), Tink("Tools", "a shovel", 40, 0x0F39, 4),
+            Tink("Tools", "a smith's hammer", 40, SmithHammer, 4), Tink("Tools", "a sledge hammer", 40, 0x0FB5, 4),
+            Tink("Tools", "a pickaxe", 40, 0x0E86, 4), Tink("Tools", "a lockpick", 45, Lockpick, 1),
             Tink("Tools", "a flour sifter", 50, 0x103E, 3), Tink("Parts", "barrel hoops", -15, 0x1DB7, 5),
             Tink("Parts", "gears", 5, 0x1053, 2), Tink("Parts", "springs", 5, 0x105D, 2), Tink("Parts", "a hinge", 5, 0x1055, 2),
             Tink("Parts", "clock parts", 25, 0x104F, 1), Tink("Parts", "sextant parts", 30, 0x1059, 4),
@@ -410,9 +410,9 @@ public static class CraftTable
             new(SkillName.Tinkering, "a clock", -50, 0x104B, 1, [(0x104D, 1), (0x104F, 1)], false, "Assembly"),
             new(SkillName.Tinkering, "a sextant", -50, 0x1057, 1, [(0x1059, 1)], false, "Assembly"),
         ],
-        [0x097F] =
+        [Skillet] =
         [
-            Cook("a fish steak", 0x097B, 0x09CC), Cook("a cooked bird", 0x09B7, 0x09B9),
+            Cook("a fish steak", FishSteak, RawFish), Cook("a cooked bird", 0x09B7, 0x09B9),
             Cook("cut of ribs", 0x09F2, 0x09F1), Cook("a leg of lamb", 0x160A, 0x1609),
         ],
     };
@@ -425,7 +425,7 @@ public static class CraftTable
         ByTool.TryGetValue(toolGraphic switch
         {
             0x13E4 => SmithHammer,
-            0x0FBB or 0x0FBC => SmithHammer,
+            Tongs or 0x0FBC => SmithHammer,
             0x1035 => Saw, 0x1EB9 or 0x1EBC or 0x1EBD => TinkerTools, 0x0FC0 => ScribePen,
             0x1023 => FletcherTools,
             _ => toolGraphic,
@@ -443,5 +443,5 @@ public static class CraftTable
     /// <summary>
     /// Includes the scribe pen graphics, which have no recipe list in For.
     /// </summary>
-    public static bool IsCraftTool(ushort graphic) => For(graphic) is not null || graphic is 0x0FBF or 0x0FC0;
+    public static bool IsCraftTool(ushort graphic) => For(graphic) is not null || graphic is ScribePen or 0x0FC0;
 }
