@@ -37,7 +37,7 @@ public sealed partial class WorldSim
             Notify(m, "You are not skilled enough even to attempt that.");
             return SkillUseResult.Failed;
         }
-        if (CountInBackpack(m, 0x0EF3) < 1) { Notify(m, "You have no blank scrolls."); return SkillUseResult.Failed; }
+        if (CountInBackpack(m, CraftTable.BlankScroll) < 1) { Notify(m, "You have no blank scrolls."); return SkillUseResult.Failed; }
         if (!HasReagents(m, info)) { Notify(m, "You lack the reagents for that spell."); return SkillUseResult.Failed; }
         if (m.Mana < info.Mana) { Notify(m, "You lack the mana to bind the spell."); return SkillUseResult.Failed; }
 
@@ -55,8 +55,8 @@ public sealed partial class WorldSim
             return SkillUseResult.Failed;
         }
         // The blank scroll is spent only on success.
-        ConsumeFromBackpack(m, 0x0EF3, 1);
-        SimItem scroll = SpawnItemInBackpack(m, 0x1F4E, 1);
+        ConsumeFromBackpack(m, CraftTable.BlankScroll, 1);
+        SimItem scroll = SpawnItemInBackpack(m, ScrollGraphic, 1);
         scroll.TeachesSpell = spellId;
         scroll.Name = "a " + info.Name + " scroll";
         Notify(m, "You inscribe " + info.Name + ".");
@@ -161,7 +161,7 @@ public sealed partial class WorldSim
     public SkillUseResult TryPickLock(SimMobile m, SimItem target)
     {
         if (target == null || !target.Locked) { Notify(m, "That is not locked."); return SkillUseResult.Failed; }
-        SimItem pick = FindInBackpack(m, 0x14FC);
+        SimItem pick = FindInBackpack(m, CraftTable.Lockpick);
         if (pick == null) { Notify(m, "You have no lockpicks."); return SkillUseResult.Failed; }
         // A target carried by the mobile counts as in reach.
         if (!CanReach(m, target) && !IsCarriedBy(m, target))
@@ -175,8 +175,8 @@ public sealed partial class WorldSim
         if (TryGainSkill(m, SkillName.Lockpicking, chance))
         {
             target.Locked = false;
-            if (target.Graphic == 0x0E80) Relock(target); // the practice mechanism clicks back shut
-            Notify(m, target.Graphic == 0x0E80
+            if (target.Graphic == CraftTable.PracticeLockbox) Relock(target); // the practice mechanism clicks back shut
+            Notify(m, target.Graphic == CraftTable.PracticeLockbox
                 ? "You pick the lock — and the practice mechanism resets it."
                 : "You pick the lock.");
             return SkillUseResult.Ok;
@@ -190,7 +190,7 @@ public sealed partial class WorldSim
     /// <summary>Locks the practice chest again.</summary>
     public void Relock(SimItem box)
     {
-        if (box != null && box.Graphic == 0x0E80) box.Locked = true;
+        if (box != null && box.Graphic == CraftTable.PracticeLockbox) box.Locked = true;
     }
 
     /// <summary>The number of doors placed in the world.</summary>

@@ -239,7 +239,7 @@ public sealed partial class WorldSim
             // The yield is 1 plus a random value from 0 to skill/33. At skill 100 that gives 1 to
             // 4 ore; below 33 it is always 1.
             ushort amount = (ushort)(1 + Rng.Next(1 + (int)(skill / 33.0)));
-            GiveStacked(m, 6585, amount);
+            GiveStacked(m, IronOre, amount);
             Notify(m, $"You dig some iron ore ({amount}).");
             return SkillUseResult.Ok;
         }
@@ -261,7 +261,7 @@ public sealed partial class WorldSim
             // The yield is 1 plus a random value from 0 to 1+skill/20. At skill 0 that gives 1 or
             // 2 logs; at skill 100 it gives 1 to 7.
             ushort amount = (ushort)(1 + Rng.Next(2 + (int)(skill / 20.0)));
-            GiveStacked(m, 7133, amount);
+            GiveStacked(m, Logs, amount);
             Notify(m, $"You chop some logs ({amount}) and put them in your pack.");
             return SkillUseResult.Ok;
         }
@@ -283,7 +283,7 @@ public sealed partial class WorldSim
         double chance = Math.Clamp((skill + 20) / 120.0, 0.15, 0.9);
         if (TryGainSkill(m, SkillName.Fishing, chance))
         {
-            GiveStacked(m, 2508, 1);
+            GiveStacked(m, CraftTable.RawFish, 1);
             Notify(m, "You pull out a fish!");
             return SkillUseResult.Ok;
         }
@@ -300,13 +300,13 @@ public sealed partial class WorldSim
                 if (TileHasStaticFrom(tx, ty, forgeOnly ? IsForge : IsForgeOrOven)) return true;
             }
         // Only items lying on the ground (ParentSerial 0) within 2 tiles count. A campfire,
-        // graphic 3555, is a heat source except when a forge is required.
+        // graphic Campfire, is a heat source except when a forge is required.
         foreach (SimItem it in _items.Values)
         {
             if (it.ParentSerial != 0) continue;
             if (Math.Max(Math.Abs(it.Location.X - m.Location.X), Math.Abs(it.Location.Y - m.Location.Y)) > 2) continue;
             if (IsForge(it.Graphic)) return true;
-            if (!forgeOnly && (IsForgeOrOven(it.Graphic) || it.Graphic == 3555)) return true;
+            if (!forgeOnly && (IsForgeOrOven(it.Graphic) || it.Graphic == Campfire)) return true;
         }
         return false;
     }
@@ -341,7 +341,7 @@ public sealed partial class WorldSim
 
     public SkillUseResult TrySmelt(SimMobile m, SimItem ore)
     {
-        if (ore == null || ore.Graphic != 6585) return SkillUseResult.Failed;
+        if (ore == null || ore.Graphic != IronOre) return SkillUseResult.Failed;
         if (!CanReach(m, ore)) { Notify(m, "You cannot reach the ore."); return SkillUseResult.Failed; }
         if (!NearHeatSource(m, forgeOnly: true))
         {
@@ -355,7 +355,7 @@ public sealed partial class WorldSim
     public SkillUseResult TrySmeltOn(SimMobile m, SimItem ore, uint targetSerial,
         bool hasTile, int tileX, int tileY)
     {
-        if (ore == null || ore.Graphic != 6585) return SkillUseResult.Failed;
+        if (ore == null || ore.Graphic != IronOre) return SkillUseResult.Failed;
         if (!CanReach(m, ore)) { Notify(m, "You cannot reach the ore."); return SkillUseResult.Failed; }
         bool validForge = false;
         int fx = 0, fy = 0;
@@ -389,7 +389,7 @@ public sealed partial class WorldSim
 
     private SkillUseResult SmeltCore(SimMobile m, SimItem ore)
     {
-        CreatureSound?.Invoke(m, 43);
+        CreatureSound?.Invoke(m, CraftTable.SmeltSound);
         ushort amount = ore.Amount;
         double skill = m.GetSkill(SkillName.Mining);
         // The ore is destroyed before the skill roll, so failing never returns it. The player
@@ -401,12 +401,12 @@ public sealed partial class WorldSim
         double chance = Math.Clamp((skill + 30.0) / 130.0, 0.1, 0.95);
         if (TryGainSkill(m, SkillName.Mining, chance))
         {
-            GiveStacked(m, 7154, amount);
+            GiveStacked(m, IronIngot, amount);
             Notify(m, $"You smelt the ore into {amount} ingots.");
             return SkillUseResult.Ok;
         }
         // On failure, for example, 5 ore gives 2 ingots and 1 ore gives 1 ingot.
-        GiveStacked(m, 7154, (ushort)Math.Max(1, amount / 2));
+        GiveStacked(m, IronIngot, (ushort)Math.Max(1, amount / 2));
         Notify(m, "You burn away some of the impurities — and some of the metal.");
         return SkillUseResult.Failed;
     }
@@ -414,16 +414,16 @@ public sealed partial class WorldSim
     public SkillUseResult TryCook(SimMobile m, SimItem food)
     {
         if (food == null || !IsCarriedBy(m, food)) return SkillUseResult.Failed;
-        // A food item is matched to the first recipe in the 2431 table whose first material has
+        // A food item is matched to the first recipe in the Skillet table whose first material has
         // the same graphic. The food must be carried by the cook.
-        foreach (Recipe r in CraftTable.For(2431))
+        foreach (Recipe r in CraftTable.For(CraftTable.Skillet))
             if (r.Materials[0].id == food.Graphic) return TryCraft(m, r);
         return SkillUseResult.Failed;
     }
 
     public SkillUseResult TryCamp(SimMobile m, SimItem kindling)
     {
-        if (kindling == null || kindling.Graphic != 3553 || !IsCarriedBy(m, kindling))
+        if (kindling == null || kindling.Graphic != CraftTable.Kindling || !IsCarriedBy(m, kindling))
             return SkillUseResult.Failed;
         // The kindling is used up before the roll, so a failed attempt still costs one piece.
         ConsumeOne(kindling);
@@ -431,7 +431,7 @@ public sealed partial class WorldSim
         double chance = Math.Clamp((m.GetSkill(SkillName.Camping) + 30.0) / 130.0, 0.3, 0.95);
         if (TryGainSkill(m, SkillName.Camping, chance))
         {
-            SimItem fire = SpawnWorldItem(3555, 1, m.Location);
+            SimItem fire = SpawnWorldItem(Campfire, 1, m.Location);
             fire.GroundDecayAt = Now + CampfireSeconds;
             Notify(m, "You start a campfire. It would be safe to rest here a while.");
             return SkillUseResult.Ok;

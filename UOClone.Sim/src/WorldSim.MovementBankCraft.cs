@@ -579,9 +579,9 @@ public sealed partial class WorldSim
         // Cut leather requires a skinning knife held in the one-handed slot; otherwise plain hides
         // are produced.
         bool cut = CarveTable.IsSkinningKnife((int)tool.Graphic) && EquippedAt(m, Layer.OneHanded)?.Serial == tool.Serial;
-        if (hideTotal > 0) { SpawnItemInContainer(corpse, cut ? (ushort)4225 : (ushort)4217, (ushort)hideTotal); Notify(m, cut ? "You skin it and place the cut-up leather in the corpse." : "You skin it and place the hides in the corpse."); }
-        if (featherTotal > 0) { SpawnItemInContainer(corpse, 7121, (ushort)featherTotal); Notify(m, "You pluck the bird and place the feathers in the corpse."); }
-        if (woolTotal > 0) { SpawnItemInContainer(corpse, 3576, (ushort)woolTotal); Notify(m, "You shear it and place the wool in the corpse."); }
+        if (hideTotal > 0) { SpawnItemInContainer(corpse, cut ? CarveTable.CutLeather : CarveTable.Hides, (ushort)hideTotal); Notify(m, cut ? "You skin it and place the cut-up leather in the corpse." : "You skin it and place the hides in the corpse."); }
+        if (featherTotal > 0) { SpawnItemInContainer(corpse, CarveTable.Feather, (ushort)featherTotal); Notify(m, "You pluck the bird and place the feathers in the corpse."); }
+        if (woolTotal > 0) { SpawnItemInContainer(corpse, CarveTable.Wool, (ushort)woolTotal); Notify(m, "You shear it and place the wool in the corpse."); }
         if (carve.Meat > 0)
         {
             ushort meat = carve.Meal switch
@@ -747,7 +747,7 @@ public sealed partial class WorldSim
             foreach (var (graphic, count) in recipe.Materials) ConsumeFromTree(bag, graphic, count);
 
             var output = SpawnItemInBackpack(m, recipe.Output, recipe.OutputAmount);
-            if (recipe.Output == 0x0E80) { output.Name = "a practice lockbox"; output.Locked = true; }
+            if (recipe.Output == CraftTable.PracticeLockbox) { output.Name = "a practice lockbox"; output.Locked = true; }
 
             // Only single-item outputs can be exceptional.
             exceptional = recipe.OutputAmount == 1 && CraftTable.CanBeExceptional(output.Graphic) &&
@@ -784,11 +784,11 @@ public sealed partial class WorldSim
         if (CountInContainer(bag, recipe.Output) < 1) { Notify(m, "You have none of those left to melt down."); return SkillUseResult.Failed; }
 
         BreakMeditation(m);
-        CreatureSound?.Invoke(m, 0x02B);
+        CreatureSound?.Invoke(m, CraftTable.SmeltSound);
         // Exactly one crafted item is melted per call.
         ConsumeFromTree(bag, recipe.Output, 1);
         returned = CraftTable.RecycleReturn(in recipe);
-        var ingot = SpawnItemInBackpack(m, 0x1BF2, (ushort)returned);
+        var ingot = SpawnItemInBackpack(m, CraftTable.Ingot, (ushort)returned);
         var target = DepositTarget(m, depositSerial) ?? BackpackOf(m)!;
         TryDropInto(m, ingot.Serial, target.Serial);
         Notify(m, returned == 1

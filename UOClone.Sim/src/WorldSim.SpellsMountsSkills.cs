@@ -279,7 +279,7 @@ public sealed partial class WorldSim
             }
 
             case SpellEffect.CreateFood:
-                GiveStacked(caster, 0x097B, 1);
+                GiveStacked(caster, CraftTable.FishSteak, 1);
                 return 1;
 
             default:
