@@ -31,7 +31,7 @@ public sealed partial class WorldSim
         alchemist.Add(new VendorGood(3854, "an empty bottle", 5, 25));
         // Stock of 5 keeps the mortar and pestle scarcer than the 100-count reagents sold
         // alongside it.
-        alchemist.Add(new VendorGood(3739, "a mortar and pestle", 8, 5));
+        alchemist.Add(new VendorGood(CraftTable.MortarPestle, "a mortar and pestle", 8, 5));
         // Every potion at one price, lesser to greater.
         foreach (var p in PotionTable.All)
             alchemist.Add(new VendorGood(p.Key, PotionTable.NameOf(p.Key), 15, 10));
@@ -46,15 +46,15 @@ public sealed partial class WorldSim
         // 0 would be listed free.
         foreach (var s in SpellTable.All)
         {
-            // Every scroll shares graphic 8014, so the trailing s.Id is what ties a scroll to its
+            // Every scroll shares ScrollGraphic, so the trailing s.Id is what ties a scroll to its
             // spell. The price scales with circle: a circle 3 spell costs 12 x 3 = 36, and circle
             // 8 costs 96. Stock is 5 per spell whatever the circle.
-            mage.Add(new VendorGood(8014, $"{s.Name} scroll", 12 * s.Circle, 5, s.Id));
+            mage.Add(new VendorGood(ScrollGraphic, $"{s.Name} scroll", 12 * s.Circle, 5, s.Id));
         }
         // The blank scroll, pen and ink, and spellbook sit between the scrolls and the reagents.
         // Reordering these lines changes where they appear in the mage's list.
-        mage.Add(new VendorGood(3827, "a blank scroll", 5, 50));
-        mage.Add(new VendorGood(4031, "a pen and ink", 8, 5));
+        mage.Add(new VendorGood(CraftTable.BlankScroll, "a blank scroll", 5, 50));
+        mage.Add(new VendorGood(CraftTable.ScribePen, "a pen and ink", 8, 5));
         mage.Add(new VendorGood(SpellTable.SpellbookGraphic, "a spellbook", 18, 10));
         // This repeats the alchemist's reagent loop with the same price and stock. The two are
         // separate lists, so a price change made in one loop must be made in the other to keep the
@@ -76,8 +76,8 @@ public sealed partial class WorldSim
         Stock[VendorKind.Healer] = new List<VendorGood>
         {
             new(3617, "a bandage", 5, 100),
-            new(5990, "folded cloth", 2, 50),
-            new(3997, "a sewing kit", 6, 5),
+            new(CraftTable.Cloth, "folded cloth", 2, 50),
+            new(CraftTable.SewingKit, "a sewing kit", 6, 5),
             new(3852, "a heal potion", 15, 20),
             new(3851, "a refresh potion", 15, 20),
             new(SpellTable.GraphicOf(Reagent.Ginseng), "Ginseng", 3, 50),
@@ -96,7 +96,7 @@ public sealed partial class WorldSim
             new(3947, "a torch", 8, 20),
             new(2597, "a lantern", 2, 20),
             new(7192, "an oil flask", 10, 20),
-            new(5372, "a lockpick", 12, 20),
+            new(CraftTable.Lockpick, "a lockpick", 12, 20),
             new(5907, "a floppy hat", 7, 20),
             new(5908, "a wide-brim hat", 8, 20),
             new(5909, "a cap", 10, 20),
@@ -124,19 +124,19 @@ public sealed partial class WorldSim
             new(3709, "a wooden box", 14, 20),
             new(4110, "a copper key", 2, 20),
             new(2649, "a bedroll", 5, 20),
-            new(3553, "kindling", 2, 50),
+            new(CraftTable.Kindling, "kindling", 2, 50),
             new(4006, "a game board", 2, 20),
             new(3612, "a backgammon board", 2, 20),
             new(4007, "dice and cup", 2, 20),
-            new(5091, "a smith's hammer", 12, 5),
-            new(4148, "a saw", 10, 5),
-            new(7864, "tinker's tools", 10, 5),
-            new(4130, "fletcher's tools", 8, 5),
+            new(CraftTable.SmithHammer, "a smith's hammer", 12, 5),
+            new(CraftTable.Saw, "a saw", 10, 5),
+            new(CraftTable.TinkerTools, "tinker's tools", 10, 5),
+            new(CraftTable.FletcherTools, "fletcher's tools", 8, 5),
             new(3718, "a pickaxe", 12, 5),
             new(3897, "a shovel", 8, 5),
             new(3907, "a hatchet", 10, 5),
             new(3520, "a fishing pole", 10, 5),
-            new(7121, "a feather", 2, 100),
+            new(CraftTable.Feathers, "a feather", 2, 100),
             new(3763, "a lute", 15, 3),
             new(3762, "a lap harp", 18, 3),
             new(3740, "a drum", 12, 3),
@@ -161,7 +161,7 @@ public sealed partial class WorldSim
         // blanks off.
         Stock[VendorKind.Tailor] = new List<VendorGood>
         {
-            new(3997, "a sewing kit", 3, 20),
+            new(CraftTable.SewingKit, "a sewing kit", 3, 20),
             new(3999, "scissors", 11, 20),
             new(4011, "a dyeing tub", 8, 20),
             new(4009, "dyes", 8, 20),
@@ -191,10 +191,10 @@ public sealed partial class WorldSim
             new(5440, "a bandana", 6, 20),
             new(5444, "a skullcap", 7, 20),
             new(3989, "a bolt of cloth", 100, 10),
-            new(5990, "folded cloth", 2, 50),
+            new(CraftTable.Cloth, "folded cloth", 2, 50),
             new(5991, "uncut cloth", 2, 50),
             new(3577, "a bale of cotton", 102, 10),
-            new(3576, "a pile of wool", 62, 10),
+            new(CarveTable.Wool, "a pile of wool", 62, 10),
             new(6812, "a bundle of flax", 102, 10),
             new(4000, "a spool of thread", 18, 20),
         };
@@ -242,7 +242,7 @@ public sealed partial class WorldSim
             new(2426, "a raw fish steak", 3, 50),
             new(3542, "a small fish", 3, 20),
             new(3543, "a small fish", 3, 20),
-            new(2508, "a fish", 6, 80),
+            new(CraftTable.RawFish, "a fish", 6, 80),
             new(2509, "a fish", 6, 80),
             new(2510, "a fish", 6, 80),
             new(2511, "a fish", 6, 80),
@@ -325,13 +325,13 @@ public sealed partial class WorldSim
             new(3713, "a shepherd's crook", 20, 20),
             new(4142, "nails", 3, 20),
             new(4187, "an axle", 2, 20),
-            new(7127, "boards", 3, 50),
+            new(CraftTable.Boards, "boards", 3, 50),
             new(4324, "a draw knife", 10, 20),
             new(4325, "a froe", 10, 20),
             new(4327, "a scorp", 10, 20),
             new(4326, "an inshave", 10, 20),
             new(4136, "a dovetail saw", 12, 20),
-            new(4148, "a saw", 15, 20),
+            new(CraftTable.Saw, "a saw", 15, 20),
             new(4138, "a hammer", 17, 20),
             new(4140, "moulding planes", 11, 20),
             new(4146, "a smoothing plane", 10, 20),
@@ -348,9 +348,9 @@ public sealed partial class WorldSim
         // turn out.
         var smith = new List<VendorGood>
         {
-            new(7154, "iron ingots", 5, 50),
-            new(4027, "tongs", 13, 20),
-            new(5091, "a smith's hammer", 21, 20),
+            new(IronIngot, "iron ingots", 5, 50),
+            new(CraftTable.Tongs, "tongs", 13, 20),
+            new(CraftTable.SmithHammer, "a smith's hammer", 21, 20),
             new(7034, "a wooden shield", 30, 20),
         };
         // Every armourer entry whose graphic passes IsSmithsWork is added to the smith's list as
@@ -432,7 +432,7 @@ public sealed partial class WorldSim
             new(2590, "a bowl of flour", 7, 20),
             new(4163, "a rolling pin", 2, 20),
             new(4158, "a flour sifter", 2, 20),
-            new(2431, "a frypan", 3, 20),
+            new(CraftTable.Skillet, "a frypan", 3, 20),
             new(3894, "a sheaf of hay", 2, 20),
         };
 
@@ -459,16 +459,16 @@ public sealed partial class WorldSim
             new(3702, "a bag", 6, 20),
             new(3705, "a pouch", 6, 20),
             new(2482, "a backpack", 15, 20),
-            new(4225, "cut up leather", 6, 50),
+            new(CarveTable.CutLeather, "cut up leather", 6, 50),
             new(3780, "a skinning knife", 15, 20),
-            new(4217, "a pile of hides", 3, 40),
+            new(CarveTable.Hides, "a pile of hides", 3, 40),
         };
 
         // Scribe.
         Stock[VendorKind.Scribe] = new List<VendorGood>
         {
-            new(4031, "a pen and ink", 8, 20),
-            new(3827, "a blank scroll", 5, 50),
+            new(CraftTable.ScribePen, "a pen and ink", 8, 20),
+            new(CraftTable.BlankScroll, "a blank scroll", 5, 50),
             new(4079, "a brown book", 15, 10),
             new(4080, "a tan book", 15, 10),
             new(4082, "a blue book", 15, 10),
@@ -499,7 +499,7 @@ public sealed partial class WorldSim
         // Bowyer.
         Stock[VendorKind.Bowyer] = new List<VendorGood>
         {
-            new(4130, "fletcher's tools", 2, 20),
+            new(CraftTable.FletcherTools, "fletcher's tools", 2, 20),
             new(5042, "a bow", 40, 20),
             new(3920, "a crossbow", 55, 20),
             new(5117, "a heavy crossbow", 55, 20),
@@ -536,8 +536,8 @@ public sealed partial class WorldSim
         // trades.
         Stock[VendorKind.Tinker] = new List<VendorGood>
         {
-            new(7864, "tinker's tools", 7, 20),
-            new(5372, "a lockpick", 12, 20),
+            new(CraftTable.TinkerTools, "tinker's tools", 7, 20),
+            new(CraftTable.Lockpick, "a lockpick", 12, 20),
             new(4171, "a clock", 22, 20),
             new(4175, "clock parts", 3, 20),
             new(4177, "an axle with gears", 3, 20),
@@ -551,15 +551,15 @@ public sealed partial class WorldSim
             new(4111, "a gold key", 8, 20),
             new(4112, "an iron key", 8, 20),
             new(4115, "a rusty iron key", 8, 20),
-            new(7127, "boards", 3, 50),
-            new(7154, "iron ingots", 5, 50),
-            new(3997, "a sewing kit", 3, 20),
+            new(CraftTable.Boards, "boards", 3, 50),
+            new(IronIngot, "iron ingots", 5, 50),
+            new(CraftTable.SewingKit, "a sewing kit", 3, 20),
             new(3999, "scissors", 11, 20),
-            new(4027, "tongs", 13, 20),
-            new(5091, "a smith's hammer", 23, 20),
+            new(CraftTable.Tongs, "tongs", 13, 20),
+            new(CraftTable.SmithHammer, "a smith's hammer", 23, 20),
             new(4138, "a hammer", 17, 20),
             new(4136, "a dovetail saw", 12, 20),
-            new(4148, "a saw", 15, 20),
+            new(CraftTable.Saw, "a saw", 15, 20),
             new(4140, "moulding planes", 11, 20),
             new(4144, "a jointing plane", 10, 20),
             new(4146, "a smoothing plane", 11, 20),
