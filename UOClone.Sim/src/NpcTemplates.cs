@@ -631,15 +631,15 @@ namespace UOClone.Sim
         /// <summary>
         /// Lowest taming skill a beast demands, by bestiary row or by a word in
         /// its name. Players, vendors, guards and anything unmatched return
-        /// -1000.
+        /// CreatureRow.Wild.
         /// </summary>
         public static double MinTameSkill(SimMobile mob)
         {
-            // -1000 marks "cannot be tamed" and is also the result for anything unmatched at the
-            // end. Players, all shop kinds and guards are excluded before the name is read, even
-            // if their name contains a beast word.
+            // CreatureRow.Wild marks "cannot be tamed" and is also the result for anything
+            // unmatched at the end. Players, all shop kinds and guards are excluded before the name
+            // is read, even if their name contains a beast word.
             if (mob == null || !mob.IsNpc || mob.Vendor != WorldSim.VendorKind.None || mob.IsGuard)
-                return -1000d;
+                return CreatureRow.Wild;
             string name = mob.Name ?? "";
             // A bestiary row takes precedence over the word list below, so a row's TameSkill
             // overrides any matching word.
@@ -655,7 +655,7 @@ namespace UOClone.Sim
             if (name.Contains("slime")) return 23.1;
             if (name.Contains("imp")) return 83.1;
             if (name.Contains("wolf")) return 53.1;
-            return -1000d;
+            return CreatureRow.Wild;
         }
 
         /// <summary>Monster public name → body code, for the three creatures that

@@ -167,12 +167,12 @@ public sealed partial class WorldSim
             Notify(m, "You can't think of anything you know offhand.");
             return SkillUseResult.Failed;
         }
-        // A value at or below -1000 means the creature is untamable. TryTame tests the same
-        // threshold.
+        // A value at or below CreatureRow.Wild means the creature is untamable. TryTame tests the
+        // same threshold.
         double need = NpcTemplates.MinTameSkill(target);
         Notify(m, $"{target.Name}: {target.Hits}/{target.HitsMax} hits, " +
             $"Str {target.Str}, Dex {target.Dex}, Int {target.Int}." +
-            (need > -1000 ? $" Tamable at {Math.Max(0, need):0.0} skill." : " It cannot be tamed."));
+            (need > CreatureRow.Wild ? $" Tamable at {Math.Max(0, need):0.0} skill." : " It cannot be tamed."));
         return SkillUseResult.Ok;
     }
 
@@ -624,7 +624,7 @@ public sealed partial class WorldSim
     public SkillUseResult TryTame(SimMobile m, SimMobile target)
     {
         double need = NpcTemplates.MinTameSkill(target);
-        if (need <= -1000) { Notify(m, "That creature cannot be tamed."); return SkillUseResult.Failed; }
+        if (need <= CreatureRow.Wild) { Notify(m, "That creature cannot be tamed."); return SkillUseResult.Failed; }
         // Ownership by the caller is checked before ownership by anyone else, so the caller's own
         // pet gets its own message.
         if (target.OwnerSerial == m.Serial) { Notify(m, "That creature already follows you."); return SkillUseResult.Failed; }
