@@ -277,9 +277,9 @@ namespace UOClone.Sim
         }
 
         /// <summary>
-        /// A skin hue, uniformly out of the 57 entries starting at 1002.
+        /// A skin hue, uniformly out of the SkinHueCount entries starting at SkinHueFirst.
         /// </summary>
-        public static int RandomSkinHue(WorldSim sim) => 1002 + sim.Rng.Next(57);
+        public static int RandomSkinHue(WorldSim sim) => CharacterCreation.SkinHueFirst + sim.Rng.Next(CharacterCreation.SkinHueCount);
 
         // ------------------------------------------------------------------
         // Townsperson dress.
@@ -566,19 +566,19 @@ namespace UOClone.Sim
         public static int AnimBodyOf(SimMobile mob)
         {
             // A null mobile gets the male human body instead of throwing.
-            if (mob == null) return 0x190;
+            if (mob == null) return CharacterCreation.BodyMale;
             // Players and any mobile with a shop kind always get the human body whatever their
             // name says. A banker has VendorKind.None, so it goes through the name tests and
             // reaches the human fallback unless the bestiary lists its name.
             if (!mob.IsNpc || mob.Vendor != WorldSim.VendorKind.None)
-                return mob.Female ? 0x191 : 0x190;
+                return mob.Female ? CharacterCreation.BodyFemale : CharacterCreation.BodyMale;
 
             string name = mob.Name ?? "";
             if (Bestiary.TryGetByName(name, out CreatureRow row))
             {
                 // A human-bodied row still honours the mobile's gender. A row's own body is used
                 // only for the male or for non-human forms.
-                if (IsHumanBody(row.Body) && mob.Female) return 0x191;
+                if (IsHumanBody(row.Body) && mob.Female) return CharacterCreation.BodyFemale;
                 return row.Body;
             }
 
@@ -617,12 +617,12 @@ namespace UOClone.Sim
             if (name.Contains("spirit"))   return 0x23E;
 
             // Anything else falls back to the male/female human body.
-            return mob.Female ? 0x191 : 0x190;
+            return mob.Female ? CharacterCreation.BodyFemale : CharacterCreation.BodyMale;
         }
 
-        /// The 400/401 human body pair.
+        /// The BodyMale/BodyFemale human body pair.
         public static bool IsHumanBody(int body) =>
-            body == 0x190 || body == 0x191;
+            body == CharacterCreation.BodyMale || body == CharacterCreation.BodyFemale;
 
         /// <summary>Whether the mobile's AnimBodyOf silhouette is one of the two
         /// human bodies.</summary>
