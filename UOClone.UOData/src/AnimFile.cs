@@ -48,9 +48,9 @@ namespace UOClone.UOData
         /// Raw group numbers on the people's layout, the same as AnimationGroups.WalkUnarmed,
         /// RunUnarmed and Stand.
         /// </summary>
-        public const int ActionWalk  = 0;
-        public const int ActionRun   = 2;
-        public const int ActionStand = 4;
+        public const int ActionWalk  = AnimationGroups.WalkUnarmed;
+        public const int ActionRun   = AnimationGroups.RunUnarmed;
+        public const int ActionStand = AnimationGroups.Stand;
 
         /// <summary>
         /// The swing a mounted body plays, given the group it would have used on foot.
