@@ -277,9 +277,9 @@ namespace UOClone.Sim
         }
 
         /// <summary>
-        /// A skin hue, uniformly out of the 57 entries starting at 1002.
+        /// A skin hue, uniformly out of the SkinHueCount entries starting at SkinHueFirst.
         /// </summary>
-        public static int RandomSkinHue(WorldSim sim) => 1002 + sim.Rng.Next(57);
+        public static int RandomSkinHue(WorldSim sim) => CharacterCreation.SkinHueFirst + sim.Rng.Next(CharacterCreation.SkinHueCount);
 
         // ------------------------------------------------------------------
         // Townsperson dress.
@@ -324,7 +324,7 @@ namespace UOClone.Sim
             int gold = minGold + sim.Rng.Next(Math.Max(1, maxGold - minGold + 1));
             // A zero roll spawns no coin item at all. The 0..6 rat range gives this a 1-in-7
             // chance.
-            if (gold > 0) sim.SpawnItemInBackpack(m, 3821, (ushort)gold);   // gold coins
+            if (gold > 0) sim.SpawnItemInBackpack(m, WorldSim.GoldGraphic, (ushort)gold);   // gold coins
             // Each extra is rolled on its own against 0..99, so a chance of 35 passes 35% of the
             // time, 0 never passes and 100 or more always passes. Several extras can drop together
             // or none can.
@@ -566,19 +566,19 @@ namespace UOClone.Sim
         public static int AnimBodyOf(SimMobile mob)
         {
             // A null mobile gets the male human body instead of throwing.
-            if (mob == null) return 0x190;
+            if (mob == null) return CharacterCreation.BodyMale;
             // Players and any mobile with a shop kind always get the human body whatever their
             // name says. A banker has VendorKind.None, so it goes through the name tests and
             // reaches the human fallback unless the bestiary lists its name.
             if (!mob.IsNpc || mob.Vendor != WorldSim.VendorKind.None)
-                return mob.Female ? 0x191 : 0x190;
+                return mob.Female ? CharacterCreation.BodyFemale : CharacterCreation.BodyMale;
 
             string name = mob.Name ?? "";
             if (Bestiary.TryGetByName(name, out CreatureRow row))
             {
                 // A human-bodied row still honours the mobile's gender. A row's own body is used
                 // only for the male or for non-human forms.
-                if (IsHumanBody(row.Body) && mob.Female) return 0x191;
+                if (IsHumanBody(row.Body) && mob.Female) return CharacterCreation.BodyFemale;
                 return row.Body;
             }
 
@@ -617,12 +617,12 @@ namespace UOClone.Sim
             if (name.Contains("spirit"))   return 0x23E;
 
             // Anything else falls back to the male/female human body.
-            return mob.Female ? 0x191 : 0x190;
+            return mob.Female ? CharacterCreation.BodyFemale : CharacterCreation.BodyMale;
         }
 
-        /// The 400/401 human body pair.
+        /// The BodyMale/BodyFemale human body pair.
         public static bool IsHumanBody(int body) =>
-            body == 0x190 || body == 0x191;
+            body == CharacterCreation.BodyMale || body == CharacterCreation.BodyFemale;
 
         /// <summary>Whether the mobile's AnimBodyOf silhouette is one of the two
         /// human bodies.</summary>
@@ -631,15 +631,15 @@ namespace UOClone.Sim
         /// <summary>
         /// Lowest taming skill a beast demands, by bestiary row or by a word in
         /// its name. Players, vendors, guards and anything unmatched return
-        /// -1000.
+        /// CreatureRow.Wild.
         /// </summary>
         public static double MinTameSkill(SimMobile mob)
         {
-            // -1000 marks "cannot be tamed" and is also the result for anything unmatched at the
-            // end. Players, all shop kinds and guards are excluded before the name is read, even
-            // if their name contains a beast word.
+            // CreatureRow.Wild marks "cannot be tamed" and is also the result for anything
+            // unmatched at the end. Players, all shop kinds and guards are excluded before the name
+            // is read, even if their name contains a beast word.
             if (mob == null || !mob.IsNpc || mob.Vendor != WorldSim.VendorKind.None || mob.IsGuard)
-                return -1000d;
+                return CreatureRow.Wild;
             string name = mob.Name ?? "";
             // A bestiary row takes precedence over the word list below, so a row's TameSkill
             // overrides any matching word.
@@ -655,7 +655,7 @@ namespace UOClone.Sim
             if (name.Contains("slime")) return 23.1;
             if (name.Contains("imp")) return 83.1;
             if (name.Contains("wolf")) return 53.1;
-            return -1000d;
+            return CreatureRow.Wild;
         }
 
         /// <summary>Monster public name → body code, for the three creatures that
@@ -695,7 +695,7 @@ namespace UOClone.Sim
         {
             // Hand-written names and the shop table are tried first. A bestiary entry with the
             // same key is never reached.
-            if (HandWritten(name) is { } fixedRow) return fixedRow;
+            if (HandWritten(name) is { } handWritten) return handWritten;
             if (!Bestiary.TryGet(name, out CreatureRow row)) return null;
             return (sim, m) => BuildFromRow(sim, m, row);
         }
@@ -719,7 +719,7 @@ namespace UOClone.Sim
             {
                 // Gender must be set before dressing, because the choice of bottoms reads Female.
                 m.Female = sim.Rng.Next(2) == 0;
-                m.Hue = (ushort)RandomSkinHue(sim);
+                m.Hue = RandomSkinHue(sim);
                 DressAsHumanoid(sim, m, row.Key);
             }
             // Gold from the row's range.

@@ -113,7 +113,7 @@ public sealed partial class WorldSim
         double roll = Rng.NextDouble();
         // Falls back to the last location's share if the roll lands beyond the summed shares, e.g.
         // when the shares add up to slightly under 1.
-        double coverage = ArmorTable.HitLocations[ArmorTable.HitLocations.Length - 1].Item2;
+        double coverage = ArmorTable.HitLocations[ArmorTable.HitLocations.Length - 1].chance;
         double cumulative = 0.0;
         foreach ((Layer _, double share) in ArmorTable.HitLocations)
         {
@@ -301,7 +301,7 @@ public sealed partial class WorldSim
         if (target == null || target.Serial == source.Serial || target.Graphic != source.Graphic || !IsStackable(source)) return false;
         // Amounts are 16-bit, so a merge whose total would pass 65535 is refused rather than
         // wrapped.
-        if (target.Amount + source.Amount > 65535) return false;
+        if (target.Amount + source.Amount > ushort.MaxValue) return false;
         target.Amount = (ushort)(target.Amount + source.Amount);
         // The source is dropped from the item table only; removing it from its container or sector
         // is left to the caller.
@@ -693,7 +693,7 @@ public sealed partial class WorldSim
 
     private SimItem CreateCorpse(SimMobile victim, SimMobile killer)
     {
-        SimItem corpse = new SimItem(_nextSerial++, 0x2006, 1)
+        SimItem corpse = new SimItem(_nextSerial++, CorpseGraphic, 1)
         {
             Location = victim.Location,
             Name = string.IsNullOrEmpty(victim.Name) ? "a corpse" : "a corpse of " + victim.Name
@@ -714,7 +714,7 @@ public sealed partial class WorldSim
             OwnerWasPlayer = !victim.IsNpc,
             OwnerTemplate = victim.IsNpc ? victim.Template ?? "" : "",
             ClaimSerial = killer == null ? 0 : !killer.IsNpc ? killer.Serial : killer.OwnerSerial != 0 ? killer.OwnerSerial : victim.Serial,
-            ClaimExpires = Now + 120.0,
+            ClaimExpires = Now + LootClaimSeconds,
             DecayAt = Now + CorpseDecaySeconds
         };
         _items[corpse.Serial] = corpse;
@@ -821,7 +821,7 @@ public sealed partial class WorldSim
 
     private void CreateBackpackFor(SimMobile mobile)
     {
-        SimItem backpack = new SimItem(_nextSerial++, 0xE75, 1) { Name = "a backpack", EquippedOn = mobile.Serial, Layer = Layer.Backpack };
+        SimItem backpack = new SimItem(_nextSerial++, BackpackGraphic, 1) { Name = "a backpack", EquippedOn = mobile.Serial, Layer = Layer.Backpack };
         backpack.MakeContainer();
         _items[backpack.Serial] = backpack;
         mobile.BackpackSerial = backpack.Serial;

@@ -16,10 +16,9 @@ public sealed partial class WorldSim
             if (book.Spells == null) continue;
             foreach (SpellId id in book.Spells)
             {
-                SpellInfo info;
                 // Ids missing from the spell table are skipped. Contains keeps the list free of
                 // duplicates across several books.
-                if (SpellTable.TryGet(id, out info) && !known.Contains(id)) known.Add(id);
+                if (SpellTable.TryGet(id, out _) && !known.Contains(id)) known.Add(id);
             }
         }
         return known;
@@ -38,7 +37,7 @@ public sealed partial class WorldSim
             Notify(m, "You are not skilled enough even to attempt that.");
             return SkillUseResult.Failed;
         }
-        if (CountInBackpack(m, 0x0EF3) < 1) { Notify(m, "You have no blank scrolls."); return SkillUseResult.Failed; }
+        if (CountInBackpack(m, CraftTable.BlankScroll) < 1) { Notify(m, "You have no blank scrolls."); return SkillUseResult.Failed; }
         if (!HasReagents(m, info)) { Notify(m, "You lack the reagents for that spell."); return SkillUseResult.Failed; }
         if (m.Mana < info.Mana) { Notify(m, "You lack the mana to bind the spell."); return SkillUseResult.Failed; }
 
@@ -56,8 +55,8 @@ public sealed partial class WorldSim
             return SkillUseResult.Failed;
         }
         // The blank scroll is spent only on success.
-        ConsumeFromBackpack(m, 0x0EF3, 1);
-        SimItem scroll = SpawnItemInBackpack(m, 0x1F4E, 1);
+        ConsumeFromBackpack(m, CraftTable.BlankScroll, 1);
+        SimItem scroll = SpawnItemInBackpack(m, ScrollGraphic, 1);
         scroll.TeachesSpell = spellId;
         scroll.Name = "a " + info.Name + " scroll";
         Notify(m, "You inscribe " + info.Name + ".");
@@ -162,7 +161,7 @@ public sealed partial class WorldSim
     public SkillUseResult TryPickLock(SimMobile m, SimItem target)
     {
         if (target == null || !target.Locked) { Notify(m, "That is not locked."); return SkillUseResult.Failed; }
-        SimItem pick = FindInBackpack(m, 0x14FC);
+        SimItem pick = FindInBackpack(m, CraftTable.Lockpick);
         if (pick == null) { Notify(m, "You have no lockpicks."); return SkillUseResult.Failed; }
         // A target carried by the mobile counts as in reach.
         if (!CanReach(m, target) && !IsCarriedBy(m, target))
@@ -176,8 +175,8 @@ public sealed partial class WorldSim
         if (TryGainSkill(m, SkillName.Lockpicking, chance))
         {
             target.Locked = false;
-            if (target.Graphic == 0x0E80) Relock(target); // the practice mechanism clicks back shut
-            Notify(m, target.Graphic == 0x0E80
+            if (target.Graphic == CraftTable.PracticeLockbox) Relock(target); // the practice mechanism clicks back shut
+            Notify(m, target.Graphic == CraftTable.PracticeLockbox
                 ? "You pick the lock — and the practice mechanism resets it."
                 : "You pick the lock.");
             return SkillUseResult.Ok;
@@ -191,7 +190,7 @@ public sealed partial class WorldSim
     /// <summary>Locks the practice chest again.</summary>
     public void Relock(SimItem box)
     {
-        if (box != null && box.Graphic == 0x0E80) box.Locked = true;
+        if (box != null && box.Graphic == CraftTable.PracticeLockbox) box.Locked = true;
     }
 
     /// <summary>The number of doors placed in the world.</summary>
@@ -383,7 +382,7 @@ public sealed partial class WorldSim
         {
             d.Open = true;
             // An open door schedules its own closing 20 seconds later. DoorTick does the closing.
-            d.CloseAt = Now + 20;
+            d.CloseAt = Now + DoorCloseSeconds;
             door.Graphic = (ushort)(d.ClosedGraphic + 1);
             var (sx, sy) = DoorSwing[d.Facing];
             door.Location = new Point3D(d.ClosedLocation.X + sx, d.ClosedLocation.Y + sy, d.ClosedLocation.Z);
@@ -436,7 +435,7 @@ public sealed partial class WorldSim
                 if (now >= mob.PoisonEnds || mob.IsDead) CurePoison(mob);
                 else if (now >= mob.PoisonNextTick)
                 {
-                    mob.PoisonNextTick = now + 4;
+                    mob.PoisonNextTick = now + PoisonTickSeconds;
                     // Level 1 deals 2 every four seconds, and level 2 deals 4.
                     int dmg = Math.Max(1, mob.PoisonLevel * 2);
                     Poisoned?.Invoke(mob, dmg);
@@ -518,7 +517,7 @@ public sealed partial class WorldSim
         // A weaker dose never lowers an existing poison level. It does reset the timers, so repeat
         // exposure extends the poison.
         mobile.PoisonLevel = Math.Max(mobile.PoisonLevel, level);
-        mobile.PoisonNextTick = now + 4;
+        mobile.PoisonNextTick = now + PoisonTickSeconds;
         mobile.PoisonEnds = now + seconds;
     }
 
@@ -557,12 +556,12 @@ public sealed partial class WorldSim
     /// <summary>How long a conjured area lasts, by kind; the harmful fields grow with Magery.</summary>
     public static double FieldLifeSeconds(SpellEffect kind, double magery) => kind switch
     {
-        SpellEffect.WallOfStone => SkillUseSeconds,
+        SpellEffect.WallOfStone => 10.0,
         SpellEffect.FireField => 4 + magery * 0.5,
         SpellEffect.PoisonField => 3 + magery / 2.5,
         SpellEffect.ParalyzeField => 3 + magery / 3,
         SpellEffect.EnergyField => 2 + magery * 0.28,
-        _ => 20
+        _ => FieldSeconds
     };
 
     /// <summary>How long a paralysing field holds whoever stands in it, growing with Magery.</summary>
@@ -663,7 +662,7 @@ public sealed partial class WorldSim
             if (now >= field.Expires) _fieldBuffer.Add(field);
         foreach (SpellField field in _fieldBuffer) RemoveField(field);
         if (now < _nextFieldTick) return;
-        _nextFieldTick = now + 2; // fields strike every two seconds, not every tick
+        _nextFieldTick = now + FieldTickSeconds; // fields strike every two seconds, not every tick
         _standingIn.Clear();
         // Damage can kill and change the mobile collection, so iteration runs over this copy.
         foreach (SimMobile m in _mobiles.Values) _standingIn.Add(m); // a copy: damage can kill

@@ -83,7 +83,7 @@ public sealed partial class WorldSim
     {
         int total = 0;
         if (mobile.BackpackSerial != 0 && _items.TryGetValue(mobile.BackpackSerial, out SimItem? pack))
-            CountIn(pack, 0xEED, ref total, 0);
+            CountIn(pack, GoldGraphic, ref total, 0);
         return total;
     }
 
@@ -96,7 +96,7 @@ public sealed partial class WorldSim
         while (owed > 0)
         {
             // Found again each pass because the previous pile may have been removed.
-            SimItem? pile = FindByGraphic(_items[mobile.BackpackSerial], 0xEED, 0);
+            SimItem? pile = FindByGraphic(_items[mobile.BackpackSerial], GoldGraphic, 0);
             if (pile == null) return false;
             // The holder is looked up before the pile is removed, since Detach drops the link.
             SimItem? holder = _items.TryGetValue(pile.ParentSerial, out SimItem? parent) ? parent : null;
@@ -144,7 +144,7 @@ public sealed partial class WorldSim
     {
         if (amount <= 0) return;
         SimItem pack = BackpackOf(mobile);
-        SimItem? pile = FindByGraphic(pack, 0xEED, 0);
+        SimItem? pile = FindByGraphic(pack, GoldGraphic, 0);
         // Amounts that would overflow the pile start new piles of at most 65535 each.
         if (pile != null && pile.Amount + amount <= ushort.MaxValue)
         {
@@ -154,7 +154,7 @@ public sealed partial class WorldSim
         }
         while (amount > 0)
         {
-            SpawnItemInContainer(pack, 0xEED, (ushort)Math.Min(amount, ushort.MaxValue));
+            SpawnItemInContainer(pack, GoldGraphic, (ushort)Math.Min(amount, ushort.MaxValue));
             amount -= ushort.MaxValue;
         }
     }
@@ -169,7 +169,7 @@ public sealed partial class WorldSim
         // Quantity is held to 1..100 and then to what the shelf has left.
         quantity = Math.Clamp(quantity, 1, 100);
         if (buyer.IsDead || vendor == null || vendor.Vendor == VendorKind.None) return ItemActionResult.Invalid;
-        if (Distance(buyer.Location, vendor.Location) > 6) return ItemActionResult.OutOfRange;
+        if (Distance(buyer.Location, vendor.Location) > VendorRange) return ItemActionResult.OutOfRange;
 
         IReadOnlyList<VendorGood> goods = StockFor(vendor.Vendor);
         if (index < 0 || index >= goods.Count) return ItemActionResult.NotFound;
@@ -226,7 +226,7 @@ public sealed partial class WorldSim
                 scroll.TeachesSpell = good.Teaches;
             }
         }
-        else if (good.Graphic == 0xEFA)
+        else if (good.Graphic == SpellTable.SpellbookGraphic)
         {
             for (int i = 0; i < quantity; i++)
             {
@@ -256,7 +256,7 @@ public sealed partial class WorldSim
         sold = 0;
         paid = 0;
         if (seller.IsDead || vendor == null || vendor.Vendor == VendorKind.None) return ItemActionResult.Invalid;
-        if (Distance(seller.Location, vendor.Location) > 6) return ItemActionResult.OutOfRange;
+        if (Distance(seller.Location, vendor.Location) > VendorRange) return ItemActionResult.OutOfRange;
         if (!_items.TryGetValue(itemSerial, out SimItem? item)) return ItemActionResult.NotFound;
         if (!IsCarriedBy(seller, item)) return ItemActionResult.OutOfRange;
         if (item.Blessed) return ItemActionResult.ItemBlessed;

@@ -17,8 +17,8 @@ public sealed partial class WorldSim
             Spells = spells,
         };
         // A corpse is always a container; the explicit container flag is ignored for graphic
-        // 0x0EFA, which then falls back to tiledata like any plain item.
-        if (corpse != null || (isContainer && graphic != 0x0EFA)) it.MakeContainer();
+        // SpellbookGraphic, which then falls back to tiledata like any plain item.
+        if (corpse != null || (isContainer && graphic != SpellTable.SpellbookGraphic)) it.MakeContainer();
         else MakeContainerIfTiledataSaysSo(it);
         _items[serial] = it;
         if (it.OnGround) SectorList(loc).Add(serial);
@@ -84,7 +84,7 @@ public sealed partial class WorldSim
         // an empty restored corpse must not linger: cap its decay time
         foreach (var it in _items.Values)
             if (it.Corpse != null && it.Contents.Count == 0)
-                it.Corpse.DecayAt = Math.Min(it.Corpse.DecayAt, 30.0);
+                it.Corpse.DecayAt = Math.Min(it.Corpse.DecayAt, EmptyCorpseDecaySeconds);
     }
 
     public bool OccupiedByOther(SimMobile mover, Point3D tile)
@@ -233,13 +233,13 @@ public sealed partial class WorldSim
         if (result == MoveResult.Moved || result == MoveResult.Turned)
         {
             // keep the scheduled cadence: the step's duration counts from the
-            // later of the queued origin and now − VendorBuyBackRate
-            double step2 = m.NextMoveTime - now;
+            // later of the queued origin and now − StepCatchUpSeconds
+            double stepSeconds = m.NextMoveTime - now;
             // The step's duration is re-anchored to the later of the queued origin and now minus
-            // VendorBuyBackRate, so a late tick does not push the cadence back by the full
-            // lateness. Example: origin 10.0, now 10.3, rate 0.2, step2 0.4 gives NextMoveTime
-            // 10.1 + 0.4 = 10.5 rather than 10.7.
-            m.NextMoveTime = Math.Max(origin, now - VendorBuyBackRate) + step2;
+            // StepCatchUpSeconds, so a late tick does not push the cadence back by the full
+            // lateness. Example: origin 10.0, now 10.5, slack 0.4, stepSeconds 0.4 gives NextMoveTime
+            // 10.1 + 0.4 = 10.5 rather than 10.9.
+            m.NextMoveTime = Math.Max(origin, now - StepCatchUpSeconds) + stepSeconds;
             if (result == MoveResult.Moved) _movedBuffer.Add(m);
         }
         else
@@ -299,7 +299,7 @@ public sealed partial class WorldSim
         double riderScale = isPet ? 1 : mobile.SpeedScale;
         bool mounted = IsMounted(mobile) ||
             (isPet && _mobiles.TryGetValue(mobile.OwnerSerial, out var owner) && IsMounted(owner));
-        return UOClone.Shared.MoveConstants.StepSecondsFor(mobile.Running, mounted) * riderScale;
+        return MoveConstants.StepSecondsFor(mobile.Running, mounted) * riderScale;
     }
 
     public bool CanPathStep(Point3D from, Direction d, out Point3D dest)
@@ -372,7 +372,6 @@ public sealed partial class WorldSim
         // serial.
         if (mobile.IsNpc) return null;
         if (mobile.BankSerial != 0 && _items.TryGetValue(mobile.BankSerial, out var found)) return found;
-        const ushort BankBoxGraphic = 0x0E7C;
         var box = new SimItem(_nextSerial++, BankBoxGraphic, 1)
         {
             Name = "a bank box", EquippedOn = mobile.Serial, Layer = Layer.Bank, Movable = false
@@ -386,7 +385,7 @@ public sealed partial class WorldSim
     public bool BankerNearby(SimMobile mobile)
     {
         foreach (var mob in _mobiles.Values)
-            if (mob.IsBanker && !mob.IsDead && Distance(mob.Location, mobile.Location) <= 12) return true;
+            if (mob.IsBanker && !mob.IsDead && Distance(mob.Location, mobile.Location) <= BankerRange) return true;
         return false;
     }
 
@@ -413,7 +412,7 @@ public sealed partial class WorldSim
         foreach (uint serial in container.Contents)
         {
             if (!_items.TryGetValue(serial, out var held)) continue;
-            if (held.Graphic == 0x0EED) total += held.Amount;
+            if (held.Graphic == GoldGraphic) total += held.Amount;
             else if (held.IsContainer) total += CountGoldIn(held, depth + 1);
         }
         return total;
@@ -439,7 +438,7 @@ public sealed partial class WorldSim
         {
             if (amount <= 0) return;
             if (!_items.TryGetValue(serial, out var held)) continue;
-            if (held.Graphic == 0x0EED)
+            if (held.Graphic == GoldGraphic)
             {
                 int take = Math.Min(amount, held.Amount);
                 amount -= take;
@@ -463,11 +462,10 @@ public sealed partial class WorldSim
     {
         if (!BankerNearby(m)) return false;
         if (BankerRefusesCriminal(m)) return true;
-        const int MinimumCheck = 5000;
-        // Accepted range is 5,000 to CheckMax gold inclusive.
-        if (amount < MinimumCheck || amount > CheckMax)
+        // Accepted range is CheckMin to CheckMax gold inclusive.
+        if (amount < CheckMin || amount > CheckMax)
         {
-            Notify(m, $"A check must be written for {MinimumCheck:N0} to {CheckMax:N0} gold.");
+            Notify(m, $"A check must be written for {CheckMin:N0} to {CheckMax:N0} gold.");
             return true;
         }
         var box = BankBoxOf(m);
@@ -476,7 +474,6 @@ public sealed partial class WorldSim
             Notify(m, "Ah, art thou trying to fool me? Thou hast not so much gold!");
             return true;
         }
-        const ushort BankCheckGraphic = 0x14F0;
         var check = SpawnItemInContainer(box, BankCheckGraphic, 1);
         check.CheckWorth = amount;
         check.Name = $"a bank check for {amount:N0} gold";
@@ -491,10 +488,9 @@ public sealed partial class WorldSim
         if (BankerRefusesCriminal(m)) return true;
         // A zero or negative amount is silently accepted with no effect.
         if (amount <= 0) return true;
-        const int WithdrawLimit = 5000;
-        if (amount > WithdrawLimit)
+        if (amount > WithdrawMax)
         {
-            Notify(m, $"Thou canst not withdraw more than {WithdrawLimit:N0} gold at a time.");
+            Notify(m, $"Thou canst not withdraw more than {WithdrawMax:N0} gold at a time.");
             return true;
         }
         var box = BankBoxOf(m);
@@ -503,7 +499,7 @@ public sealed partial class WorldSim
             Notify(m, "Ah, art thou trying to fool me? Thou hast not so much gold!");
             return true;
         }
-        GiveStacked(m, 0x0EED, (ushort)amount);
+        GiveStacked(m, GoldGraphic, (ushort)amount);
         Notify(m, $"Thou hast withdrawn {amount:N0} gold from thy account.");
         return true;
     }
@@ -553,7 +549,7 @@ public sealed partial class WorldSim
         while (worth > 0)
         {
             var stack = (ushort)Math.Min(MaxPileAmount, worth);
-            GiveStacked(container, 0x0EED, stack);
+            GiveStacked(container, GoldGraphic, stack);
             worth -= stack;
         }
         ContainerChanged?.Invoke(container);
@@ -583,9 +579,9 @@ public sealed partial class WorldSim
         // Cut leather requires a skinning knife held in the one-handed slot; otherwise plain hides
         // are produced.
         bool cut = CarveTable.IsSkinningKnife((int)tool.Graphic) && EquippedAt(m, Layer.OneHanded)?.Serial == tool.Serial;
-        if (hideTotal > 0) { SpawnItemInContainer(corpse, cut ? (ushort)4225 : (ushort)4217, (ushort)hideTotal); Notify(m, cut ? "You skin it and place the cut-up leather in the corpse." : "You skin it and place the hides in the corpse."); }
-        if (featherTotal > 0) { SpawnItemInContainer(corpse, 7121, (ushort)featherTotal); Notify(m, "You pluck the bird and place the feathers in the corpse."); }
-        if (woolTotal > 0) { SpawnItemInContainer(corpse, 3576, (ushort)woolTotal); Notify(m, "You shear it and place the wool in the corpse."); }
+        if (hideTotal > 0) { SpawnItemInContainer(corpse, cut ? CarveTable.CutLeather : CarveTable.Hides, (ushort)hideTotal); Notify(m, cut ? "You skin it and place the cut-up leather in the corpse." : "You skin it and place the hides in the corpse."); }
+        if (featherTotal > 0) { SpawnItemInContainer(corpse, CarveTable.Feather, (ushort)featherTotal); Notify(m, "You pluck the bird and place the feathers in the corpse."); }
+        if (woolTotal > 0) { SpawnItemInContainer(corpse, CarveTable.Wool, (ushort)woolTotal); Notify(m, "You shear it and place the wool in the corpse."); }
         if (carve.Meat > 0)
         {
             ushort meat = carve.Meal switch
@@ -706,11 +702,11 @@ public sealed partial class WorldSim
     // skill for action-driven tables (cooking) with no graphic recipe
     public double CraftSuccessChance(SimMobile m, SkillName skill, double minSkill)
     {
-        var at100 = UOClone.Shared.CraftTable.ChanceAtMin(skill);
+        var chanceAtMin = CraftTable.ChanceAtMin(skill);
         // Chance rises linearly from ChanceAtMin at the minimum skill over the skill span and is
         // clamped to 0..1. Example: ChanceAtMin 0.5, span 50, skill 10 above minimum gives 0.5 +
         // 0.2 × 0.5 = 0.6.
-        return Math.Clamp(at100 + (m.GetSkill(skill) - minSkill) / UOClone.Shared.CraftTable.SkillSpanOf(skill) * (1 - at100), 0, 1);
+        return Math.Clamp(chanceAtMin + (m.GetSkill(skill) - minSkill) / CraftTable.SkillSpanOf(skill) * (1 - chanceAtMin), 0, 1);
     }
 
     public SkillUseResult TryCraft(SimMobile m, Recipe recipe) => TryCraft(m, recipe, 0, 0, out _, out _);
@@ -741,7 +737,7 @@ public sealed partial class WorldSim
         { Notify(m, "You also need " + SkillNames.Display(recipe.SecondSkill) + $" of {recipe.SecondSkillMin:0.#} to make that."); return SkillUseResult.Failed; }
 
         BreakMeditation(m);
-        if (UOClone.Shared.CraftTable.CraftSound(recipe.Skill) is ushort sound and not 0)
+        if (CraftTable.CraftSound(recipe.Skill) is ushort sound and not 0)
             CreatureSound?.Invoke(m, sound);
         var chance = CraftSuccessChance(m, recipe);
         if (TryGainSkill(m, recipe.Skill, chance))
@@ -751,7 +747,7 @@ public sealed partial class WorldSim
             foreach (var (graphic, count) in recipe.Materials) ConsumeFromTree(bag, graphic, count);
 
             var output = SpawnItemInBackpack(m, recipe.Output, recipe.OutputAmount);
-            if (recipe.Output == 0x0E80) { output.Name = "a practice lockbox"; output.Locked = true; }
+            if (recipe.Output == CraftTable.PracticeLockbox) { output.Name = "a practice lockbox"; output.Locked = true; }
 
             // Only single-item outputs can be exceptional.
             exceptional = recipe.OutputAmount == 1 && CraftTable.CanBeExceptional(output.Graphic) &&
@@ -788,11 +784,11 @@ public sealed partial class WorldSim
         if (CountInContainer(bag, recipe.Output) < 1) { Notify(m, "You have none of those left to melt down."); return SkillUseResult.Failed; }
 
         BreakMeditation(m);
-        CreatureSound?.Invoke(m, 0x02B);
+        CreatureSound?.Invoke(m, CraftTable.SmeltSound);
         // Exactly one crafted item is melted per call.
         ConsumeFromTree(bag, recipe.Output, 1);
         returned = CraftTable.RecycleReturn(in recipe);
-        var ingot = SpawnItemInBackpack(m, 0x1BF2, (ushort)returned);
+        var ingot = SpawnItemInBackpack(m, CraftTable.Ingot, (ushort)returned);
         var target = DepositTarget(m, depositSerial) ?? BackpackOf(m)!;
         TryDropInto(m, ingot.Serial, target.Serial);
         Notify(m, returned == 1

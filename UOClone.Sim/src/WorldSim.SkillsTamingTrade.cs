@@ -35,8 +35,8 @@ public sealed partial class WorldSim
     private SkillUseResult DoDetectHidden(SimMobile m)
     {
         double detect = m.GetSkill(SkillName.DetectHidden);
-        // The range grows with skill divided by SkillUseSeconds but is never below 2 tiles.
-        int range = Math.Max(2, (int)(detect / SkillUseSeconds));
+        // The range grows with skill divided by 10 but is never below 2 tiles.
+        int range = Math.Max(2, (int)(detect / 10.0));
         TryGainSkill(m, SkillName.DetectHidden, 0.5);
         int found = 0;
         foreach (var other in _mobiles.Values)
@@ -119,7 +119,7 @@ public sealed partial class WorldSim
         {
             // The connection lasts 120 seconds, and UnderstandsTheDead compares the clock against
             // it.
-            m.SpiritSpeakUntil = Now + 120;
+            m.SpiritSpeakUntil = Now + SpiritSpeakSeconds;
             Notify(m, "You establish a connection to the netherworld.");
             return SkillUseResult.Ok;
         }
@@ -167,12 +167,12 @@ public sealed partial class WorldSim
             Notify(m, "You can't think of anything you know offhand.");
             return SkillUseResult.Failed;
         }
-        // A value at or below -1000 means the creature is untamable. TryTame tests the same
-        // threshold.
+        // A value at or below CreatureRow.Wild means the creature is untamable. TryTame tests the
+        // same threshold.
         double need = NpcTemplates.MinTameSkill(target);
         Notify(m, $"{target.Name}: {target.Hits}/{target.HitsMax} hits, " +
             $"Str {target.Str}, Dex {target.Dex}, Int {target.Int}." +
-            (need > -1000 ? $" Tamable at {Math.Max(0, need):0.0} skill." : " It cannot be tamed."));
+            (need > CreatureRow.Wild ? $" Tamable at {Math.Max(0, need):0.0} skill." : " It cannot be tamed."));
         return SkillUseResult.Ok;
     }
 
@@ -268,7 +268,7 @@ public sealed partial class WorldSim
         {
             // The payout is 1 plus a random 0 to skill/10, so 50 skill gives 1 to 6 gold.
             ushort gold = (ushort)(1 + Rng.Next(1 + (int)(m.GetSkill(SkillName.Begging) / 10)));
-            GiveStacked(m, 0x0EED, gold);
+            GiveStacked(m, GoldGraphic, gold);
             Notify(m, $"{target.Name} gives you {gold} gold in pity.");
             return SkillUseResult.Ok;
         }
@@ -329,10 +329,10 @@ public sealed partial class WorldSim
             Notify(m, "There is nothing there to steal.");
             return SkillUseResult.Failed;
         }
-        // This works out to 0.5 + (skill - weight * SkillUseSeconds) / 100, clamped to 0.05 to
-        // 0.95. At 50 skill, an item whose weight times SkillUseSeconds is 20 gives 0.8. Heavier
+        // This works out to 0.5 + (skill - weight * 10) / 100, clamped to 0.05 to
+        // 0.95. At 50 skill, an item whose weight times 10 is 20 gives 0.8. Heavier
         // items are harder to take.
-        double chance = Math.Clamp((WeightOf(mark) * SkillUseSeconds - m.GetSkill(SkillName.Stealing)) / -100.0 + 0.5, 0.05, 0.95);
+        double chance = Math.Clamp((WeightOf(mark) * 10.0 - m.GetSkill(SkillName.Stealing)) / -100.0 + 0.5, 0.05, 0.95);
         if (TryGainSkill(m, SkillName.Stealing, chance))
         {
             // The item is detached from the victim's pack before it is inserted into the thief's
@@ -388,7 +388,7 @@ public sealed partial class WorldSim
 
     private SkillUseResult DoPlayMusic(SimMobile m, bool forItself)
     {
-        if (!PlayMusic(m, out var had)) return SkillUseResult.Failed;
+        if (!PlayMusic(m, out _)) return SkillUseResult.Failed;
         return SkillUseResult.Ok;
     }
 
@@ -403,16 +403,16 @@ public sealed partial class WorldSim
             Notify(m, "You attempt to calm everyone, but fail.");
             return SkillUseResult.Failed;
         }
-        int played = 0;
+        int calmed = 0;
         foreach (var other in _mobiles.Values)
         {
             // every combatant in range, players included
             if (other.CombatTarget == 0 || Distance(m.Location, other.Location) > 8) continue;
             // Clearing the combat target calms players as well as creatures.
             other.CombatTarget = 0;
-            played++;
+            calmed++;
         }
-        Notify(m, played > 0 ? "Your music calms the battle." : "There is no fighting here to calm.");
+        Notify(m, calmed > 0 ? "Your music calms the battle." : "There is no fighting here to calm.");
         return SkillUseResult.Ok;
     }
 
@@ -429,7 +429,7 @@ public sealed partial class WorldSim
         }
         // The cooldown is set before playing, so a failed attempt still uses it up.
         m.NextSkillUse = Now + SkillUseSeconds;
-        if (!PlayMusic(m, out var had)) return SkillUseResult.Failed;
+        if (!PlayMusic(m, out _)) return SkillUseResult.Failed;
         if (TryGainSkill(m, SkillName.Provocation,
             Math.Clamp(m.GetSkill(SkillName.Provocation) / 100.0, 0.15, 0.9)))
         {
@@ -451,7 +451,7 @@ public sealed partial class WorldSim
             Notify(m, "You cannot disrupt that with song.");
             return SkillUseResult.Failed;
         }
-        if (!PlayMusic(m, out var had)) return SkillUseResult.Failed;
+        if (!PlayMusic(m, out _)) return SkillUseResult.Failed;
         if (TryGainSkill(m, SkillName.Discordance,
             Math.Clamp(m.GetSkill(SkillName.Discordance) / 100.0, 0.15, 0.9)))
         {
@@ -510,9 +510,9 @@ public sealed partial class WorldSim
     }
 
     /// <summary>
-    /// The delay runs from 30 seconds up to 30 + CampfireSeconds.
+    /// The delay runs from IdleSoundMinSeconds up to IdleSoundMaxSeconds.
     /// </summary>
-    private double NextIdleDelay() => 30.0 + Rng.NextDouble() * CampfireSeconds;
+    private double NextIdleDelay() => IdleSoundMinSeconds + Rng.NextDouble() * (IdleSoundMaxSeconds - IdleSoundMinSeconds);
 
     private bool AnyPlayerWithin(Point3D at, int range)
     {
@@ -535,7 +535,7 @@ public sealed partial class WorldSim
     /// <summary>Spawn a summoned creature near its caster; controlled ones follow the caster and
     /// count against a limit of three.</summary>
     public SimMobile? Summon(SimMobile owner, Action<WorldSim, SimMobile>? template, string? name,
-        double seconds = 120.0, bool controlled = true)
+        double seconds = SummonSeconds, bool controlled = true)
     {
         if (owner == null || owner.IsDead) return null;
         if (controlled)
@@ -545,7 +545,7 @@ public sealed partial class WorldSim
             foreach (var m in FollowersOf(owner)) _summonBuffer.Add(m);
             // Existing followers, tamed pets included, are dismissed from the front of the list
             // until two remain, so the new summon makes three.
-            while (_summonBuffer.Count >= 3) { Dismiss(_summonBuffer[0]); _summonBuffer.RemoveAt(0); }
+            while (_summonBuffer.Count >= MaxFollowers) { Dismiss(_summonBuffer[0]); _summonBuffer.RemoveAt(0); }
         }
         var at = FreeTileNear(owner.Location);
         var mobile = AddMobile(at);
@@ -624,7 +624,7 @@ public sealed partial class WorldSim
     public SkillUseResult TryTame(SimMobile m, SimMobile target)
     {
         double need = NpcTemplates.MinTameSkill(target);
-        if (need <= -1000) { Notify(m, "That creature cannot be tamed."); return SkillUseResult.Failed; }
+        if (need <= CreatureRow.Wild) { Notify(m, "That creature cannot be tamed."); return SkillUseResult.Failed; }
         // Ownership by the caller is checked before ownership by anyone else, so the caller's own
         // pet gets its own message.
         if (target.OwnerSerial == m.Serial) { Notify(m, "That creature already follows you."); return SkillUseResult.Failed; }
@@ -633,11 +633,11 @@ public sealed partial class WorldSim
         int followers = 0;
         foreach (var other in FollowersOf(m)) followers++;
         // Summons and tamed pets share the limit of three that Summon enforces.
-        if (followers >= 3) { Notify(m, "You have too many followers already."); return SkillUseResult.Failed; }
+        if (followers >= MaxFollowers) { Notify(m, "You have too many followers already."); return SkillUseResult.Failed; }
         if (Distance(m.Location, target.Location) > 5) { Notify(m, "You are too far away to approach it."); return SkillUseResult.Failed; }
         m.TamingTarget = target.Serial;
         // The attempt is only settled by TamingTick after 8 seconds.
-        m.TamingFinishAt = Now + 8;
+        m.TamingFinishAt = Now + TamingSeconds;
         Notify(m, $"You start to tame {target.Name}, speaking softly to it.");
         NpcSpoke?.Invoke(m, "*speaks soothingly*");
         return SkillUseResult.Ok;
@@ -698,7 +698,7 @@ public sealed partial class WorldSim
             target.HerdX = tx;
             target.HerdY = ty;
             // The creature is driven toward the point for 20 seconds.
-            target.HerdUntil = Now + 20;
+            target.HerdUntil = Now + HerdSeconds;
             Notify(m, $"You drive {target.Name} onward.");
             return SkillUseResult.Ok;
         }
@@ -722,7 +722,7 @@ public sealed partial class WorldSim
         if (a.IsDead || b.IsDead) return false;
         if (_trades.ContainsKey(a.Serial)) { Notify(a, "You are already trading."); return false; }
         if (_trades.ContainsKey(b.Serial)) { Notify(a, $"{b.Name} is already busy trading."); return false; }
-        if (Distance(a.Location, b.Location) > 3) { Notify(a, "You are too far away to trade."); return false; }
+        if (Distance(a.Location, b.Location) > TradeRange) { Notify(a, "You are too far away to trade."); return false; }
         var session = new TradeSession { A = a.Serial, B = b.Serial };
         // The same session is stored under both serials, so either party finds it.
         _trades[a.Serial] = session;
@@ -744,7 +744,7 @@ public sealed partial class WorldSim
         // Offering the same item twice does nothing and does not reset the accepts.
         if (offers.Contains(item.Serial)) return;
         // Each side can offer at most eight items.
-        if (offers.Count >= 8) { Notify(m, "The trade table is full."); return; }
+        if (offers.Count >= TradeOfferCap) { Notify(m, "The trade table is full."); return; }
         offers.Add(item.Serial);
         // Any change to the offers clears both accepts, so neither party accepts terms they have
         // not seen.
