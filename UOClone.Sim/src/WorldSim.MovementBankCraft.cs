@@ -519,7 +519,7 @@ public sealed partial class WorldSim
     public string CashCheckWarning(SimMobile m, SimItem? check)
     {
         int worth = check?.CheckWorth ?? 0;
-        // Integer division: with GoldPerStone 100, a 5,050 gold check weighs 50 stones.
+        // Integer division: with GoldPerStone 50, a 5,075 gold check weighs 101 stones.
         int stones = worth / GoldPerStone;
         int carrying = CarriedWeight(m);
         int capacity = m.MaxWeight;
