@@ -38,7 +38,7 @@ namespace UOClone.Client
         /// <summary>
         /// Writes "Key|Shift|Ctrl|Alt", the exact form TryParse reads back.
         /// </summary>
-        public string Parse() => $"{Key}|{Shift}|{Ctrl}|{Alt}";
+        public string Serialize() => $"{Key}|{Shift}|{Ctrl}|{Alt}";
 
         public static bool TryParse(string text, out SpellChord chord)
         {

@@ -217,7 +217,7 @@ namespace UOClone.Client
                 {
                     // Written as "Spell = chord", the same shape EnsureLoaded splits on the first
                     // '='.
-                    if (kv.Value.IsBound) lines.Add(kv.Key + " = " + kv.Value.Parse());
+                    if (kv.Value.IsBound) lines.Add(kv.Key + " = " + kv.Value.Serialize());
                 }
                 // Rewrites the whole file each save, dropping any comments or invalid lines the
                 // user added.
