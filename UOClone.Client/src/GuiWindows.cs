@@ -102,10 +102,10 @@ namespace UOClone.Client
             Event current = Event.current;
             // A non-left press or release makes GUI.Button's result false even if it reported a
             // hit, so right and middle clicks never press.
-            bool leftMulticlick = current != null
+            bool nonLeftButton = current != null
                 && current.button != 0
                 && (current.type == EventType.MouseDown || current.type == EventType.MouseUp);
-            return GUI.Button(rect, text, style) && !leftMulticlick;
+            return GUI.Button(rect, text, style) && !nonLeftButton;
         }
 
         /// Button that puts every window back at its default position.

@@ -35,15 +35,15 @@ namespace UOClone.Client
             bool spellTarget = SpellTargetCursor.Instance != null && SpellTargetCursor.Instance.Active;
             // The admin info-picker eats the next left-click too.
             if (AdminWindow.Picking) return;
-            var mouse2 = mouse.position.ReadValue();
-            var gui = UISettings.ToGui(mouse2);
+            var screenPos = mouse.position.ReadValue();
+            var gui = UISettings.ToGui(screenPos);
             // Anything under the cursor that belongs to the UI keeps the click out of the
             // game world.
             if (GuiWindows.TopLayerAt(gui) != null)
                 return;
             if (ContainerWindows.Instance != null && ContainerWindows.Instance.Dragging)
                 return;
-            var screen = new Vector3(mouse2.x, mouse2.y, 0f);
+            var screen = new Vector3(screenPos.x, screenPos.y, 0f);
             var world = Camera.main.ScreenToWorldPoint(screen);
             // The name plate sits above the item, so a click on the text must still find
             // the item. During a pending spell target items are left alone.
@@ -92,7 +92,7 @@ namespace UOClone.Client
             {
                 // The press goes to the status bars first, even during spell targeting, so a drag
                 // can pull a bar off a mobile.
-                StatusWindows.Instance?.BeginWorldPress(hit, mouse2);
+                StatusWindows.Instance?.BeginWorldPress(hit, screenPos);
                 if (spellTarget) return;
                 if (hit.isLocalPlayer)
                 {

@@ -105,11 +105,11 @@ namespace UOClone.Client
             Vector3 aim = Camera.main.ScreenToWorldPoint(
                 new Vector3(screen.x, screen.y, 0f));
             var pull = new Vector2(aim.x - body.x, aim.y - body.y);
-            Vector3 bodyOnGui = Camera.main.WorldToScreenPoint(body);
+            Vector3 bodyOnScreen = Camera.main.WorldToScreenPoint(body);
             // This is divided by the GUI scale so that it uses the same units as RunCursorRadius,
             // whatever the UI scale is.
             _cursorGuiDistance = Vector2.Distance(screen,
-                new Vector2(bodyOnGui.x, bodyOnGui.y)) / UISettings.Scale;
+                new Vector2(bodyOnScreen.x, bodyOnScreen.y)) / UISettings.Scale;
             float deadZone = _mouseWalking ? MouseDeadZoneInner : MouseDeadZone;
             if (pull.sqrMagnitude < deadZone * deadZone)
             {
