@@ -195,7 +195,7 @@ namespace UOClone.Client
                 if (!File.Exists(path)) return;
                 // Each flag records whether the file named the action itself; a migration below
                 // runs only when the line is absent, so a deliberate choice is never overwritten.
-                bool hasHighlightMods = false, hasHelpKey = false;
+                bool hasShowItemNamesLine = false, hasHelpKey = false;
                 foreach (var raw in File.ReadAllLines(path))
                 {
                     var line = raw.Trim();
@@ -209,13 +209,13 @@ namespace UOClone.Client
                         && Enum.TryParse<Key>(line.Substring(eq + 1).Trim(), out var key))
                     {
                         Bound[action] = key;
-                        if (action == GameAction.ShowItemNames) hasHighlightMods = true;
+                        if (action == GameAction.ShowItemNames) hasShowItemNamesLine = true;
                         if (action == GameAction.ToggleHelp) hasHelpKey = true;
                     }
                 }
                 // One-time migrations for files written before a default
                 // moved. Each changes ONLY the exact old default.
-                if (!hasHighlightMods && Bound[GameAction.WalkModifier] == Key.LeftAlt)
+                if (!hasShowItemNamesLine && Bound[GameAction.WalkModifier] == Key.LeftAlt)
                     Bound[GameAction.WalkModifier] = Key.None;
                 // Migration for files that predate a ToggleHelp line: ToggleKeyBindings still on
                 // F1 collided with Help, so only that exact old value moves to F3. A user who

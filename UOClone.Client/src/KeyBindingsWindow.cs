@@ -186,13 +186,13 @@ namespace UOClone.Client
                 Macros.SetChord(macroId, chord);
                 return;
             }
-            var offended = $"Reset for \"{Macros.LabelOf(macroId)}\" failed: "
+            var message = $"Reset for \"{Macros.LabelOf(macroId)}\" failed: "
                 + $"{HotkeyRegistry.Names(conflicts)} holds its default key {chord}.";
             // ChatWindow may not exist (e.g. before login); the flash message still shows either
             // way.
             if (ChatWindow.Instance != null)
-                ChatWindow.Instance.Write(Server.ChatChannel.System, offended);
-            NetHotkeys.Flash(offended);
+                ChatWindow.Instance.Write(Server.ChatChannel.System, message);
+            NetHotkeys.Flash(message);
         }
 
         static void BindMacro(int macroId, SpellChord chord)
@@ -312,14 +312,14 @@ namespace UOClone.Client
 
             // The first action whose default key another binding holds, noted below the rows.
             GameAction? lost = null;
-            string lostKey = null;
+            string lostTo = null;
             if (_tab == 0)
                 foreach (var (_, action) in rows)
                 {
-                    var key = HotkeyRegistry.DefaultHeldBy(action);
-                    if (key == null) continue;
+                    var heldBy = HotkeyRegistry.DefaultHeldBy(action);
+                    if (heldBy == null) continue;
                     lost = action;
-                    lostKey = key;
+                    lostTo = heldBy;
                     break;
                 }
             // The note row is reserved only on the Keys tab, since lost is never set on Macros.
@@ -353,7 +353,7 @@ namespace UOClone.Client
             if (lost.HasValue)
             {
                 GUI.Label(new Rect(_rect.x + 10, y, 450, 18),
-                          $"\"{KeyBindings.LabelOf(lost.Value)}\" is unbound: {KeyBindings.KeyName(KeyBindings.DefaultOf(lost.Value))} belongs to {lostKey}.", _note);
+                          $"\"{KeyBindings.LabelOf(lost.Value)}\" is unbound: {KeyBindings.KeyName(KeyBindings.DefaultOf(lost.Value))} belongs to {lostTo}.", _note);
                 y += noteHeight;
             }
             // The button draws even while a conflict prompt is open, but the click is ignored
@@ -363,11 +363,11 @@ namespace UOClone.Client
                 KeyBindings.ResetToDefaults();
                 // Restoring defaults can hand a key back to an action while a macro chord still
                 // holds it; those chords are unbound so no key stays mapped twice.
-                int left = HotkeyRegistry.UnbindChordsClashingWithActions();
-                if (left > 0)
-                    NetHotkeys.Flash(left == 1
+                int unboundCount = HotkeyRegistry.UnbindChordsClashingWithActions();
+                if (unboundCount > 0)
+                    NetHotkeys.Flash(unboundCount == 1
                         ? "1 hotkey was unbound: its key belongs to an action again."
-                        : $"{left} hotkeys were unbound: their keys belong to actions again.");
+                        : $"{unboundCount} hotkeys were unbound: their keys belong to actions again.");
             }
             if (GuiWindows.Button(new Rect(_rect.x + Width - 90, y + 4, 78, 24), "Close", _button)) Visible = false;
 
