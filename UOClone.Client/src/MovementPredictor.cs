@@ -119,23 +119,21 @@ public sealed class MovementPredictor
 			return;
 		}
 		// The sequence number is a ushort and wraps after 65535. A deny resets it to 0.
-		ushort num = _nextSeq;
-		_nextSeq = (ushort)(num + 1);
-		ushort num2 = num;
-		_net.CmdMove((byte)dir, run, num2);
+		ushort seq = _nextSeq++;
+		_net.CmdMove((byte)dir, run, seq);
 		_inFlight++;
 		_queue.Add(new Predicted
 		{
-			Seq = num2,
+			Seq = seq,
 			EndTile = (isStep ? dest : _predTile),
 			EndFacing = endFacing
 		});
 		if (isStep)
 		{
-			float num3 = (float)MoveConstants.StepSecondsFor(run, _net.mounted);
-			_view.BeginPredictedStep(_predTile, dest, run, num3);
+			float stepSeconds = (float)MoveConstants.StepSecondsFor(run, _net.mounted);
+			_view.BeginPredictedStep(_predTile, dest, run, stepSeconds);
 			_predTile = dest;
-			_nextRequestAt = time + num3;
+			_nextRequestAt = time + stepSeconds;
 		}
 		else
 		{
@@ -174,19 +172,19 @@ public sealed class MovementPredictor
 		int[] slideOffsets = SlideOffsets;
 		// If blocked, try the two diagonal neighbours, dir+1 and dir+7 (that is, dir−1 mod 8), in
 		// that order.
-		foreach (int num in slideOffsets)
+		foreach (int offset in slideOffsets)
 		{
-			int num2 = (dir + num) & 7;
-			if (WorldOpen(num2, out var dest2, out var _) && (!Occupied(dest2) || _net.dead || StamFull()))
+			int slideDir = (dir + offset) & 7;
+			if (WorldOpen(slideDir, out var slideDest, out var _) && (!Occupied(slideDest) || _net.dead || StamFull()))
 			{
-				if (_predFacing != num2)
+				if (_predFacing != slideDir)
 				{
-					endFacing = (byte)num2;
+					endFacing = (byte)slideDir;
 				}
 				else
 				{
 					isStep = true;
-					dest = dest2;
+					dest = slideDest;
 				}
 				return;
 			}
@@ -223,9 +221,9 @@ public sealed class MovementPredictor
 		{
 			return false;
 		}
-		foreach (WorldItemData allItem in WorldItemsClient.Instance.AllItems)
+		foreach (WorldItemData item in WorldItemsClient.Instance.AllItems)
 		{
-			if (allItem.x == dest.x && allItem.y == dest.y && MoveBlockers.ItemBlocks(allItem.graphic, allItem.isContainer, allItem.isCorpse, PredictionMap.StaticImpassable(allItem.graphic), allItem.z, PredictionMap.StaticHeight(allItem.graphic), dest.z))
+			if (item.x == dest.x && item.y == dest.y && MoveBlockers.ItemBlocks(item.graphic, item.isContainer, item.isCorpse, PredictionMap.StaticImpassable(item.graphic), item.z, PredictionMap.StaticHeight(item.graphic), dest.z))
 			{
 				return true;
 			}
@@ -239,14 +237,14 @@ public sealed class MovementPredictor
 		{
 			return 0u;
 		}
-		foreach (WorldItemData allItem in WorldItemsClient.Instance.AllItems)
+		foreach (WorldItemData item in WorldItemsClient.Instance.AllItems)
 		{
-			int graphic = allItem.graphic;
+			int graphic = item.graphic;
 			// Only even graphics from 1701 to 1716 match. An item matches if it vertically
 			// overlaps the span from dest.z−20 up to dest.z+16.
-			if (graphic >= 1701 && graphic <= 1716 && (graphic - 1701) % 2 == 0 && allItem.x == dest.x && allItem.y == dest.y && allItem.z < dest.z + 16 && allItem.z + 20 > dest.z)
+			if (graphic >= 1701 && graphic <= 1716 && (graphic - 1701) % 2 == 0 && item.x == dest.x && item.y == dest.y && item.z < dest.z + 16 && item.z + 20 > dest.z)
 			{
-				return allItem.serial;
+				return item.serial;
 			}
 		}
 		return 0u;
@@ -254,9 +252,9 @@ public sealed class MovementPredictor
 
 	private bool Occupied(Vector3Int dest)
 	{
-		foreach (MobileView item in MobileView.All)
+		foreach (MobileView view in MobileView.All)
 		{
-			NetworkMobile net = ((item != null) ? item.Net : null);
+			NetworkMobile net = ((view != null) ? view.Net : null);
 			// Mobiles whose ownerNetId equals the local player's netId never block it.
 			if (!(net == null) && !(net == _net) && !net.dead && net.tile.x == dest.x && net.tile.y == dest.y && Mathf.Abs(net.tile.z - dest.z) < 16 && (net.ownerNetId == 0 || net.ownerNetId != _net.netId))
 			{
@@ -321,7 +319,7 @@ public sealed class MovementPredictor
 		Resync(at, face, hard: true);
 	}
 
-	private void OnServerTile(Vector3Int a, Vector3Int now)
+	private void OnServerTile(Vector3Int previous, Vector3Int now)
 	{
 		// Tile changes the client already predicted, or that match one of the last 8 acked tiles,
 		// are late echoes. Only other changes count as teleports.
@@ -329,9 +327,9 @@ public sealed class MovementPredictor
 		{
 			return;
 		}
-		foreach (Predicted item in _queue)
+		foreach (Predicted predicted in _queue)
 		{
-			if (item.EndTile == now)
+			if (predicted.EndTile == now)
 			{
 				return;
 			}
