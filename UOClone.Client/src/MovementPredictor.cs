@@ -169,10 +169,9 @@ public sealed class MovementPredictor
 			}
 			return;
 		}
-		int[] slideOffsets = SlideOffsets;
 		// If blocked, try the two diagonal neighbours, dir+1 and dir+7 (that is, dir−1 mod 8), in
 		// that order.
-		foreach (int offset in slideOffsets)
+		foreach (int offset in SlideOffsets)
 		{
 			int slideDir = (dir + offset) & 7;
 			if (WorldOpen(slideDir, out var slideDest, out var _) && (!Occupied(slideDest) || _net.dead || StamFull()))
