@@ -3,6 +3,7 @@ using Mirror;
 using UnityEngine;
 using UOClone.Server;
 using UOClone.Shared;
+using UOClone.Sim;
 
 namespace UOClone.Client;
 
@@ -108,7 +109,7 @@ public sealed class MovementPredictor
 		if (_doorAhead != 0 && UISettings.AutoOpenDoors && (!UISettings.AutoOpenDoorsUnlessHidden || !_net.hidden) && (_doorAhead != _lastAutoDoor || Time.time >= _autoDoorRetryAt))
 		{
 			_lastAutoDoor = _doorAhead;
-			_autoDoorRetryAt = Time.time + 0.6f;
+			_autoDoorRetryAt = Time.time + AutoDoorRetrySeconds;
 			NetworkClient.Send(new UseItemMsg
 			{
 				serial = _doorAhead
@@ -241,7 +242,7 @@ public sealed class MovementPredictor
 			int graphic = item.graphic;
 			// Only even graphics from 1701 to 1716 match. An item matches if it vertically
 			// overlaps the span from dest.z−20 up to dest.z+16.
-			if (graphic >= 1701 && graphic <= 1716 && (graphic - 1701) % 2 == 0 && item.x == dest.x && item.y == dest.y && item.z < dest.z + 16 && item.z + 20 > dest.z)
+			if (graphic >= WorldSim.DoorGraphicBase && graphic <= 1716 && (graphic - WorldSim.DoorGraphicBase) % 2 == 0 && item.x == dest.x && item.y == dest.y && item.z < dest.z + 16 && item.z + 20 > dest.z)
 			{
 				return item.serial;
 			}
@@ -313,7 +314,7 @@ public sealed class MovementPredictor
 		// resumes.
 		_inFlight = 0;
 		_nextSeq = 0;
-		_holdUntil = Time.time + 0.35f;
+		_holdUntil = Time.time + DenyHoldSeconds;
 		RememberTile(at);
 		Resync(at, face, hard: true);
 	}
@@ -359,7 +360,7 @@ public sealed class MovementPredictor
 	private void RememberTile(Vector3Int t)
 	{
 		_recentTiles.Enqueue(t);
-		while (_recentTiles.Count > 8)
+		while (_recentTiles.Count > RecentTileMemory)
 		{
 			_recentTiles.Dequeue();
 		}
