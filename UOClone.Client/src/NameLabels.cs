@@ -82,18 +82,18 @@ public sealed class NameLabels : MonoBehaviour
 		ItemPlates.Clear();
 		_placed.Clear();
 		_local = ((NetworkClient.localPlayer != null) ? NetworkClient.localPlayer.GetComponent<NetworkMobile>() : null);
-		foreach (MobileView item in MobileView.All)
+		foreach (MobileView view in MobileView.All)
 		{
-			if (item == null || string.IsNullOrEmpty(item.Net.mobileName) || (item.Net.hidden && !item.Net.isLocalPlayer) || item.StoreyHidden)
+			if (view == null || string.IsNullOrEmpty(view.Net.mobileName) || (view.Net.hidden && !view.Net.isLocalPlayer) || view.StoreyHidden)
 			{
 				continue;
 			}
-			Notoriety notoriety = (Notoriety)item.Net.notoriety;
-			string text = (item.Net.dead ? (item.Net.mobileName + " (ghost)") : item.Net.mobileName);
-			float num = item.LabelTop;
-			Vector3 position = item.transform.position;
+			Notoriety notoriety = (Notoriety)view.Net.notoriety;
+			string label = (view.Net.dead ? (view.Net.mobileName + " (ghost)") : view.Net.mobileName);
+			float labelTop = view.LabelTop;
+			Vector3 position = view.transform.position;
 			// The plate sits 8 units above the view's LabelTop.
-			Draw(position + new Vector3(0f, num + 8f, 0f), text, (item.Net.vendor != 0) ? VendorColor : ColorOf(notoriety), item.Highlighted, item);
+			Draw(position + new Vector3(0f, labelTop + 8f, 0f), label, (view.Net.vendor != 0) ? VendorColor : ColorOf(notoriety), view.Highlighted, view);
 		}
 		if (WorldItemsClient.Instance == null)
 		{
@@ -105,35 +105,35 @@ public sealed class NameLabels : MonoBehaviour
 			{
 				continue;
 			}
-			Vector2 vector = MapRenderer.StandingIso(labelled.x, labelled.y, labelled.z);
-			string text2 = (labelled.isCorpse && !labelled.looted) ? ("*" + labelled.name) : labelled.name;
+			Vector2 iso = MapRenderer.StandingIso(labelled.x, labelled.y, labelled.z);
+			string label = (labelled.isCorpse && !labelled.looted) ? ("*" + labelled.name) : labelled.name;
 			Color color = ColorOf((Notoriety)labelled.notoriety);
 			// Corpse plates are dimmed: 0.45 brightness when empty, 0.7 when looted, full
 			// otherwise.
-			float num2 = (labelled.isCorpse ? (labelled.empty ? 0.45f : (labelled.looted ? 0.7f : 1f)) : 1f);
-			Draw(new Vector3(vector.x, vector.y + 22f, 0f), text2, new Color(color.r * num2, color.g * num2, color.b * num2), labelled.isCorpse && WorldItemsClient.Instance.HighlightedSerial == labelled.serial, null, labelled.isCorpse ? labelled.serial : 0u);
+			float brightness = (labelled.isCorpse ? (labelled.empty ? 0.45f : (labelled.looted ? 0.7f : 1f)) : 1f);
+			Draw(new Vector3(iso.x, iso.y + 22f, 0f), label, new Color(color.r * brightness, color.g * brightness, color.b * brightness), labelled.isCorpse && WorldItemsClient.Instance.HighlightedSerial == labelled.serial, null, labelled.isCorpse ? labelled.serial : 0u);
 		}
 		if (!KeyBindings.IsPressed(GameAction.ShowItemNames) || !(MapRenderer.Instance != null))
 		{
 			return;
 		}
-		foreach (WorldItemData allItem in WorldItemsClient.Instance.AllItems)
+		foreach (WorldItemData item in WorldItemsClient.Instance.AllItems)
 		{
 			// While the key is held, plates go only on items without a labelled plate, so labelled
 			// named items are not drawn twice.
-			if ((allItem.notoriety != 0 && !string.IsNullOrEmpty(allItem.name)) || !WorldItemsClient.Instance.IsItemVisible(allItem.serial))
+			if ((item.notoriety != 0 && !string.IsNullOrEmpty(item.name)) || !WorldItemsClient.Instance.IsItemVisible(item.serial))
 			{
 				continue;
 			}
-			string text3 = (string.IsNullOrEmpty(allItem.name) ? MapRenderer.Instance.StaticName(allItem.graphic, (int)allItem.amount) : allItem.name);
-			if (!string.IsNullOrEmpty(text3))
+			string label = (string.IsNullOrEmpty(item.name) ? MapRenderer.Instance.StaticName(item.graphic, (int)item.amount) : item.name);
+			if (!string.IsNullOrEmpty(label))
 			{
-				if (allItem.amount > 1)
+				if (item.amount > 1)
 				{
-					text3 = $"{allItem.amount} {text3}";
+					label = $"{item.amount} {label}";
 				}
-				Vector2 vector2 = MapRenderer.StandingIso(allItem.x, allItem.y, allItem.z);
-				Draw(new Vector3(vector2.x, vector2.y + 22f, 0f), text3, new Color(0.88f, 0.83f, 0.66f), WorldItemsClient.Instance.HighlightedSerial == allItem.serial, null, allItem.serial);
+				Vector2 iso = MapRenderer.StandingIso(item.x, item.y, item.z);
+				Draw(new Vector3(iso.x, iso.y + 22f, 0f), label, new Color(0.88f, 0.83f, 0.66f), WorldItemsClient.Instance.HighlightedSerial == item.serial, null, item.serial);
 			}
 		}
 	}
@@ -143,9 +143,9 @@ public sealed class NameLabels : MonoBehaviour
 		float scale = UISettings.Scale;
 		// GUI y runs down and screen y runs up, so yMax maps to the world minimum. Scale converts
 		// scaled GUI units back to pixels.
-		Vector3 vector = Camera.main.ScreenToWorldPoint(new Vector3(gui.xMin * scale, (float)Screen.height - gui.yMax * scale, 0f));
-		Vector3 vector2 = Camera.main.ScreenToWorldPoint(new Vector3(gui.xMax * scale, (float)Screen.height - gui.yMin * scale, 0f));
-		return new Rect(vector.x, vector.y, vector2.x - vector.x, vector2.y - vector.y);
+		Vector3 min = Camera.main.ScreenToWorldPoint(new Vector3(gui.xMin * scale, (float)Screen.height - gui.yMax * scale, 0f));
+		Vector3 max = Camera.main.ScreenToWorldPoint(new Vector3(gui.xMax * scale, (float)Screen.height - gui.yMin * scale, 0f));
+		return new Rect(min.x, min.y, max.x - min.x, max.y - min.y);
 	}
 
 	public static IReadOnlyList<Rect> PlacedPlates => _placed;
@@ -153,11 +153,11 @@ public sealed class NameLabels : MonoBehaviour
 	public static MobileView PlateAt(Vector2 world)
 	{
 		// Plates are searched newest first, so a plate drawn later and on top wins the hit test.
-		for (int num = Plates.Count - 1; num >= 0; num--)
+		for (int i = Plates.Count - 1; i >= 0; i--)
 		{
-			if (Plates[num].Item1 != null && Plates[num].Item2.Contains(world))
+			if (Plates[i].Item1 != null && Plates[i].Item2.Contains(world))
 			{
-				return Plates[num].Item1;
+				return Plates[i].Item1;
 			}
 		}
 		return null;
@@ -165,12 +165,12 @@ public sealed class NameLabels : MonoBehaviour
 
 	public static uint ItemPlateAt(Vector2 guiPoint)
 	{
-		for (int num = ItemPlates.Count - 1; num >= 0; num--)
+		for (int i = ItemPlates.Count - 1; i >= 0; i--)
 		{
-			var (result, rect) = ItemPlates[num];
+			var (serial, rect) = ItemPlates[i];
 			if (rect.Contains(guiPoint))
 			{
-				return ItemPlates[num].Item1;
+				return serial;
 			}
 		}
 		return 0u;
@@ -178,75 +178,75 @@ public sealed class NameLabels : MonoBehaviour
 
 	private void Draw(Vector3 world, string text, Color color, bool hovered = false, MobileView owner = null, uint itemSerial = 0u)
 	{
-		Vector3 vector = Camera.main.WorldToScreenPoint(world);
+		Vector3 screen = Camera.main.WorldToScreenPoint(world);
 		// Points behind the camera (z < 0) are skipped, as are points more than 200 GUI units past
 		// either side.
-		if (!(vector.z < 0f))
+		if (!(screen.z < 0f))
 		{
-			Vector2 vector2 = UISettings.ToGui(new Vector2(vector.x, vector.y));
+			Vector2 gui = UISettings.ToGui(new Vector2(screen.x, screen.y));
 			Vector2 scaledScreen = UISettings.ScaledScreen;
-			if (!(vector2.x < -200f) && !(vector2.x > scaledScreen.x + 200f))
+			if (!(gui.x < -200f) && !(gui.x > scaledScreen.x + 200f))
 			{
-				Rect rect = new Rect(vector2.x - 100f, vector2.y - 12f, 200f, 24f);
+				Rect rect = new Rect(gui.x - 100f, gui.y - 12f, 200f, 24f);
 				Color textColor = _style.normal.textColor;
-				Vector2 vector3 = _style.CalcSize(new GUIContent(text));
+				Vector2 textSize = _style.CalcSize(new GUIContent(text));
 				// The backing rect is the text size plus 3 units of padding per side, plus 1 above
 				// and 1 below.
-				Rect rect2 = new Rect(vector2.x - vector3.x / 2f - 3f, rect.y + (rect.height - vector3.y) / 2f - 1f, vector3.x + 6f, vector3.y + 2f);
-				bool flag = true;
+				Rect backing = new Rect(gui.x - textSize.x / 2f - 3f, rect.y + (rect.height - textSize.y) / 2f - 1f, textSize.x + 6f, textSize.y + 2f);
+				bool moved = true;
 				// An overlapping plate is moved to just above the plate it hits, and the pass
 				// repeats until nothing overlaps. Earlier plates therefore keep their place and
 				// later ones stack upward.
-				while (flag)
+				while (moved)
 				{
-					flag = false;
-					foreach (Rect item in _placed)
+					moved = false;
+					foreach (Rect placed in _placed)
 					{
-						if (rect2.Overlaps(item))
+						if (backing.Overlaps(placed))
 						{
-							rect2.y = item.yMin - rect2.height - 1f;
-							flag = true;
+							backing.y = placed.yMin - backing.height - 1f;
+							moved = true;
 						}
 					}
 				}
-				_placed.Add(rect2);
-				GuiWindows.Fill(rect2, new Color(0f, 0f, 0f, 0.55f));
+				_placed.Add(backing);
+				GuiWindows.Fill(backing, new Color(0f, 0f, 0f, 0.55f));
 				if (owner != null)
 				{
 					// Outline priority goes attack target (red, 2 units wide) first, then hover
 					// (white), then an open status bar (gray).
-					bool flag2 = _local != null && _local.attackTargetNetId == owner.netId;
-					bool flag3 = StatusWindows.Instance != null && StatusWindows.Instance.HasBar(owner.netId);
-					if (flag2)
+					bool isAttackTarget = _local != null && _local.attackTargetNetId == owner.netId;
+					bool hasStatusBar = StatusWindows.Instance != null && StatusWindows.Instance.HasBar(owner.netId);
+					if (isAttackTarget)
 					{
-						GuiWindows.Outline(rect2, new Color(1f, 0.15f, 0.1f), 2f);
+						GuiWindows.Outline(backing, new Color(1f, 0.15f, 0.1f), 2f);
 					}
 					else if (hovered)
 					{
-						GuiWindows.Outline(rect2, Color.white);
+						GuiWindows.Outline(backing, Color.white);
 					}
-					else if (flag3)
+					else if (hasStatusBar)
 					{
-						GuiWindows.Outline(rect2, new Color(0.62f, 0.62f, 0.62f));
+						GuiWindows.Outline(backing, new Color(0.62f, 0.62f, 0.62f));
 					}
 				}
-				else if (hovered || (itemSerial != 0 && rect2.Contains(Event.current.mousePosition)))
+				else if (hovered || (itemSerial != 0 && backing.Contains(Event.current.mousePosition)))
 				{
-					GuiWindows.Outline(rect2, Color.white);
+					GuiWindows.Outline(backing, Color.white);
 				}
 				if (owner != null)
 				{
-					Plates.Add((owner, GuiToWorld(rect2)));
+					Plates.Add((owner, GuiToWorld(backing)));
 				}
 				if (itemSerial != 0)
 				{
-					ItemPlates.Add((itemSerial, rect2));
+					ItemPlates.Add((itemSerial, backing));
 				}
 				_style.normal.textColor = UISettings.TextColor(color);
 				_style.hover.textColor = UISettings.TextColor(color);
 				_style.active.textColor = UISettings.TextColor(color);
 				_style.focused.textColor = UISettings.TextColor(color);
-				GUI.Label(rect2, text, _style);
+				GUI.Label(backing, text, _style);
 				// Only normal is restored. The other states keep the last plate's colour, and
 				// every draw overwrites them anyway.
 				_style.normal.textColor = textColor;
@@ -291,8 +291,8 @@ public sealed class NetHotkeys : MonoBehaviour
 			return;
 		}
 		UISettings.BeginScaledGui();
-		NetworkMobile networkMobile = ((NetworkClient.localPlayer != null) ? NetworkClient.localPlayer.GetComponent<NetworkMobile>() : null);
-		if (networkMobile != null && networkMobile.dead)
+		NetworkMobile local = ((NetworkClient.localPlayer != null) ? NetworkClient.localPlayer.GetComponent<NetworkMobile>() : null);
+		if (local != null && local.dead)
 		{
 			if (_deadStyle == null)
 			{
@@ -331,11 +331,11 @@ public sealed class NetHotkeys : MonoBehaviour
 	private void Start()
 	{
 		string[] commandLineArgs = Environment.GetCommandLineArgs();
-		foreach (string text in commandLineArgs)
+		foreach (string arg in commandLineArgs)
 		{
 			// Only the first -uoconnect argument acts. Any existing account is kept, and test
 			// credentials are filled in only when none is set.
-			if (text == "-uoconnect" && NetworkManager.singleton != null)
+			if (arg == "-uoconnect" && NetworkManager.singleton != null)
 			{
 				Debug.Log("NetHotkeys: -uoconnect, connecting to localhost");
 				if (string.IsNullOrEmpty(UOAuthenticator.ClientAccount))
@@ -352,21 +352,21 @@ public sealed class NetHotkeys : MonoBehaviour
 
 	private void Update()
 	{
-		Keyboard current = Keyboard.current;
-		if (current == null || NetworkManager.singleton == null)
+		Keyboard keyboard = Keyboard.current;
+		if (keyboard == null || NetworkManager.singleton == null)
 		{
 			return;
 		}
 		// The host and connect keys work only with dev tools on, no session running, and no GUI
 		// control holding keyboard focus, so typing H or C in a text field does not trigger them.
 		bool canStart = !NetworkServer.active && !NetworkClient.active && ShardConfig.DevTools && GUIUtility.keyboardControl == 0;
-		if (canStart && current.hKey.wasPressedThisFrame)
+		if (canStart && keyboard.hKey.wasPressedThisFrame)
 		{
 			Debug.Log("NetHotkeys: starting host");
 			EnsureTestCredentials();
 			NetworkManager.singleton.StartHost();
 		}
-		else if (canStart && current.cKey.wasPressedThisFrame)
+		else if (canStart && keyboard.cKey.wasPressedThisFrame)
 		{
 			Debug.Log("NetHotkeys: connecting to localhost");
 			EnsureTestCredentials();
