@@ -90,10 +90,8 @@ public sealed class NameLabels : MonoBehaviour
 			}
 			Notoriety notoriety = (Notoriety)view.Net.notoriety;
 			string label = (view.Net.dead ? (view.Net.mobileName + " (ghost)") : view.Net.mobileName);
-			float labelTop = view.LabelTop;
-			Vector3 position = view.transform.position;
 			// The plate sits 8 units above the view's LabelTop.
-			Draw(position + new Vector3(0f, labelTop + 8f, 0f), label, (view.Net.vendor != 0) ? VendorColor : ColorOf(notoriety), view.Highlighted, view);
+			Draw(view.transform.position + new Vector3(0f, view.LabelTop + 8f, 0f), label, (view.Net.vendor != 0) ? VendorColor : ColorOf(notoriety), view.Highlighted, view);
 		}
 		if (WorldItemsClient.Instance == null)
 		{
@@ -330,8 +328,7 @@ public sealed class NetHotkeys : MonoBehaviour
 
 	private void Start()
 	{
-		string[] commandLineArgs = Environment.GetCommandLineArgs();
-		foreach (string arg in commandLineArgs)
+		foreach (string arg in Environment.GetCommandLineArgs())
 		{
 			// Only the first -uoconnect argument acts. Any existing account is kept, and test
 			// credentials are filled in only when none is set.
