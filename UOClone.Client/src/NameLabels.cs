@@ -70,7 +70,7 @@ public sealed class NameLabels : MonoBehaviour
 		{
 			_style = new GUIStyle(GUI.skin.label)
 			{
-				fontSize = 12,
+				fontSize = PlateFontSize,
 				alignment = TextAnchor.MiddleCenter,
 				normal = 
 				{
@@ -91,7 +91,7 @@ public sealed class NameLabels : MonoBehaviour
 			Notoriety notoriety = (Notoriety)view.Net.notoriety;
 			string label = (view.Net.dead ? (view.Net.mobileName + " (ghost)") : view.Net.mobileName);
 			// The plate sits 8 units above the view's LabelTop.
-			Draw(view.transform.position + new Vector3(0f, view.LabelTop + 8f, 0f), label, (view.Net.vendor != 0) ? VendorColor : ColorOf(notoriety), view.Highlighted, view);
+			Draw(view.transform.position + new Vector3(0f, view.LabelTop + LabelGap, 0f), label, (view.Net.vendor != 0) ? VendorColor : ColorOf(notoriety), view.Highlighted, view);
 		}
 		if (WorldItemsClient.Instance == null)
 		{
