@@ -11,40 +11,40 @@ internal static class PlaceholderAvatar
 	{
 		// Body goes in the high 32 bits and netId in the low 32, so each (netId, body) pair gets
 		// its own cache entry.
-		ulong num = ((ulong)body << 32) | netId;
-		if (Cache.TryGetValue(num, out var value))
+		ulong key = ((ulong)body << 32) | netId;
+		if (Cache.TryGetValue(key, out var sprite))
 		{
-			return value;
+			return sprite;
 		}
 		// Body 1 always gets the same green. Other bodies take a hue from netId times the golden
 		// ratio conjugate, so neighbouring ids get well-separated colours.
 		Color color = ((body == 1) ? new Color(0.38f, 0.55f, 0.22f) : Color.HSVToRGB((float)netId * 0.618034f % 1f, 0.75f, 0.9f));
-		Texture2D texture2D = new Texture2D(20, 40, TextureFormat.RGBA32, mipChain: false)
+		Texture2D texture = new Texture2D(20, 40, TextureFormat.RGBA32, mipChain: false)
 		{
 			filterMode = FilterMode.Point
 		};
 		// 20 × 40 = 800 pixels, stored row-major with row 0 at the bottom because SetPixels32
 		// starts there.
-		Color32[] array = new Color32[800];
+		Color32[] pixels = new Color32[800];
 		for (int i = 0; i < 40; i++)
 		{
 			for (int j = 0; j < 20; j++)
 			{
 				// Rows 30–39 hold the head, rows 12–29 the torso, and rows 0–11 two legs. Any
 				// other pixel stays fully transparent.
-				bool flag = i >= 30 && j >= 6 && j < 14;
-				bool flag2 = i >= 12 && i < 30 && j >= 4 && j < 16;
-				bool flag3 = i < 12 && ((j >= 5 && j < 9) || (j >= 11 && j < 15));
-				array[i * 20 + j] = ((flag || flag2 || flag3) ? (Color32)color : new Color32(0, 0, 0, 0));
+				bool head = i >= 30 && j >= 6 && j < 14;
+				bool torso = i >= 12 && i < 30 && j >= 4 && j < 16;
+				bool legs = i < 12 && ((j >= 5 && j < 9) || (j >= 11 && j < 15));
+				pixels[i * 20 + j] = ((head || torso || legs) ? (Color32)color : new Color32(0, 0, 0, 0));
 			}
 		}
-		texture2D.SetPixels32(array);
-		texture2D.Apply(false, false);
+		texture.SetPixels32(pixels);
+		texture.Apply(false, false);
 		// The pivot sits at bottom-centre with 1 pixel per unit, so the figure stands on its
 		// anchor point.
-		value = Sprite.Create(texture2D, new Rect(0f, 0f, 20f, 40f), new Vector2(0.5f, 0f), 1f);
-		Cache[num] = value;
-		return value;
+		sprite = Sprite.Create(texture, new Rect(0f, 0f, 20f, 40f), new Vector2(0.5f, 0f), 1f);
+		Cache[key] = sprite;
+		return sprite;
 	}
 }
 public static class ModalLayer
