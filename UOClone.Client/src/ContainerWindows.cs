@@ -249,8 +249,8 @@ public sealed class ContainerWindows : MonoBehaviour
         // player has left is never taken.
         if (_splitOpen && NetworkClient.localPlayer != null)
         {
-            var moved = NetworkClient.localPlayer.GetComponent<NetworkMobile>();
-            if (moved != null && moved.tile != _splitAnchorTile) CloseSplitPrompt();
+            var local = NetworkClient.localPlayer.GetComponent<NetworkMobile>();
+            if (local != null && local.tile != _splitAnchorTile) CloseSplitPrompt();
         }
     }
 
@@ -479,17 +479,17 @@ public sealed class ContainerWindows : MonoBehaviour
         // trade, shop, own character, then the world. The first match takes the drop and returns.
         if (e.type == EventType.MouseUp && e.button == 0)
         {
-            uint worldSerial = Dragging && PaperdollWindow.Instance != null
+            uint packSerial = Dragging && PaperdollWindow.Instance != null
                 ? PaperdollWindow.Instance.BackpackDropTarget(e.mousePosition)
                 : 0u;
-            if (worldSerial != 0)
+            if (packSerial != 0)
             {
                 // The move itself takes the item off the body, so no separate unequip is sent.
                 _dragWornLayer = 0;
                 NetworkClient.Send(new MoveItemMsg
                 {
                     serial = _dragSerial,
-                    containerSerial = worldSerial,
+                    containerSerial = packSerial,
                     amount = (ushort)_dragSplitAmount,
                     intoContainer = true,
                 });

@@ -258,12 +258,12 @@ namespace UOClone.Client
             // and lets the normal bar drag take over.
             if (_pressActive && _pressed != null)
             {
-                var gui = mouse.position.ReadValue();
+                var screen = mouse.position.ReadValue();
                 // The press is measured in screen pixels against DragThreshold, before GUI
                 // scaling; a still press stays a world click.
-                if (Vector2.Distance(gui, _pressScreen) >= DragThreshold)
+                if (Vector2.Distance(screen, _pressScreen) >= DragThreshold)
                 {
-                    OpenFor(_pressed, UISettings.ToGui(gui), grab: true);
+                    OpenFor(_pressed, UISettings.ToGui(screen), grab: true);
                     _pressActive = false;
                     _pressed = null;
                 }
@@ -409,12 +409,12 @@ namespace UOClone.Client
             {
                 // The spawned registry is the tracking test. A netId that is missing or maps to
                 // null closes the bar.
-                bool gone = !NetworkClient.spawned.TryGetValue(_bars[i].NetId, out var netId) || netId == null;
+                bool gone = !NetworkClient.spawned.TryGetValue(_bars[i].NetId, out var identity) || identity == null;
                 if (!gone && self != null && _bars[i].NetId != self.netId)
                 {
                     // Past bar range a bar closes even while its mobile is still tracked;
                     // your own bar never does.
-                    var other = netId.GetComponent<NetworkMobile>();
+                    var other = identity.GetComponent<NetworkMobile>();
                     // Range is the Chebyshev distance in tiles, the larger of the x and y gaps,
                     // which matches the scan in OpenHostileBars. A mobile with no NetworkMobile is
                     // kept.
@@ -1036,9 +1036,9 @@ namespace UOClone.Client
                     string t = $"{(int)(left / 60)}:{(int)(left % 60):00}";
                     // The fraction sets the colour: red below 10 percent, yellow up to half, green
                     // above. A zero total is treated as 1 second.
-                    double frac2 = left / System.Math.Max(1, net.summonTotalSecs);
-                    Color tc = frac2 < 0.1 ? new Color(1f, 0.35f, 0.28f)
-                        : frac2 <= 0.5 ? new Color(0.95f, 0.85f, 0.3f)
+                    double remainingFraction = left / System.Math.Max(1, net.summonTotalSecs);
+                    Color tc = remainingFraction < 0.1 ? new Color(1f, 0.35f, 0.28f)
+                        : remainingFraction <= 0.5 ? new Color(0.95f, 0.85f, 0.3f)
                         : new Color(0.45f, 0.9f, 0.42f);
                     _summonTimer ??= new GUIStyle(GUI.skin.label) {
                         fontSize = 9, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft };
