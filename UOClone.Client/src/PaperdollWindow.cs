@@ -365,13 +365,13 @@ namespace UOClone.Client
             if (tex == null) return;
 
             // A sprite is built once per texture and kept in the cache for the whole process.
-            if (!DollSprites.TryGetValue(tex, out var outlined))
-                DollSprites[tex] = outlined = Sprite.Create(tex,
+            if (!DollSprites.TryGetValue(tex, out var layerSprite))
+                DollSprites[tex] = layerSprite = Sprite.Create(tex,
                     new Rect(0, 0, tex.width, tex.height), Vector2.zero, 1f);
             // Thickness is at least 1 pixel. The outline texture is larger by that margin on each
             // side, so it is drawn shifted up and left by t.
             int t = Mathf.Max(1, Mathf.RoundToInt(UISettings.OutlineThickness.Value));
-            var outline = MobileView.OutlineSprite(outlined, t, true);
+            var outline = MobileView.OutlineSprite(layerSprite, t, true);
             if (outline == null) return;
 
             var prevCol = GUI.color;

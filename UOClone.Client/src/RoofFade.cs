@@ -250,8 +250,8 @@ namespace UOClone.Client
             // With no body sprite the circle stays empty this frame, so circle and foliage fades
             // drift back to their originals.
             if (body == null || body.sprite == null) return;
-            var half = body.bounds;
-            Vector2 center = half.center;
+            var bodyBounds = body.bounds;
+            Vector2 center = bodyBounds.center;
             float playerZ = body.transform.position.z;
             bool circleAll = CircleEnabled;
             // CircleRadius 5 gives 5 * 22 * 2 = 220 units, so radiusSq is 48400.
@@ -269,7 +269,7 @@ namespace UOClone.Client
                         if (!ws.Alive || _roofTargets.Contains(ws)) continue;
                         if ((ws.Flags & GameDataTileFlag.Foliage) != 0)
                         {
-                            if (ws.WorldDepth < playerZ && Overlaps(ws.bounds, half))
+                            if (ws.WorldDepth < playerZ && Overlaps(ws.bounds, bodyBounds))
                                 CircleSet(ws, FoliageAlpha);
                             continue;
                         }
@@ -280,12 +280,12 @@ namespace UOClone.Client
                         if (d2 >= radiusSq) continue;
                         // r runs from 0 at the body center to 1 at the radius.
                         float r = Mathf.Sqrt(d2 / radiusSq);
-                        float leaf = (ws.Flags & GameDataTileFlag.Wall) != 0
+                        float minAlpha = (ws.Flags & GameDataTileFlag.Wall) != 0
                             ? UISettings.CircleWallAlpha.Value
                             : UISettings.CircleObstacleAlpha.Value;
                         // r = 0.5 gives 0.125. With a wall alpha of 0.3 the floor wins and the
                         // result is 0.3. Near the edge the result approaches fully opaque.
-                        CircleSet(ws, Mathf.Max(r * r * r, leaf));
+                        CircleSet(ws, Mathf.Max(r * r * r, minAlpha));
                     }
         }
 
@@ -293,15 +293,15 @@ namespace UOClone.Client
         // z + 5; low (1..5 high) non-roof pieces above that level are
         // skipped unless they are walls, surface backgrounds or 5-high
         // surfaces without the background flag
-        static bool Eligible(int sz, int height, GameDataTileFlag flags, int playerZ)
+        static bool Eligible(int staticZ, int height, GameDataTileFlag flags, int playerZ)
         {
-            int top1 = playerZ + 5;
+            int lowLimit = playerZ + 5;
             // Player z 0 gives a limit of 5. A static at z 0 with height 5 tops out at 5 and is
             // never eligible.
-            if (sz + height <= top1) return false;
+            if (staticZ + height <= lowLimit) return false;
             // Player z 0 and a plain static at z 10 with height 3: it starts above 5 and is low,
             // so it is skipped.
-            if (sz > top1 && height <= 5 && height != 0
+            if (staticZ > lowLimit && height <= 5 && height != 0
                 && (flags & GameDataTileFlag.Roof) == 0
                 && ((flags & GameDataTileFlag.Surface) == 0 || (flags & GameDataTileFlag.Background) == 0)
                 && (flags & GameDataTileFlag.Wall) == 0
