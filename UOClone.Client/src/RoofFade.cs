@@ -6,7 +6,6 @@ using UOClone.Server;
 using UOClone.Shared;
 using UOClone.UOData;
 using UOClone.UOData.Unity;
-using GameDataTileFlag = UOClone.UOData.TileFlag;
 
 namespace UOClone.Client
 {
@@ -163,7 +162,7 @@ namespace UOClone.Client
                 // A static qualifies by height alone or, while roofs are not drawn, by the roof
                 // flag at any height.
                 if (ws.Z >= _cut || (_noDrawRoofs
-                    && ((uint)ws.Flags & (uint)GameDataTileFlag.Roof) != 0))
+                    && ((uint)ws.Flags & (uint)TileFlag.Roof) != 0))
                     Target(ws, snapIfNew: !snap);
             }
             // server item sprites at or above the cut
@@ -267,7 +266,7 @@ namespace UOClone.Client
                         // Roof targets are left out, since StepFades would apply the roof alpha to
                         // them anyway.
                         if (!ws.Alive || _roofTargets.Contains(ws)) continue;
-                        if ((ws.Flags & GameDataTileFlag.Foliage) != 0)
+                        if ((ws.Flags & TileFlag.Foliage) != 0)
                         {
                             if (ws.WorldDepth < playerZ && Overlaps(ws.bounds, bodyBounds))
                                 CircleSet(ws, FoliageAlpha);
@@ -280,7 +279,7 @@ namespace UOClone.Client
                         if (d2 >= radiusSq) continue;
                         // r runs from 0 at the body center to 1 at the radius.
                         float r = Mathf.Sqrt(d2 / radiusSq);
-                        float minAlpha = (ws.Flags & GameDataTileFlag.Wall) != 0
+                        float minAlpha = (ws.Flags & TileFlag.Wall) != 0
                             ? UISettings.CircleWallAlpha.Value
                             : UISettings.CircleObstacleAlpha.Value;
                         // r = 0.5 gives 0.125. With a wall alpha of 0.3 the floor wins and the
@@ -293,7 +292,7 @@ namespace UOClone.Client
         // z + 5; low (1..5 high) non-roof pieces above that level are
         // skipped unless they are walls, surface backgrounds or 5-high
         // surfaces without the background flag
-        static bool Eligible(int staticZ, int height, GameDataTileFlag flags, int playerZ)
+        static bool Eligible(int staticZ, int height, TileFlag flags, int playerZ)
         {
             int lowLimit = playerZ + 5;
             // Player z 0 gives a limit of 5. A static at z 0 with height 5 tops out at 5 and is
@@ -302,10 +301,10 @@ namespace UOClone.Client
             // Player z 0 and a plain static at z 10 with height 3: it starts above 5 and is low,
             // so it is skipped.
             if (staticZ > lowLimit && height <= 5 && height != 0
-                && (flags & GameDataTileFlag.Roof) == 0
-                && ((flags & GameDataTileFlag.Surface) == 0 || (flags & GameDataTileFlag.Background) == 0)
-                && (flags & GameDataTileFlag.Wall) == 0
-                && (height != 5 || (flags & GameDataTileFlag.Surface) == 0 || (flags & GameDataTileFlag.Background) != 0))
+                && (flags & TileFlag.Roof) == 0
+                && ((flags & TileFlag.Surface) == 0 || (flags & TileFlag.Background) == 0)
+                && (flags & TileFlag.Wall) == 0
+                && (height != 5 || (flags & TileFlag.Surface) == 0 || (flags & TileFlag.Background) != 0))
                 return false;
             return true;
         }
