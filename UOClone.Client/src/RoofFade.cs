@@ -170,10 +170,10 @@ namespace UOClone.Client
             {
                 foreach (var pair in WorldItemsClient.Instance.ItemViews())
                 {
-                    var data = pair.Item1;
+                    var data = pair.item;
                     // Items are chosen by the cut only, never by the roof flag.
                     if (data.z >= _cut)
-                        Target(WrapItem(pair.Item2), snapIfNew: !snap);
+                        Target(WrapItem(pair.sprite), snapIfNew: !snap);
                 }
             }
         }
