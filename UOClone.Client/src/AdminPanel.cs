@@ -364,8 +364,8 @@ namespace UOClone.Client
             y = _panelRect.yMax - 62;
             // The two buttons split the width minus a 6 px gap. For example, a width of 322 gives
             // 158 px each.
-            float third = (w - 6) / 2;
-            if (GuiWindows.Button(new Rect(x, y, third, 22),
+            float half = (w - 6) / 2;
+            if (GuiWindows.Button(new Rect(x, y, half, 22),
                                   _confirmSave ? "Save now — again to confirm" : "Save world", _button))
             {
                 // Arming one confirmation clears the other, so a second click always confirms the
@@ -375,7 +375,7 @@ namespace UOClone.Client
             }
             var prev = GUI.backgroundColor;
             GUI.backgroundColor = new Color(1f, 0.45f, 0.40f);
-            if (GuiWindows.Button(new Rect(x + third + 6, y, third, 22),
+            if (GuiWindows.Button(new Rect(x + half + 6, y, half, 22),
                                   _confirmShutdown ? "Really shut down?" : "Shut down", _button))
             {
                 if (_confirmShutdown) { Send(AdminOp.Shutdown); _confirmShutdown = false; _status = "Shutting down…"; _statusOk = true; }
@@ -1007,9 +1007,9 @@ namespace UOClone.Client
                 if (_skillInclude[id]) GuiWindows.Fill(r, new Color(0.20f, 0.26f, 0.18f));
                 else if (SkillDirty(id)) GuiWindows.Fill(r, new Color(0.26f, 0.20f, 0.10f));
 
-                var box2 = new Rect(r.x + 2, r.y + 3, 12, 12);
-                GuiWindows.Outline(box2, AdminUI.Accent);
-                if (_skillInclude[id]) GuiWindows.Fill(new Rect(box2.x + 3, box2.y + 3, 6, 6), AdminUI.Accent);
+                var tickBox = new Rect(r.x + 2, r.y + 3, 12, 12);
+                GuiWindows.Outline(tickBox, AdminUI.Accent);
+                if (_skillInclude[id]) GuiWindows.Fill(new Rect(tickBox.x + 3, tickBox.y + 3, 6, 6), AdminUI.Accent);
 
                 var toggle = new Rect(r.x, r.y, r.width - 56, 18);
                 // The toggle area stops 56 px short of the right edge, so clicks in the number
