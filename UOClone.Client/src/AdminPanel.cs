@@ -851,8 +851,9 @@ namespace UOClone.Client
             var type = e.type;
             // While the pointer is over an open suggestion list or template list, mouse events are
             // turned into Ignore for the window's own controls drawn below. The type is put back
-            // at 805, before the lists draw, so only the lists see the click. Moving the lists
-            // above the restore, or the window's controls below it, would break this split.
+            // after DrawCharFooter, before the lists draw, so only the lists see the click. Moving
+            // the lists above the restore, or the window's controls below it, would break this
+            // split.
             bool gate = AdminUI.IsMouseEvent(type) && (
                 (_charName.SuggestionRect != Rect.zero && _charName.SuggestionRect.Contains(e.mousePosition))
                 || (_templateDrop.Open && _templateDrop.ListRect.Contains(e.mousePosition)));
@@ -896,9 +897,9 @@ namespace UOClone.Client
             GUI.Label(new Rect(x, y, 40, 18), "Name", _label);
             string before = _charName.Text;
             _charName.DrawField(new Rect(x + 42, y, w - 42 - 92, 18), e, CharCandidates(), _field);
-            // Typing in the name field closes the template list. Opening the template list (959)
-            // closes the name suggestions. Only one of the two lists is ever open at a time,
-            // because both would cover the same area.
+            // Typing in the name field closes the template list. Opening the template list (in
+            // DrawCharFooter) closes the name suggestions. Only one of the two lists is ever open
+            // at a time, because both would cover the same area.
             if (_charName.Text != before) _templateDrop.Open = false;   // names and templates share a dropdown's time
             bool filterBefore = _charOnlineOnly;
             _charOnlineOnly = AdminUI.Checkbox(new Rect(x + w - 86, y, 86, 18), _charOnlineOnly, "Online only", e, _label);
@@ -1173,8 +1174,8 @@ namespace UOClone.Client
                 {
                     string l = raw.Trim();
                     if (l.Length == 0 || l.StartsWith("#")) continue;
-                    // The file is read as hex to match the X4 format written at 1107. Blank lines,
-                    // lines starting with # and lines that do not parse are skipped.
+                    // The file is read as hex to match the X4 format SetItemFavorite writes. Blank
+                    // lines, lines starting with # and lines that do not parse are skipped.
                     if (ushort.TryParse(l, NumberStyles.HexNumber,
                         CultureInfo.InvariantCulture, out var g)) ItemFavorites.Add(g);
                 }
@@ -1313,7 +1314,7 @@ namespace UOClone.Client
 
             var type = e.type;
             // This uses the same split as the character editor: the type is ignored here and
-            // restored at 1250, before DrawSuggestions.
+            // restored after the status line, before DrawSuggestions.
             bool gate = AdminUI.IsMouseEvent(type) && _itemPlayer.SuggestionRect != Rect.zero
                 && _itemPlayer.SuggestionRect.Contains(e.mousePosition);
             if (gate) e.type = EventType.Ignore;
@@ -1980,8 +1981,8 @@ namespace UOClone.Client
             bool gate = AdminUI.IsMouseEvent(type) && (
                 (_telePlayer.SuggestionRect != Rect.zero && _telePlayer.SuggestionRect.Contains(e.mousePosition))
                 || (_areaDrop.Open && _areaDrop.ListRect.Contains(e.mousePosition)));
-            // The real type is restored at 1902, before the suggestion list and the place list
-            // draw.
+            // The real type is restored after the status line, before the suggestion list and the
+            // place list draw.
             if (gate) e.type = EventType.Ignore;  // a visible dropdown owns this point; its rows catch the click
 
             float x = _teleRect.x + 10, w = _teleRect.width - 20;
