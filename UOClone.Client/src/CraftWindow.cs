@@ -279,7 +279,7 @@ namespace UOClone.Client
         /// <summary>
         /// Counts for the rail's "makeable/total" label, e.g. 3 of 8 rows makeable shows "3/8".
         /// </summary>
-        int MadeableIn(string category)
+        int MakeableIn(string category)
         {
             int n = 0;
             foreach (var e in _menu.entries)
@@ -1008,7 +1008,7 @@ namespace UOClone.Client
 
                 // The Search tab shows the total craft entries; other tabs show makeable/total,
                 // which for Recycle counts the recycle rows.
-                string count = c == SearchTab ? CraftEntryCount().ToString() : $"{MadeableIn(c)}/{CountIn(c)}";
+                string count = c == SearchTab ? CraftEntryCount().ToString() : $"{MakeableIn(c)}/{CountIn(c)}";
                 GUI.Label(GuiWindows.TextFits(new Rect(row.xMax - 42, row.y, 36, row.height), _head, count), count,
                     new GUIStyle(_head) { alignment = TextAnchor.MiddleRight });
 
@@ -1085,22 +1085,22 @@ namespace UOClone.Client
             GuiWindows.Fill(new Rect(area.x, y + HeadHeight, area.width, 1f), Rule);
             y += HeadHeight + 1;
 
-            var area2 = new Rect(area.x, y, area.width, area.yMax - y);
+            var listArea = new Rect(area.x, y, area.width, area.yMax - y);
             // Content is 16 narrower than the view so rows never run under the vertical scrollbar.
-            var content = new Rect(0, 0, area2.width - 16, rows.Count * RowHeight);
+            var content = new Rect(0, 0, listArea.width - 16, rows.Count * RowHeight);
 
-            _listScroll = GUI.BeginScrollView(area2, _listScroll, content);
+            _listScroll = GUI.BeginScrollView(listArea, _listScroll, content);
 
             for (int i = 0; i < rows.Count; i++)
             {
                 DrawRow(new Rect(0, i * RowHeight, content.width, RowHeight), rows[i]);
             }
 
-            var hadj = new Rect(0, 0, content.width, 0);
-            float dividerH = Mathf.Max(content.height, area2.height);
+            var columnProbe = new Rect(0, 0, content.width, 0);
+            float dividerH = Mathf.Max(content.height, listArea.height);
             // Column dividers are drawn to whichever is taller, rows or view, so they run to the
             // bottom even on a short list.
-            foreach (float dx in new[] { SkillCell(hadj).x, TypeCell(hadj).x, CostCell(hadj).x, QueueCell(hadj).x })
+            foreach (float dx in new[] { SkillCell(columnProbe).x, TypeCell(columnProbe).x, CostCell(columnProbe).x, QueueCell(columnProbe).x })
             {
                 GuiWindows.Fill(new Rect(dx, 0, 1, dividerH), Rule);
             }
@@ -1113,7 +1113,7 @@ namespace UOClone.Client
         void DrawRow(Rect r, int index)
         {
             var e = _menu.entries[index];
-            bool mine = e.canMake;
+            bool canMake = e.canMake;
 
             if (_sel == index)
             {
@@ -1127,18 +1127,18 @@ namespace UOClone.Client
             GuiWindows.Fill(new Rect(r.x, r.yMax - 1, r.width, 1), Rule);
 
             // the availability dot: green when makeable, dim for recycle rows, red otherwise
-            bool redMaterials = !mine && !e.recycle;
+            bool redMaterials = !canMake && !e.recycle;
             // Recycle rows never show red; only a craft row the player cannot make is marked as
             // blocked.
-            GuiWindows.Fill(new Rect(r.x + ColDotX, r.y + r.height * 0.5f - 3, 6, 6), mine ? Go : e.recycle ? Dim : (redMaterials ? No : Dim));
+            GuiWindows.Fill(new Rect(r.x + ColDotX, r.y + r.height * 0.5f - 3, 6, 6), canMake ? Go : e.recycle ? Dim : (redMaterials ? No : Dim));
 
             var iconRect = new Rect(r.x + ColIconX, r.y + (r.height - IconSize) / 2f, IconSize, IconSize);
             GuiWindows.Fill(iconRect, new Color(0.11f, 0.1f, 0.08f));
-            DrawIcon(iconRect, e.output, !mine);
+            DrawIcon(iconRect, e.output, !canMake);
 
-            GUI.Label(NameCell(r), e.name, mine ? _cell : _cellDim);
+            GUI.Label(NameCell(r), e.name, canMake ? _cell : _cellDim);
 
-            var right = new GUIStyle(mine ? _row : _rowDim) { alignment = TextAnchor.MiddleRight };
+            var right = new GUIStyle(canMake ? _row : _rowDim) { alignment = TextAnchor.MiddleRight };
             // Recycle rows show how many the Source holds in place of a skill; a negative minimum
             // skill shows as 0.0.
             string skill = e.recycle ? $"x{e.held}" : Mathf.Max(0f, e.minSkill).ToString("0.0");
@@ -1149,7 +1149,7 @@ namespace UOClone.Client
             {
                 Rect tc = TypeCell(r);
                 float band = r.height - 2;
-                DrawStackIcon(new Rect(tc.x + (tc.width - band) / 2f, r.y + 1, band, band), matGraphic, matCount, !mine, maxScale: 2.25f);
+                DrawStackIcon(new Rect(tc.x + (tc.width - band) / 2f, r.y + 1, band, band), matGraphic, matCount, !canMake, maxScale: 2.25f);
 
                 if (tc.Contains(Event.current.mousePosition))
                 {
@@ -1159,7 +1159,7 @@ namespace UOClone.Client
 
             var cost = new GUIStyle(right)
             {
-                normal = { textColor = UISettings.TextColor(e.recycle ? (mine ? Ink : Dim) : (matCount > 0 && !mine ? No : (mine ? Ink : Dim))) }
+                normal = { textColor = UISettings.TextColor(e.recycle ? (canMake ? Ink : Dim) : (matCount > 0 && !canMake ? No : (canMake ? Ink : Dim))) }
             };
             UISettings.NoHover(cost);
             string costText = matCount.ToString();
@@ -1445,19 +1445,19 @@ namespace UOClone.Client
 
                 y += QueueHeadH;
 
-                var area2 = new Rect(area.x + 4, y, bodyW, listH);
-                var content = new Rect(0, 0, area2.width - 16, _queue.Count * TitleHeight);
+                var listArea = new Rect(area.x + 4, y, bodyW, listH);
+                var content = new Rect(0, 0, listArea.width - 16, _queue.Count * TitleHeight);
 
-                _queueScroll = GUI.BeginScrollView(area2, _queueScroll, content);
+                _queueScroll = GUI.BeginScrollView(listArea, _queueScroll, content);
 
                 for (int i = 0; i < _queue.Count; i++)
                 {
                     DrawQueueRow(new Rect(0, i * TitleHeight, content.width, TitleHeight), i);
                 }
 
-                var hadj = new Rect(0, 0, content.width, 0);
-                float vdividerH = Mathf.Max(content.height, area2.height);
-                foreach (float dx in new[] { QDoneCell(hadj).x, QQtyCell(hadj).x, QClearCell(hadj).x })
+                var columnProbe = new Rect(0, 0, content.width, 0);
+                float vdividerH = Mathf.Max(content.height, listArea.height);
+                foreach (float dx in new[] { QDoneCell(columnProbe).x, QQtyCell(columnProbe).x, QClearCell(columnProbe).x })
                 {
                     GuiWindows.Fill(new Rect(dx, 0, 1, vdividerH), Rule);
                 }
