@@ -470,11 +470,11 @@ namespace UOClone.Client
             {
                 Vector3 world = UONetworkManager.IsoPosition(new Point3D(s.x, s.y, (sbyte)s.z));
                 // The label floats just below the spawn tile's screen point.
-                Vector3 s3 = Camera.main.WorldToScreenPoint(world);
+                Vector3 screenPoint = Camera.main.WorldToScreenPoint(world);
                 // A negative z means the point is behind the camera. Labels more than 60 px off
                 // screen are skipped as well.
-                if (s3.z < 0f) continue;
-                Vector2 guiPos = UISettings.ToGui(new Vector2(s3.x, s3.y));
+                if (screenPoint.z < 0f) continue;
+                Vector2 guiPos = UISettings.ToGui(new Vector2(screenPoint.x, screenPoint.y));
                 if (guiPos.x < -60 || guiPos.x > screen.x + 60
                     || guiPos.y < -60 || guiPos.y > screen.y + 60) continue;
                 // respawnIn is the value at the moment the list arrived, so the elapsed time since

@@ -706,9 +706,9 @@ namespace UOClone.Client
                 string left = text.Substring(0, colon);
                 string right = text.Substring(colon + 1);
                 if (left == nameof(MacroStepKind.UseSkill)
-                    && Enum.TryParse(right, out SkillName kind))
+                    && Enum.TryParse(right, out SkillName skill))
                 {
-                    step = new MacroStep(MacroStepKind.UseSkill, skill: kind);
+                    step = new MacroStep(MacroStepKind.UseSkill, skill: skill);
                     return true;
                 }
                 // "Say:" with nothing after the colon is refused. The text read back is sanitised

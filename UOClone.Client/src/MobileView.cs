@@ -796,12 +796,12 @@ namespace UOClone.Client
             float now = Time.time;
             // The first step has no earlier arrival to measure from, so it assumes a 0.2 s gap.
             // LatchStep then clamps that into the demanded range.
-            float work = _lastStepArrival > 0f ? now - _lastStepArrival : 0.2f;
+            float gap = _lastStepArrival > 0f ? now - _lastStepArrival : 0.2f;
             _lastStepArrival = now;
             _stepStart = now;
             // Latched on the next Update, after the tick's other fields (run flag,
             // step duration) have been applied.
-            _observed = work;
+            _observed = gap;
             // The duration isn't computed here. The run flag and stepMs from the same tick may not
             // have been applied yet when this callback fires.
             _stepPending = true;
@@ -934,9 +934,9 @@ namespace UOClone.Client
             // Until then it wins over the server.
             if (WarModeOverride >= 0 && (WarModeOverride != 0) == _net.warMode)
                 WarModeOverride = -1;   // the server caught up — honour the replicated state
-            bool tacticalWar = WarModeOverride >= 0 ? WarModeOverride != 0 : _net.warMode;
+            bool inWarMode = WarModeOverride >= 0 ? WarModeOverride != 0 : _net.warMode;
             // Mounted, dead or non-human bodies never take war poses.
-            bool war = human && tacticalWar && !_net.dead && !mounted;
+            bool war = human && inWarMode && !_net.dead && !mounted;
             bool armed = _wornGraphics.ContainsKey(Layer.TwoHanded);
             AnimFile.AnimAction want = _net.dead ? AnimFile.AnimAction.Stand
                 : mounted

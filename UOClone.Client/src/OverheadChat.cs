@@ -84,7 +84,7 @@ public void DrawLayer()
                     Bubbles.RemoveAt(i);
             // Half the height of one line plus one pixel, the lift kept between the nameplate
             // anchor and the first line.
-            var oneLine = _style.CalcSize(OneLine).y / 2f + 1f;
+            var halfLinePlusOne = _style.CalcSize(OneLine).y / 2f + 1f;
             // lines for the same mobile stack upward instead of drawing
             // through each other
             var stack = new Dictionary<uint, float>();
@@ -114,7 +114,7 @@ public void DrawLayer()
                     size = new Vector2(maxW, _style.CalcHeight(content, maxW));
                 float bottom = stack.TryGetValue(b.NetId, out var s)
                     ? s
-                    : g.y - oneLine - PlateClearance;
+                    : g.y - halfLinePlusOne - PlateClearance;
                 var rect = new Rect(g.x - size.x / 2f, bottom - size.y, size.x, size.y);
                 // lift wholesale above any overlapping placed label
                 var lifted = true;

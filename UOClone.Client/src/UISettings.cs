@@ -636,20 +636,20 @@ namespace UOClone.Client
                         _rememberedAccount = val; // accounts are plain text
                     else if (key == "GuiGammaFix" && bool.TryParse(val, out var gg))
                         _guiGammaFix = gg;
-                    else if (key == "AlwaysRun" && bool.TryParse(val, out var our))
-                        _alwaysRun = our;
+                    else if (key == "AlwaysRun" && bool.TryParse(val, out var alwaysRun))
+                        _alwaysRun = alwaysRun;
                     else if (key == "AlwaysRunUnlessHidden" && bool.TryParse(val, out var urun))
                         _alwaysRunUnlessHidden = urun;
                     else if (key == "DisableRoofs" && bool.TryParse(val, out var hr))
                         _disableRoofs = hr;
                     else if (key == "SmoothFades" && bool.TryParse(val, out var sf))
                         _smoothFades = sf;
-                    else if (key == "AutoOpenDoors" && bool.TryParse(val, out var dc))
-                        _autoOpenDoors = dc;
+                    else if (key == "AutoOpenDoors" && bool.TryParse(val, out var autoOpen))
+                        _autoOpenDoors = autoOpen;
                     else if (key == "AutoOpenDoorsUnlessHidden" && bool.TryParse(val, out var ucd))
                         _autoOpenDoorsUnlessHidden = ucd;
-                    else if (key == "ShowBarAnchors" && bool.TryParse(val, out var ba2))
-                        _showBarAnchors = ba2;
+                    else if (key == "ShowBarAnchors" && bool.TryParse(val, out var showAnchors))
+                        _showBarAnchors = showAnchors;
                     else if (key == "SelfBarPos")
                     {
                         // Needs exactly two invariant-culture numbers, for example "-1,-1". Any
