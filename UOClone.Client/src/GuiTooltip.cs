@@ -45,8 +45,9 @@ namespace UOClone.Client
                 ? new Rect(mouse.x - width - 16f, mouse.y - height - 12f, width, height)
                 : new Rect(mouse.x + 16f, mouse.y - height - 12f, width, height);
 
-            // The scaled screen, not the physical one -- under GUIWindow.scale a box anchored
-            // against Screen.width/height spilled straight past the window's own right edge.
+            // The scaled screen, not the physical one -- under the GUI.matrix scale
+            // (UISettings.Scale) a box anchored against Screen.width/height spilled straight past
+            // the window's own right edge.
             Vector2 limit = UISettings.ScaledScreen;
             if (rect.x < 2f) rect.x = 2f;
             // A box spilling past the right edge is moved left of that edge, 2px in; this runs

@@ -44,8 +44,9 @@ namespace UOClone.Client
             // no GUILayout calls.
             useGUILayout = false;
             GuiWindows.RegisterLayer("help", PointerOverWindow, DrawLayer);
-            // IMGUI consumes its own Escape when the pointer is not over it, so HUDManager cannot see
-            // one pressed while this is open and the window could be closed only by its own button.
+            // IMGUI consumes its own Escape when the pointer is not over it, so GameMenuWindow
+            // cannot see one pressed while this is open and the window could be closed only by its
+            // own button.
             GuiWindows.SetEscCloser("help", () =>
             {
                 if (!Visible) return false;

@@ -171,7 +171,7 @@ namespace UOClone.Client
 
         public void DrawLayer()
         {
-            // See UI.OnGUI: two panels on one spot doubles every translucent fill
+            // See GuiWindows.SkipRepeatedDrag: two panels on one spot doubles every translucent fill
             if (GuiWindows.SkipRepeatedDrag(ref _guiDragFrame)) return;
             UISettings.BeginScaledGui();
             // The gate runs before the visibility check, so the layer keeps its place in input
