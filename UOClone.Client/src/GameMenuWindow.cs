@@ -406,16 +406,14 @@ namespace UOClone.Client
 
         private void LayoutMenu()
         {
-            const float w = Width;
-
             // Seven 36-unit rows plus title and padding: 24 + 8 + 7*36 + 4 = 288.
             _rect.height = TitleHeight + 8f + Buttons * 36f + 4f;
-            _rect.width = w;
+            _rect.width = Width;
 
             Vector2 screen = UISettings.ScaledScreen;
             // Centring runs every layout pass, so the menu cannot be moved and ignores screen-size
             // changes by recentring.
-            _rect.position = new Vector2((screen.x - w) / 2f, (screen.y - _rect.height) / 2f);
+            _rect.position = new Vector2((screen.x - Width) / 2f, (screen.y - _rect.height) / 2f);
             GuiWindows.ClampToScreen(ref _rect);
         }
 
@@ -557,8 +555,7 @@ namespace UOClone.Client
         private void LayoutOptions()
         {
             Vector2 full = UISettings.ScaledScreen;
-            float w = OptionsWidth;
-            _optionsRect.width = w;
+            _optionsRect.width = OptionsWidth;
             // The panel is capped to the screen height less the margin, so on a short screen it
             // shrinks and its tabs scroll.
             _optionsRect.height = Mathf.Min(OptionsHeight, full.y - OptionsMargin);

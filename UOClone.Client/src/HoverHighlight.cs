@@ -88,8 +88,8 @@ namespace UOClone.Client
                 return;
             }
             // A missing item client counts as no item, so the highlight and tip are cleared.
-            uint item = (uint)(WorldItemsClient.Instance != null
-                ? WorldItemsClient.Instance.PickAt(world) : 0);
+            uint item = WorldItemsClient.Instance != null
+                ? WorldItemsClient.Instance.PickAt(world) : 0;
             SetItem(item);
             // While item names are held on screen, there is no hover tip.
             _tooltip = item != 0 && !KeyBindings.IsPressed(GameAction.ShowItemNames)

@@ -133,16 +133,15 @@ namespace UOClone.Client
             // This must match the y advances in Draw row for row, or the bottom buttons fall
             // outside the panel. Worked sum: 30 + 28 + 28 + 30 + 16 + 6 + 152 + 36 = 326 px, and
             // 354 px when the Skill or Text row is shown.
-            float h = TitleHeight + RowGap + 4f                         // title bar
-                      + RowHeight + RowGap                              // name
-                      + RowHeight + RowGap                              // action row
-                      + (_action == 2 || _action == 3 ? RowHeight + RowGap : 0f) // skill dropdown / Say text
-                      + TitleHeight + RowGap + 4f                       // add / replace buttons
-                      + ErrorHeight
-                      + DividerHeight
-                      + ListHeight + 8f
-                      + ButtonRow + 10f;
-            return h;
+            return TitleHeight + RowGap + 4f                            // title bar
+                   + RowHeight + RowGap                                 // name
+                   + RowHeight + RowGap                                 // action row
+                   + (_action == 2 || _action == 3 ? RowHeight + RowGap : 0f) // skill dropdown / Say text
+                   + TitleHeight + RowGap + 4f                          // add / replace buttons
+                   + ErrorHeight
+                   + DividerHeight
+                   + ListHeight + 8f
+                   + ButtonRow + 10f;
         }
 
         private static GUIStyle _title, _label, _field, _button, _row, _errorStyle, _deleteStyle;
