@@ -778,7 +778,7 @@ namespace UOClone.Client
                 18f), $"Interface scale: {UISettings.Scale:0.00}x", _label);
             y += 20f;
             float scaled = GUI.HorizontalSlider(new Rect(_optionsRect.x + 14f,
-                y, _optionsRect.width - 90f, 18f), UISettings.Scale, 0.7f, 2.5f);
+                y, _optionsRect.width - 90f, 18f), UISettings.Scale, UISettings.MinScale, UISettings.MaxScale);
             // The scale is only written back on a real change, avoiding a write every repaint from
             // float noise.
             if (!Mathf.Approximately(scaled, UISettings.Scale))
@@ -788,7 +788,7 @@ namespace UOClone.Client
             if (GuiWindows.Button(new Rect(_optionsRect.xMax - 68f, y - 3f, 56f, HintBarHeight), "Reset", _button))
             {
                 // 1.3 is this slider's default scale.
-                UISettings.Scale = 1.3f;
+                UISettings.Scale = UISettings.DefaultScale;
             }
             y += 28f;
 

@@ -329,7 +329,7 @@ namespace UOClone.Client
             string host = Address();
             manager.networkAddress = host;
             // Port 7777 uses the plain address path and is not wrapped in the try.
-            if (ShardConfig.Port == 7777)
+            if (ShardConfig.Port == ShardConfig.DefaultPort)
             {
                 manager.StartClient();
                 return;
