@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UOClone.Server;
+using UOClone.UOData;
 
 namespace UOClone.Client
 {
@@ -20,10 +21,6 @@ namespace UOClone.Client
         const ushort CorpsePlaceholder = 0xECA;
         const ushort GoldPile = 0xEEF;
         const ushort Corpse = 0x2006;
-        /// <summary>
-        /// The generic tile flag bit is tested against the art's static flags in DrawsAsPile.
-        /// </summary>
-        const long TileFlagGeneric = 0x800;
         /// <summary>Art pixels the pile sprite is shifted by; its widened pivot
         /// compensates, so every caller still only swaps the sprite.</summary>
         public const float PileOffset = 5f;
@@ -42,7 +39,7 @@ namespace UOClone.Client
         public static bool DrawsAsPile(ushort graphic, int amount)
             => amount > 1 && graphic != Gold
                && MapRenderer.Instance != null
-               && ((long)MapRenderer.Instance.StaticData(graphic).Flags & TileFlagGeneric) != 0;
+               && (MapRenderer.Instance.StaticData(graphic).Flags & TileFlag.Generic) != 0;
 
         /// <summary>
         /// Baked pile counterpart of a single-tile sprite: the original pixels drawn

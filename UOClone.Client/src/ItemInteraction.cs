@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UOClone.Server;
 using UOClone.Shared;
+using UOClone.UOData;
 
 namespace UOClone.Client
 {
@@ -13,11 +14,6 @@ namespace UOClone.Client
         /// the pairing.
         /// </summary>
         const float DoubleClickSeconds = 0.4f;
-        /// <summary>
-        /// This is the useable tile flag bit. It decides whether a double-click on a ground item
-        /// sends a use.
-        /// </summary>
-        const long TileFlagUseable = 0x20000000;
         MobileView _lastMobile;
         uint _lastItem;
         float _lastClickTime;
@@ -158,11 +154,11 @@ namespace UOClone.Client
             WorldItemsClient.Instance.TryGet(serial, out var item);
             if (_lastItem == serial && Time.unscaledTime - _lastClickTime < DoubleClickSeconds)
             {
-                // Statics carrying the useable tile flag are used on double-click.
+                // Statics carrying the door tile flag are used on double-click.
                 bool isUse = MapRenderer.Instance != null
-                             && ((long)MapRenderer.Instance.StaticData(item.graphic).Flags
-                                 & TileFlagUseable) != 0;
-                // The useable flag wins over every other check, including container and movable.
+                             && (MapRenderer.Instance.StaticData(item.graphic).Flags
+                                 & TileFlag.Door) != 0;
+                // The door flag wins over every other check, including container and movable.
                 if (isUse)
                     NetworkClient.Send(new UseItemMsg { serial = serial });
                 else if (item.isContainer && !KeyBindings.IsPressed(GameAction.SplitStackModifier))
