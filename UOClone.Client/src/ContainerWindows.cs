@@ -603,7 +603,7 @@ public sealed class ContainerWindows : MonoBehaviour
         if (item.isContainer || MapRenderer.Instance == null) return false;
         byte layer = MapRenderer.Instance.StaticData(item.graphic).Layer;
         // Only layers from 1 to 24 offer "Equip", and layer 21 is left out as well.
-        return layer > 0 && layer < 25 && layer != 21;
+        return layer > 0 && layer < (byte)Layer.Mount && layer != (byte)Layer.Backpack;
     }
 
     Rect StackMenuRect()
@@ -906,7 +906,7 @@ public sealed class ContainerWindows : MonoBehaviour
         }
 
         // This graphic toggles the spellbook window instead of sending a use.
-        if (item.graphic == 3834)
+        if (item.graphic == SpellTable.SpellbookGraphic)
         {
             SpellbookWindow.Instance?.Toggle();
             return;
@@ -1016,7 +1016,7 @@ public sealed class ContainerWindows : MonoBehaviour
         GuiWindows.Panel(r, new Color(0.13f, 0.12f, 0.1f), new Color(0.55f, 0.48f, 0.32f), 2f);
         GuiWindows.Fill(new Rect(r.x + 2, r.y + 2, r.width - 4, TitleHeight), new Color(0.26f, 0.22f, 0.16f));
         GUI.Label(new Rect(r.x, r.y + 5f, r.width, 18f), "Split stack", _titleStyle);
-        DrawItemIcon(new Rect(r.x + 10f, r.y + 30f, 34f, 34f), _splitGraphic, (ushort)_splitMax, _splitHue);
+        DrawItemIcon(new Rect(r.x + 10f, r.y + 30f, IconCell, IconCell), _splitGraphic, (ushort)_splitMax, _splitHue);
         GUI.Label(new Rect(r.x + 52f, r.y + 32f, r.width - 62f, 18f), _splitName);
         GUI.Label(new Rect(r.x + 52f, r.y + 50f, r.width - 62f, 18f), $"take 1 – {_splitMax}");
 

@@ -216,7 +216,7 @@ namespace UOClone.Client
             { NetHotkeys.Flash("You are at peace. Press Tab to enter war mode."); return; }
             // Notoriety 1 is treated as innocent. A grant is per target, so a mobile that was
             // already confirmed is attacked without asking again.
-            if (UISettings.ConfirmCriminalActions && target.Net.notoriety == 1 && !CriminalConfirm.Granted(target.netId))
+            if (UISettings.ConfirmCriminalActions && target.Net.notoriety == (byte)Notoriety.Innocent && !CriminalConfirm.Granted(target.netId))
             {
                 // The id is copied before the callback, which looks up the local player again when
                 // it runs, because it may run after this frame.

@@ -255,7 +255,7 @@ namespace UOClone.Client
             // Cleared before the early returns, so a failed draw leaves OverPack and the hover
             // tooltip inactive.
             _drawn = false;
-            var body = Gump(12, net.hue);
+            var body = Gump(PaperdollWindow.BodyGump, net.hue);
             if (body == null || MapRenderer.Instance == null)
                 return;
             var worn = new Dictionary<Layer, (ushort, ushort)>();

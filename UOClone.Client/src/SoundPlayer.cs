@@ -120,7 +120,7 @@ namespace UOClone.Client
                     short s = (short)(pcm[i * 2] | (pcm[i * 2 + 1] << 8));
                     samples[i] = s / 32768f;
                 }
-                clip = AudioClip.Create(name, count, 1, 22050, false);
+                clip = AudioClip.Create(name, count, 1, SoundFile.SampleRate, false);
                 clip.SetData(samples, 0);
             }
             // A failed decode caches null, so an unknown id is never looked up again.
