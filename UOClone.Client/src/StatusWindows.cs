@@ -506,10 +506,9 @@ namespace UOClone.Client
 
         private void PlaceList(List<uint> order, BarList kind, ref int scroll, float rowH)
         {
-            const int maxRows = 6;   // uniform for both lists - same window, same height
             // Scroll is clamped to the rows that can hide. With 9 members and 6 rows it ranges
             // from 0 to 3; with 6 or fewer it stays 0.
-            scroll = Mathf.Clamp(scroll, 0, Mathf.Max(0, order.Count - maxRows));
+            scroll = Mathf.Clamp(scroll, 0, Mathf.Max(0, order.Count - MaxListRows));
             var at = ListAnchor(kind);
             const float gap = 2;
             for (int i = 0; i < order.Count; i++)
@@ -519,7 +518,7 @@ namespace UOClone.Client
                 int row = i - scroll;
                 // Rows scrolled out of the window are parked far off-screen but keep their place
                 // in the order.
-                bar.Rect.position = (row < 0 || row >= maxRows)
+                bar.Rect.position = (row < 0 || row >= MaxListRows)
                     ? new Vector2(-9999, -9999)
                     : at + new Vector2(0, row * (rowH + gap));
             }
@@ -1135,7 +1134,7 @@ namespace UOClone.Client
             float trackW = BarWidth(window);
             // Fixed slot for the caption.
             const float labelW = 50;
-            var labelRect = GuiWindows.TextFits(new Rect(window.x + 6, y, 50, 12), _statStyle, "Weight:");
+            var labelRect = GuiWindows.TextFits(new Rect(window.x + 6, y, labelW, 12), _statStyle, "Weight:");
             GUI.Label(labelRect, "Weight:", _statStyle);
             DrawTrack(new Rect(window.x + 6 + labelW, y, trackW - labelW, 12), frac, Color.white, caption);
         }
@@ -1389,7 +1388,7 @@ namespace UOClone.Client
                 _releaseAskNetId = serial;
                 HotkeyConflictPrompt.Ask("Release " + (string.IsNullOrEmpty(fName) ? "this follower" : fName) +
                     "? It will wander off on its own.", "bars",
-                    () => NetworkClient.Send(new PetOrderMsg { followerNetId = serial, order = 5 }),
+                    () => NetworkClient.Send(new PetOrderMsg { followerNetId = serial, order = (byte)PetOrder.Release }),
                     () => { });
             }
         }
