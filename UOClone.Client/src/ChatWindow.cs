@@ -418,7 +418,7 @@ namespace UOClone.Client
             { Send(); e.Use(); return; }
             GUI.SetNextControlName(InputControl);
             // Typed input is limited to 200 characters.
-            _input = GUI.TextField(box, _input, 200, _inputStyle);
+            _input = GUI.TextField(box, _input, ChatServer.MaxLength, _inputStyle);
             // Focus and caret changes only act on Repaint.
             if (e.type != EventType.Repaint) return;
             // Return here, so moving the caret waits for the Repaint after focus is taken.

@@ -430,8 +430,8 @@ namespace UOClone.Client
                 + " while picking up a stack to split it.");
             sb.AppendLine("  Double-click an item to use it; drag it onto your paperdoll to wear it.");
             sb.AppendLine("  Double-click in a corpse loots.");
-            sb.AppendLine("  " + Macros.DisplayChord(0) + " uses the last item you used, again — the same stack, or the");
-            sb.AppendLine("  next of its kind. " + Macros.DisplayChord(1) + " answers a target cursor with your last target.");
+            sb.AppendLine("  " + Macros.DisplayChord(Macros.BuiltInUseLast) + " uses the last item you used, again — the same stack, or the");
+            sb.AppendLine("  next of its kind. " + Macros.DisplayChord(Macros.BuiltInLastTarget) + " answers a target cursor with your last target.");
             sb.AppendLine("  Closing a bag closes the bags that came out of it, so shutting your pack");
             sb.AppendLine("  clears away the pouches with it. A chest or a corpse on the ground came");
             sb.AppendLine("  out of nothing, and stays open.");

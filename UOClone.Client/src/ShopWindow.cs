@@ -3,6 +3,7 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UOClone.Server;
+using UOClone.Sim;
 
 namespace UOClone.Client
 {
@@ -652,7 +653,7 @@ namespace UOClone.Client
                 // The distance is the larger of the two axis gaps, so diagonals count as one tile;
                 // the window also closes when either mobile is missing from the client.
                 if (me == null || vendor == null || Mathf.Max(Mathf.Abs(me.tile.x - vendor.tile.x),
-                                                              Mathf.Abs(me.tile.y - vendor.tile.y)) > 6)
+                                                              Mathf.Abs(me.tile.y - vendor.tile.y)) > WorldSim.VendorRange)
                     Close();
             }
 
