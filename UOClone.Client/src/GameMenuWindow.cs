@@ -406,16 +406,14 @@ namespace UOClone.Client
 
         private void LayoutMenu()
         {
-            const float w = Width;
-
             // Seven 36-unit rows plus title and padding: 24 + 8 + 7*36 + 4 = 288.
             _rect.height = TitleHeight + 8f + Buttons * 36f + 4f;
-            _rect.width = w;
+            _rect.width = Width;
 
             Vector2 screen = UISettings.ScaledScreen;
             // Centring runs every layout pass, so the menu cannot be moved and ignores screen-size
             // changes by recentring.
-            _rect.position = new Vector2((screen.x - w) / 2f, (screen.y - _rect.height) / 2f);
+            _rect.position = new Vector2((screen.x - Width) / 2f, (screen.y - _rect.height) / 2f);
             GuiWindows.ClampToScreen(ref _rect);
         }
 
@@ -557,8 +555,7 @@ namespace UOClone.Client
         private void LayoutOptions()
         {
             Vector2 full = UISettings.ScaledScreen;
-            float w = OptionsWidth;
-            _optionsRect.width = w;
+            _optionsRect.width = OptionsWidth;
             // The panel is capped to the screen height less the margin, so on a short screen it
             // shrinks and its tabs scroll.
             _optionsRect.height = Mathf.Min(OptionsHeight, full.y - OptionsMargin);
@@ -781,7 +778,7 @@ namespace UOClone.Client
                 18f), $"Interface scale: {UISettings.Scale:0.00}x", _label);
             y += 20f;
             float scaled = GUI.HorizontalSlider(new Rect(_optionsRect.x + 14f,
-                y, _optionsRect.width - 90f, 18f), UISettings.Scale, 0.7f, 2.5f);
+                y, _optionsRect.width - 90f, 18f), UISettings.Scale, UISettings.MinScale, UISettings.MaxScale);
             // The scale is only written back on a real change, avoiding a write every repaint from
             // float noise.
             if (!Mathf.Approximately(scaled, UISettings.Scale))
@@ -791,7 +788,7 @@ namespace UOClone.Client
             if (GuiWindows.Button(new Rect(_optionsRect.xMax - 68f, y - 3f, 56f, HintBarHeight), "Reset", _button))
             {
                 // 1.3 is this slider's default scale.
-                UISettings.Scale = 1.3f;
+                UISettings.Scale = UISettings.DefaultScale;
             }
             y += 28f;
 

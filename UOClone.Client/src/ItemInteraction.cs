@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UOClone.Server;
 using UOClone.Shared;
+using UOClone.UOData;
 
 namespace UOClone.Client
 {
@@ -13,11 +14,6 @@ namespace UOClone.Client
         /// the pairing.
         /// </summary>
         const float DoubleClickSeconds = 0.4f;
-        /// <summary>
-        /// This is the useable tile flag bit. It decides whether a double-click on a ground item
-        /// sends a use.
-        /// </summary>
-        const long TileFlagUseable = 0x20000000;
         MobileView _lastMobile;
         uint _lastItem;
         float _lastClickTime;
@@ -35,15 +31,15 @@ namespace UOClone.Client
             bool spellTarget = SpellTargetCursor.Instance != null && SpellTargetCursor.Instance.Active;
             // The admin info-picker eats the next left-click too.
             if (AdminWindow.Picking) return;
-            var mouse2 = mouse.position.ReadValue();
-            var gui = UISettings.ToGui(mouse2);
+            var screenPos = mouse.position.ReadValue();
+            var gui = UISettings.ToGui(screenPos);
             // Anything under the cursor that belongs to the UI keeps the click out of the
             // game world.
             if (GuiWindows.TopLayerAt(gui) != null)
                 return;
             if (ContainerWindows.Instance != null && ContainerWindows.Instance.Dragging)
                 return;
-            var screen = new Vector3(mouse2.x, mouse2.y, 0f);
+            var screen = new Vector3(screenPos.x, screenPos.y, 0f);
             var world = Camera.main.ScreenToWorldPoint(screen);
             // The name plate sits above the item, so a click on the text must still find
             // the item. During a pending spell target items are left alone.
@@ -92,7 +88,7 @@ namespace UOClone.Client
             {
                 // The press goes to the status bars first, even during spell targeting, so a drag
                 // can pull a bar off a mobile.
-                StatusWindows.Instance?.BeginWorldPress(hit, mouse2);
+                StatusWindows.Instance?.BeginWorldPress(hit, screenPos);
                 if (spellTarget) return;
                 if (hit.isLocalPlayer)
                 {
@@ -158,11 +154,11 @@ namespace UOClone.Client
             WorldItemsClient.Instance.TryGet(serial, out var item);
             if (_lastItem == serial && Time.unscaledTime - _lastClickTime < DoubleClickSeconds)
             {
-                // Statics carrying the useable tile flag are used on double-click.
+                // Statics carrying the door tile flag are used on double-click.
                 bool isUse = MapRenderer.Instance != null
-                             && ((long)MapRenderer.Instance.StaticData(item.graphic).Flags
-                                 & TileFlagUseable) != 0;
-                // The useable flag wins over every other check, including container and movable.
+                             && (MapRenderer.Instance.StaticData(item.graphic).Flags
+                                 & TileFlag.Door) != 0;
+                // The door flag wins over every other check, including container and movable.
                 if (isUse)
                     NetworkClient.Send(new UseItemMsg { serial = serial });
                 else if (item.isContainer && !KeyBindings.IsPressed(GameAction.SplitStackModifier))
@@ -220,7 +216,7 @@ namespace UOClone.Client
             { NetHotkeys.Flash("You are at peace. Press Tab to enter war mode."); return; }
             // Notoriety 1 is treated as innocent. A grant is per target, so a mobile that was
             // already confirmed is attacked without asking again.
-            if (UISettings.ConfirmCriminalActions && target.Net.notoriety == 1 && !CriminalConfirm.Granted(target.netId))
+            if (UISettings.ConfirmCriminalActions && target.Net.notoriety == (byte)Notoriety.Innocent && !CriminalConfirm.Granted(target.netId))
             {
                 // The id is copied before the callback, which looks up the local player again when
                 // it runs, because it may run after this frame.

@@ -258,12 +258,12 @@ namespace UOClone.Client
             // and lets the normal bar drag take over.
             if (_pressActive && _pressed != null)
             {
-                var gui = mouse.position.ReadValue();
+                var screen = mouse.position.ReadValue();
                 // The press is measured in screen pixels against DragThreshold, before GUI
                 // scaling; a still press stays a world click.
-                if (Vector2.Distance(gui, _pressScreen) >= DragThreshold)
+                if (Vector2.Distance(screen, _pressScreen) >= DragThreshold)
                 {
-                    OpenFor(_pressed, UISettings.ToGui(gui), grab: true);
+                    OpenFor(_pressed, UISettings.ToGui(screen), grab: true);
                     _pressActive = false;
                     _pressed = null;
                 }
@@ -409,12 +409,12 @@ namespace UOClone.Client
             {
                 // The spawned registry is the tracking test. A netId that is missing or maps to
                 // null closes the bar.
-                bool gone = !NetworkClient.spawned.TryGetValue(_bars[i].NetId, out var netId) || netId == null;
+                bool gone = !NetworkClient.spawned.TryGetValue(_bars[i].NetId, out var identity) || identity == null;
                 if (!gone && self != null && _bars[i].NetId != self.netId)
                 {
                     // Past bar range a bar closes even while its mobile is still tracked;
                     // your own bar never does.
-                    var other = netId.GetComponent<NetworkMobile>();
+                    var other = identity.GetComponent<NetworkMobile>();
                     // Range is the Chebyshev distance in tiles, the larger of the x and y gaps,
                     // which matches the scan in OpenHostileBars. A mobile with no NetworkMobile is
                     // kept.
@@ -506,10 +506,9 @@ namespace UOClone.Client
 
         private void PlaceList(List<uint> order, BarList kind, ref int scroll, float rowH)
         {
-            const int maxRows = 6;   // uniform for both lists - same window, same height
             // Scroll is clamped to the rows that can hide. With 9 members and 6 rows it ranges
             // from 0 to 3; with 6 or fewer it stays 0.
-            scroll = Mathf.Clamp(scroll, 0, Mathf.Max(0, order.Count - maxRows));
+            scroll = Mathf.Clamp(scroll, 0, Mathf.Max(0, order.Count - MaxListRows));
             var at = ListAnchor(kind);
             const float gap = 2;
             for (int i = 0; i < order.Count; i++)
@@ -519,7 +518,7 @@ namespace UOClone.Client
                 int row = i - scroll;
                 // Rows scrolled out of the window are parked far off-screen but keep their place
                 // in the order.
-                bar.Rect.position = (row < 0 || row >= maxRows)
+                bar.Rect.position = (row < 0 || row >= MaxListRows)
                     ? new Vector2(-9999, -9999)
                     : at + new Vector2(0, row * (rowH + gap));
             }
@@ -1036,9 +1035,9 @@ namespace UOClone.Client
                     string t = $"{(int)(left / 60)}:{(int)(left % 60):00}";
                     // The fraction sets the colour: red below 10 percent, yellow up to half, green
                     // above. A zero total is treated as 1 second.
-                    double frac2 = left / System.Math.Max(1, net.summonTotalSecs);
-                    Color tc = frac2 < 0.1 ? new Color(1f, 0.35f, 0.28f)
-                        : frac2 <= 0.5 ? new Color(0.95f, 0.85f, 0.3f)
+                    double remainingFraction = left / System.Math.Max(1, net.summonTotalSecs);
+                    Color tc = remainingFraction < 0.1 ? new Color(1f, 0.35f, 0.28f)
+                        : remainingFraction <= 0.5 ? new Color(0.95f, 0.85f, 0.3f)
                         : new Color(0.45f, 0.9f, 0.42f);
                     _summonTimer ??= new GUIStyle(GUI.skin.label) {
                         fontSize = 9, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft };
@@ -1135,7 +1134,7 @@ namespace UOClone.Client
             float trackW = BarWidth(window);
             // Fixed slot for the caption.
             const float labelW = 50;
-            var labelRect = GuiWindows.TextFits(new Rect(window.x + 6, y, 50, 12), _statStyle, "Weight:");
+            var labelRect = GuiWindows.TextFits(new Rect(window.x + 6, y, labelW, 12), _statStyle, "Weight:");
             GUI.Label(labelRect, "Weight:", _statStyle);
             DrawTrack(new Rect(window.x + 6 + labelW, y, trackW - labelW, 12), frac, Color.white, caption);
         }
@@ -1389,7 +1388,7 @@ namespace UOClone.Client
                 _releaseAskNetId = serial;
                 HotkeyConflictPrompt.Ask("Release " + (string.IsNullOrEmpty(fName) ? "this follower" : fName) +
                     "? It will wander off on its own.", "bars",
-                    () => NetworkClient.Send(new PetOrderMsg { followerNetId = serial, order = 5 }),
+                    () => NetworkClient.Send(new PetOrderMsg { followerNetId = serial, order = (byte)PetOrder.Release }),
                     () => { });
             }
         }
