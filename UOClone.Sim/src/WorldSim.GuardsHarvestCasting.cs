@@ -299,8 +299,8 @@ public sealed partial class WorldSim
                 int tx = m.Location.X + dx, ty = m.Location.Y + dy;
                 if (TileHasStaticFrom(tx, ty, forgeOnly ? IsForge : IsForgeOrOven)) return true;
             }
-        // Only items lying on the ground (ParentSerial 0) within 2 tiles count. A campfire,
-        // graphic Campfire, is a heat source except when a forge is required.
+        // Only items lying on the ground (ParentSerial 0) within 2 tiles count. A campfire is a
+        // heat source except when a forge is required.
         foreach (SimItem it in _items.Values)
         {
             if (it.ParentSerial != 0) continue;

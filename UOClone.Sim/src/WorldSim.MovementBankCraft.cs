@@ -16,8 +16,8 @@ public sealed partial class WorldSim
             Name = name ?? "", Corpse = corpse, EquippedOn = equippedOn, Layer = layer,
             Spells = spells,
         };
-        // A corpse is always a container; the explicit container flag is ignored for graphic
-        // SpellbookGraphic, which then falls back to tiledata like any plain item.
+        // A corpse is always a container; the explicit container flag is ignored for the
+        // spellbook graphic, which then falls back to tiledata like any plain item.
         if (corpse != null || (isContainer && graphic != SpellTable.SpellbookGraphic)) it.MakeContainer();
         else MakeContainerIfTiledataSaysSo(it);
         _items[serial] = it;

@@ -196,10 +196,10 @@ public sealed partial class WorldSim
         return item;
     }
 
-    /// <summary>Tiledata's container flag decides whether a new item holds contents; SpellbookGraphic never does.</summary>
+    /// <summary>Tiledata's container flag decides whether a new item holds contents; a spellbook never does.</summary>
     private void MakeContainerIfTiledataSaysSo(SimItem item)
     {
-        // SpellbookGraphic never becomes a container, whatever its tiledata flag says.
+        // A spellbook never becomes a container, whatever its tiledata flag says.
         if (item.Graphic == SpellTable.SpellbookGraphic) return;
         if ((WorldMap.TileData.Statics[item.Graphic].Flags & TileFlag.Container) != 0) item.MakeContainer();
     }
