@@ -6,5 +6,4 @@ public enum MeatKind : byte
     Ribs,
     Bird,
     LambLeg,
-    Fish,
 }

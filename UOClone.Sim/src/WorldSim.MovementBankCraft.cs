@@ -586,8 +586,8 @@ public sealed partial class WorldSim
         {
             ushort meat = carve.Meal switch
             {
-                MeatKind.Fish => 0x09B9,
-                MeatKind.Bird => 0x1609,
+                MeatKind.Bird => 0x09B9,
+                MeatKind.LambLeg => 0x1609,
                 _ => 0x09F1
             };
             SpawnItemInContainer(corpse, meat, (ushort)carve.Meat);

@@ -27,6 +27,21 @@ public class CraftAndTradeTests
         Assert.Equal(1, sim.CountInBackpack(p, CraftTable.Boards));
     }
 
+    [Theory]
+    [InlineData("chicken", CarveTable.RawBird)]
+    [InlineData("sheep", CarveTable.RawLambLeg)]
+    public void CarvingACorpseLeavesItsKindOfMeat(string template, ushort meat)
+    {
+        var sim = SimWorld.New();
+        var p = sim.Player(100, 100);
+        var dagger = sim.SpawnItemInBackpack(p, 0x0F52, 1);
+        sim.Kill(sim.Npc(template, 101, 100), p);
+        var corpse = sim.Items.Values.Single(i => i.IsCorpse);
+
+        Assert.Equal(ItemActionResult.Done, sim.TryCarve(p, dagger, corpse));
+        Assert.True(sim.CountInContainer(corpse, meat) > 0);
+    }
+
     [Fact]
     public void BuyFromAVendorAndSellBack()
     {
