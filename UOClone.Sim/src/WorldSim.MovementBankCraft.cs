@@ -586,9 +586,9 @@ public sealed partial class WorldSim
         {
             ushort meat = carve.Meal switch
             {
-                MeatKind.Bird => 0x09B9,
-                MeatKind.LambLeg => 0x1609,
-                _ => 0x09F1
+                MeatKind.Bird => CarveTable.RawBird,
+                MeatKind.LambLeg => CarveTable.RawLambLeg,
+                _ => CarveTable.RawRibs
             };
             SpawnItemInContainer(corpse, meat, (ushort)carve.Meat);
             Notify(m, "You carve away some meat, which remains on the corpse.");
