@@ -201,8 +201,6 @@ namespace UOClone.Shared
         internal static void Add(SpellId id, string name, int circle, double castSeconds, SpellEffect effect,
             SpellTarget target, int min, int max, string words, Reagent[] reagents)
         {
-            // Every spell in a circle casts for the same length of time.
-            castSeconds = 0.5 + 0.25 * (circle - 1);
             var info = new SpellInfo(id, name, circle, ManaForCircle(circle), MinSkillForCircle(circle),
                 castSeconds, effect, target, min, max, words, reagents);
             // Indexing overwrites, so for a repeated id the later Add wins here.

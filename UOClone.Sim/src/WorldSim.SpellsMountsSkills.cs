@@ -296,7 +296,7 @@ public sealed partial class WorldSim
         SpellId.SummonWaterElemental => (NpcTemplates.WaterElemental, "a water elemental", true),
         SpellId.SummonEarthElemental => (NpcTemplates.EarthElemental, "an earth elemental", true),
         SpellId.SummonFireElemental => (NpcTemplates.FireElemental, "a fire elemental", true),
-        SpellId.SummonDaemon => (NpcTemplates.Orc, "a daemon", true),
+        SpellId.SummonDaemon => (NpcTemplates.ByName("daemon"), "a daemon", true),
         _ => SummonedCreature(),
     };
     /// <summary>

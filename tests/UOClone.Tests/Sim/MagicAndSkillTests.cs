@@ -26,6 +26,8 @@ public class MagicAndSkillTests
         SpellTable.TryGet(SpellId.Heal, out SpellInfo heal);
         Assert.Equal(CastResult.Ok, sim.TryCast(p, SpellId.Heal));
         Assert.Equal(CastResult.AlreadyCasting, sim.TryCast(p, SpellId.Heal));
+        sim.MagicTick(1.0);
+        Assert.False(p.AwaitingTarget);
         sim.MagicTick(heal.CastSeconds);
         Assert.True(p.AwaitingTarget);
         Assert.Equal(CastResult.Ok, sim.TryTargetSpell(p, p.Serial));
@@ -50,6 +52,21 @@ public class MagicAndSkillTests
         Assert.Equal(CastResult.Ok, sim.TryTargetSpell(p, ally.Serial));
         Assert.True(ally.Str > str);
         Assert.True(ally.MagicReflect);
+    }
+
+    [Fact]
+    public void SummonDaemonCallsUpADaemonThatServesTheCaster()
+    {
+        var sim = SimWorld.New();
+        var p = Mage(sim, true);
+        sim.CreateSpellbook(sim.BackpackOf(p), new[] { SpellId.SummonDaemon });
+        p.Int = p.Mana = 100;
+        SpellTable.TryGet(SpellId.SummonDaemon, out SpellInfo daemon);
+        Assert.Equal(CastResult.Ok, sim.TryCast(p, SpellId.SummonDaemon));
+        sim.MagicTick(daemon.CastSeconds);
+        SimMobile summoned = sim.FollowersOf(p).Single();
+        Assert.True(Bestiary.TryGet("daemon", out CreatureRow row));
+        Assert.Equal((row.Name, row.Str), (summoned.Name, summoned.Str));
     }
 
     [Fact]
